@@ -4,8 +4,6 @@ using System.Security.Cryptography.X509Certificates ;
 using Proxy.Mono;
 using Proxy.Mono.Utility.PrxCom;
 
-using MSP = Proxy.Mono.Transport.PrxNetClient.NetSessionMgrDef.MediumStateProperty ;
-using MKMSGU = Proxy.Mono.Transport.PrxNetClient.NetSessionMgrDef.PrxKnownMsg.Unicode ;
 
 namespace Proxy.Mono.Transport.PrxNetClient {
     /// <summary>

@@ -208,7 +208,7 @@ namespace Proxy.Mono.Transport.PrxNetClient {
 			// An explicit workstation id wins; otherwise the configured workstation id is used.
 			// The same rule holds for NetworkName over the current user name.
 			this.wireProtocol.WorkstationId = this.workstationID ?? WorkstationConfig.Instance.WorkstationId;
-			this.wireProtocol.Username = this.NetworkName ?? Global.Handler.CurrentUsername;
+			this.wireProtocol.Username = this.NetworkName ?? Mono.Utility.PrxPlatformInfo.Global.Handler.CurrentUsername;
 			this.wireProtocol.ProgramName = this.ProgramName;
 			this.wireProtocol.InteroperabilityIds = this.InteroperabilityIds;
 			this.wireProtocol.EnduserClientAddr = this.EnduserClientAddr;
@@ -241,7 +241,7 @@ namespace Proxy.Mono.Transport.PrxNetClient {
 			this.wireProtocol.WorkstationId = this.workstationID ?? WorkstationConfig.Instance.WorkstationId;
 			// On a reverse connection the fallback name is the machine name, not the current user
 			// name.
-			this.wireProtocol.Username = this.NetworkName ?? Global.Handler.MachineName;
+			this.wireProtocol.Username = this.NetworkName ?? Mono.Utility.PrxPlatformInfo.Global.Handler.MachineName;
 			this.wireProtocol.InteroperabilityIds = this.InteroperabilityIds;
 
 			Log.WriteInfo(LogContexts.PrxNetProtocol, "CreateReverseConnectionWireProtocol WorkstationId: {0}, Username: {1}", this.wireProtocol.WorkstationId, this.wireProtocol.Username);

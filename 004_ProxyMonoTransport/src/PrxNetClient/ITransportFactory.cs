@@ -28,4 +28,10 @@ namespace Proxy.Mono.Transport.PrxNetClient
     {
         ITlsUpgradeProvider Create();
     }
+    /// <summary>
+    /// Listening transports of the server side; none is registered in this program.
+    /// </summary>
+    public interface ITransportListenerFactory
+    {
+    }
 }

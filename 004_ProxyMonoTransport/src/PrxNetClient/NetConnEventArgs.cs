@@ -6,8 +6,6 @@ using Proxy.Mono.Utility.PrxCom ;
 using Proxy.Mono.Transport.PrxNetClient.Asf;
 using Proxy.Mono.Transport.PrxNetClient.NetSessionMgrDef;
 
-using NSMAsf = Proxy.Asf ;
-using MSP = Proxy.Mono.Transport.PrxNetClient.NetSessionMgrDef.MediumStateProperty ;
 
 /* 
 ** Contain the transport-centric event arguments containers

@@ -5,8 +5,6 @@ using Proxy.Mono.Transport.PrxNetClient.Asf;
 
 using Nito.AsyncEx;
 
-using MSP = Proxy.Mono.Transport.PrxNetClient.NetSessionMgrDef.MediumStateProperty;
-using MKMSGU = Proxy.Mono.Transport.PrxNetClient.NetSessionMgrDef.PrxKnownMsg.Unicode;
 
 namespace Proxy.Mono.Transport.PrxNetClient {
 

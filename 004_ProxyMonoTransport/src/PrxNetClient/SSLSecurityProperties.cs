@@ -2,7 +2,7 @@ using System;
 using System.Security.Authentication;
 using System.Net.Security;
 
-namespace Proxy.Mono.Transport.EvvorioNetClient
+namespace Proxy.Mono.Transport.PrxNetClient
 {
     /// <summary>
     /// Builds a one-line readable summary of the negotiated TLS parameters of an authenticated

@@ -1,6 +1,6 @@
 using System;
 
-namespace Proxy.Mono.Transport.EvvorioNetClient
+namespace Proxy.Mono.Transport.PrxNetClient
 {
     /// <summary>
     /// Maps each TransportProtocols value to the factory that creates its transports, and holds at

@@ -1,4 +1,4 @@
-namespace Proxy.Mono.Transport.EvvorioNetClient {
+namespace Proxy.Mono.Transport.PrxNetClient {
     /// <summary>
     ///   A strongly-typed resource class, for looking up localized strings, etc.
     /// </summary>
@@ -30,7 +30,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient {
                     // The base name must match the embedded .resources manifest name. Moving this
                     // class to another namespace or renaming the resource file breaks every
                     // lookup.
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Proxy.Mono.Transport.EvvorioNetClient.strings", typeof(strings).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Proxy.Mono.Transport.PrxNetClient.strings", typeof(strings).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;

@@ -1,6 +1,6 @@
 using System;
 
-namespace Proxy.Mono.Transport.EvvorioNetClient
+namespace Proxy.Mono.Transport.PrxNetClient
 {
     /// <summary>
     /// Finds an IPv6 address at the very start of a string, with an optional "/n" or "%n" suffix.

@@ -1,4 +1,3 @@
-using Debug = Proxy.Mono.Utility.EvvorioLog.Debug;
 using System;
 using System.Security;
 using System.IO;
@@ -7,12 +6,12 @@ using System.Threading.Tasks;
 using System.Linq;
 using System.Security.Authentication;
 using System.Collections.Generic;
-using Proxy.Mono.Transport.EvvorioNetClient.Asf;
+using Proxy.Mono.Transport.PrxNetClient.Asf;
 using Proxy.Mono.Transport.Security;
-using Proxy.Mono.Utility.EvvorioLog;
-using Proxy.Mono.Utility.EvvorioCom;
+using Proxy.Mono.Utility.PrxLog;
+using Proxy.Mono.Utility.PrxCom;
 
-namespace Proxy.Mono.Transport.EvvorioNetClient
+namespace Proxy.Mono.Transport.PrxNetClient
 {
     public class WireProtocolAsf : IWireProtocol, IAsfMessagesAndDataHandler
     {
@@ -253,7 +252,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             Log.WriteInfo(LogLevel.Debug, "Init Called");
             IsClosing = false;
             transport = null;
-            applicationName = "EvvorioNetClient";
+            applicationName = "PrxNetClient";
             peerRequestsEncryption = false;
             asfDataWriter = null;
             errorState = false;
@@ -498,7 +497,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             if (!ProtocolStateValidASF)
             {
                 Log.WriteError(LogLevel.Debug, "OnDataMessage Received ASF data, but ASF protocol wasn't properly established yet.");
-                throw new EvvorioNetClientExceptionHRESULT(unchecked((int)0xC004C05C), "");
+                throw new PrxNetClientExceptionHRESULT(unchecked((int)0xC004C05C), "");
             }
             Log.WriteError(LogLevel.Debug, "OnDataMessage Received data, but no incoming media handler is defined");
             throw new AsfProtocolError("Received data, but no incoming media handler is defined");
@@ -1004,13 +1003,13 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         {
             if(IsServer)
             {
-                throw new EvvorioNetClientException("We don't implement server side TLS upgrade right now.", true);
+                throw new PrxNetClientException("We don't implement server side TLS upgrade right now.", true);
             }
             tlsUpgradeProvider = TransportManager.Instance.GetTlsUpgradeProvider();
             if (tlsUpgradeProvider == null)
             {
                 Log.WriteError("UpgradeToTLS Tls Upgrade Provider not found.");
-                throw new EvvorioNetClientException("Tls Upgrade Provider not found.", true);
+                throw new PrxNetClientException("Tls Upgrade Provider not found.", true);
             }
 
             if (transport.TransportProtocol == TransportProtocols.WS)
@@ -1024,7 +1023,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             // A null stream from the provider is treated as a failed upgrade and surfaces as an
             // exception to the message handler.
             if (sslStream == null)
-                throw new EvvorioNetClientException("Failed: TLS upgrade.", true);
+                throw new PrxNetClientException("Failed: TLS upgrade.", true);
             exchangeOrginalTransportStreamForSslStream = true;
             transport.TrustedSSLCertificate = tlsUpgradeProvider.TrustedSSLCertificate;
         }
