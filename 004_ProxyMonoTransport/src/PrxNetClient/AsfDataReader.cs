@@ -160,7 +160,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                 messageBytesLeft = messageSize;
                 currentMessage = new byte[messageSize];
             }
-            else if ((byte)currentOpcode == (byte)Opcode.ASFMSG_SYSTEM_CONTROL)
+            else if ((byte)currentOpcode == (byte)Opcode.ASFMSG_TIME)
             {
                 Log.WriteDebug(16384UL, "ProcessAsfOpcode OPCODE: {0}", currentOpcode);
                 parsingState = AsfState.NeedAsfMessageBytes;
@@ -169,7 +169,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                 currentMessage = new byte[messageSize];
                 currentMessage[0] = (byte)currentOpcode;
             }
-            else if ((byte)currentOpcode == (byte)Opcode.ASFMSG_KEYSTATE)
+            else if ((byte)currentOpcode == (byte)Opcode.ASFMSG_TICK)
             {
                 parsingState = AsfState.NeedAsfMessageBytes;
                 messageBytesLeft = 1;
