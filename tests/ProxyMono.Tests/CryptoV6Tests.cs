@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Numerics;
+using System.Security.Cryptography;
+using System.Text;
+using Proxy.Mono.Transport.Security;
+using Xunit;
+
+namespace ProxyMono.Tests
+{
+	public class CryptoV6Tests
+	{
+		static bool Exchange(string password, string username, out CryptoV6 client, out CryptoV6 server)
+		{
+			var users = new Dictionary<string, string> { { "alice", "s3cret" } };
+			server = new CryptoV6(null, name => users.TryGetValue(name, out string p) ? p : null);
+			client = new CryptoV6(null, null);
+			server.InitializeServerSession(out dhInitiate_V6 init, out ushort[] signatures);
+			client.InitializeClientSessionWithCredentials(init, null, password, out dhRespond_V6 respond, out dhCredentials_V6 credentials, out ushort signature);
+			Assert.Contains(signature, signatures);
+			server.FinalizeServerSession(respond, credentials, signature, username, out bool valid);
+			client.FinalizeClientSession(valid);
+			return valid;
+		}
+
+		/// <summary>
+		/// Encrypts plain in chunks of writeSizes, then decrypts the result in place in chunks of readSizes.
+		/// </summary>
+		static byte[] Transfer(Action<byte[], int, int, byte[], int> encrypt, Action<byte[], int, int, byte[], int> decrypt, byte[] plain, int[] writeSizes, int[] readSizes)
+		{
+			var wire = new byte[plain.Length];
+			InChunks(plain.Length, writeSizes, (off, n) => encrypt(plain, off, n, wire, off));
+			Assert.NotEqual(plain, wire);
+			InChunks(wire.Length, readSizes, (off, n) => decrypt(wire, off, n, wire, off));
+			return wire;
+		}
+
+		static void InChunks(int length, int[] sizes, Action<int, int> step)
+		{
+			for (int off = 0, i = 0; off < length; i++) {
+				int n = Math.Min(sizes[i % sizes.Length], length - off);
+				step(off, n);
+				off += n;
+			}
+		}
+
+		[Fact]
+		public void ClientAndServerAgreeAndDecryptEachOtherInAnyChunkSizes()
+		{
+			Assert.True(Exchange("s3cret", "alice", out CryptoV6 client, out CryptoV6 server));
+			var plain = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("remote screen data 0123456789 ", 20)));
+			Assert.Equal(plain, Transfer(client.Encrypt, server.Decrypt, plain, new[] { 1, 7, 33, 16, 5 }, new[] { 13, 2, 64 }));
+			Assert.Equal(plain, Transfer(server.Encrypt, client.Decrypt, plain, new[] { 50, 3 }, new[] { 1, 17, 100 }));
+		}
+
+		[Fact]
+		public void AWrongPasswordOrAnUnknownUserIsRejected()
+		{
+			Assert.False(Exchange("wrong", "alice", out CryptoV6 client, out CryptoV6 server));
+			Assert.Throws<InvalidOperationException>(() => server.Decrypt(new byte[4], new byte[4]));
+			Assert.Throws<InvalidOperationException>(() => client.Encrypt(new byte[4], 0, 4, new byte[4], 0));
+			Assert.False(Exchange("s3cret", "bob", out client, out server));
+		}
+
+		[Fact]
+		public void DiffieHellmanRejectsAPeerKeyOfOneOrPMinusOne()
+		{
+			var dh = new DiffieHellmanPrx();
+			Assert.True(dh.Init(DiffieHellmanPrx.Group14Prime, new byte[] { 2 }, 2048));
+			var pMinusOne = (new BigInteger(DiffieHellmanPrx.Group14Prime, true, true) - 1).ToByteArray(true, true);
+			Assert.Throws<CryptographicException>(() => dh.DecryptKeyExchange(new byte[] { 1 }));
+			Assert.Throws<CryptographicException>(() => dh.DecryptKeyExchange(pMinusOne));
+		}
+	}
+}
