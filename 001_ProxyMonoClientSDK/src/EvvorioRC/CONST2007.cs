@@ -1,4 +1,6 @@
-namespace Proxy.Mono.ClientSDK.EvvorioRC
+using Proxy.Mono.Gui.ProxyGui;
+
+namespace Proxy.Mono.Gui.ProxyGui
 {
     /// <summary>
     /// Screen protocols that an inbound handler can report.
@@ -10,7 +12,10 @@ namespace Proxy.Mono.ClientSDK.EvvorioRC
         Windows,
         VNC
     }
+}
 
+namespace Proxy.Mono.ClientSDK.PrxRC
+{
     public interface InboundHandler
     {
         ScreenProtocol InterpretNextCommand();

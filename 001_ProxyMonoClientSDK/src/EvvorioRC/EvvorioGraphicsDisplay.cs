@@ -1,13 +1,13 @@
 using System.Collections.Generic;
-using Proxy.Mono.ClientSDK.EvvorioRC.DOSProtocol;
+using Proxy.Mono.ClientSDK.PrxRC.DOSProtocol;
 
-namespace Proxy.Mono.ClientSDK.EvvorioRC
+namespace Proxy.Mono.ClientSDK.PrxRC
 {
     /// <summary>
     /// Drawing target for both graphics and text modes; text screens end with SetTextScreenData,
     /// Render and then ScreenComplete.
     /// </summary>
-    public interface EvvorioGraphicsDisplay
+    public interface PrxGraphicsDisplay
     {
         void SetDisplayJPEG(byte[] p, SSP2007Protocol.RECT r);
         void SetDisplayBitmap(byte[] p, SSP2007Protocol.RECT r, BitmapFormatEnum fmt);

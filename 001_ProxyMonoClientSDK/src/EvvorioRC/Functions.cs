@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime.ExceptionServices;
 
-namespace Proxy.Mono.ClientSDK.EvvorioRC
+namespace Proxy.Mono.ClientSDK.PrxRC
 {
     public delegate void TimerCallback(object state);
 

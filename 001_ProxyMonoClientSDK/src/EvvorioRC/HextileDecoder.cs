@@ -1,4 +1,4 @@
-namespace Proxy.Mono.ClientSDK.EvvorioRC
+namespace Proxy.Mono.ClientSDK.PrxRC
 {
     /// <summary>
     /// Turns source pixels to 32-bit values for the hextile decoder.

@@ -1,6 +1,6 @@
 using System;
 
-namespace Proxy.Mono.ClientSDK.EvvorioRC
+namespace Proxy.Mono.ClientSDK.PrxRC
 {
     public class HostDef
     {

@@ -1,4 +1,4 @@
-namespace Proxy.Mono.ClientSDK.EvvorioRC
+namespace Proxy.Mono.ClientSDK.PrxRC
 {
     /// <summary>
     /// Receives the stream position after each read.

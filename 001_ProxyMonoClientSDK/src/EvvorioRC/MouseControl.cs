@@ -1,6 +1,6 @@
 using System;
 
-namespace Proxy.Mono.ClientSDK.EvvorioRC
+namespace Proxy.Mono.ClientSDK.PrxRC
 {
     /// <summary>
     /// Each button has its own down and up bit; SF_ABSOLUTE marks the coordinates as absolute.

@@ -1,4 +1,4 @@
-namespace Proxy.Mono.ClientSDK.EvvorioRC
+namespace Proxy.Mono.ClientSDK.PrxRC
 {
     /// <summary>
     /// Zero means no connection, so a default value reads as disconnected.
@@ -10,5 +10,8 @@ namespace Proxy.Mono.ClientSDK.EvvorioRC
         Playing = 2,
         Paused = 3,
         Seeking = 4,
+        Ready = 5,
+        Opening = 6,
+        End = 7,
     }
 }

@@ -1,4 +1,4 @@
-namespace Proxy.Mono.ClientSDK.EvvorioRC
+namespace Proxy.Mono.ClientSDK.PrxRC
 {
     /// <summary>
     /// Timekeeper states, numbered one lower than PlaybackStateEnum, which has no NoConnection

@@ -1,7 +1,7 @@
 using System;
-using Proxy.Mono.Transport.EvvorioNetClient;
+using Proxy.Mono.Transport.PrxNetClient;
 
-namespace Proxy.Mono.ClientSDK.EvvorioRC
+namespace Proxy.Mono.ClientSDK.PrxRC
 {
     public class RingBufferStreamWithReadTracking : RingBufferStream
     {

@@ -2,13 +2,13 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 
-namespace Proxy.Mono.ClientSDK.EvvorioRC
+namespace Proxy.Mono.ClientSDK.PrxRC
 {
     /// <summary>
     /// Wire layouts for the SSP2007 screen protocol; several structs use Pack = 1 so their byte
     /// layout matches the stream.
     /// </summary>
-    public class SSP2007Protocol
+    namespace SSP2007Protocol
     {
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         public struct SSP2007_BOOLEAN_FLAG
@@ -36,7 +36,14 @@ namespace Proxy.Mono.ClientSDK.EvvorioRC
             OPC_SSP2007_CURRENT_MONITOR = 0x51,
             OPC_SSP2007_VIDEO_MEDIAPACKET = 0x52,
             OPC_SSP2007_SUPPORTS_MULTI_MONITOR = 0x53,
-            OPC_SSP2007_SUPPORTS_MONITOR_SWITCH = 0x54
+            OPC_SSP2007_SUPPORTS_MONITOR_SWITCH = 0x54,
+            OPC_SSP2007_MOUSE = 0x60,
+            OPC_SSP2007_KEYEVENT = 0x61
+        }
+
+        public enum MetadataCode : ushort
+        {
+            METADATA_CARET_POSITION = 1
         }
 
         public struct SSP2007_DISPLAY_CONFIG

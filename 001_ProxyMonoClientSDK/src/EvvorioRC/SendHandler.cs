@@ -1,6 +1,6 @@
 using System.IO;
 
-namespace Proxy.Mono.ClientSDK.EvvorioRC
+namespace Proxy.Mono.ClientSDK.PrxRC
 {
     /// <summary>
     /// Writes mouse and keyboard input to the writer given in Init.

@@ -1,9 +1,8 @@
 using System;
 using System.Diagnostics;
-using Proxy.Mono.ClientSDK.EvvorioRC.DOSProtocol;
-using Debug = Proxy.Mono.ClientSDK.EvvorioRC.Debug;
+using Proxy.Mono.ClientSDK.PrxRC.DOSProtocol;
 
-namespace Proxy.Mono.ClientSDK.EvvorioRC
+namespace Proxy.Mono.ClientSDK.PrxRC
 {
     /// <summary>
     /// Keeps a row-major copy of a DOS text screen with one character and attribute per cell, and
@@ -14,12 +13,12 @@ namespace Proxy.Mono.ClientSDK.EvvorioRC
         private uint totalColumns;
         private uint totalRows;
         private uint cursorHeight;
-        private EvvorioGraphicsDisplay display;
+        private PrxGraphicsDisplay display;
 
         private CHARATTR[] screenData;
         private bool[] dirtyWorkRows;
 
-        public TextHostScreen(EvvorioGraphicsDisplay display, byte mode, byte cols, byte rows)
+        public TextHostScreen(PrxGraphicsDisplay display, byte mode, byte cols, byte rows)
         {
             this.totalColumns = cols;
             this.totalRows = rows;

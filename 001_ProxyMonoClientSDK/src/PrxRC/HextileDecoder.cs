@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-using SSP2007Protocol;
+using Proxy.Mono.ClientSDK.PrxRC.SSP2007Protocol;
 
 namespace Proxy.Mono.ClientSDK.PrxRC
 {
@@ -451,7 +451,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                 dstBuf[dstOffset + 1] = Convert.ToByte((color & 0x0000FF00) >> 8);
             }
         }
-        public int BytesPerPixel { get { return 4; } }
+        public int BytesPerPixel { get { return 2; } }
         public bool BigEndian { get { return bigEndian; } set { bigEndian = value; } }
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Proxy.Mono.Gui.ProxyGui;
 
 namespace Proxy.Mono.ClientSDK.PrxRC
 {

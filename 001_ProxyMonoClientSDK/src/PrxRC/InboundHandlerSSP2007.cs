@@ -4,7 +4,8 @@ using System.Runtime.InteropServices;
 using System.Collections.Generic;
 
 using Proxy.Mono.Transport.PrxNetClient.Asf;
-using SSP2007Protocol;
+using Proxy.Mono.ClientSDK.PrxRC.SSP2007Protocol;
+using Opcode = Proxy.Mono.ClientSDK.PrxRC.SSP2007Protocol.Opcode;
 
 namespace Proxy.Mono.ClientSDK.PrxRC
 {
@@ -420,7 +421,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
         }
 
 
-        private void ReadIntoStruct<T>(out T rect)
+        private void ReadIntoStruct<T>(out T rect) where T : struct
         {
             int length = Marshal.SizeOf(typeof(T));
             var data = reader.ReadBytes(length);

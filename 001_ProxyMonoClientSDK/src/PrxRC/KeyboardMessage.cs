@@ -1,5 +1,3 @@
-using SSP2007Protocol;
-
 namespace Proxy.Mono.ClientSDK.PrxRC
 {
     /// <summary>

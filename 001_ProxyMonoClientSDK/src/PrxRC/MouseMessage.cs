@@ -1,4 +1,3 @@
-using SSP2007Protocol;
 using System;
 
 namespace Proxy.Mono.ClientSDK.PrxRC

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 
 using Proxy.Mono.ClientSDK.PrxRC;
-using SSP2007Protocol;
 
 namespace Proxy.Mono.ClientSDK.PrxRC
 {

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 
 using Proxy.Mono.ClientSDK.PrxRC;
-using SSP2007Protocol;
+using Proxy.Mono.ClientSDK.PrxRC.SSP2007Protocol;
 
 namespace Proxy.Mono.ClientSDK.PrxRC
 {

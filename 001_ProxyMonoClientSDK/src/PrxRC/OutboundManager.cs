@@ -3,6 +3,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
     using System;
     using System.Collections.Generic;
     using System.IO;
+    using Proxy.Mono.Gui.ProxyGui;
 
     /// <summary>
     /// Forwards mouse and keyboard input to the remote host through a handler chosen by screen

@@ -1,7 +1,5 @@
 using System;
 
-using SSP2007Protocol;
-using Proxy.Mono.Opt;
 using Proxy.Mono.Gui.ProxyGui;
 using Proxy.Mono.Transport.PrxNetClient;
 using Proxy.Mono.Transport.PrxNetClient.Asf;

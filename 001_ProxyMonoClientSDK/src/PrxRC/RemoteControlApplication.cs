@@ -5,6 +5,7 @@ using Proxy.Mono.Utility.PrxCom;
 using Proxy.Mono.Transport.Security;
 using Proxy.Mono.Transport.PrxNetClient;
 using Proxy.Mono.Transport.PrxNetClient.Asf;
+using NetSessionMgrDef = Proxy.Mono.Transport.PrxNetClient.NetSessionMgrDef;
 using System.IO;
 using Ionic.Zlib;
 using System.Threading.Tasks;
@@ -431,6 +432,10 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			{
 				return programName;
 			}
+			set
+			{
+				programName = value;
+			}
 		}
 
 		public string DisplayName
@@ -439,6 +444,10 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			{
 				return displayName;
 			}
+			set
+			{
+				displayName = value;
+			}
 		}
 
 		public string EnduserClientAddr
@@ -446,6 +455,10 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			get
 			{
 				return endUserClientAddr;
+			}
+			set
+			{
+				endUserClientAddr = value;
 			}
 		}
 
@@ -779,6 +792,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			{
 				incomingStream.CancelCurrentOperations();
 				inboundManager.WaitForStop();
+				inboundManager.InboundError -= InboundManagerInboundError;
 				incomingStarted = false;
 			}
 			if (connectionState != ConnectionState.Connected)
@@ -1071,7 +1085,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
 			// Waiting for permission always allows disconnect, so the disconnect hint is appended
 			// after the waiting text.
-			if(messageId.HasFlag(HostDef.MessageId.MSGID_WAITINGFORPERMISSION))
+			if((messageId & HostDef.MessageId.MSGBOX_MESSAGEID_MASK) == HostDef.MessageId.MSGID_WAITINGFORPERMISSION)
 			{
 				message = "Waiting for permission to connect...";
 				waitForPermission = true;

@@ -1,7 +1,7 @@
 using System.IO;
 
 
-namespace Proxy.Mono.ClientSDK.EvvorioRC.DOSProtocol
+namespace Proxy.Mono.ClientSDK.PrxRC.DOSProtocol
 {
     public struct CHARATTR
     {

@@ -42,7 +42,11 @@ namespace Proxy.Mono.Transport.PrxNetClient.Asf
     {
         Host = 1,
         Session = 2,
-        SessionFile = 3
+        SessionFile = 3,
+        // The client SDK's names for the same values.
+        SERVICE_NAME = Host,
+        RECORDING_NAME = Session,
+        RECORDING_UNIFIER = SessionFile
     };
 
     /// <summary>
@@ -52,7 +56,9 @@ namespace Proxy.Mono.Transport.PrxNetClient.Asf
     {
         None = 0,
         LZW,
-        ZLIB
+        ZLIB,
+        // The client SDK's name for the same value.
+        NOCOMPRESSION = None
     };
 
     /// <summary>
@@ -151,7 +157,10 @@ namespace Proxy.Mono.Transport.PrxNetClient.Asf
         /// Alias of the last real medium, not a separate type; raise it when a new medium is
         /// appended.
         /// </summary>
-        MEDIUM_TYPE_MAX = MEDIUM_TERMINAL_SERVER
+        MEDIUM_TYPE_MAX = MEDIUM_TERMINAL_SERVER,
+        // The client SDK's names for the same values.
+        MEDIUM_GRAPHICS = MEDIUM_SCREENDISPLAY,
+        MEDIUM_USER_INPUT = MEDIUM_INPUTCONTROL
 
     };
 

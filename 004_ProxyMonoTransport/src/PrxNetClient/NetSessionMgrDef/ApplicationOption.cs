@@ -11,5 +11,11 @@ namespace Proxy.Mono.Transport.PrxNetClient.NetSessionMgrDef
         REMOTECONTROL_BLANKING = 0x0007,
         REMOTECONTROL_VISUALEFFECTS = 0x0020,
         REMOTECONTROL_HOSTCAPS = 0x0028,
+
+        // The client SDK's names for the same options.
+        MuteVisualEffect = REMOTECONTROL_VISUALEFFECTS,
+        DisableInputSuppression = REMOTECONTROL_SUPPRESS,
+        SuppressScreen = REMOTECONTROL_BLANKING,
+        ServiceFeatures = REMOTECONTROL_HOSTCAPS,
     }
 }

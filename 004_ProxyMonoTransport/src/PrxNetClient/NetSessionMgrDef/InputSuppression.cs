@@ -24,5 +24,12 @@ namespace Proxy.Mono.Transport.PrxNetClient.NetSessionMgrDef
         GAMEPAD_VALID = 0x00100000,
         KEYPAD_VALID = 0x00200000,
         SYSTEM_CTL_VALID = 0x00400000,
+
+        /// <summary>
+        /// State bits the host reports, above the device and valid blocks; the client shows
+        /// console input as suppressed only when both are set.
+        /// </summary>
+        SuppressionActive = 0x40000000,
+        SuppressionActiveWithInput = 0x80000000,
     }
 }
