@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.Security.Authentication;
+using System.Threading.Tasks;
+using Proxy.Mono.Transport.PrxNetClient;
+using Proxy.Mono.Transport.TransportSSL;
+using Proxy.Mono.Transport.TransportTCP;
+using Proxy.Mono.Transport.TransportWebSockets;
+using Proxy.Mono.Utility.PrxCom;
+using RemoteHost;
+using Xunit;
+
+namespace ProxyMono.Tests
+{
+    public class TransportTests
+    {
+        static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
+
+        static TransportTests()
+        {
+            // TransportManager refuses a second registration, so once per process.
+            SslProtocols sslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13;
+            TransportWebSockets.Initialize(sslProtocols);
+            TransportSSL.Initialize(sslProtocols);
+            TlsUpgradeProvider.Initialize(sslProtocols);
+            TransportTCP.Initialize();
+        }
+
+        [Theory]
+        [InlineData(TransportProtocols.TCP)]
+        [InlineData(TransportProtocols.SSL)]
+        [InlineData(TransportProtocols.WS)]
+        [InlineData(TransportProtocols.WSS)]
+        public async Task BytesPassBothWaysAndClosingEndsThePeersReads(TransportProtocols protocol)
+        {
+            using (var host = new HostListener(protocol.ToString(), "localhost", 0))
+            {
+                ITransport transport = TransportManager.Instance.GetTransportForProtocol(protocol);
+                transport.AllowUntrustedCertificate = true;
+                Task<Stream> accept = host.AcceptAsync();
+                TransportConnectionAttributes attributes = await transport.OpenAsync(protocol, "localhost", host.Port, null).WaitAsync(Timeout);
+                Assert.Equal(host.Certificate != null, attributes.CertError != null);
+                using (Stream server = await accept.WaitAsync(Timeout))
+                {
+                    await Exchange(transport.GetStream(), server);
+                    await Exchange(server, transport.GetStream());
+                    transport.Close();
+                    Assert.Equal(0, await server.ReadAsync(new byte[16], 0, 16).WaitAsync(Timeout));
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData(TransportProtocols.SSL)]
+        [InlineData(TransportProtocols.WSS)]
+        public async Task AnUntrustedCertificateIsRefusedUnlessTheUserAcceptedIt(TransportProtocols protocol)
+        {
+            using (var host = new HostListener(protocol.ToString(), "localhost", 0))
+            {
+                Task<Stream> refused = host.AcceptAsync();
+                var ex = await Assert.ThrowsAsync<UntrustedCertificateException>(() => TransportManager.Instance.GetTransportForProtocol(protocol).OpenAsync(protocol, "localhost", host.Port, null).WaitAsync(Timeout));
+                Assert.Equal(host.Certificate.Subject, ex.CertError.Cert.Name);
+                Assert.Equal(ProxyCertAction.Refused, ex.CertError.Action);
+                try
+                {
+                    // Under TLS 1.3 the server's handshake may end before the client refuses.
+                    (await refused.WaitAsync(Timeout)).Dispose();
+                }
+                catch (Exception e) when (!(e is TimeoutException))
+                {
+                }
+
+                ITransport transport = TransportManager.Instance.GetTransportForProtocol(protocol);
+                Task<Stream> accept = host.AcceptAsync();
+                TransportConnectionAttributes attributes = await transport.OpenAsync(protocol, "localhost", host.Port, ex.CertError).WaitAsync(Timeout);
+                Assert.Equal(ProxyCertAction.Accepted, attributes.CertError.Action);
+                using (Stream server = await accept.WaitAsync(Timeout))
+                {
+                    await Exchange(server, transport.GetStream());
+                    server.Dispose();
+                    Assert.Equal(0, await transport.GetStream().ReadAsync(new byte[16], 0, 16).WaitAsync(Timeout));
+                }
+                transport.Close();
+            }
+        }
+
+        [Fact]
+        public async Task TheUpgradeProviderTurnsAPlainConnectionIntoTls()
+        {
+            using (var host = new HostListener("SSL", "localhost", 0))
+            {
+                ITransport transport = TransportManager.Instance.GetTransportForProtocol(TransportProtocols.TCP);
+                Task<Stream> accept = host.AcceptAsync();
+                await transport.OpenAsync(TransportProtocols.TCP, "localhost", host.Port, null).WaitAsync(Timeout);
+                using (ITlsUpgradeProvider provider = TransportManager.Instance.GetTlsUpgradeProvider())
+                {
+                    Stream tls = await provider.TlsUpgradeAsClient(transport.GetStream(), new TLSUpgradeParams("localhost")).WaitAsync(Timeout);
+                    Assert.False(provider.TrustedSSLCertificate);
+                    using (Stream server = await accept.WaitAsync(Timeout))
+                    {
+                        await Exchange(tls, server);
+                        await Exchange(server, tls);
+                    }
+                }
+                transport.Close();
+            }
+        }
+
+        /// <summary>
+        /// A write over 64 KiB then a small one, flushed; the reader must get exactly those bytes.
+        /// </summary>
+        static async Task Exchange(Stream from, Stream to)
+        {
+            var data = new byte[200 * 1024 + 100];
+            new Random(data.Length).NextBytes(data);
+            Task write = Task.Run(async () =>
+            {
+                await from.WriteAsync(data, 0, 200 * 1024);
+                await from.WriteAsync(data, 200 * 1024, 100);
+                await from.FlushAsync();
+            });
+            var got = new byte[data.Length];
+            await to.ReadExactlyAsync(got).AsTask().WaitAsync(Timeout);
+            await write.WaitAsync(Timeout);
+            Assert.Equal(data, got);
+        }
+    }
+}
