@@ -12,18 +12,36 @@ using Xunit;
 
 namespace ProxyMono.Tests
 {
+    static class Transports
+    {
+        static bool registered;
+
+        /// <summary>
+        /// As MainClass does; TransportManager refuses a second registration, so once per process.
+        /// </summary>
+        public static void Register()
+        {
+            lock (typeof(Transports))
+            {
+                if (registered)
+                    return;
+                registered = true;
+                SslProtocols sslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13;
+                TransportWebSockets.Initialize(sslProtocols);
+                TransportSSL.Initialize(sslProtocols);
+                TlsUpgradeProvider.Initialize(sslProtocols);
+                TransportTCP.Initialize();
+            }
+        }
+    }
+
     public class TransportTests
     {
         static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
 
         static TransportTests()
         {
-            // TransportManager refuses a second registration, so once per process.
-            SslProtocols sslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13;
-            TransportWebSockets.Initialize(sslProtocols);
-            TransportSSL.Initialize(sslProtocols);
-            TlsUpgradeProvider.Initialize(sslProtocols);
-            TransportTCP.Initialize();
+            Transports.Register();
         }
 
         [Theory]

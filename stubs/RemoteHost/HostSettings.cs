@@ -1,0 +1,23 @@
+// Part of the stand-in for the gateway and the remote host (README, "Stand-ins").
+using System.IO;
+using System.Text.Json;
+
+namespace RemoteHost
+{
+    /// <summary>
+    /// The stand-in's settings file: where it listens, the user it accepts and the hosts it serves.
+    /// </summary>
+    public class HostSettings
+    {
+        public string Protocol { get; set; } = "TCP";
+        public int Port { get; set; } = 2303;
+        public string User { get; set; } = "";
+        public string Password { get; set; } = "";
+        public string[] Hosts { get; set; } = new string[0];
+
+        public static HostSettings Load(string path)
+        {
+            return JsonSerializer.Deserialize<HostSettings>(File.ReadAllText(path));
+        }
+    }
+}
