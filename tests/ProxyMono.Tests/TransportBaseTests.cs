@@ -141,6 +141,7 @@ namespace ProxyMono.Tests
 				LogManager.DebugFlags = 0x4;
 				log.WriteDebug(0x4ul, "on {0}", "channel");
 				log.WriteDebug(0x8ul, "off channel");
+				log.WriteInfo(0x8ul, "off channel");
 				owned.WriteInfo(LogLevel.Verbose, "too verbose");
 				owned.WriteInfo(LogLevel.Debug, "braces {kept}");
 				log.WriteException(new Exception("boom"));

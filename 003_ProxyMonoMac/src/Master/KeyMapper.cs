@@ -297,6 +297,16 @@ namespace Proxy.Mono.Mac.Master
             KEYEVENTF_KEYUP = 0x0002,
             KEYEVENTF_UNICODE = 0x0004,
             KEYEVENTF_SCANCODE = 0x0008,
+            // Marks a shifted character in the high byte of a virtual-key code, as VkKeyScan does.
+            KEYEVENTF_SHIFT = 0x0100,
+        }
+
+        /// <summary>
+        /// The shift state of the character table: 2 for a character typed with Shift.
+        /// </summary>
+        public static class AppleShiftKeyState
+        {
+            public const ushort shiftKey = 2;
         }
 
         /// <summary>

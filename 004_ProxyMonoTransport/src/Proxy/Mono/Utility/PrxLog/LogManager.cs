@@ -36,8 +36,8 @@ namespace Proxy.Mono.Utility.PrxLog
 		public static LogLevel LogLevel { get; set; } = LogLevel.Info;
 
 		/// <summary>
-		/// Debug and verbose lines that name a channel mask are written only when the mask
-		/// shares a bit with these flags.
+		/// Info, debug and verbose lines that name a channel mask are written only when the mask
+		/// shares a bit with these flags; errors and warnings always are.
 		/// </summary>
 		public static ulong DebugFlags { get; set; }
 

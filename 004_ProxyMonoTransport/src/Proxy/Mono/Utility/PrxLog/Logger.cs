@@ -20,7 +20,7 @@ namespace Proxy.Mono.Utility.PrxLog
 			if (LogManager.PrxLog == null || level == LogLevel.None || level > LogManager.LogLevel) {
 				return false;
 			}
-			return level < LogLevel.Debug || mask == 0 || (mask & LogManager.DebugFlags) != 0;
+			return level <= LogLevel.Warning || mask == 0 || (mask & LogManager.DebugFlags) != 0;
 		}
 
 		internal void Write(LogLevel level, ulong mask, string prefix, string format, object[] args)
@@ -96,6 +96,8 @@ namespace Proxy.Mono.Utility.PrxLog
 		public void WriteError(LogLevel level, string format, params object[] args) { logger.Write(level, 0, prefix, format, args); }
 
 		public void WriteError(string format, params object[] args) { logger.Write(LogLevel.Error, 0, prefix, format, args); }
+		public void WriteInfo(string format, params object[] args) { logger.Write(LogLevel.Info, 0, prefix, format, args); }
+		public void WriteDebug(string format, params object[] args) { logger.Write(LogLevel.Debug, 0, prefix, format, args); }
 
 		public void WriteException(ulong mask, Exception e) { logger.Write(LogLevel.Error, prefix, e); }
 		public void WriteException(LogLevel level, Exception e) { logger.Write(level, prefix, e); }

@@ -1,0 +1,201 @@
+using System;
+using Proxy.Mono.ClientSDK.PrxRC;
+using Proxy.Mono.Transport.PrxNetClient;
+using Proxy.Mono.Transport.PrxNetClient.NetSessionMgrDef;
+using Proxy.Mono.Utility.PrxLog;
+
+namespace Proxy.Mono.Master.CommonMaster
+{
+	/// <summary>
+	/// One open session: its window (the container) and the SDK's RemoteControlApplication, each
+	/// told what the other reports.
+	/// </summary>
+	class RemoteControlSession
+	{
+		readonly RemoteControlSessionManager manager;
+		readonly InstanceLogger log;
+		IRemoteControlScreenContainer container;
+		RemoteControlApplication application;
+		bool allowUntrustedCertificate;
+		bool closing;
+
+		public RemoteControlSession(RemoteControlSessionManager manager, RemoteControlSessionInfo info)
+		{
+			this.manager = manager;
+			Info = info;
+			log = new InstanceLogger(Debug.Log, this);
+		}
+
+		public RemoteControlSessionInfo Info { get; private set; }
+
+		public void Start()
+		{
+			log.WriteInfo("Start {0} via {1} ({2})", Info.Hostname, Info.GatewayDisplayString, Info.Protocol);
+			container = RemoteControlScreenContainerFactory.Instance.CreateRemoteControlScreenContainer(Info);
+			container.RequestContainerDeactivate += (s, e) => Close();
+			container.ContainerIsDeactivated += (s, e) => manager.SessionEnded(this);
+			container.CredentialsAcknowledged += OnCredentialsAcknowledged;
+			container.CertificateWarningAcknowledged += OnCertificateWarningAcknowledged;
+			container.RequestQuitReconnect += (s, e) => Close();
+			container.RequestImmediateReconnect += (s, e) => Reconnect();
+			container.RequestInputControl += (s, take) => { if (take) application.TakeInputControl(true); else application.ReleaseInputControl(); };
+			container.RequestSuppressHostConsoleInput += (s, suppress) => application.RequestSuppressHostConsoleInput(suppress);
+			container.RequestBlankHostScreen += (s, blank) => application.RequestBlankHostScreen(blank);
+			container.RequestPause += (s, e) => application.Pause();
+			container.RequestPlay += (s, e) => application.Resume();
+			container.RequestSlowSpeed += (s, e) => application.ChangePlaybackSpeed(0.5);
+			container.Request1xSpeed += (s, e) => application.ChangePlaybackSpeed(1);
+			container.Request2xSpeed += (s, e) => application.ChangePlaybackSpeed(2);
+			container.Request4xSpeed += (s, e) => application.ChangePlaybackSpeed(4);
+			container.RequestSeek += (s, seconds) => application.Seek(seconds);
+			container.PlaybackMode = Info.IsRecording;
+			container.Activate();
+
+			if (string.IsNullOrEmpty(Info.Password) && !string.IsNullOrEmpty(Info.Username))
+			{
+				string password;
+				container.PasswordStorage.LoadPassword(Info.GatewayAddress, Info.Username, out password);
+				Info.Password = password;
+			}
+			Connect();
+		}
+
+		public void BringToFront()
+		{
+			container.Activate();
+		}
+
+		public void Suspend()
+		{
+			application?.Close();
+			container.UpdateConnectState(ConnectState.None);
+		}
+
+		public void Reconnect()
+		{
+			application?.Close();
+			Connect();
+		}
+
+		void Close()
+		{
+			closing = true;
+			application?.Close();
+			container.Deactivate();
+		}
+
+		/// <summary>
+		/// Each connect gets a new application, so events of an earlier one can't reach the window.
+		/// </summary>
+		void Connect()
+		{
+			closing = false;
+			var rca = new RemoteControlApplication(container.GenerateCryptography());
+			application = rca;
+			rca.Display = container.Display;
+			container.OutboundMgr = rca.Outbound;
+			rca.AllowUntrustedCertificate = allowUntrustedCertificate;
+			rca.ConnectionProgress += (s, e) => { if (rca == application) container.ShowProgress(string.Format("Connecting to {0}", Info.Hostname), ProgressStateStrings.ToString(e.Progress), "", true); };
+			rca.ConnectSucceeded += (s, e) => { if (rca == application) OnConnected(); };
+			rca.ConnectFailed += (s, e) => { if (rca == application) OnConnectFailed(e); };
+			rca.GeneralFailureError += (s, e) => { if (rca == application) container.ShowError(e.Exception, true); };
+			rca.Disconnected += (s, e) => { if (rca == application) OnDisconnected(e.ErrorCode); };
+			rca.HostMessage += (s, e) => container.ShowHostMessage(Info.Hostname, e.AllowOk, e.AllowDisconnect, e.WaitForConnection, e.Message);
+			rca.InputControlChanged += (s, e) => container.HasInputControl = rca.HasInputControl;
+			rca.ManagedVisualEffectsChanged += (s, e) => container.VisualEffectsManaged = e.Flags != VisualEffectsFlags.None;
+			rca.BlankHostScreenChanged += (s, e) => container.BlankHostScreen = e.Blank;
+			rca.SuppressHostConsoleInputChanged += (s, e) => container.SuppressHostConsoleInput = e.Suppress;
+			rca.HostServiceFeaturesChanged += (s, e) => container.HostServiceFeatures = e.ServiceFeatures;
+			rca.HostVersionAvailable += (s, e) => container.HostVersion = e.Version;
+			rca.PlaybackStateChanged += (s, e) => container.PlaybackState = e.PlaybackState;
+			rca.PlaybackProgress += (s, e) => container.PlaybackPosition = (uint)e.Position;
+			container.ShowProgress(string.Format("Connecting to {0}", Info.Hostname), Info.GatewayDisplayString, "", true);
+			container.UpdateConnectState(ConnectState.Connecting);
+			try
+			{
+				if (Info.IsRecording)
+					rca.ConnectToRecordingSessionViaGateway(Info.Protocol, Info.GatewayAddress, Info.GatewayPort, Info.Hostname, Info.Username, Info.Password);
+				else
+					rca.ConnectToHostViaGateway(Info.Protocol, Info.GatewayAddress, Info.GatewayPort, Info.Hostname, Info.Username, Info.Password);
+			}
+			catch (Exception e)
+			{
+				log.WriteError("Connect failed: {0}", e.Message);
+				container.ShowError(e, true);
+			}
+		}
+
+		void OnConnected()
+		{
+			log.WriteInfo("Connected to {0}", Info.Hostname);
+			container.UpdateConnectState(ConnectState.Connected);
+			container.HasInputControl = application.HasInputControl;
+			if (Info.IsRecording)
+				container.PlaybackSessionLength = application.RecordingSessionLength / 1000;
+			manager.SessionConnected(Info);
+		}
+
+		/// <summary>
+		/// Wrong credentials ask for them again (on the web sign-on pages when the gateway names
+		/// them), an untrusted certificate asks whether to go on, anything else is shown and ends
+		/// the session.
+		/// </summary>
+		void OnConnectFailed(RemoteControlApplication.ErrorEventArgs e)
+		{
+			log.WriteError("Connect failed: {0}", e.Exception?.Message);
+			if (e.Exception is CredentialsDeniedException)
+			{
+				string signon;
+				if (e.PimSignonInfo != null && e.PimSignonInfo.TryGetValue("PIMSignonURL", out signon))
+					container.AskForPIMCredentials(e.PimSignonInfo);
+				else
+					container.AskForCredentials(Info);
+			}
+			else if (e.Exception is UntrustedCertificateException)
+			{
+				container.CertificateWarning();
+			}
+			else
+			{
+				container.ShowError(e.Exception, true);
+			}
+		}
+
+		void OnDisconnected(int errorCode)
+		{
+			log.WriteInfo("Disconnected from {0}: 0x{1:x8}", Info.Hostname, errorCode);
+			container.UpdateConnectState(ConnectState.None);
+			if (!closing)
+			{
+				container.ShowErrorWithReconnect(new PrxNetClientExceptionHRESULT(errorCode, "The connection to the host was closed."));
+			}
+		}
+
+		void OnCredentialsAcknowledged(bool Continue, string Username, string Password, bool SavePermanently)
+		{
+			if (!Continue)
+			{
+				Close();
+				return;
+			}
+			Info.Username = Username;
+			Info.Password = Password;
+			if (SavePermanently)
+			{
+				container.PasswordStorage.SavePassword(Info.GatewayAddress, Username, Password);
+			}
+			Reconnect();
+		}
+
+		void OnCertificateWarningAcknowledged(bool ContinueAsTrusted)
+		{
+			if (!ContinueAsTrusted)
+			{
+				Close();
+				return;
+			}
+			allowUntrustedCertificate = true;
+			Reconnect();
+		}
+	}
+}
