@@ -1,6 +1,7 @@
 // Part of the stand-in for the gateway and the remote host (README, "Stand-ins").
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Proxy.Mono.Transport.PrxNetClient;
@@ -13,10 +14,16 @@ namespace RemoteHost
 {
     /// <summary>
     /// Accepts viewers and runs each one's connection: the ASF handshake through WireProtocolAsf in
-    /// server mode, then the sign-on through the project's own negotiator and cryptography.
+    /// server mode, the sign-on through the project's own negotiator and cryptography, then the
+    /// host the viewer names: its screen out, its input in.
     /// </summary>
     public class HostServer : IDisposable
     {
+        /// <summary>
+        /// SYS_FYI_ERRORCODE for a viewer that asks for a host not listed in the settings.
+        /// </summary>
+        public const int HostNotServed = unchecked((int)0xC004C021);
+
         readonly HostSettings settings;
         HostListener listener;
         volatile bool stopped;
@@ -27,6 +34,16 @@ namespace RemoteHost
         }
 
         public int Port { get { return listener.Port; } }
+
+        /// <summary>
+        /// A copy of a viewer's frame buffer each time all of it has been sent.
+        /// </summary>
+        public event Action<uint[]> ScreenSent;
+
+        /// <summary>
+        /// Each key and mouse event a viewer sends.
+        /// </summary>
+        public event Action<HostInput> InputReceived;
 
         public void Start()
         {
@@ -58,13 +75,23 @@ namespace RemoteHost
                     continue;
                 }
                 Print("viewer connected");
-                new HostConnection(settings, stream).Run();
+                new HostConnection(this, settings, stream).Run();
             }
         }
 
         public static void Print(string format, params object[] args)
         {
             Console.WriteLine("RemoteHost: " + string.Format(format, args));
+        }
+
+        internal void OnScreenSent(uint[] frame)
+        {
+            ScreenSent?.Invoke(frame);
+        }
+
+        internal void OnInputReceived(HostInput input)
+        {
+            InputReceived?.Invoke(input);
         }
     }
 
@@ -78,15 +105,24 @@ namespace RemoteHost
         readonly WireProtocolAsf wire = new WireProtocolAsf(true);
         readonly ICryptoV6 crypto;
         readonly ConnectionNegotiatorMediumHandler negotiator;
-        readonly HostApplication application = new HostApplication();
+        readonly HostApplication application;
+        readonly HostScreen screen;
         bool signedOn;
 
-        public HostConnection(HostSettings settings, Stream stream)
+        public HostConnection(HostServer server, HostSettings settings, Stream stream)
         {
             this.settings = settings;
             this.stream = stream;
             crypto = new CryptoV6(null, user => user == settings.User ? settings.Password : null);
             negotiator = new ConnectionNegotiatorMediumHandler(true, false, null, crypto, ItemNameType.Host, "");
+            screen = new HostScreen(server.OnScreenSent);
+            application = new HostApplication(input =>
+            {
+                HostServer.Print("viewer input: {0}{1}", input, input.IsKey ? "" : "; sending POINTER_POSITION");
+                if (!input.IsKey)
+                    screen.MovePointer(input.X, input.Y);
+                server.OnInputReceived(input);
+            });
         }
 
         public void Run()
@@ -99,6 +135,7 @@ namespace RemoteHost
             wire.RegisterIncomingMediumHandler(negotiator);
             wire.RegisterOutgoingMediumHandler(negotiator);
             wire.RegisterIncomingMediumHandler(application);
+            wire.RegisterOutgoingMediumHandler(screen);
 
             wire.HandshakeComplete += (s, e) => { HostServer.Print("handshake complete, asking for the password"); negotiator.Start(); };
             negotiator.CredentialsAccepted += s => { signedOn = true; HostServer.Print("user {0} signed on", negotiator.Username); wire.SetCryptography(crypto); };
@@ -111,52 +148,35 @@ namespace RemoteHost
                     wire.Close();
             };
             wire.PeerAppSinkAttached += (s, e) => application.SinkAttached(e.PeerApplication);
+            wire.ReqConnect += (s, e) => OnReqConnect(e.itemType, e.ItemName);
+            wire.SysReqAppOptions += (s, e) => HostServer.Print("viewer asks for application options {0}: nothing to change here", string.Join(", ", e.GetAppOptions().Select(o => "0x" + o.AppOptionId.ToString("x"))));
             wire.Error += (s, e) => HostServer.Print("error: {0}", e.Exception.Message);
-            wire.Disconnected += (s, e) => HostServer.Print("viewer disconnected");
+            wire.Disconnected += (s, e) =>
+            {
+                HostServer.Print("viewer disconnected");
+                screen.Stop(true);
+            };
             wire.Connect(new AcceptedTransport(stream, ProtocolUtilities.ParseProtocolString(settings.Protocol)), ProtocolUtilities.ParseProtocolString(settings.Protocol), "viewer", 1);
         }
-    }
 
-    /// <summary>
-    /// The host's side of the remote-control application.
-    /// </summary>
-    class HostApplication : IAsfMediumHandlerIncoming
-    {
-        IAsfDataWriter writer;
-
-        public MediumType IncomingMediumId { get { return MediumType.MEDIUM_INPUTCONTROL; } }
-
-        public void InitIncoming(IAsfDataWriter writer)
+        /// <summary>
+        /// A host in the settings gets its screen and is asked for input; anything else gets
+        /// HostNotServed and the connection closes.
+        /// </summary>
+        void OnReqConnect(ItemNameType itemType, string name)
         {
-            this.writer = writer;
-        }
-
-        public void SinkAttached(string peerApplication)
-        {
-            string application = Const.PeerAppFromLocalApp(peerApplication);
-            HostServer.Print("viewer application {0} attached, answering {1}", peerApplication, application);
-            writer.SendSysFyiAppSinkAttached(application);
-        }
-
-        public void OnStartIncoming()
-        {
-        }
-
-        public void OnStopIncoming()
-        {
-        }
-
-        public Task ProcessData(byte[] data, int offset, int count)
-        {
-            return Task.CompletedTask;
-        }
-
-        public void ProcessMediumControlSetCompression(ASF_PAYLOAD_SET_COMPRESSION setCompression)
-        {
-        }
-
-        public void ProcessMediumControlFyiActualProtocol(ASF_MED_FYI_ACTUAL_PROTOCOL actualProtocol)
-        {
+            if (itemType == ItemNameType.Host && settings.Hosts.Contains(name, StringComparer.OrdinalIgnoreCase))
+            {
+                HostServer.Print("viewer asks for host {0}: served here", name);
+                screen.HostName = name;
+                application.RequestInput();
+                return;
+            }
+            HostServer.Print("viewer asks for {0} {1}: not served here, sending error 0x{2:X8} and closing", itemType, name, HostServer.HostNotServed);
+            wire.SendSysFyiErrorCode(HostServer.HostNotServed);
+            // A moment later, once the requests the viewer sent on are read: a socket closed with
+            // unread data is reset, and the reset can overtake the error code.
+            Task.Delay(500).ContinueWith(t => wire.Close());
         }
     }
 

@@ -65,6 +65,7 @@ namespace ProxyMono.Tests
 		public void OnSysFyiViewerLeftJointI64(ASF_FYI_VIEWER_ENTERED_JOINT_I64 m) { Got(m); }
 		public void OnSysReqAppOptions(ASF_SYS_REQ_APPOPTIONS m) { Got(m); }
 		public void OnSysReqApplication(ASF_REQ_APPLICATION m) { Got(m); }
+		public void OnSysReqConnect(ASF_REQ_CONNECT m) { Got(m); }
 		public void OnSysReqEncryption(ASF_SET_OR_REQ_ENCRYPTION m) { Got(m); }
 		public void OnSysReqPauseTime(ASF_REQ_PAUSETIME m) { Got(m); }
 		public void OnSysReqResumeTime(ASF_REQ_RESUMETIME m) { Got(m); }

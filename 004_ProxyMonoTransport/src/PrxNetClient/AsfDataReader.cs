@@ -474,8 +474,11 @@ namespace Proxy.Mono.Transport.PrxNetClient
                     OnSysReqAppOptions(message);
                     break;
 
-                // Ignored messages
                 case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_CONNECT:
+                    OnSysReqConnect(message);
+                    break;
+
+                // Ignored messages
                 case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_SET_PLAYPOSITION:
                 case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_SET_PLAYLIMIT:
                 case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_PLAINTEXTMESSAGE:
@@ -1015,6 +1018,12 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_REQ_APPOPTIONS");
             asfHandler.OnSysReqAppOptions(Util.NewSysControl<ASF_SYS_REQ_APPOPTIONS>(message));
+        }
+
+        private void OnSysReqConnect(byte[] message)
+        {
+            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_REQ_CONNECT");
+            asfHandler.OnSysReqConnect(Util.NewSysControl<ASF_REQ_CONNECT>(message));
         }
 
 

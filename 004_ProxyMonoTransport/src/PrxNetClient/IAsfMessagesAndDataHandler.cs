@@ -54,6 +54,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         void OnSysFyiViewerLeftJointI64(ASF_FYI_VIEWER_ENTERED_JOINT_I64 viewerJoint);
         void OnSysReqAppOptions(ASF_SYS_REQ_APPOPTIONS appOptions);
         void OnSysReqApplication(ASF_REQ_APPLICATION reqApplication);
+        void OnSysReqConnect(ASF_REQ_CONNECT reqConnect);
         void OnSysReqEncryption(ASF_SET_OR_REQ_ENCRYPTION encryption);
         void OnSysReqPauseTime(ASF_REQ_PAUSETIME pauseTime);
         void OnSysReqResumeTime(ASF_REQ_RESUMETIME resumeTime);

@@ -454,6 +454,12 @@ namespace Proxy.Mono.Transport.PrxNetClient
             CheckForHandshakeComplete();
         }
 
+        public void OnSysReqConnect(ASF_REQ_CONNECT reqConnect)
+        {
+            Log.WriteInfo(LogLevel.Debug, $"OnSysReqConnect Got ASF_REQ_CONNECT: {reqConnect.itemType} {reqConnect.ItemName}");
+            ReqConnect?.Invoke(this, reqConnect);
+        }
+
         public void OnSysFyiKeepAlive()
         {
             Log.WriteInfo(LogLevel.Verbose, "OnSysFyiKeepAlive Got KEEPALIVE");
@@ -701,6 +707,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         public event EventHandler<WireProtocolFyiNonFatalErrorEventArgs> SysFyiNonFatalError;
         public event EventHandler<WireProtocolDisconnectedEventArgs> Disconnected;
         public event AsfEventHandler<ASF_SYS_REQ_APPOPTIONS> SysReqAppOptions;
+        public event AsfEventHandler<ASF_REQ_CONNECT> ReqConnect;
         public event AsfEventHandler<ASF_FYI_APPOPTIONS> SysFyiAppOptions;
         public event EventHandler<WireProtocolFyiSessionLengthEventArgs> FyiSessionLength;
         public event EventHandler<WireProtocolysFyiVersionDetailEventArgs> FyiVersionDetail;
