@@ -4,7 +4,8 @@ namespace Proxy.Mono.Transport.PrxNetClient.Asf
 {
     /// <summary>
     /// ASF application names: a client application "c..." talks to its server twin "s...", and
-    /// each writes one medium (the remote-control client its input, the host its screen).
+    /// each writes one medium (the remote-control client its input, the host its screen; the
+    /// clipboard applications each their side of the clipboard transfer).
     /// </summary>
     public static class Const
     {
@@ -12,6 +13,8 @@ namespace Proxy.Mono.Transport.PrxNetClient.Asf
         {
             { "cRC2", MediumType.MEDIUM_INPUTCONTROL },
             { "sRC2", MediumType.MEDIUM_SCREENDISPLAY },
+            { "cCLP", MediumType.MEDIUM_CLIPBOARDTRANSFER_CLIENT },
+            { "sCLP", MediumType.MEDIUM_CLIPBOARDTRANSFER_SERVER },
         };
 
         public static string PeerAppFromLocalApp(string application)
