@@ -311,14 +311,20 @@ namespace Proxy.Mono.Common.PrxDataObject
 			new SchemaField("message", 's', 0),
 			new SchemaField("hresult", 'i', 0)
 		};
+		public const UInt16 CF_TEXT = 1, CF_BITMAP = 2, CF_OEMTEXT = 7, CF_DIB = 8, CF_UNICODETEXT = 13, CF_HDROP = 15, CF_RTF = 0xC001, CF_HTML = 0xC002, CF_CSV = 0xC003,
+			CF_FILEGROUPDESCRIPTORW = 0xC004, CF_FILECONTENTS = 0xC005, CF_PREFERREDDROPEFFECT = 0xC006, CF_PERFORMEDDROPEFFECT = 0xC007, CF_ASYNCFLAG = 0xC008;
+		public static class FD
+		{
+			public const UInt32 ATTRIBUTES = FileDescriptor.FD_ATTRIBUTES, CREATETIME = FileDescriptor.FD_CREATETIME, ACCESSTIME = FileDescriptor.FD_ACCESSTIME, WRITESTIME = FileDescriptor.FD_WRITESTIME, FILESIZE = FileDescriptor.FD_FILESIZE;
+		}
 		protected PrxCriticalSection crit_;
 		protected FormatCache formats_;
 		protected MessageServer msgserver_;
 
 		public abstract UInt32 FormatFromName(string format);
-		public abstract byte[] DataFromObject(UInt32 format, object obj);
+		public virtual byte[] DataFromObject(UInt32 format, object obj) { return null; }
 		public abstract string FormatName(UInt32 format);
-		public abstract object FormatValue(FormatEtc fmtetc);
+		public virtual object FormatValue(FormatEtc fmtetc) { return null; }
 		public abstract UInt32 RegisterFormat(string formatName);
 		protected Int32 enumerator_ = -1;
 
@@ -620,6 +626,75 @@ namespace Proxy.Mono.Common.PrxDataObject
 			return false;
 		}
 
+		/// <summary>
+		/// Answers a peer's dataset request from the cache: "format" gives a ClipboardFormatSchema
+		/// record per entry; "data" gives the payload that RenderDataViaDataset asks for
+		/// ("fmt\name\index"), in ClipboardDataSchema records of at most MessageServer.ChunkBytes,
+		/// FILECONTENTS read through BeginEnumData. Returns the HRESULT.
+		/// </summary>
+		public Int32 ServeDataset(string dataset, string request, Action<Record> send)
+		{
+			FormatEtc fmtetc;
+			if (dataset == "format")
+			{
+				BeginEnumFormats();
+				while (EnumNext(out fmtetc))
+				{
+					var record = new Record();
+					record.AddField(GetFieldIndex(ClipboardFormatSchema, "format"), fmtetc.format_);
+					record.AddField(GetFieldIndex(ClipboardFormatSchema, "formatname"), fmtetc.name_ ?? "");
+					record.AddField(GetFieldIndex(ClipboardFormatSchema, "aspect"), (Int32)fmtetc.aspect_);
+					record.AddField(GetFieldIndex(ClipboardFormatSchema, "tymed"), (Int32)fmtetc.tymed_);
+					record.AddField(GetFieldIndex(ClipboardFormatSchema, "sizebytes"), (Int32)fmtetc.size_);
+					record.AddField(GetFieldIndex(ClipboardFormatSchema, "lindex"), fmtetc.index_);
+					send(record);
+				}
+				return 0;
+			}
+			if (dataset != "data")
+			{
+				return unchecked((Int32)0x80004001); // E_NOTIMPL
+			}
+			Action<byte[]> sendData = chunk =>
+			{
+				var record = new Record();
+				record.AddField(GetFieldIndex(ClipboardDataSchema, "data"), chunk);
+				send(record);
+			};
+			var parts = request.Split('\\');
+			fmtetc = new FormatEtc(UInt16.Parse(parts[0]), (parts.Length > 1) ? parts[1] : "", (parts.Length > 2) ? Int32.Parse(parts[2]) : -1, true, Tymed.File);
+			if (fmtetc.format_ != CF_FILECONTENTS)
+			{
+				var data = RetrieveData(fmtetc);
+				if (data == null)
+				{
+					return unchecked((Int32)0x80040064); // DV_E_FORMATETC
+				}
+				for (Int32 offset = 0; offset < data.Length; offset += MessageServer.ChunkBytes)
+				{
+					sendData(data.Skip(offset).Take(MessageServer.ChunkBytes).ToArray());
+				}
+				return 0;
+			}
+			Int32 hr = BeginEnumData(fmtetc);
+			if (hr != 0)
+			{
+				return hr;
+			}
+			try
+			{
+				for (Int64 left = fmtetc.size_; left > 0; left -= MessageServer.ChunkBytes)
+				{
+					sendData(EnumNextData((Int32)Math.Min(left, MessageServer.ChunkBytes)));
+				}
+			}
+			finally
+			{
+				EndEnumData();
+			}
+			return 0;
+		}
+
 		protected UInt32 MapFormats(string[] Formats, Dictionary<UInt32, string> Map = null)
 		{
 			UInt32 formats = 0;
@@ -693,7 +768,10 @@ namespace Proxy.Mono.Common.PrxDataObject
 		TYMED_MFPICT = 32,
 		TYMED_ENHMF = 64,
 		TYMED_NULL = 0,
-		TYMED_UNIVERSAL = 5
+		TYMED_UNIVERSAL = 5,
+		// what a cache entry of this side carries and what its lookups ask for: any bit meets a
+		// peer's HGLOBAL, FILE or ISTREAM entry, and each of those lookups meets it
+		File = TYMED_HGLOBAL | TYMED_FILE | TYMED_ISTREAM
 	}
 
 
