@@ -16,7 +16,10 @@ namespace Proxy.Mono.Transport.MsgServer
     ///                                               str ('s') or i32 length + bytes ('p')
     ///   'E' id:i32 hresult:i32                      the end of the answer
     ///   'C'                                         the sender's clipboard changed
-    /// Incoming frames are read on a thread of its own, so no caller's thread is needed.
+    /// Frames are read and written on threads of their own (they block on the streams), so no
+    /// caller's thread is needed and the thread pool is left to the media that pump the streams.
+    /// A write is not flushed: a ClientApplication's outgoing zlib stream flushes every write,
+    /// and flushing its ring buffer would only wait for the medium to drain it.
     /// </summary>
     public class MessageServer
     {
@@ -61,7 +64,7 @@ namespace Proxy.Mono.Transport.MsgServer
 
         public void SendChanged()
         {
-            Send(w => w.Write(ChangedFrame));
+            OnThread(() => Send(w => w.Write(ChangedFrame)));
         }
 
         internal Task<int> Request(string dataset, string request, TableCB callback)
@@ -69,20 +72,23 @@ namespace Proxy.Mono.Transport.MsgServer
             int id = Interlocked.Increment(ref lastId);
             var done = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
             pending[id] = Tuple.Create(callback, done);
-            try
+            OnThread(() =>
             {
-                Send(w => { w.Write(RequestFrame); w.Write(id); w.Write(dataset); w.Write(request); });
-            }
-            catch (Exception e)
-            {
-                Finish(id, e.HResult);
-            }
+                try
+                {
+                    Send(w => { w.Write(RequestFrame); w.Write(id); w.Write(dataset); w.Write(request); });
+                }
+                catch (Exception e)
+                {
+                    Finish(id, e.HResult);
+                }
+            });
             return done.Task;
         }
 
         void Listen(Stream incoming)
         {
-            Task.Run(() => Run(new BinaryReader(incoming)));
+            OnThread(() => Run(new BinaryReader(incoming)));
         }
 
         void Run(BinaryReader reader)
@@ -102,7 +108,7 @@ namespace Proxy.Mono.Transport.MsgServer
                     if (type == RequestFrame)
                     {
                         string dataset = reader.ReadString(), request = reader.ReadString();
-                        Task.Run(() => Answer(id, dataset, request));
+                        OnThread(() => Answer(id, dataset, request));
                     }
                     else if (type == RecordFrame)
                     {
@@ -129,6 +135,11 @@ namespace Proxy.Mono.Transport.MsgServer
             }
             foreach (int id in pending.Keys)
                 Finish(id, (int)ErrorCodes.Types.HRESULT.CONNECTION_CLOSED);
+        }
+
+        static void OnThread(Action action)
+        {
+            Task.Factory.StartNew(action, TaskCreationOptions.LongRunning);
         }
 
         void Answer(int id, string dataset, string request)
@@ -158,9 +169,7 @@ namespace Proxy.Mono.Transport.MsgServer
             write(new BinaryWriter(frame));
             lock (sendLock)
             {
-                Stream stream = outgoing();
-                stream.Write(frame.GetBuffer(), 0, (int)frame.Length);
-                stream.Flush();
+                outgoing().Write(frame.GetBuffer(), 0, (int)frame.Length);
             }
         }
 
