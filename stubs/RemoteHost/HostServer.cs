@@ -99,6 +99,7 @@ namespace RemoteHost
             wire.RegisterIncomingMediumHandler(negotiator);
             wire.RegisterOutgoingMediumHandler(negotiator);
             wire.RegisterIncomingMediumHandler(application);
+            HostClipboard.Register(wire, settings);
 
             wire.HandshakeComplete += (s, e) => { HostServer.Print("handshake complete, asking for the password"); negotiator.Start(); };
             negotiator.CredentialsAccepted += s => { signedOn = true; HostServer.Print("user {0} signed on", negotiator.Username); wire.SetCryptography(crypto); };

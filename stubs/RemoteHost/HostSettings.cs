@@ -15,6 +15,11 @@ namespace RemoteHost
         public string Password { get; set; } = "";
         public string[] Hosts { get; set; } = new string[0];
 
+        /// <summary>
+        /// The text on the host's clipboard at start; optional.
+        /// </summary>
+        public string Clipboard { get; set; }
+
         public static HostSettings Load(string path)
         {
             return JsonSerializer.Deserialize<HostSettings>(File.ReadAllText(path));
