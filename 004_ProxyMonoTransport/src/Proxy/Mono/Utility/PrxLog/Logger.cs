@@ -96,6 +96,7 @@ namespace Proxy.Mono.Utility.PrxLog
 		public void WriteError(LogLevel level, string format, params object[] args) { logger.Write(level, 0, prefix, format, args); }
 
 		public void WriteError(string format, params object[] args) { logger.Write(LogLevel.Error, 0, prefix, format, args); }
+		public void WriteDebug(string format, params object[] args) { logger.Write(LogLevel.Debug, 0, prefix, format, args); }
 
 		public void WriteException(ulong mask, Exception e) { logger.Write(LogLevel.Error, prefix, e); }
 		public void WriteException(LogLevel level, Exception e) { logger.Write(level, prefix, e); }
