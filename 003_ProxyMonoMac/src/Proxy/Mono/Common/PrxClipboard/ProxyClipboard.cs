@@ -7,7 +7,6 @@ using System.IO;
 using System.Text;
 using System.Drawing;
 using Proxy.Mono.Common.PrxDataObject;
-using Proxy.Mono.Common.PrxDataset;
 using Foundation;
 using AppKit;
 
