@@ -46,6 +46,11 @@ namespace RemoteHost
         /// </summary>
         public string HostName { get; set; }
 
+        /// <summary>
+        /// Called once the screen runs, so the host asks for the viewer's input.
+        /// </summary>
+        public Action Started { get; set; }
+
         public MediumType OutgoingMediumId { get { return MediumType.MEDIUM_SCREENDISPLAY; } }
 
         public Stream GetOutgoingStream()
@@ -89,6 +94,7 @@ namespace RemoteHost
                 {
                 }
             });
+            Started?.Invoke();
         }
 
         public void OnRequestStopOutgoing()

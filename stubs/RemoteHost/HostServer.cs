@@ -115,7 +115,6 @@ namespace RemoteHost
             this.stream = stream;
             crypto = new CryptoV6(null, user => user == settings.User ? settings.Password : null);
             negotiator = new ConnectionNegotiatorMediumHandler(true, false, null, crypto, ItemNameType.Host, "");
-            screen = new HostScreen(server.OnScreenSent);
             application = new HostApplication(input =>
             {
                 HostServer.Print("viewer input: {0}{1}", input, input.IsKey ? "" : "; sending POINTER_POSITION");
@@ -123,6 +122,7 @@ namespace RemoteHost
                     screen.MovePointer(input.X, input.Y);
                 server.OnInputReceived(input);
             });
+            screen = new HostScreen(server.OnScreenSent) { Started = application.RequestInput };
         }
 
         public void Run()
@@ -136,6 +136,7 @@ namespace RemoteHost
             wire.RegisterOutgoingMediumHandler(negotiator);
             wire.RegisterIncomingMediumHandler(application);
             wire.RegisterOutgoingMediumHandler(screen);
+            HostClipboard.Register(wire, settings);
 
             wire.HandshakeComplete += (s, e) => { HostServer.Print("handshake complete, asking for the password"); negotiator.Start(); };
             negotiator.CredentialsAccepted += s => { signedOn = true; HostServer.Print("user {0} signed on", negotiator.Username); wire.SetCryptography(crypto); };
@@ -169,7 +170,6 @@ namespace RemoteHost
             {
                 HostServer.Print("viewer asks for host {0}: served here", name);
                 screen.HostName = name;
-                application.RequestInput();
                 return;
             }
             HostServer.Print("viewer asks for {0} {1}: not served here, sending error 0x{2:X8} and closing", itemType, name, HostServer.HostNotServed);
