@@ -6,7 +6,6 @@ using CoreGraphics;
 using AppKit;
 using CoreText;
 using Foundation;
-using ImageIO;
 using ObjCRuntime;
 
 using Proxy.Mono.ClientSDK.PrxRC;

@@ -1,7 +1,6 @@
 using System;
 using AppKit;
 using CoreGraphics;
-using CoreVideo;
 using Foundation;
 using CoreAnimation;
 using ObjCRuntime;

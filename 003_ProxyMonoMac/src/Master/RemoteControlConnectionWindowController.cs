@@ -52,12 +52,7 @@ namespace Proxy.Mono.Mac.Master
 		Action busyWindowCancelHandler;
 		private RemoteControlConnectionView rcView;
 		private NSAlert alertMessage;
-		enum AlertMessageType
-		{
-			None,
-			HostMessage,
-			CertificateWarning
-		} AlertMessageType alertMessageType;
+		AlertMessageType alertMessageType;
 		bool closeWindowAfterAlertMessageDismissed;
 		bool dismissAlertWhenConnected;
 		ConnectState currentState;

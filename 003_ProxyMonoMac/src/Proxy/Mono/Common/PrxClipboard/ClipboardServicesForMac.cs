@@ -1,5 +1,4 @@
 using AppKit;
-using CoreFoundation;
 using Foundation;
 using System;
 using System.Threading.Tasks;
