@@ -66,7 +66,7 @@ namespace AppKit
 		public NSApplicationPresentationOptions CurrentSystemPresentationOptions =>
 			Windows.Any(w => w.FullScreen) ? NSApplicationPresentationOptions.FullScreen : NSApplicationPresentationOptions.Default;
 
-		internal void AddWindow(NSWindow w) { lock (windows) windows.Add(w); }
+		internal void AddWindow(NSWindow w) { lock (windows) if (!windows.Contains(w)) windows.Add(w); }
 		internal void RemoveWindow(NSWindow w) { lock (windows) windows.Remove(w); }
 
 		[Export("terminate:")]

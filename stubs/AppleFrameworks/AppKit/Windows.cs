@@ -87,7 +87,11 @@ namespace AppKit
 		public void SetFrameOrigin(CGPoint point) => SetFrame(new CGRect(point, frame.Size), false);
 		public void SetContentSize(CGSize size) => SetFrame(new CGRect(frame.Location, size), false);
 
-		public virtual void OrderFront(NSObject sender) => IsVisible = true;
+		public virtual void OrderFront(NSObject sender)
+		{
+			IsVisible = true;
+			NSApplication.SharedApplication.AddWindow(this);   // again, if it was closed
+		}
 
 		public virtual void OrderOut(NSObject sender)
 		{
