@@ -16,7 +16,7 @@ namespace Proxy.Mono.Mac.Master
 
         public CenteredClipView ()
         {
-            Version v = PrxPlatformInfo.Global.Handler.PlatformVersion;
+            Version v = Utility.PrxPlatformInfo.Global.Handler.PlatformVersion;
 
             this.supportsConstrainBoundsRect = true;
             if (v.Major == 10 && v.Minor <= 8)                  // 10_4, 10_5, 10_6, 10_7, 10_8_5

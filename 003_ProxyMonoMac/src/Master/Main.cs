@@ -12,7 +12,7 @@ namespace Proxy.Mono.Mac.Master {
         InstanceLogger log;
 
         public RCToolBarClass (NativeHandle Handle): base(Handle) {
-            log = new InstanceLogger(Utility.PrxLog.Debug.Log, this);
+            log = new InstanceLogger(Debug.Log, this);
         }
         public override void ValidateVisibleItems() {
             // Asks each item's target the AppKit "validateToolbarItem:" question directly, so a

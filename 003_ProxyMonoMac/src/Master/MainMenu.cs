@@ -4,7 +4,6 @@ using System.ComponentModel.Design;
 using System.Runtime.CompilerServices;
 using AppKit;
 using Foundation;
-using MenuApi;
 using ObjCRuntime;
 
 namespace Proxy.Mono.Mac.Master

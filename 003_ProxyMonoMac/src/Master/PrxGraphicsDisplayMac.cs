@@ -6,12 +6,11 @@ using CoreGraphics;
 using AppKit;
 using CoreText;
 using Foundation;
-using ImageIO;
 using ObjCRuntime;
 
 using Proxy.Mono.ClientSDK.PrxRC;
 using Proxy.Mono.ClientSDK.PrxRC.SSP2007Protocol;
-using Debug;
+using DOSProtocol = Proxy.Mono.ClientSDK.PrxRC.DOSProtocol;
 
 namespace Proxy.Mono.Mac.Master
 {
@@ -168,7 +167,6 @@ namespace Proxy.Mono.Mac.Master
       NSColor.FromRgb(255, 255, 255).CGColor 
     };
     IRemoteControlSurface   rcSurface;
-    IMouseEmulator          mouseEmulator;
 
     List<CGRect>            changedScreenRegions;
 
@@ -204,7 +202,6 @@ namespace Proxy.Mono.Mac.Master
 
       cursorCache          = new Dictionary<int, CursorCacheEntry>();
       currentCursorShape   = -1;
-      mouseEmulator        = null;
       rcSurface            = null;
 
       LastScreenBoundsRectangle = new RECT(0, 0, 0, 0);
@@ -248,7 +245,7 @@ namespace Proxy.Mono.Mac.Master
       }
       catch(Exception ex)
       {
-        Log.WriteInfo(LogModuleId, "SetDisplayJPEG exception: {0}", ex.Message);
+        Debug.Log.WriteInfo(LogModuleId, "SetDisplayJPEG exception: {0}", ex.Message);
       }
     }
 
@@ -305,7 +302,7 @@ namespace Proxy.Mono.Mac.Master
       }
       catch(Exception ex)
       {
-        Log.WriteInfo(LogModuleId, "SetDisplayBitmap exception: {0}", ex.Message);
+        Debug.Log.WriteInfo(LogModuleId, "SetDisplayBitmap exception: {0}", ex.Message);
         throw;
       }
     }
@@ -495,7 +492,7 @@ namespace Proxy.Mono.Mac.Master
       }
       catch(Exception ex)
       {
-        Log.WriteInfo(LogModuleId, "Render exception: {0}", ex.Message);
+        Debug.Log.WriteInfo(LogModuleId, "Render exception: {0}", ex.Message);
       }
     }
 
@@ -613,13 +610,13 @@ namespace Proxy.Mono.Mac.Master
 
     public void DisableRender()
     {
-      Log.WriteInfo(LogModuleId, "DISABLE RENDER");
+      Debug.Log.WriteInfo(LogModuleId, "DISABLE RENDER");
       renderEnabled = false;
     }
 
     public void EnableRender()
     {
-      Log.WriteInfo(LogModuleId, "ENABLE RENDER");
+      Debug.Log.WriteInfo(LogModuleId, "ENABLE RENDER");
       renderEnabled = true;
 
       this.SetCurrentCursor(-1);

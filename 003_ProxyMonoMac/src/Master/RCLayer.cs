@@ -7,9 +7,6 @@ using CoreAnimation;
 using CoreGraphics;
 using ObjCRuntime;
 
-using ProxyPortRC;
-using Debug = DebugLogSettings.DebugLogSettings;
-using LogFlags = ProxyPortLog.PrxLogFlags.LoggingFlags;
 
 namespace Proxy.Mono.Mac.Master
 {

@@ -1,7 +1,6 @@
 using System;
 using AppKit;
 using CoreGraphics;
-using CoreVideo;
 using Foundation;
 using CoreAnimation;
 using ObjCRuntime;
@@ -13,6 +12,7 @@ using System.Runtime.CompilerServices;
 
 namespace Proxy.Mono.Mac.Master
 {
+	using DebugLogSettings = Proxy.Mono.Mac.DebugLogSettings.DebugLogSettings;
 	[Register ("RemoteControlConnectionView")]
 	public class RemoteControlConnectionView : NSView
 	{
@@ -169,7 +169,7 @@ namespace Proxy.Mono.Mac.Master
 
 		void Initialize ()
 		{
-			log_ = new InstanceLogger (Proxy.Mono.Utility.PrxLog.Debug.Log, this);
+			log_ = new InstanceLogger (Debug.Log, this);
 
             rcLayer = new RCLayer ();
 

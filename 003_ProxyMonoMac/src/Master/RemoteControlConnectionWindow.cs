@@ -4,8 +4,6 @@ using Foundation;
 using AppKit;
 using ObjCRuntime;
 using Marshal = System.Runtime.InteropServices.Marshal;
-using Carbon = ProxySender.Carbon;
-using Debug = Proxy.Common.DebugLogSettings;
 
 namespace Proxy.Mono.Mac.Master
 {

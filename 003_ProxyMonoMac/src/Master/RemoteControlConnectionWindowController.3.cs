@@ -3,17 +3,10 @@ using System;
 using AppKit;
 using Foundation;
 using ObjCRuntime;
-using Talrator.App;
-using Talrator.Debug;
 using Proxy.Mono.ClientSDK.PrxRC;
-using Proxy.Mono.Main;
 using Proxy.Mono.Master.CommonMaster;
 using Proxy.Mono.Mac.CommonControls;
 using Proxy.Mono.Transport.PrxNetClient;
-using PrxBusyIndicator = Proxy.Mono.MasterUI.PrxBusyIndicator;
-using Proxy.Mono.Xml;
-using Proxy.Mono.Master.Resources;
-using Proxy.Mono.Transport.PrxSecurity;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
@@ -345,7 +338,7 @@ namespace Proxy.Mono.Mac.Master
             ManageVisualEffectsToggleButton.State = lastVisualEffectsState ? NSCellStateValue.On : NSCellStateValue.Off;
             lastSuppressHostInputControlState = false;
             lastBlankHostScreenState = false;
-            lastHostServiceFeatures = RCHostServiceFeaturesEnum.None;
+            lastHostServiceFeatures = (uint)HostServiceFeatureEnum.None;
             receivedHostServiceFeatures = false;
 
             // Called only after ScrollView and rcView exist, because SwitchFitMode resizes both of
@@ -464,7 +457,7 @@ namespace Proxy.Mono.Mac.Master
 
         public override void Close()
         {
-            Log.WriteInfo("RemoteControlConnectionWindowController Close()");
+            Debug.Log.WriteInfo("RemoteControlConnectionWindowController Close()");
             base.Close();
         }
 
@@ -524,7 +517,7 @@ namespace Proxy.Mono.Mac.Master
             }
             catch (Exception ex)
             {
-                Log.WriteException(ex);
+                Debug.Log.WriteException(ex);
             }
             finally
             {

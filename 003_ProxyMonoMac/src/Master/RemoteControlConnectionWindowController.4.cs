@@ -2,9 +2,6 @@ using System;
 using Foundation;
 using AppKit;
 using CoreGraphics;
-using ProxyPort.Control;
-using ProxyPort.Log;
-using ProxyPort.Graphics;
 using System.Timers;
 
 using Proxy.Mono.Master.CommonMaster;

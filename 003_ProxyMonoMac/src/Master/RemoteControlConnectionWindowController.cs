@@ -6,7 +6,6 @@ using MobileCoreServices;
 using Proxy.Mono.Master.CommonMaster;
 using Proxy.Mono.ClientSDK.PrxRC;
 using Proxy.Mono.Mac.CommonControls;
-using Proxy.Mono.Encryption;
 using Proxy.Mono.Master;
 using Proxy.Mono.Utility.PrxLog;
 using System.Collections.Generic;
@@ -52,12 +51,7 @@ namespace Proxy.Mono.Mac.Master
 		Action busyWindowCancelHandler;
 		private RemoteControlConnectionView rcView;
 		private NSAlert alertMessage;
-		enum AlertMessageType
-		{
-			None,
-			HostMessage,
-			CertificateWarning
-		} AlertMessageType alertMessageType;
+		AlertMessageType alertMessageType;
 		bool closeWindowAfterAlertMessageDismissed;
 		bool dismissAlertWhenConnected;
 		ConnectState currentState;

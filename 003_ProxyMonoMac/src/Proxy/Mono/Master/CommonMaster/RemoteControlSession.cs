@@ -1,5 +1,6 @@
 using System;
 using Proxy.Mono.ClientSDK.PrxRC;
+using Proxy.Mono.Common.Host;
 using Proxy.Mono.Transport.PrxNetClient;
 using Proxy.Mono.Transport.PrxNetClient.NetSessionMgrDef;
 using Proxy.Mono.Utility.PrxLog;

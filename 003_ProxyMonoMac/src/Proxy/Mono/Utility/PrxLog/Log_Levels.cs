@@ -1,10 +1,11 @@
 namespace Proxy.Mono.Utility.PrxLog
 {
 	/// <summary>
-	/// Channel masks of the app delegate's log lines.
+	/// The app delegate's log lines: ll_AppGeneral names no debug channel, so its lines are
+	/// written at their level like unmasked ones.
 	/// </summary>
 	public static class Log_Levels
 	{
-		public const ulong ll_AppGeneral = 0x200000;
+		public const ulong ll_AppGeneral = 0;
 	}
 }
