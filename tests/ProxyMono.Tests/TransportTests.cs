@@ -14,24 +14,13 @@ namespace ProxyMono.Tests
 {
     static class Transports
     {
-        static bool registered;
-
         /// <summary>
-        /// As MainClass does; TransportManager refuses a second registration, so once per process.
+        /// The app's own start registers the transports (TransportManager refuses a second
+        /// registration), so every test that needs them starts the app once per process.
         /// </summary>
         public static void Register()
         {
-            lock (typeof(Transports))
-            {
-                if (registered)
-                    return;
-                registered = true;
-                SslProtocols sslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13;
-                TransportWebSockets.Initialize(sslProtocols);
-                TransportSSL.Initialize(sslProtocols);
-                TlsUpgradeProvider.Initialize(sslProtocols);
-                TransportTCP.Initialize();
-            }
+            AppHost.Start();
         }
     }
 

@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using System.Linq;
+using AppKit;
+using ObjCRuntime;
+using Proxy.Mono.Mac.Master;
+using Proxy.Mono.Master.CommonMaster;
+using Proxy.Mono.Utility.PrxLog;
+using Xunit;
+
+namespace ProxyMono.Tests
+{
+    /// <summary>
+    /// The app as MainClass.Main starts it on the stand-in.
+    /// </summary>
+    [TestCaseOrderer("ProxyMono.Tests.QuitLastOrderer", "ProxyMono.Tests")]
+    public partial class AppTests
+    {
+        public AppTests()
+        {
+            AppHost.Start();
+        }
+
+        static string[] HostRows(NSTableView table)
+        {
+            return Enumerable.Range(0, (int)table.RowCount).Select(row => ((NSTableCellView)table.GetView(0, row, false)).TextField.StringValue).ToArray();
+        }
+
+        [Fact]
+        public void TheStartShowsTheMainWindowWithTheKeptSessionsAndADeleteRemovesOne()
+        {
+            Assert.IsType<AppDelegate>(NSApplication.SharedApplication.Delegate);
+            MainWindowController controller = AppHost.MainWindowController;
+            var table = AppHost.Outlet<NSTableView>(controller, "RecentHostsTableView");
+            string[] rows = AppHost.OnMain(() => HostRows(table));
+            Assert.Contains("KEPT-ONE", rows);
+            Assert.Contains("KEPT-TWO", rows);
+            Assert.Equal(RemoteControlSessionManager.Instance.GetRecentRemoteControlSessions().Select(key => RemoteControlSessionManager.Instance[key].Hostname), rows);
+
+            AppHost.OnMain(() =>
+            {
+                table.SelectRow(Array.IndexOf(HostRows(table), "KEPT-TWO"), false);
+                controller.PerformSelector(new Selector("delete:"), null);
+                return 0;
+            });
+            AppHost.WaitFor(() => !HostRows(table).Contains("KEPT-TWO"));
+            Assert.Contains("KEPT-ONE", AppHost.OnMain(() => HostRows(table)));
+            string settings = File.ReadAllText(AppHost.ConfigPath);
+            Assert.DoesNotContain("KEPT-TWO", settings);
+            Assert.Contains("KEPT-ONE", settings);
+        }
+
+        [Fact]
+        public void QuittingShutsTheLoggingDownWithoutAnError()
+        {
+            Assert.Null(AppHost.Quit());
+            LogManager.PrxLog.WriteInfo("AppTests", 0, "after quitting");
+            string log = File.ReadAllText(AppHost.LogPath);
+            Assert.Contains("WillTerminate Called", log);
+            Assert.Contains("Logging shutting down.", log);
+            Assert.DoesNotContain("after quitting", log);
+        }
+    }
+}
