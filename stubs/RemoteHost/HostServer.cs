@@ -45,6 +45,11 @@ namespace RemoteHost
         /// </summary>
         public event Action<HostInput> InputReceived;
 
+        /// <summary>
+        /// A viewer's connection ended.
+        /// </summary>
+        public event Action ViewerDisconnected;
+
         public void Start()
         {
             listener = new HostListener(settings.Protocol, "localhost", settings.Port);
@@ -84,6 +89,11 @@ namespace RemoteHost
             Console.WriteLine("RemoteHost: " + string.Format(format, args));
         }
 
+        internal void OnViewerDisconnected()
+        {
+            ViewerDisconnected?.Invoke();
+        }
+
         internal void OnScreenSent(uint[] frame)
         {
             ScreenSent?.Invoke(frame);
@@ -109,8 +119,11 @@ namespace RemoteHost
         readonly HostScreen screen;
         bool signedOn;
 
+        readonly Action disconnected;
+
         public HostConnection(HostServer server, HostSettings settings, Stream stream)
         {
+            disconnected = server.OnViewerDisconnected;
             this.settings = settings;
             this.stream = stream;
             crypto = new CryptoV6(null, user => user == settings.User ? settings.Password : null);
@@ -156,6 +169,7 @@ namespace RemoteHost
             {
                 HostServer.Print("viewer disconnected");
                 screen.Stop(true);
+                disconnected();
             };
             wire.Connect(new AcceptedTransport(stream, ProtocolUtilities.ParseProtocolString(settings.Protocol)), ProtocolUtilities.ParseProtocolString(settings.Protocol), "viewer", 1);
         }

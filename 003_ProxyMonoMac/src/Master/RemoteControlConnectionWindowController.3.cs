@@ -262,7 +262,7 @@ namespace Proxy.Mono.Mac.Master
                 else if (alertMessageType == AlertMessageType.HostMessage)
                 {
                     /// Deactivate
-                    if ((int)Response == 1000)
+                    if ((int)Response == hostMessageDisconnectResponse)
                     {
                         RequestDeactivation();
                     }
@@ -554,7 +554,7 @@ namespace Proxy.Mono.Mac.Master
         }
         private void OnWebCredentialsDialogDismissed(object sender, CredentialsDialogController.NSModalResponse e)
         {
-            if (e == CredentialsDialogController.NSModalResponse.NSModalResponseContinue && webCredentialsDialog.AuthResult.Success)
+            if (e == CredentialsDialogController.NSModalResponse.NSModalResponseContinue && webCredentialsDialog.AuthResult != null && webCredentialsDialog.AuthResult.Success)
             {
                 // Web sign-on sends a fixed username marker and puts the sign-on cookie value in
                 // the password field.

@@ -54,6 +54,7 @@ namespace Proxy.Mono.Mac.Master
 		AlertMessageType alertMessageType;
 		bool closeWindowAfterAlertMessageDismissed;
 		bool dismissAlertWhenConnected;
+		int hostMessageDisconnectResponse;
 		ConnectState currentState;
 		PrxGraphicsDisplayMac displayMac;
 		bool playbackMode;
@@ -210,6 +211,8 @@ namespace Proxy.Mono.Mac.Master
 						alertMessage.AddButton("OK");
 					if (AllowDisconnect)
 						alertMessage.AddButton("Disconnect");
+					// Disconnect answers 1001 when OK comes first, 1000 when it is alone.
+					hostMessageDisconnectResponse = !AllowDisconnect ? 0 : AllowOk ? 1001 : 1000;
 					// Host message alerts are transient. The next transition to Connected
 					// dismisses them, whichever button was offered.
 					dismissAlertWhenConnected = true;

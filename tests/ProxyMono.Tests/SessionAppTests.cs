@@ -1,0 +1,130 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using AppKit;
+using CoreGraphics;
+using ObjCRuntime;
+using Proxy.Mono.Mac.CommonControls;
+using Proxy.Mono.Mac.Master;
+using Proxy.Mono.Master.CommonMaster;
+using RemoteHost;
+using Xunit;
+
+namespace ProxyMono.Tests
+{
+    /// <summary>
+    /// Sessions opened through the app's own controllers against the stand-in host.
+    /// </summary>
+    public partial class AppTests
+    {
+        static HostServer StartHost()
+        {
+            var host = new HostServer(new HostSettings { Protocol = "TCP", Port = 0, User = "viewer", Password = "secret", Hosts = new[] { "HOST-A" } });
+            host.Start();
+            return host;
+        }
+
+        static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        static RemoteControlConnectionWindowController SessionWindow(string hostName)
+        {
+            return NSApplication.SharedApplication.Windows.OfType<RemoteControlConnectionWindow>().Select(w => w.WindowController as RemoteControlConnectionWindowController)
+                .FirstOrDefault(c => c != null && Field<RemoteControlSessionInfo>(c, "sessionInfo").Hostname == hostName && c.Window.IsVisible);
+        }
+
+        /// <summary>
+        /// Fills the manual-entry tab and presses Connect.
+        /// </summary>
+        static void ManualEntry(int port, string hostName)
+        {
+            AppHost.OnMain(() =>
+            {
+                MainWindowController main = AppHost.MainWindowController;
+                AppHost.Outlet<NSSegmentedControl>(main, "GatewayProtocolEntry").SelectedSegment = 2;
+                AppHost.Outlet<NSTextField>(main, "GatewayAddressEntry").StringValue = "127.0.0.1";
+                AppHost.Outlet<NSTextField>(main, "GatewayPortEntry").StringValue = port.ToString();
+                AppHost.Outlet<NSTextField>(main, "HostNameEntry").StringValue = hostName;
+                main.PerformSelector(new Selector("SaveAction:"), null);
+                return 0;
+            });
+        }
+
+        /// <summary>
+        /// Waits for the credentials sheet of the session window and answers it.
+        /// </summary>
+        static void AnswerCredentials(string hostName, string user, string password, bool savePermanently = false)
+        {
+            CredentialsDialogController dialog = null;
+            AppHost.WaitFor(() => (dialog = SessionWindow(hostName)?.Window.AttachedSheet?.WindowController as CredentialsDialogController) != null);
+            AppHost.OnMain(() =>
+            {
+                AppHost.Outlet<NSTextField>(dialog, "UsernameEntry").StringValue = user;
+                AppHost.Outlet<NSSecureTextField>(dialog, "PasswordEntry").StringValue = password;
+                AppHost.Outlet<NSButtonCell>(dialog, "SavePermanentlyEntry").State = savePermanently ? NSCellStateValue.On : NSCellStateValue.Off;
+                AppHost.Outlet<NSButton>(dialog, "ContinueButton").PerformClick(null);
+                return 0;
+            });
+        }
+
+        [Fact]
+        public void ManualEntryAsksForCredentialsUntilTheyAreRightThenShowsTheHostsScreen()
+        {
+            using (var host = StartHost())
+            {
+                uint[] frame = null;
+                host.ScreenSent += f => frame = f;
+                ManualEntry(host.Port, "HOST-A");
+                AnswerCredentials("HOST-A", "viewer", "guess");
+                AnswerCredentials("HOST-A", "viewer", "secret", true);
+
+                RemoteControlConnectionWindowController window = SessionWindow("HOST-A");
+                PrxGraphicsDisplayMac display = Field<PrxGraphicsDisplayMac>(window, "displayMac");
+                AppHost.WaitFor(() =>
+                {
+                    uint[] sent = frame;
+                    var context = Field<CGBitmapContext>(display, "context");
+                    if (sent == null || context == null)
+                        return false;
+                    byte[] shown = context.ToImage().DataProvider.CopyData().ToArray();
+                    return shown.Length == sent.Length * 4 && Enumerable.Range(0, sent.Length).All(i => (uint)(shown[4 * i] << 16 | shown[4 * i + 1] << 8 | shown[4 * i + 2]) == sent[i]);
+                });
+                Assert.Equal(Security.SecStatusCode.Success, Security.SecKeyChain.FindGenericPassword("127.0.0.1", "viewer", out byte[] saved));
+                Assert.Equal("secret", System.Text.Encoding.UTF8.GetString(saved));
+                Assert.Contains(RemoteControlSessionManager.Instance.GetRecentRemoteControlSessions(), key => RemoteControlSessionManager.Instance[key].Hostname == "HOST-A" && RemoteControlSessionManager.Instance[key].Username == "viewer");
+
+                AppHost.OnMain(() =>
+                {
+                    RemoteControlSessionManager.Instance.CreateOrFind(new Uri("proxyremotecontrol://?Protocol=TCP&GatewayAddress=127.0.0.1&GatewayPort=" + host.Port + "&Hostname=HOST-A"));
+                    return 0;
+                });
+                Assert.Single(AppHost.OnMain(() => NSApplication.SharedApplication.Windows.OfType<RemoteControlConnectionWindow>().Where(w => w.IsVisible).ToArray()));
+
+                var ended = new ManualResetEventSlim();
+                host.ViewerDisconnected += ended.Set;
+                AppHost.OnMain(() =>
+                {
+                    AppHost.Outlet<NSButton>(window, "CloseButton").PerformClick(null);
+                    return 0;
+                });
+                Assert.True(ended.Wait(TimeSpan.FromSeconds(20)));
+                AppHost.WaitFor(() => SessionWindow("HOST-A") == null);
+            }
+        }
+
+        [Fact]
+        public void AHostTheGatewayRefusesShowsTheError()
+        {
+            using (var host = StartHost())
+            {
+                ManualEntry(host.Port, "HOST-B");
+                AnswerCredentials("HOST-B", "viewer", "secret");
+                AppHost.WaitFor(() => SessionWindow("HOST-B")?.Window.AttachedSheet?.ContentView?.Subviews.OfType<NSTextField>()
+                    .Any(text => text.StringValue.Contains("C004C021", StringComparison.OrdinalIgnoreCase)) == true);
+            }
+        }
+    }
+}
