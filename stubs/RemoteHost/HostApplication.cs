@@ -22,6 +22,10 @@ namespace RemoteHost
         /// </summary>
         public ushort MouseControl;
         public int X, Y, Wheel;
+        /// <summary>
+        /// The viewer held no input control, so the host did not act on it.
+        /// </summary>
+        public bool Ignored;
 
         public override string ToString()
         {
@@ -55,6 +59,8 @@ namespace RemoteHost
         }
 
         public MediumType IncomingMediumId { get { return MediumType.MEDIUM_INPUTCONTROL; } }
+
+        public IAsfDataWriter Writer { get { return writer; } }
 
         public void InitIncoming(IAsfDataWriter writer)
         {

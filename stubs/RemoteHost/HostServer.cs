@@ -41,9 +41,14 @@ namespace RemoteHost
         public event Action<uint[]> ScreenSent;
 
         /// <summary>
-        /// Each key and mouse event a viewer sends.
+        /// Each key and mouse event a viewer sends; Ignored when it holds no input control.
         /// </summary>
         public event Action<HostInput> InputReceived;
+
+        /// <summary>
+        /// What the host has switched for a viewer, at its start and after each change.
+        /// </summary>
+        public event Action<HostState> StateChanged;
 
         /// <summary>
         /// A viewer's connection ended.
@@ -103,6 +108,12 @@ namespace RemoteHost
         {
             InputReceived?.Invoke(input);
         }
+
+        internal void OnStateChanged(HostState state)
+        {
+            HostServer.Print("host state: {0}", state);
+            StateChanged?.Invoke(state);
+        }
     }
 
     /// <summary>
@@ -117,6 +128,7 @@ namespace RemoteHost
         readonly ConnectionNegotiatorMediumHandler negotiator;
         readonly HostApplication application;
         readonly HostScreen screen;
+        readonly HostControls controls;
         bool signedOn;
 
         readonly Action disconnected;
@@ -130,12 +142,17 @@ namespace RemoteHost
             negotiator = new ConnectionNegotiatorMediumHandler(true, false, null, crypto, ItemNameType.Host, "");
             application = new HostApplication(input =>
             {
-                HostServer.Print("viewer input: {0}{1}", input, input.IsKey ? "" : "; sending POINTER_POSITION");
-                if (!input.IsKey)
+                input.Ignored = !controls.ViewerHasInputControl;
+                if (input.Ignored)
+                    HostServer.Print("viewer input ignored, it has no input control: {0}", input);
+                else
+                    HostServer.Print("viewer input: {0}{1}", input, input.IsKey ? "" : "; sending POINTER_POSITION");
+                if (!input.IsKey && !input.Ignored)
                     screen.MovePointer(input.X, input.Y);
                 server.OnInputReceived(input);
             });
             screen = new HostScreen(server.OnScreenSent) { Started = application.RequestInput };
+            controls = new HostControls(() => application.Writer, server.OnStateChanged);
         }
 
         public void Run()
@@ -163,7 +180,10 @@ namespace RemoteHost
             };
             wire.PeerAppSinkAttached += (s, e) => application.SinkAttached(e.PeerApplication);
             wire.ReqConnect += (s, e) => OnReqConnect(e.itemType, e.ItemName);
-            wire.SysReqAppOptions += (s, e) => HostServer.Print("viewer asks for application options {0}: nothing to change here", string.Join(", ", e.GetAppOptions().Select(o => "0x" + o.AppOptionId.ToString("x"))));
+            wire.SysReqAppOptions += (s, e) => controls.RequestOptions(e.GetAppOptions());
+            wire.ReqGrantControl += (s, e) => controls.Grant(e.flags);
+            wire.ReqReleaseControl += (s, e) => controls.Release();
+            wire.RequestCommand += (s, e) => controls.Command(e.Request, e.Data);
             wire.Error += (s, e) => HostServer.Print("error: {0}", e.Exception.Message);
             wire.Disconnected += (s, e) =>
             {
@@ -184,6 +204,7 @@ namespace RemoteHost
             {
                 HostServer.Print("viewer asks for host {0}: served here", name);
                 screen.HostName = name;
+                controls.Start(settings.MacHosts.Contains(name, StringComparer.OrdinalIgnoreCase));
                 return;
             }
             HostServer.Print("viewer asks for {0} {1}: not served here, sending error 0x{2:X8} and closing", itemType, name, HostServer.HostNotServed);

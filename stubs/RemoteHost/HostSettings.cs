@@ -16,6 +16,11 @@ namespace RemoteHost
         public string[] Hosts { get; set; } = new string[0];
 
         /// <summary>
+        /// Those of the hosts that are Macs; the others are Windows hosts. Optional.
+        /// </summary>
+        public string[] MacHosts { get; set; } = new string[0];
+
+        /// <summary>
         /// The text on the host's clipboard at start; optional.
         /// </summary>
         public string Clipboard { get; set; }

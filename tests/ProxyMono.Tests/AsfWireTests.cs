@@ -41,6 +41,8 @@ namespace ProxyMono.Tests
 		public void OnMediumControlSetCompression(ASF_PAYLOAD_SET_COMPRESSION m) { Got(m); }
 		public void OnMediumRequestAutocheckpoint(ASF_MED_REQ_AUTOCHECKPOINT m) { Got(m); }
 		public void OnMediumRequestCommand(ASF_MED_REQ_COMMAND m) { Got(m); }
+		public void OnMediumRequestGrantControl(ASF_MED_REQ_GRANTCONTROL m) { Got(m); }
+		public void OnMediumRequestReleaseControl(ASF_MEDIUM_CONTROL m) { Got(m); }
 		public void OnMediumRequestScreenparameters(ASF_MED_REQ_SCREENPARAMETERS m) { Got(m); }
 		public void OnMediumStart(ASF_MEDIUM_START m) { Got(m); }
 		public void OnMediumStop(ASF_MEDIUM_STOP m) { Got(m); }
@@ -144,6 +146,8 @@ namespace ProxyMono.Tests
 			writer.SendMediumControlReqStart(MediumType.MEDIUM_INPUTCONTROL, 162);
 			writer.SendSysFyiShowMessage(MediumType.MEDIUM_SCREENDISPLAY, 0x1001, 2, "Hello, viewer");
 			writer.SendMediumControlReqCommandBlank(true);
+			writer.SendMediumControlReqGrantControl(MediumType.MEDIUM_USER_INPUT, true);
+			writer.SendMediumControlReqReleaseControl(MediumType.MEDIUM_USER_INPUT);
 			writer.SendMessage(new ASF_TIME { opcode = Opcode.ASFMSG_TIME, dwMilliseconds = 123456 });
 			writer.SendMessage(new ASF_TICK { opcode = Opcode.ASFMSG_TICK, deltaHundreths = 25 });
 			writer.SendMediumControlReqStop(MediumType.MEDIUM_INPUTCONTROL);
@@ -159,6 +163,10 @@ namespace ProxyMono.Tests
 			Assert.Equal((0x1001u, (ushort)2, "Hello, viewer"), (show.info, show.count, show.Message));
 			var command = Next<ASF_MED_REQ_COMMAND>(messages);
 			Assert.Equal(new byte[] { 7, 1 }, command.data.Take(2));
+			var grant = Next<ASF_MED_REQ_GRANTCONTROL>(messages);
+			Assert.Equal((MediumType.MEDIUM_USER_INPUT, 1u), (grant.medctl.medium, grant.flags));
+			var release = Next<ASF_MEDIUM_CONTROL>(messages);
+			Assert.Equal((MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_RELEASECONTROL, MediumType.MEDIUM_USER_INPUT), (release.subcode, release.medium));
 			Assert.Equal(123456u, Next<ASF_TIME>(messages).dwMilliseconds);
 			Assert.Equal(25, Next<ASF_TICK>(messages).deltaHundreths);
 			Assert.Equal(MediumType.MEDIUM_INPUTCONTROL, Next<ASF_MEDIUM_REQ_STOP>(messages).medctl.medium);

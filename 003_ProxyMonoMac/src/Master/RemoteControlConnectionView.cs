@@ -544,10 +544,14 @@ namespace Proxy.Mono.Mac.Master
 
 		/// <summary>
 		/// All keys are pressed in list order and then released in the same order. Keys with no
-		/// mapping are skipped. OutboundManager must be set before calling.
+		/// mapping are skipped.
 		/// </summary>
 		public void SendKeystroke(Keystroke Key)
 		{
+			// Like typed keys, nothing goes out while the view is view-only.
+			if (viewOnlyMode || OutboundManager == null) {
+				return;
+			}
 			List<KeyMapper.AppleVirtualKey> keys = null;
 			if (keyboardShortcuts.ContainsKey(Key)) {
 				keys = keyboardShortcuts[Key];
@@ -598,7 +602,7 @@ namespace Proxy.Mono.Mac.Master
 
         public void sendTextAsKeystrokes (string Text)
         {
-            if (String.IsNullOrEmpty (Text)) {
+            if (String.IsNullOrEmpty (Text) || viewOnlyMode || OutboundManager == null) {
                 return;
             }
             // Text over the limit is dropped whole, not truncated.

@@ -735,6 +735,8 @@ namespace Proxy.Mono.Mac.Master
 					// Both toolbars are rebuilt so their menu forms match the new shortcut menu.
 					SetupToolbarMenuFormRepresentation (RCToolbar);
 					SetupToolbarMenuFormRepresentation (PlaybackToolbar);
+					// What the toolbar offers depends on the host's platform.
+					UpdateUI ();
 				} 
 				);
 			}

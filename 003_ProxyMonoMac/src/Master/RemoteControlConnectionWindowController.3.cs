@@ -192,6 +192,8 @@ namespace Proxy.Mono.Mac.Master
                     monitorNumber++;
                 }
                 UpdateContentSize();
+                // The monitor controls apply from now on.
+                UpdateUI();
             });
         }
 
@@ -331,7 +333,10 @@ namespace Proxy.Mono.Mac.Master
             PlaybackPositionSlider.StartedTracking += this.OnPlaybackPositionSliderStartedTracking;
             PlaybackPositionSlider.StoppedTracking += this.OnPlaybackPositionSliderStoppedTracking;
 
-            this.Window.BecomeFirstResponder();
+            // Keys go to the remote view from the start, not only after a first click; and the
+            // view sends nothing until the host says this viewer holds input control.
+            this.Window.MakeFirstResponder(rcView);
+            rcView.ViewOnly = true;
 
             lastInputControlState = false;
             lastVisualEffectsState = GeneralSettings.Instance.ManageVisualEffects;
@@ -769,6 +774,8 @@ namespace Proxy.Mono.Mac.Master
                     UpdateContentSize();
                     ScrollView.NeedsDisplay = true;
                 }
+                // The fit-mode controls follow a switch made from the menu.
+                UpdateUI();
             }
             catch (Exception exc)
             {

@@ -606,6 +606,14 @@ namespace Proxy.Mono.Transport.PrxNetClient
                     OnMediumRequestCommand(message);
                     break;
 
+                case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_GRANTCONTROL:
+                    OnMediumRequestGrantControl(message);
+                    break;
+
+                case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_RELEASECONTROL:
+                    OnMediumRequestReleaseControl(message);
+                    break;
+
                 default:
                     Log.WriteWarning(Push.PRX_TRC_ASF, "OnMediumControl Ignoring subcode: {0}, medium: {1}", subcode, message[3]);
                     break;
@@ -795,6 +803,20 @@ namespace Proxy.Mono.Transport.PrxNetClient
             // Only the first byte of the command data is logged.
             Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: ASF_MED_REQ_COMMAND(med: {0}, command: {1})", data.medctl.medium, data.data[0]);
             asfHandler.OnMediumRequestCommand(data);
+        }
+
+        private void OnMediumRequestGrantControl(byte[] message)
+        {
+            ASF_MED_REQ_GRANTCONTROL data = Util.NewMedControl<ASF_MED_REQ_GRANTCONTROL>(message);
+            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_REQ_GRANTCONTROL(med: {0}, flags: {1})", data.medctl.medium, data.flags);
+            asfHandler.OnMediumRequestGrantControl(data);
+        }
+
+        private void OnMediumRequestReleaseControl(byte[] message)
+        {
+            ASF_MEDIUM_CONTROL data = Util.NewMedControl<ASF_MEDIUM_CONTROL>(message);
+            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_REQ_RELEASECONTROL(med: {0})", data.medium);
+            asfHandler.OnMediumRequestReleaseControl(data);
         }
         private void OnAsfTick(byte[] message)
         {

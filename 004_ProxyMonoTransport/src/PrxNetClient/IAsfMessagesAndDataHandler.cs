@@ -27,6 +27,8 @@ namespace Proxy.Mono.Transport.PrxNetClient
         void OnMediumControlSetCompression(ASF_PAYLOAD_SET_COMPRESSION setCompression);
         void OnMediumRequestAutocheckpoint(ASF_MED_REQ_AUTOCHECKPOINT autocheckpoint);
         void OnMediumRequestCommand(ASF_MED_REQ_COMMAND medReqCommand);
+        void OnMediumRequestGrantControl(ASF_MED_REQ_GRANTCONTROL grantControl);
+        void OnMediumRequestReleaseControl(ASF_MEDIUM_CONTROL releaseControl);
         void OnMediumRequestScreenparameters(ASF_MED_REQ_SCREENPARAMETERS screenParameters);
         void OnMediumStart(ASF_MEDIUM_START mediumStart);
         void OnMediumStop(ASF_MEDIUM_STOP mediumStop);

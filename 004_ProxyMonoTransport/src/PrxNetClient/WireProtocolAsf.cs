@@ -640,6 +640,18 @@ namespace Proxy.Mono.Transport.PrxNetClient
             NotifyRequestCommand(medReqCommand);
         }
 
+        public void OnMediumRequestGrantControl(ASF_MED_REQ_GRANTCONTROL grantControl)
+        {
+            Log.WriteInfo(LogLevel.Debug, $"OnMediumRequestGrantControl Got ASF_MED_REQ_GRANTCONTROL (med: {grantControl.medctl.medium}, flags: {grantControl.flags})");
+            ReqGrantControl?.Invoke(this, grantControl);
+        }
+
+        public void OnMediumRequestReleaseControl(ASF_MEDIUM_CONTROL releaseControl)
+        {
+            Log.WriteInfo(LogLevel.Debug, $"OnMediumRequestReleaseControl Got REQ_RELEASECONTROL (med: {releaseControl.medium})");
+            ReqReleaseControl?.Invoke(this, releaseControl);
+        }
+
         public void OnSysFyiViewerEnteredJointI64(ASF_FYI_VIEWER_ENTERED_JOINT_I64 viewerJoint)
         {
             ViewerEnteredJoint_I64 viewer = viewerJoint.ParseData();
@@ -708,6 +720,8 @@ namespace Proxy.Mono.Transport.PrxNetClient
         public event EventHandler<WireProtocolDisconnectedEventArgs> Disconnected;
         public event AsfEventHandler<ASF_SYS_REQ_APPOPTIONS> SysReqAppOptions;
         public event AsfEventHandler<ASF_REQ_CONNECT> ReqConnect;
+        public event AsfEventHandler<ASF_MED_REQ_GRANTCONTROL> ReqGrantControl;
+        public event AsfEventHandler<ASF_MEDIUM_CONTROL> ReqReleaseControl;
         public event AsfEventHandler<ASF_FYI_APPOPTIONS> SysFyiAppOptions;
         public event EventHandler<WireProtocolFyiSessionLengthEventArgs> FyiSessionLength;
         public event EventHandler<WireProtocolysFyiVersionDetailEventArgs> FyiVersionDetail;

@@ -148,7 +148,19 @@ namespace AppKit
 			return button;
 		}
 
-		public void ToggleFullScreen(NSObject sender) => FullScreen = !FullScreen;
+		CGRect windowedFrame;
+
+		/// <summary>Full screen fills the screen, as AppKit resizes the window; leaving it puts the frame back.</summary>
+		public void ToggleFullScreen(NSObject sender)
+		{
+			FullScreen = !FullScreen;
+			if (FullScreen) {
+				windowedFrame = frame;
+				SetFrame(Screen.Frame, true);
+			} else {
+				SetFrame(windowedFrame, true);
+			}
+		}
 
 		/// <summary>Drops the view's cursor rectangles and has it set them again on the next turn.</summary>
 		public void InvalidateCursorRectsForView(NSView aView)

@@ -40,6 +40,7 @@ namespace Proxy.Mono.Master.CommonMaster
 			container.RequestQuitReconnect += (s, e) => Close();
 			container.RequestImmediateReconnect += (s, e) => Reconnect();
 			container.RequestInputControl += (s, take) => { if (take) application.TakeInputControl(true); else application.ReleaseInputControl(); };
+			container.RequestVisualEffects += (s, manage) => application.RequestDisableVisualEffects(manage ? VisualEffectsFlags.All : VisualEffectsFlags.None, false);
 			container.RequestSuppressHostConsoleInput += (s, suppress) => application.RequestSuppressHostConsoleInput(suppress);
 			container.RequestBlankHostScreen += (s, blank) => application.RequestBlankHostScreen(blank);
 			container.RequestPause += (s, e) => application.Pause();
@@ -96,6 +97,7 @@ namespace Proxy.Mono.Master.CommonMaster
 			rca.Display = container.Display;
 			container.OutboundMgr = rca.Outbound;
 			rca.AllowUntrustedCertificate = allowUntrustedCertificate;
+			rca.InitialVisualEffects = GeneralSettings.Instance.ManageVisualEffects ? VisualEffectsFlags.All : VisualEffectsFlags.None;
 			rca.ConnectionProgress += (s, e) => { if (rca == application) container.ShowProgress(string.Format("Connecting to {0}", Info.Hostname), ProgressStateStrings.ToString(e.Progress), "", true); };
 			rca.ConnectSucceeded += (s, e) => { if (rca == application) OnConnected(); };
 			rca.ConnectFailed += (s, e) => { if (rca == application) OnConnectFailed(e); };
