@@ -76,6 +76,7 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
         public event SessionIDEventHandler                              ResponseKeysAccepted_V6;
         public event ResponseServerFailure_EventHandler                 ResponseServerFailure;
         public event SimplePasswordNegotiationV6_EventHandler           SimplePasswordNegotiation_V6;
+        public event SimplePasswordNegotiationV6_EventHandler           RequestValidateToken;
         public event InitiateSimplePasswordNegotiation_V6_EventHandler  InitiateSimplePasswordNegotiation_V6;
         public event SimplePasswordAccepted_V6_EventHandler             SimplePasswordAccepted_V6;
         public event RequestTlsCertificateCompletion_EventHandler       RequestTlsCertificateCompletion;
@@ -228,6 +229,11 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
                     retValue = true;
                     break;
 
+                case AUTHMESSAGETYPE.eREQUEST_VALIDATE_TOKEN:
+                    OnRequestValidateToken(a_message);
+                    retValue = true;
+                    break;
+
                 case AUTHMESSAGETYPE.eRESPONSE_TOKEN_ACCEPTED:
                     OnResponseTokenAccepted(a_message);
                     retValue = true;
@@ -336,6 +342,15 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
             t_message.Deserialize(a_message.MessageReader);
 
             SimplePasswordNegotiation_V6?.Invoke(this, t_message);
+        }
+
+        private void OnRequestValidateToken(CNMessage a_message)
+        {
+            AuthMsgSimplePasswordNegotiation_V6 t_message = new AuthMsgSimplePasswordNegotiation_V6();
+
+            t_message.Deserialize(a_message.MessageReader);
+
+            RequestValidateToken?.Invoke(this, t_message);
         }
 
         private void OnSimplePasswordAccepted_V6(CNMessage a_message)

@@ -12,8 +12,10 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
     /// Signs a connection on over the connection-negotiation medium with the simple-password V6
     /// exchange. The server drives it: it starts the medium both ways, announces its methods and
     /// its half of the key agreement, checks the client's answer, replies accepted or rejected and
-    /// stops the medium. Each frame is parsed as soon as it is whole, on the reader's own thread,
-    /// so its outcome is known before the next ASF message is read.
+    /// stops the medium. A client whose user is TokenUser answers in a token request instead, with
+    /// its web sign-on token as that user's password, and the server answers token accepted or
+    /// denied. Each frame is parsed as soon as it is whole, on the reader's own thread, so its
+    /// outcome is known before the next ASF message is read.
     /// </summary>
     public class ConnectionNegotiatorMediumHandler : IAsfMediumHandlerIncoming, IAsfMediumHandlerOutgoing
     {
@@ -47,6 +49,11 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
         public event MediumHandlerIncomingEventHandler MediumHandlerIncomingStopped;
         public event MediumHandlerOutgoingEventHandler MediumHandlerOutgoingStopped;
 
+        /// <summary>
+        /// The user name under which the password is a web sign-on token.
+        /// </summary>
+        public const string TokenUser = "[<Token>]";
+
         public ConnectionNegotiatorMediumHandler(bool isServer, bool isReverse, IAuthenticationProxy authProxy, ICryptoV6 cryptography, ItemNameType targetItemType, string targetItem)
         {
             Log.WriteInfo(1024ul, "ConnectionNegotiatorMediumHandler(isServer: {0}) Created", isServer);
@@ -61,6 +68,11 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
         public string Password { get; set; }
         public ITransport Transport { get; set; }
 
+        /// <summary>
+        /// The server's first message; a server that takes web sign-on names its pages here.
+        /// </summary>
+        public AuthMsgInitialMessage InitialMessage { get; } = new AuthMsgInitialMessage { Records = { [authMessageRecordField.CN_FIELD_AUTHMETHODS] = "PASSWORD" } };
+
         public MediumType IncomingMediumId { get { return MediumType.MEDIUM_CONNECTION_NEGOTIATION; } }
         public MediumType OutgoingMediumId { get { return MediumType.MEDIUM_CONNECTION_NEGOTIATION; } }
 
@@ -74,11 +86,9 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
                 return;
             writer.SendMediumStart(MediumType.MEDIUM_CONNECTION_NEGOTIATION);
             writer.SendMediumControlReqStart(MediumType.MEDIUM_CONNECTION_NEGOTIATION, (ushort)cryptography.MaxCnVersion);
-            var initial = new AuthMsgInitialMessage();
-            initial.Records[authMessageRecordField.CN_FIELD_AUTHMETHODS] = "PASSWORD";
             var initiate = new AuthMsgInitiateSimplePassword_V6();
             cryptography.InitializeServerSession(out initiate.dhInitiate, out initiate.signatures);
-            SendFrame(AUTHMESSAGETYPE.eRESPONSE_INITIAL_MESSAGE, initial).GetAwaiter().GetResult();
+            SendFrame(AUTHMESSAGETYPE.eRESPONSE_INITIAL_MESSAGE, InitialMessage).GetAwaiter().GetResult();
             SendFrame(AUTHMESSAGETYPE.eRESPONSE_INITIATE_SIMPLE_PASSWORD_V6, initiate).GetAwaiter().GetResult();
         }
 
@@ -168,9 +178,13 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
             parser.ResponseInitialMessage_v10 += (s, m) => OnInitialMessage(m);
             parser.InitiateSimplePasswordNegotiation_V6 += OnInitiateSimplePassword;
             parser.SimplePasswordAccepted_V6 += OnSimplePasswordAccepted;
-            parser.SimplePasswordRejected += (s) => CredentialsDenied?.Invoke(this, new CredentialsDeniedEventArgs(0, supportedAuthMethods, pimSignonInfo));
+            ConnectionNegotiatorDataParser.NoPayloadEventHandler denied = (s) => CredentialsDenied?.Invoke(this, new CredentialsDeniedEventArgs(0, supportedAuthMethods, pimSignonInfo));
+            parser.SimplePasswordRejected += denied;
+            parser.ResponseTokenDenied += denied;
+            parser.ResponseTokenAccepted += (s) => OnSimplePasswordAccepted(s, null);
             parser.ResponseServerFailure += (s, m) => ServerFailure?.Invoke(this, new ErrorEventArgs(new NetSessionMgrDef.NetSessionMgrException(m.errorCode)));
             parser.SimplePasswordNegotiation_V6 += OnSimplePasswordNegotiation;
+            parser.RequestValidateToken += OnSimplePasswordNegotiation;
             return parser;
         }
 
@@ -193,7 +207,7 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
         {
             var answer = new AuthMsgSimplePasswordNegotiation_V6 { username = Username ?? "" };
             cryptography.InitializeClientSessionWithCredentials(message.dhInitiate, null, Password ?? "", out answer.dhRespond, out answer.dhCredentials, out answer.signature);
-            byte[] frame = Frame(AUTHMESSAGETYPE.eREQUEST_SIMPLE_PASSWORD_NEGOTIATION_V6, answer);
+            byte[] frame = Frame(Username == TokenUser ? AUTHMESSAGETYPE.eREQUEST_VALIDATE_TOKEN : AUTHMESSAGETYPE.eREQUEST_SIMPLE_PASSWORD_NEGOTIATION_V6, answer);
             outgoing.Write(frame, 0, frame.Length);
         }
 
@@ -221,12 +235,12 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
             if (valid)
             {
                 CredentialsAccepted?.Invoke(this);
-                await SendFrame(AUTHMESSAGETYPE.eRESPONSE_SIMPLE_PASSWORD_ACCEPTED_V6, new AuthMsgSimplePasswordAccepted_V6());
+                await SendFrame(Username == TokenUser ? AUTHMESSAGETYPE.eRESPONSE_TOKEN_ACCEPTED : AUTHMESSAGETYPE.eRESPONSE_SIMPLE_PASSWORD_ACCEPTED_V6, new AuthMsgSimplePasswordAccepted_V6());
             }
             else
             {
                 CredentialsDenied?.Invoke(this, new CredentialsDeniedEventArgs(unchecked((int)0xC004C00A), null, null));
-                await SendFrame(AUTHMESSAGETYPE.eRESPONSE_SIMPLE_PASSWORD_REJECTED, null);
+                await SendFrame(Username == TokenUser ? AUTHMESSAGETYPE.eRESPONSE_TOKEN_DENIED : AUTHMESSAGETYPE.eRESPONSE_SIMPLE_PASSWORD_REJECTED, null);
             }
             writer.SendMediumControlReqStop(MediumType.MEDIUM_CONNECTION_NEGOTIATION);
             writer.SendMediumStop(MediumType.MEDIUM_CONNECTION_NEGOTIATION);
