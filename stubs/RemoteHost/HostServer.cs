@@ -36,6 +36,11 @@ namespace RemoteHost
         public int Port { get { return listener.Port; } }
 
         /// <summary>
+        /// The web sign-on pages, when the settings ask for web sign-on.
+        /// </summary>
+        internal HostSignOn SignOn { get; private set; }
+
+        /// <summary>
         /// A copy of a viewer's frame buffer each time all of it has been sent.
         /// </summary>
         public event Action<uint[]> ScreenSent;
@@ -53,6 +58,8 @@ namespace RemoteHost
         public void Start()
         {
             listener = new HostListener(settings.Protocol, "localhost", settings.Port);
+            if (settings.WebSignOn)
+                SignOn = new HostSignOn();
             Print("listening on 127.0.0.1:{0} ({1}), serving {2}", listener.Port, settings.Protocol, string.Join(", ", settings.Hosts));
             Task.Run(AcceptLoop);
         }
@@ -61,6 +68,7 @@ namespace RemoteHost
         {
             stopped = true;
             listener.Dispose();
+            SignOn?.Dispose();
         }
 
         async Task AcceptLoop()
@@ -126,8 +134,11 @@ namespace RemoteHost
             disconnected = server.OnViewerDisconnected;
             this.settings = settings;
             this.stream = stream;
-            crypto = new CryptoV6(null, user => user == settings.User ? settings.Password : null);
+            // With web sign-on the only user is the token user, whose password is the pages' token.
+            crypto = new CryptoV6(null, user => server.SignOn == null ? (user == settings.User ? settings.Password : null)
+                : user == ConnectionNegotiatorMediumHandler.TokenUser ? server.SignOn.Token : null);
             negotiator = new ConnectionNegotiatorMediumHandler(true, false, null, crypto, ItemNameType.Host, "");
+            server.SignOn?.AddRecords(negotiator.InitialMessage);
             application = new HostApplication(input =>
             {
                 HostServer.Print("viewer input: {0}{1}", input, input.IsKey ? "" : "; sending POINTER_POSITION");

@@ -20,6 +20,11 @@ namespace RemoteHost
         /// </summary>
         public string Clipboard { get; set; }
 
+        /// <summary>
+        /// Sign on through web pages the stand-in serves instead of with the user and password; optional.
+        /// </summary>
+        public bool WebSignOn { get; set; }
+
         public static HostSettings Load(string path)
         {
             return JsonSerializer.Deserialize<HostSettings>(File.ReadAllText(path));
