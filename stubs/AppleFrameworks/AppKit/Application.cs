@@ -156,10 +156,17 @@ namespace AppKit
 			return Chain().FirstOrDefault(o => o != null && o.RespondsToSelector(theAction));
 		}
 
+		NSWindow aboutPanel;
+
+		/// <summary>Says what the panel shows and shows it as a window "About" with a text per option.</summary>
 		[Export("orderFrontStandardAboutPanelWithOptions:")]
 		public void OrderFrontStandardAboutPanelWithOptions(NSDictionary options)
 		{
 			Console.WriteLine("[AppKit] about panel: " + string.Join(", ", options.Items.Select(kv => kv.Key + "=" + kv.Value)));
+			aboutPanel?.Close();
+			aboutPanel = new NSWindow { Title = "About" };
+			foreach (var kv in options.Items) aboutPanel.ContentView.AddSubview(new NSTextField { StringValue = kv.Value.ToString() });
+			aboutPanel.MakeKeyAndOrderFront(this);
 		}
 	}
 

@@ -11,7 +11,8 @@
 //       enum names (A|B), rects "x y w h", sizes "w h", points "x y", selectors. action="Sel:" and
 //       target="id" give a control or menu item its action (no target: the responder chain);
 //       type="switch" (pushOnPushOff, toggle, radio) makes a button's click toggle its state;
-//       bind="Key" binds a control's value to the owner's [Export] property Key (written before each action).
+//       bind="Key" binds a control's value to the owner's [Export] property Key (shown when the nib loads,
+//       written before each action).
 //   <outlet property="Name" destination="id"/>   inside an object: sets its outlet (or property) Name.
 //   Nesting: a window's view is its content view; views nest as subviews; a scroll view's view is its
 //   document view; a control's cell element is its cell; tabView > tabViewItem > view; tableView >
@@ -105,7 +106,10 @@ namespace AppKit
 					case "visibleAtLaunch": if (value == "true") VisibleAtLaunch.Add((NSWindow)obj); break;
 					case "type": ((NSButton)obj).SetButtonType((NSButtonType)Parse(value, typeof(NSButtonType))); break;
 					case "target": connections.Add(() => SetProperty(obj, "Target", Ref(value), false)); break;
-					case "bind": ((NSControl)obj).Binding = (owner, value); break;
+					case "bind":
+						((NSControl)obj).Binding = (owner, value);
+						((NSControl)obj).StringValue = Convert.ToString(Messaging.Send(owner, value), CultureInfo.InvariantCulture);
+						break;
 					default: SetProperty(obj, name, value, false); break;
 					}
 				}
