@@ -22,7 +22,7 @@ namespace Proxy.Mono.Mac.Master
 
         enum State { NONE, DOWNLOADING, UPDATING, FINISHED, ERROR };
 
-        WebClient client = new WebClient();
+        UpdateWebClient client = new UpdateWebClient();
         State state;
         bool doCancel;
 
@@ -30,6 +30,26 @@ namespace Proxy.Mono.Mac.Master
         string volumePath;
 
         InstanceLogger instanceLogger;
+
+        /// <summary>
+        /// .NET's WebClient.CancelAsync leaves a response that is being read running to its end;
+        /// closing the response as well ends the download at once.
+        /// </summary>
+        class UpdateWebClient : WebClient
+        {
+            WebResponse response;
+
+            protected override WebResponse GetWebResponse(WebRequest request, IAsyncResult result)
+            {
+                return response = base.GetWebResponse(request, result);
+            }
+
+            public new void CancelAsync()
+            {
+                base.CancelAsync();
+                response?.Close();
+            }
+        }
 
         #region Constructors
 
