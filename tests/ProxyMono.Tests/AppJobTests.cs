@@ -1,0 +1,162 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading.Tasks;
+using AppKit;
+using Foundation;
+using Proxy.Mono.Mac;
+using Proxy.Mono.Mac.Master;
+using Proxy.Mono.Master.CommonMaster;
+using RemoteHost;
+using Xunit;
+
+namespace ProxyMono.Tests
+{
+    /// <summary>
+    /// Preferences, About, the recent-items menu, the update from a link and web sign-on, through
+    /// the app's own menus and controllers.
+    /// </summary>
+    public partial class AppTests
+    {
+        static NSMenu Submenu(string title)
+        {
+            return NSApplication.SharedApplication.MainMenu.ItemWithTitle(title).Submenu;
+        }
+
+        static void Choose(NSMenu menu, string title)
+        {
+            NSApplication.SharedApplication.BeginInvokeOnMainThread(() => menu.PerformActionForItem(menu.IndexOf(title)));
+        }
+
+        [Fact]
+        public void AChangedPreferenceIsKeptAfterARestartAndUsedByTheNextSessionWindow()
+        {
+            NSApplication app = NSApplication.SharedApplication;
+            Choose(Submenu("Master"), "Preferences…");
+            PreferencesWindowController prefs = null;
+            AppHost.WaitFor(() => (prefs = app.ModalWindow?.WindowController as PreferencesWindowController) != null);
+            Assert.Equal("10", AppHost.OnMain(() => AppHost.Outlet<NSTextField>(prefs, "MaxItemsEntry").StringValue));
+            AppHost.OnMain(() =>
+            {
+                AppHost.Outlet<NSSegmentedControl>(prefs, "WindowFitModeEntry").SelectedSegment = 0;
+                AppHost.Outlet<NSSegmentedControl>(prefs, "WindowFitModeEntry").PerformClick(null);
+                AppHost.Outlet<NSButton>(prefs, "RequestManageEffectsEntry").PerformClick(null);
+                prefs.Window.StandardWindowButton(NSWindowButton.CloseButton).PerformClick(null);
+                return 0;
+            });
+            AppHost.WaitFor(() => app.ModalWindow == null);
+            try
+            {
+                // The settings as a restarted app reads them from its file.
+                Proxy.Mono.Utility.PrxConfig.Global.Handler = new PrxConfigMacOnDisk("proxymacmaster.config", "proxymacmaster.brisarix.com");
+                AppHost.OnMain(() =>
+                {
+                    var window = new RemoteControlConnectionWindowController(new RemoteControlSessionInfo { Hostname = "PREFS" });
+                    Assert.Equal(0, AppHost.Outlet<NSSegmentedControl>(window, "FitModeControl").SelectedSegment);
+                    Assert.Equal(NSCellStateValue.On, AppHost.Outlet<NSButton>(window, "ManageVisualEffectsToggleButton").State);
+                    window.Window.Close();
+                    return 0;
+                });
+            }
+            finally
+            {
+                GeneralSettings.Instance.FitMode = GeneralSettings.FitModeType.FitToWindow;
+                GeneralSettings.Instance.ManageVisualEffects = false;
+            }
+        }
+
+        [Fact]
+        public void ShowRecentItemsHidesAndShowsTheRecentItemsWindowWithItsCheckMark()
+        {
+            NSMenuItem item = Submenu("View").ItemWithTitle("Show Recent Items");
+            foreach (bool shown in new[] { false, true })
+            {
+                Choose(Submenu("View"), item.Title);
+                AppHost.WaitFor(() => AppHost.MainWindowController.Window.IsVisible == shown);
+                Assert.Equal(shown ? NSCellStateValue.On : NSCellStateValue.Off, item.State);
+            }
+        }
+
+        [Fact]
+        public void AboutShowsTheProgramAndItsVersion()
+        {
+            Choose(Submenu("Master"), "About Master");
+            NSWindow about = null;
+            AppHost.WaitFor(() => (about = NSApplication.SharedApplication.Windows.FirstOrDefault(w => w.Title == "About" && w.IsVisible)) != null);
+            string[] texts = AppHost.OnMain(() => about.ContentView.Subviews.OfType<NSTextField>().Select(t => t.StringValue).ToArray());
+            Assert.Contains("ProxyMono Remote Control", texts);
+            Assert.Contains("Version 1.0.0", texts);
+            AppHost.OnMain(() => { about.Close(); return 0; });
+        }
+
+        /// <summary>
+        /// The prompt and the download as the link handler runs them; the handler then quits the
+        /// app, which is left out here as the app is shared by the tests.
+        /// </summary>
+        [Fact]
+        public void ANewerVersionInALinkDownloadsTheUpdateBesideATakenNameAndOpensIt()
+        {
+            string downloads = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Downloads"));
+            string name = "Update-" + Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(downloads);
+            File.WriteAllText(Path.Combine(downloads, name + ".dmg"), "taken");
+            byte[] image = Enumerable.Range(0, 300000).Select(i => (byte)i).ToArray();
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string address = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            using (var web = new HttpListener { Prefixes = { address } })
+            {
+                web.Start();
+                Task<HttpListenerContext> asked = web.GetContextAsync();
+                var link = new Uri("proxyremotecontrol://?Hostname=HOST-A&ver=2.0.0&wcapps=" + Uri.EscapeDataString(address + name + ".dmg"));
+                MethodInfo check = typeof(AppDelegate).GetMethod("CheckForUpdate", BindingFlags.NonPublic | BindingFlags.Instance);
+                object quits = null;
+                NSApplication.SharedApplication.BeginInvokeOnMainThread(() => quits = check.Invoke(NSApplication.SharedApplication.Delegate, new object[] { link, link.ToString() }));
+
+                NSWindow prompt = null;
+                AppHost.WaitFor(() => (prompt = NSApplication.SharedApplication.ModalWindow) != null);
+                Assert.Contains(AppHost.OnMain(() => prompt.ContentView.Subviews.OfType<NSTextField>().ToArray()), t => t.StringValue.Contains("newer version of Master available: 2.0.0"));
+                AppHost.OnMain(() => { prompt.ContentView.Subviews.OfType<NSButton>().Single(b => b.Title == "Yes").PerformClick(null); return 0; });
+                AppUpdateController update = null;
+                AppHost.WaitFor(() => (update = NSApplication.SharedApplication.ModalWindow?.WindowController as AppUpdateController) != null);
+                Assert.True(asked.Wait(TimeSpan.FromSeconds(20)));
+                asked.Result.Response.Close(image, false);
+                AppHost.WaitFor(() => quits != null);
+
+                Assert.True((bool)quits);
+                Assert.Equal("Running update. Application will now exit.", AppHost.OnMain(() => AppHost.Outlet<NSTextField>(update, "txtUpdate").StringValue));
+                Assert.Equal(image, File.ReadAllBytes(Path.Combine(downloads, name + "-2.dmg")));
+            }
+            File.Delete(Path.Combine(downloads, name + ".dmg"));
+            File.Delete(Path.Combine(downloads, name + "-2.dmg"));
+        }
+
+        [Fact]
+        public void WebSignOnReconnectsWithTheCookiesValueAndShowsTheHost()
+        {
+            using (var host = new HostServer(new HostSettings { Protocol = "TCP", Port = 0, WebSignOn = true, Hosts = new[] { "HOST-W" } }))
+            {
+                host.Start();
+                uint[] frame = null;
+                host.ScreenSent += f => frame = f;
+                ManualEntry(host.Port, "HOST-W");
+                AppHost.WaitFor(() => frame != null);
+
+                RemoteControlConnectionWindowController window = SessionWindow("HOST-W");
+                RemoteControlSessionInfo info = Field<RemoteControlSessionInfo>(window, "sessionInfo");
+                Assert.Equal("[<Token>]", info.Username);
+                Assert.Equal(NSHttpCookieStorage.SharedStorage.Cookies.Single(c => c.Name == "SignOnToken").Value, info.Password);
+                AppHost.OnMain(() =>
+                {
+                    AppHost.Outlet<NSButton>(window, "CloseButton").PerformClick(null);
+                    return 0;
+                });
+                AppHost.WaitFor(() => SessionWindow("HOST-W") == null);
+            }
+        }
+    }
+}
