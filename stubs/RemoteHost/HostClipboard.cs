@@ -32,18 +32,20 @@ namespace RemoteHost
         readonly RingBufferStream incoming = new RingBufferStream();
         readonly RingBufferStream outgoing = new RingBufferStream();
         readonly MessageServer server;
+        readonly Action<HostDataObject> taken;
 
-        public static void Register(WireProtocolAsf wire, HostSettings settings)
+        public static void Register(WireProtocolAsf wire, HostSettings settings, Action<HostDataObject> taken)
         {
-            var clipboard = new HostClipboard(boards.GetValue(settings, s => new StrongBox<HostDataObject>(new HostDataObject(s.Clipboard))));
+            var clipboard = new HostClipboard(boards.GetValue(settings, s => new StrongBox<HostDataObject>(new HostDataObject(s.Clipboard))), taken);
             wire.RegisterIncomingMediumHandler(clipboard);
             wire.RegisterOutgoingMediumHandler(clipboard);
             wire.Disconnected += (s, e) => { clipboard.incoming.CancelCurrentOperations(); clipboard.outgoing.CancelCurrentOperations(); };
         }
 
-        HostClipboard(StrongBox<HostDataObject> board)
+        HostClipboard(StrongBox<HostDataObject> board, Action<HostDataObject> taken)
         {
             this.board = board;
+            this.taken = taken;
             server = new MessageServer(new ZlibStream(incoming, CompressionMode.Decompress), outgoing);
             server.Provider = (dataset, request, send) =>
             {
@@ -59,6 +61,7 @@ namespace RemoteHost
             await put.Fetch(server);
             board.Value = put;
             HostServer.Print("clipboard: the viewer put {0}", put);
+            taken(put);
         }
 
         public MediumType IncomingMediumId { get { return MediumType.MEDIUM_CLIPBOARDTRANSFER_CLIENT; } }

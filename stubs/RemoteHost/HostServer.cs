@@ -50,6 +50,11 @@ namespace RemoteHost
         /// </summary>
         public event Action ViewerDisconnected;
 
+        /// <summary>
+        /// The host's clipboard each time a viewer has put its own.
+        /// </summary>
+        public event Action<HostDataObject> ClipboardPut;
+
         public void Start()
         {
             listener = new HostListener(settings.Protocol, "localhost", settings.Port);
@@ -94,6 +99,11 @@ namespace RemoteHost
             ViewerDisconnected?.Invoke();
         }
 
+        internal void OnClipboardPut(HostDataObject put)
+        {
+            ClipboardPut?.Invoke(put);
+        }
+
         internal void OnScreenSent(uint[] frame)
         {
             ScreenSent?.Invoke(frame);
@@ -120,10 +130,12 @@ namespace RemoteHost
         bool signedOn;
 
         readonly Action disconnected;
+        readonly Action<HostDataObject> clipboardPut;
 
         public HostConnection(HostServer server, HostSettings settings, Stream stream)
         {
             disconnected = server.OnViewerDisconnected;
+            clipboardPut = server.OnClipboardPut;
             this.settings = settings;
             this.stream = stream;
             crypto = new CryptoV6(null, user => user == settings.User ? settings.Password : null);
@@ -149,7 +161,7 @@ namespace RemoteHost
             wire.RegisterOutgoingMediumHandler(negotiator);
             wire.RegisterIncomingMediumHandler(application);
             wire.RegisterOutgoingMediumHandler(screen);
-            HostClipboard.Register(wire, settings);
+            HostClipboard.Register(wire, settings, clipboardPut);
 
             wire.HandshakeComplete += (s, e) => { HostServer.Print("handshake complete, asking for the password"); negotiator.Start(); };
             negotiator.CredentialsAccepted += s => { signedOn = true; HostServer.Print("user {0} signed on", negotiator.Username); wire.SetCryptography(crypto); };

@@ -18,9 +18,9 @@ namespace ProxyMono.Tests
     /// </summary>
     public partial class AppTests
     {
-        static HostServer StartHost()
+        static HostServer StartHost(string clipboard = null)
         {
-            var host = new HostServer(new HostSettings { Protocol = "TCP", Port = 0, User = "viewer", Password = "secret", Hosts = new[] { "HOST-A" } });
+            var host = new HostServer(new HostSettings { Protocol = "TCP", Port = 0, User = "viewer", Password = "secret", Hosts = new[] { "HOST-A" }, Clipboard = clipboard });
             host.Start();
             return host;
         }

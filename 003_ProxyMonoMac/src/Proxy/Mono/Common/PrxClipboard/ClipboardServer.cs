@@ -72,12 +72,13 @@ namespace Proxy.Mono.Common.PrxClipboard
 		}
 
 		/// <summary>
-		/// Opens a session's clipboard channel to its host; connected is told true once the
-		/// channel is up, false when it fails or ends.
+		/// Opens a session's clipboard channel to its host, accepting an untrusted certificate
+		/// when the session does; connected is told true once the channel is up, false when it
+		/// fails or ends.
 		/// </summary>
-		public ClipboardMessageServer Start (string protocol, int port, string station, ItemNameType itemType, string host, string user, string password, Action<bool> connected)
+		public ClipboardMessageServer Start (string protocol, int port, string station, ItemNameType itemType, string host, string user, string password, bool allowUntrustedCertificate, Action<bool> connected)
 		{
-			var application = new ClientApplication(false);
+			var application = new ClientApplication(false) { AllowUntrustedCertificate = allowUntrustedCertificate };
 			var e = new ClipboardMessageServer(application);
 			application.ConnectSucceeded += (s, a) => connected(true);
 			application.ConnectFailed += (s, a) => connected(false);

@@ -1,7 +1,9 @@
 using System;
 using Proxy.Mono.ClientSDK.PrxRC;
+using Proxy.Mono.Common.PrxClipboard;
 using Proxy.Mono.Common.Host;
 using Proxy.Mono.Transport.PrxNetClient;
+using Proxy.Mono.Transport.PrxNetClient.Asf;
 using Proxy.Mono.Transport.PrxNetClient.NetSessionMgrDef;
 using Proxy.Mono.Utility.PrxLog;
 
@@ -17,6 +19,8 @@ namespace Proxy.Mono.Master.CommonMaster
 		readonly InstanceLogger log;
 		IRemoteControlScreenContainer container;
 		RemoteControlApplication application;
+		ClipboardMessageServer clipboard;
+		bool autoShareClipboard = GeneralSettings.Instance.EnableAutoShareClipboard;
 		bool allowUntrustedCertificate;
 		bool closing;
 
@@ -49,6 +53,9 @@ namespace Proxy.Mono.Master.CommonMaster
 			container.Request2xSpeed += (s, e) => application.ChangePlaybackSpeed(2);
 			container.Request4xSpeed += (s, e) => application.ChangePlaybackSpeed(4);
 			container.RequestSeek += (s, seconds) => application.Seek(seconds);
+			container.RequestGetClipboard += (s, e) => _ = ClipboardServer.Instance.Get(clipboard);
+			container.RequestPutClipboard += (s, e) => _ = ClipboardServer.Instance.Put(clipboard);
+			container.RequestAutoShareClipboard += (s, enable) => ClipboardServer.Instance.AutoShare(clipboard, autoShareClipboard = enable);
 			container.PlaybackMode = Info.IsRecording;
 			container.Activate();
 
@@ -68,12 +75,14 @@ namespace Proxy.Mono.Master.CommonMaster
 
 		public void Suspend()
 		{
+			StopClipboard();
 			application?.Close();
 			container.UpdateConnectState(ConnectState.None);
 		}
 
 		public void Reconnect()
 		{
+			StopClipboard();
 			application?.Close();
 			Connect();
 		}
@@ -81,6 +90,7 @@ namespace Proxy.Mono.Master.CommonMaster
 		void Close()
 		{
 			closing = true;
+			StopClipboard();
 			application?.Close();
 			container.Deactivate();
 		}
@@ -134,6 +144,30 @@ namespace Proxy.Mono.Master.CommonMaster
 			if (Info.IsRecording)
 				container.PlaybackSessionLength = application.RecordingSessionLength / 1000;
 			manager.SessionConnected(Info);
+			if (Info.SupportsInputControl)
+				StartClipboard();
+		}
+
+		/// <summary>
+		/// The clipboard has a connection of its own to the host; auto-share, as the window shows
+		/// it, is turned on each time that connects.
+		/// </summary>
+		void StartClipboard()
+		{
+			ClipboardMessageServer channel = null;
+			channel = clipboard = ClipboardServer.Instance.Start(Info.Protocol, Info.GatewayPort, Info.GatewayAddress, ItemNameType.SERVICE_NAME, Info.Hostname, Info.Username, Info.Password, allowUntrustedCertificate, connected =>
+			{
+				container.IsClipboardConnected = connected;
+				if (connected && autoShareClipboard)
+					ClipboardServer.Instance.AutoShare(channel, true);
+			});
+		}
+
+		void StopClipboard()
+		{
+			if (clipboard != null)
+				ClipboardServer.Instance.Stop(clipboard);
+			clipboard = null;
 		}
 
 		/// <summary>
@@ -165,6 +199,7 @@ namespace Proxy.Mono.Master.CommonMaster
 		void OnDisconnected(int errorCode)
 		{
 			log.WriteInfo("Disconnected from {0}: 0x{1:x8}", Info.Hostname, errorCode);
+			StopClipboard();
 			container.UpdateConnectState(ConnectState.None);
 			if (!closing)
 			{

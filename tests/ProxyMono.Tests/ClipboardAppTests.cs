@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Text;
+using AppKit;
+using MobileCoreServices;
+using Proxy.Mono.Common.PrxDataObject;
+using Proxy.Mono.Mac.Master;
+using RemoteHost;
+using Xunit;
+
+namespace ProxyMono.Tests
+{
+    /// <summary>
+    /// The session window's clipboard buttons against the stand-in host's clipboard.
+    /// </summary>
+    public partial class AppTests
+    {
+        static void Press(RemoteControlConnectionWindowController window, string button)
+        {
+            AppHost.OnMain(() =>
+            {
+                AppHost.Outlet<NSButton>(window, button).PerformClick(null);
+                return 0;
+            });
+        }
+
+        [Fact]
+        public void GetPutAndAutoShareCarryTextAndFilesBetweenThePasteboardAndTheHost()
+        {
+            using (var host = StartHost("text on the host"))
+            {
+                HostDataObject put = null;
+                host.ClipboardPut += p => put = p;
+                ManualEntry(host.Port, "HOST-A");
+                AnswerCredentials("HOST-A", "viewer", "secret");
+                RemoteControlConnectionWindowController window = null;
+                AppHost.WaitFor(() => (window = SessionWindow("HOST-A")) != null && Field<bool>(window, "isClipboardConnected"));
+                window.HasInputControl = true; // as the host would grant it: the buttons want input control
+                AppHost.WaitFor(() => AppHost.Outlet<NSButton>(window, "GetClipboardButton").Enabled);
+                NSPasteboard pasteboard = NSPasteboard.GeneralPasteboard;
+
+                Press(window, "GetClipboardButton");
+                AppHost.WaitFor(() => pasteboard.GetStringForType(UTType.UTF8PlainText) == "text on the host");
+
+                pasteboard.ClearContents();
+                pasteboard.SetStringForType("text of the viewer", UTType.UTF8PlainText);
+                Press(window, "PutClipboardButton");
+                AppHost.WaitFor(() => put != null);
+                Assert.Equal("text of the viewer\0", Encoding.Unicode.GetString(put.RetrieveData(new FormatEtc(ProxyDataObject.CF_UNICODETEXT))));
+
+                // With auto-share on, a file copied locally reaches the host without a button (after
+                // the cleared pasteboard, if the poll sees that first).
+                Press(window, "AutoShareClipboardButton");
+                string file = Path.Combine(AppHost.Home, "copied.txt");
+                File.WriteAllText(file, "contents of the copied file");
+                pasteboard.ClearContents();
+                pasteboard.SetStringForType(new Uri(file).AbsoluteUri, UTType.FileURL);
+                AppHost.WaitFor(() => put.Files.ContainsKey("copied.txt"));
+                Assert.Equal("contents of the copied file", Encoding.UTF8.GetString(put.Files["copied.txt"].ToArray()));
+                Press(window, "CloseButton");
+                AppHost.WaitFor(() => SessionWindow("HOST-A") == null);
+            }
+        }
+    }
+}
