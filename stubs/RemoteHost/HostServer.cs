@@ -60,6 +60,11 @@ namespace RemoteHost
         /// </summary>
         public event Action ViewerDisconnected;
 
+        /// <summary>
+        /// The host's clipboard each time a viewer has put its own.
+        /// </summary>
+        public event Action<HostDataObject> ClipboardPut;
+
         public void Start()
         {
             listener = new HostListener(settings.Protocol, "localhost", settings.Port);
@@ -107,6 +112,11 @@ namespace RemoteHost
             ViewerDisconnected?.Invoke();
         }
 
+        internal void OnClipboardPut(HostDataObject put)
+        {
+            ClipboardPut?.Invoke(put);
+        }
+
         internal void OnScreenSent(uint[] frame)
         {
             ScreenSent?.Invoke(frame);
@@ -140,10 +150,12 @@ namespace RemoteHost
         bool signedOn;
 
         readonly Action disconnected;
+        readonly Action<HostDataObject> clipboardPut;
 
         public HostConnection(HostServer server, HostSettings settings, Stream stream)
         {
             disconnected = server.OnViewerDisconnected;
+            clipboardPut = server.OnClipboardPut;
             this.settings = settings;
             this.stream = stream;
             // With web sign-on the only user is the token user, whose password is the pages' token.
@@ -177,7 +189,7 @@ namespace RemoteHost
             wire.RegisterOutgoingMediumHandler(negotiator);
             wire.RegisterIncomingMediumHandler(application);
             wire.RegisterOutgoingMediumHandler(screen);
-            HostClipboard.Register(wire, settings);
+            HostClipboard.Register(wire, settings, clipboardPut);
 
             wire.HandshakeComplete += (s, e) => { HostServer.Print("handshake complete, asking for the password"); negotiator.Start(); };
             negotiator.CredentialsAccepted += s => { signedOn = true; HostServer.Print("user {0} signed on", negotiator.Username); wire.SetCryptography(crypto); };
