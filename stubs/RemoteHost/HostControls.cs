@@ -77,7 +77,6 @@ namespace RemoteHost
             Send(new ASF_FYI_ACTIVEID_I64 { sysctl = Sys(SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ACTIVEID_I64), controlId = viewerId });
             SendControlId();
             SendOptions(true);
-            changed(Snapshot());
         }
 
         public void Grant(uint flags)

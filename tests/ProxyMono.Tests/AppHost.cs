@@ -49,7 +49,8 @@ namespace ProxyMono.Tests
                     new RemoteControlSessionInfo { Protocol = "TCP", GatewayAddress = "127.0.0.1", GatewayPort = 2303, Hostname = "KEPT-ONE", Username = "ann", LastConnectTime = DateTime.Now },
                     new RemoteControlSessionInfo { Protocol = "WS", GatewayAddress = "127.0.0.1", GatewayPort = 2304, Hostname = "KEPT-TWO", Username = "bob", LastConnectTime = DateTime.Now.AddDays(-1) },
                 };
-                File.WriteAllText(ConfigPath, JsonSerializer.Serialize(new Dictionary<string, string> { { "RecentSessions", JsonSerializer.Serialize(kept) } }));
+                // The many sessions the tests open must not push the kept ones off the list.
+                File.WriteAllText(ConfigPath, JsonSerializer.Serialize(new Dictionary<string, string> { { "RecentSessions", JsonSerializer.Serialize(kept) }, { "GeneralSettings.MaximumListSize", "100" } }));
                 Environment.SetEnvironmentVariable("HOME", Home);
                 MethodInfo main = typeof(AppDelegate).Assembly.GetType("Proxy.Mono.Mac.Master.MainClass").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
                 mainThread = new Thread(() =>

@@ -38,7 +38,7 @@ namespace ProxyMono.Tests
             Choose(Submenu("Master"), "Preferences…");
             PreferencesWindowController prefs = null;
             AppHost.WaitFor(() => (prefs = app.ModalWindow?.WindowController as PreferencesWindowController) != null);
-            Assert.Equal("10", AppHost.OnMain(() => AppHost.Outlet<NSTextField>(prefs, "MaxItemsEntry").StringValue));
+            Assert.Equal(GeneralSettings.Instance.MaximumListSize.ToString(), AppHost.OnMain(() => AppHost.Outlet<NSTextField>(prefs, "MaxItemsEntry").StringValue));
             AppHost.OnMain(() =>
             {
                 AppHost.Outlet<NSSegmentedControl>(prefs, "WindowFitModeEntry").SelectedSegment = 0;

@@ -27,7 +27,7 @@ namespace ProxyMono.Tests
         [Fact]
         public void GetPutAndAutoShareCarryTextAndFilesBetweenThePasteboardAndTheHost()
         {
-            using (var host = StartHost("text on the host"))
+            using (var host = StartHost("HOST-A", clipboard: "text on the host"))
             {
                 HostDataObject put = null;
                 host.ClipboardPut += p => put = p;

@@ -43,9 +43,9 @@ namespace ProxyMono.Tests
     /// </summary>
     public partial class AppTests
     {
-        static HostServer StartHost(string hostName, bool mac = false)
+        static HostServer StartHost(string hostName, bool mac = false, string clipboard = null)
         {
-            var host = new HostServer(new HostSettings { Protocol = "TCP", Port = 0, User = "viewer", Password = "secret", Hosts = new[] { hostName }, MacHosts = mac ? new[] { hostName } : new string[0] });
+            var host = new HostServer(new HostSettings { Protocol = "TCP", Port = 0, User = "viewer", Password = "secret", Hosts = new[] { hostName }, MacHosts = mac ? new[] { hostName } : new string[0], Clipboard = clipboard });
             host.Start();
             return host;
         }

@@ -18,13 +18,6 @@ namespace ProxyMono.Tests
     /// </summary>
     public partial class AppTests
     {
-        static HostServer StartHost(string clipboard = null)
-        {
-            var host = new HostServer(new HostSettings { Protocol = "TCP", Port = 0, User = "viewer", Password = "secret", Hosts = new[] { "HOST-A" }, Clipboard = clipboard });
-            host.Start();
-            return host;
-        }
-
         static T Field<T>(object owner, string name)
         {
             return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
@@ -73,7 +66,7 @@ namespace ProxyMono.Tests
         [Fact]
         public void ManualEntryAsksForCredentialsUntilTheyAreRightThenShowsTheHostsScreen()
         {
-            using (var host = StartHost())
+            using (var host = StartHost("HOST-A"))
             {
                 uint[] frame = null;
                 host.ScreenSent += f => frame = f;
@@ -118,7 +111,7 @@ namespace ProxyMono.Tests
         [Fact]
         public void AHostTheGatewayRefusesShowsTheError()
         {
-            using (var host = StartHost())
+            using (var host = StartHost("HOST-A"))
             {
                 ManualEntry(host.Port, "HOST-B");
                 AnswerCredentials("HOST-B", "viewer", "secret");
