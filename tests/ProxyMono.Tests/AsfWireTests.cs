@@ -71,6 +71,7 @@ namespace ProxyMono.Tests
 		public void OnSysReqResumeTime(ASF_REQ_RESUMETIME m) { Got(m); }
 		public void OnSysReqVersionCheck(ASF_REQ_VERSION_CHECK_WITH_STORAGE m) { Got(m); }
 		public void OnSysSetEncryption(ASF_SET_OR_REQ_ENCRYPTION m) { Got(m); }
+		public void OnSysSetPlayTime(ASF_SET_PLAYTIME m) { Got(m); }
 	}
 
 	public class AsfWireTests

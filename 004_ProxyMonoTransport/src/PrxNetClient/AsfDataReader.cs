@@ -478,9 +478,12 @@ namespace Proxy.Mono.Transport.PrxNetClient
                     OnSysReqConnect(message);
                     break;
 
-                // Ignored messages
                 case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_SET_PLAYPOSITION:
                 case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_SET_PLAYLIMIT:
+                    OnSysSetPlayTime(message);
+                    break;
+
+                // Ignored messages
                 case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_PLAINTEXTMESSAGE:
                 case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_APPREFERENCEVALUE:
                 case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_REVCONNID:
@@ -1024,6 +1027,12 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_REQ_CONNECT");
             asfHandler.OnSysReqConnect(Util.NewSysControl<ASF_REQ_CONNECT>(message));
+        }
+
+        private void OnSysSetPlayTime(byte[] message)
+        {
+            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_SET_PLAYPOSITION or SUBCODE_SYS_SET_PLAYLIMIT");
+            asfHandler.OnSysSetPlayTime(Util.NewSysControl<ASF_SET_PLAYTIME>(message));
         }
 
 

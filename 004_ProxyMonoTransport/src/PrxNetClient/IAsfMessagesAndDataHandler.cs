@@ -61,5 +61,6 @@ namespace Proxy.Mono.Transport.PrxNetClient
         Task OnSysReqTls();
         void OnSysReqVersionCheck(ASF_REQ_VERSION_CHECK_WITH_STORAGE versionCheck);
         void OnSysSetEncryption(ASF_SET_OR_REQ_ENCRYPTION encryption);
+        void OnSysSetPlayTime(ASF_SET_PLAYTIME playTime);
     }
 }

@@ -460,6 +460,12 @@ namespace Proxy.Mono.Transport.PrxNetClient
             ReqConnect?.Invoke(this, reqConnect);
         }
 
+        public void OnSysSetPlayTime(ASF_SET_PLAYTIME playTime)
+        {
+            Log.WriteInfo(LogLevel.Debug, $"OnSysSetPlayTime Got {playTime.sysctl.subcode}: {playTime.dwMilliseconds} ms");
+            SetPlayTime?.Invoke(this, playTime);
+        }
+
         public void OnSysFyiKeepAlive()
         {
             Log.WriteInfo(LogLevel.Verbose, "OnSysFyiKeepAlive Got KEEPALIVE");
@@ -708,6 +714,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         public event EventHandler<WireProtocolDisconnectedEventArgs> Disconnected;
         public event AsfEventHandler<ASF_SYS_REQ_APPOPTIONS> SysReqAppOptions;
         public event AsfEventHandler<ASF_REQ_CONNECT> ReqConnect;
+        public event AsfEventHandler<ASF_SET_PLAYTIME> SetPlayTime;
         public event AsfEventHandler<ASF_FYI_APPOPTIONS> SysFyiAppOptions;
         public event EventHandler<WireProtocolFyiSessionLengthEventArgs> FyiSessionLength;
         public event EventHandler<WireProtocolysFyiVersionDetailEventArgs> FyiVersionDetail;
