@@ -15,7 +15,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
         public event EventHandler<PlaybackTimeKeeperStateChangeEventArgs> StateChanged;
 
-        private EventHandler EndOfSession;
+        public event EventHandler EndOfSession;
 
         public event EventHandler SeekComplete;
 

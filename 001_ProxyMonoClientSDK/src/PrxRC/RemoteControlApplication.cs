@@ -347,6 +347,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			timeKeeper.PositionChanged += OnTimeKeeperPositionChanged;
 			timeKeeper.StateChanged += OnTimeKeeperStateChanged;
 			timeKeeper.SeekComplete += OnTimeKeeperSeekComplete;
+			timeKeeper.EndOfSession += OnTimeKeeperEndOfSession;
 			inboundManager = new InboundManager(outboundManager, timeKeeper);
 			connectionState = ConnectionState.Idle;
 			// The read-ahead sets how far past the playback position the server is allowed to
@@ -649,6 +650,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			timeKeeper.PositionChanged -= OnTimeKeeperPositionChanged;
 			timeKeeper.StateChanged -= OnTimeKeeperStateChanged;
 			timeKeeper.SeekComplete -= OnTimeKeeperSeekComplete;
+			timeKeeper.EndOfSession -= OnTimeKeeperEndOfSession;
 			timeKeeper.Enabled = false;
 			currentSessionLength = 0;
 			NotifyPlaybackStateChanged(PlaybackStateEnum.NoConnection);
@@ -761,6 +763,14 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			display.Render();
 			NotifySeekComplete();
 			NotifyPlaybackProgress(lastRecievedTimekeeperPosition);
+		}
+
+		/// <summary>
+		/// The time keeper has stopped at the end of the recording: End follows its Stopped.
+		/// </summary>
+		private void OnTimeKeeperEndOfSession(object sender, EventArgs e)
+		{
+			NotifyPlaybackStateChanged(PlaybackStateEnum.End);
 		}
 
 		public MediumType IncomingMediumId
