@@ -17,7 +17,7 @@ namespace RemoteHost
     /// stream into the ring that WireProtocolAsf sends from; then, once a second, what changed.
     /// Each SSP2007 message is [u8 opcode][u32 length of what follows] and its fields.
     /// </summary>
-    class HostScreen : IAsfMediumHandlerOutgoing
+    partial class HostScreen : IAsfMediumHandlerOutgoing
     {
         public const ushort Protocol = 162;
         const byte Enable = 0x20, ClipRegion = 0x21, ScreenComplete = 0x22, StartPartial = 0x31, ContinuePartial = 0x32,
@@ -66,12 +66,14 @@ namespace RemoteHost
                 HostServer.Print("viewer asks for the screen without a host served here: not started");
                 return;
             }
-            HostServer.Print("viewer asks for the screen, protocol {0}: sending MEDIUM_START, SET_COMPRESSION zlib 9, FYI_ACTUAL_PROTOCOL {1}", requestedProtocolVersion, Protocol);
             this.writer = writer;
-            writer.SendMediumStart(MediumType.MEDIUM_SCREENDISPLAY);
-            writer.SendMediumControlSetCompression(MediumType.MEDIUM_SCREENDISPLAY, CompressionType.ZLIB, 9);
-            var header = new ASF_MEDIUM_CONTROL { opcode = Opcode.ASFMSG_MEDIUM_CONTROL, subcode = MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_ACTUAL_PROTOCOL, medium = MediumType.MEDIUM_SCREENDISPLAY };
-            ((AsfDataWriter)writer).SendMessage(new ASF_MED_FYI_ACTUAL_PROTOCOL { medctl = header, protocolNumber = Protocol });
+            if (Recording != null)
+            {
+                HostServer.Print("viewer asks for the screen of recording {0}, protocol {1}: it starts at the play position the viewer sets", Recording.Name, requestedProtocolVersion);
+                return;
+            }
+            HostServer.Print("viewer asks for the screen, protocol {0}: sending MEDIUM_START, SET_COMPRESSION zlib 9, FYI_ACTUAL_PROTOCOL {1}", requestedProtocolVersion, Protocol);
+            Announce();
             lock (sync)
             {
                 zlib = new ZlibStream(ring, CompressionMode.Compress, CompressionLevel.BestCompression, true) { FlushMode = FlushType.Sync };
@@ -86,7 +88,7 @@ namespace RemoteHost
                 {
                     while (!cancel.IsCancellationRequested)
                     {
-                        SendChanges();
+                        SendChanges(DateTime.Now);
                         await Task.Delay(1000, cancel);
                     }
                 }
@@ -121,6 +123,18 @@ namespace RemoteHost
         }
 
         /// <summary>
+        /// MEDIUM_START, SET_COMPRESSION zlib 9 and FYI_ACTUAL_PROTOCOL: what the viewer reads
+        /// before the medium's data.
+        /// </summary>
+        void Announce()
+        {
+            writer.SendMediumStart(MediumType.MEDIUM_SCREENDISPLAY);
+            writer.SendMediumControlSetCompression(MediumType.MEDIUM_SCREENDISPLAY, CompressionType.ZLIB, 9);
+            var header = new ASF_MEDIUM_CONTROL { opcode = Opcode.ASFMSG_MEDIUM_CONTROL, subcode = MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_ACTUAL_PROTOCOL, medium = MediumType.MEDIUM_SCREENDISPLAY };
+            ((AsfDataWriter)writer).SendMessage(new ASF_MED_FYI_ACTUAL_PROTOCOL { medctl = header, protocolNumber = Protocol });
+        }
+
+        /// <summary>
         /// The host's pointer follows the viewer's mouse.
         /// </summary>
         public void MovePointer(int x, int y)
@@ -136,11 +150,11 @@ namespace RemoteHost
         /// The first time everything, from the console switch to SSP2007 on; later the bounding
         /// box of the pixels that changed, if any.
         /// </summary>
-        void SendChanges()
+        void SendChanges(DateTime time)
         {
             bool complete = Send(w =>
             {
-                desktop.Draw(DateTime.Now);
+                desktop.Draw(time);
                 if (shown == null)
                 {
                     const int W = HostDesktop.Width, H = HostDesktop.Height, M = HostDesktop.MonitorWidth;

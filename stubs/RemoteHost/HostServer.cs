@@ -53,7 +53,7 @@ namespace RemoteHost
         public void Start()
         {
             listener = new HostListener(settings.Protocol, "localhost", settings.Port);
-            Print("listening on 127.0.0.1:{0} ({1}), serving {2}", listener.Port, settings.Protocol, string.Join(", ", settings.Hosts));
+            Print("listening on 127.0.0.1:{0} ({1}), serving {2}", listener.Port, settings.Protocol, string.Join(", ", settings.Hosts.Concat(settings.Recordings.Select(r => "recording " + r.Name))));
             Task.Run(AcceptLoop);
         }
 
@@ -163,6 +163,7 @@ namespace RemoteHost
             };
             wire.PeerAppSinkAttached += (s, e) => application.SinkAttached(e.PeerApplication);
             wire.ReqConnect += (s, e) => OnReqConnect(e.itemType, e.ItemName);
+            wire.SetPlayTime += (s, e) => screen.SetPlayTime(e);
             wire.SysReqAppOptions += (s, e) => HostServer.Print("viewer asks for application options {0}: nothing to change here", string.Join(", ", e.GetAppOptions().Select(o => "0x" + o.AppOptionId.ToString("x"))));
             wire.Error += (s, e) => HostServer.Print("error: {0}", e.Exception.Message);
             wire.Disconnected += (s, e) =>
@@ -175,7 +176,8 @@ namespace RemoteHost
         }
 
         /// <summary>
-        /// A host in the settings gets its screen and is asked for input; anything else gets
+        /// A host in the settings gets its screen and is asked for input, a recording in the
+        /// settings (item type Session or SessionFile) is played; anything else gets
         /// HostNotServed and the connection closes.
         /// </summary>
         void OnReqConnect(ItemNameType itemType, string name)
@@ -184,6 +186,14 @@ namespace RemoteHost
             {
                 HostServer.Print("viewer asks for host {0}: served here", name);
                 screen.HostName = name;
+                return;
+            }
+            var recording = settings.Recordings.FirstOrDefault(r => itemType != ItemNameType.Host && string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (recording != null)
+            {
+                HostServer.Print("viewer asks for recording {0} ({1} s): served here", name, recording.Length);
+                screen.HostName = name;
+                screen.Recording = recording;
                 return;
             }
             HostServer.Print("viewer asks for {0} {1}: not served here, sending error 0x{2:X8} and closing", itemType, name, HostServer.HostNotServed);

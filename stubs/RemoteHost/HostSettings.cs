@@ -5,7 +5,8 @@ using System.Text.Json;
 namespace RemoteHost
 {
     /// <summary>
-    /// The stand-in's settings file: where it listens, the user it accepts and the hosts it serves.
+    /// The stand-in's settings file: where it listens, the user it accepts and the hosts and
+    /// recordings it serves.
     /// </summary>
     public class HostSettings
     {
@@ -20,9 +21,23 @@ namespace RemoteHost
         /// </summary>
         public string Clipboard { get; set; }
 
+        /// <summary>
+        /// The recordings of the host's desktop it serves by name; optional.
+        /// </summary>
+        public RecordingSettings[] Recordings { get; set; } = new RecordingSettings[0];
+
         public static HostSettings Load(string path)
         {
             return JsonSerializer.Deserialize<HostSettings>(File.ReadAllText(path));
         }
+    }
+
+    /// <summary>
+    /// A recording: its name and its length in seconds.
+    /// </summary>
+    public class RecordingSettings
+    {
+        public string Name { get; set; } = "";
+        public int Length { get; set; }
     }
 }
