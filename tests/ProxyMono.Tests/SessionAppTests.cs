@@ -20,7 +20,7 @@ namespace ProxyMono.Tests
     {
         static HostServer StartHost()
         {
-            var host = new HostServer(new HostSettings { Protocol = "TCP", Port = 0, User = "viewer", Password = "secret", Hosts = new[] { "HOST-A" } });
+            var host = new HostServer(new HostSettings { Protocol = "TCP", Port = 0, User = "viewer", Password = "secret", Hosts = new[] { "HOST-A" }, Recordings = new[] { new RecordingSettings { Name = "REC-A", Length = 8 } } });
             host.Start();
             return host;
         }

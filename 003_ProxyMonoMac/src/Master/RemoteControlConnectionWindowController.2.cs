@@ -428,15 +428,15 @@ namespace Proxy.Mono.Mac.Master
 						} else if (Item.View == DisplayNextMonitorPlaybackButton || Item.View == SelectHostMonitorPlaybackControl) {
 							enabled = monitorRects != null && monitorRects.Count > 2;
 						} else if (Item.View == PlayButton) {
-							enabled = lastPlaybackState == PlaybackStateEnum.Stopped || lastPlaybackState == PlaybackStateEnum.End;
+							enabled = lastPlaybackState == PlaybackStateEnum.Stopped || lastPlaybackState == PlaybackStateEnum.End || lastPlaybackState == PlaybackStateEnum.Paused;
 						} else if (Item.View == PauseButton) {
 							enabled = lastPlaybackState == PlaybackStateEnum.Playing;
 						} else if (Item.View == PlaybackSpeedSelectorControl) {
 							enabled = lastPlaybackState == PlaybackStateEnum.Stopped ||
-									  lastPlaybackState == PlaybackStateEnum.End ||
+									  lastPlaybackState == PlaybackStateEnum.End || lastPlaybackState == PlaybackStateEnum.Paused ||
 									  lastPlaybackState == PlaybackStateEnum.Playing;
 						} else if (Item.View == PlaybackPositionSlider) {
-							enabled = lastPlaybackState == PlaybackStateEnum.Stopped ||
+							enabled = lastPlaybackState == PlaybackStateEnum.Stopped || lastPlaybackState == PlaybackStateEnum.Paused ||
 									  lastPlaybackState == PlaybackStateEnum.Playing ||
 									  lastPlaybackState == PlaybackStateEnum.End;
 						} else {

@@ -30,6 +30,7 @@ namespace Proxy.Mono.Mac.Master
                     switch (value)
                     {
                         case PlaybackStateEnum.Ready:
+                        case PlaybackStateEnum.End:
                             this.PlayButton.State = NSCellStateValue.Off;
                             PauseButton.State = NSCellStateValue.Off;
                             HideBusyIndicator();
@@ -934,7 +935,7 @@ namespace Proxy.Mono.Mac.Master
         {
             // An inactive controller skips toolbar validation.
             if (!active) return;
-            RCToolbar.ValidateVisibleItems();
+            (playbackMode ? PlaybackToolbar : RCToolbar).ValidateVisibleItems();
         }
     }
 }

@@ -109,7 +109,8 @@ namespace Proxy.Mono.Master.CommonMaster
 			rca.HostServiceFeaturesChanged += (s, e) => container.HostServiceFeatures = e.ServiceFeatures;
 			rca.HostVersionAvailable += (s, e) => container.HostVersion = e.Version;
 			rca.PlaybackStateChanged += (s, e) => container.PlaybackState = e.PlaybackState;
-			rca.PlaybackProgress += (s, e) => container.PlaybackPosition = (uint)e.Position;
+			// The length comes with the recording's stream, after the connect.
+			rca.PlaybackProgress += (s, e) => { container.PlaybackSessionLength = rca.RecordingSessionLength / 1000; container.PlaybackPosition = (uint)e.Position; };
 			container.ShowProgress(string.Format("Connecting to {0}", Info.Hostname), Info.GatewayDisplayString, "", true);
 			container.UpdateConnectState(ConnectState.Connecting);
 			try
