@@ -70,7 +70,7 @@ namespace RemoteHost
             listener = new HostListener(settings.Protocol, "localhost", settings.Port);
             if (settings.WebSignOn)
                 SignOn = new HostSignOn();
-            Print("listening on 127.0.0.1:{0} ({1}), serving {2}", listener.Port, settings.Protocol, string.Join(", ", settings.Hosts));
+            Print("listening on 127.0.0.1:{0} ({1}), serving {2}", listener.Port, settings.Protocol, string.Join(", ", settings.Hosts.Concat(settings.Recordings.Select(r => "recording " + r.Name))));
             Task.Run(AcceptLoop);
         }
 
@@ -203,6 +203,7 @@ namespace RemoteHost
             };
             wire.PeerAppSinkAttached += (s, e) => application.SinkAttached(e.PeerApplication);
             wire.ReqConnect += (s, e) => OnReqConnect(e.itemType, e.ItemName);
+            wire.SetPlayTime += (s, e) => screen.SetPlayTime(e);
             wire.SysReqAppOptions += (s, e) => controls.RequestOptions(e.GetAppOptions());
             wire.ReqGrantControl += (s, e) => controls.Grant(e.flags);
             wire.ReqReleaseControl += (s, e) => controls.Release();
@@ -218,7 +219,8 @@ namespace RemoteHost
         }
 
         /// <summary>
-        /// A host in the settings gets its screen and is asked for input; anything else gets
+        /// A host in the settings gets its screen and is asked for input, a recording in the
+        /// settings (item type Session or SessionFile) is played; anything else gets
         /// HostNotServed and the connection closes.
         /// </summary>
         void OnReqConnect(ItemNameType itemType, string name)
@@ -228,6 +230,14 @@ namespace RemoteHost
                 HostServer.Print("viewer asks for host {0}: served here", name);
                 screen.HostName = name;
                 controls.Start(settings.MacHosts.Contains(name, StringComparer.OrdinalIgnoreCase));
+                return;
+            }
+            var recording = settings.Recordings.FirstOrDefault(r => itemType != ItemNameType.Host && string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (recording != null)
+            {
+                HostServer.Print("viewer asks for recording {0} ({1} s): served here", name, recording.Length);
+                screen.HostName = name;
+                screen.Recording = recording;
                 return;
             }
             HostServer.Print("viewer asks for {0} {1}: not served here, sending error 0x{2:X8} and closing", itemType, name, HostServer.HostNotServed);

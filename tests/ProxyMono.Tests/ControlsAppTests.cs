@@ -45,7 +45,7 @@ namespace ProxyMono.Tests
     {
         static HostServer StartHost(string hostName, bool mac = false, string clipboard = null)
         {
-            var host = new HostServer(new HostSettings { Protocol = "TCP", Port = 0, User = "viewer", Password = "secret", Hosts = new[] { hostName }, MacHosts = mac ? new[] { hostName } : new string[0], Clipboard = clipboard });
+            var host = new HostServer(new HostSettings { Protocol = "TCP", Port = 0, User = "viewer", Password = "secret", Hosts = new[] { hostName }, MacHosts = mac ? new[] { hostName } : new string[0], Clipboard = clipboard, Recordings = new[] { new RecordingSettings { Name = "REC-A", Length = 8 } } });
             host.Start();
             return host;
         }
