@@ -139,7 +139,6 @@ namespace Proxy.Mono.Transport.PrxNetClient.Asf
         public ASF_SYSTEM_CONTROL sysctl;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 252)]
         public byte[] text;
-        public string Text { get { return Util.FromUtf16(text); } }
     };
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct ASF_REQ_APPLICATION
