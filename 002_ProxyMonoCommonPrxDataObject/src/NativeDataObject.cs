@@ -311,8 +311,12 @@ namespace Proxy.Mono.Common.PrxDataObject
 			new SchemaField("message", 's', 0),
 			new SchemaField("hresult", 'i', 0)
 		};
-		public const UInt16 CF_TEXT = 1, CF_BITMAP = 2, CF_OEMTEXT = 7, CF_DIB = 8, CF_UNICODETEXT = 13, CF_HDROP = 15, CF_RTF = 0xC001, CF_HTML = 0xC002, CF_CSV = 0xC003,
-			CF_FILEGROUPDESCRIPTORW = 0xC004, CF_FILECONTENTS = 0xC005, CF_PREFERREDDROPEFFECT = 0xC006, CF_PERFORMEDDROPEFFECT = 0xC007, CF_ASYNCFLAG = 0xC008;
+		public const UInt16 CF_TEXT = (UInt16)ClipboardFormat.CF_TEXT, CF_BITMAP = (UInt16)ClipboardFormat.CF_BITMAP, CF_OEMTEXT = (UInt16)ClipboardFormat.CF_OEMTEXT,
+			CF_DIB = (UInt16)ClipboardFormat.CF_DIB, CF_UNICODETEXT = (UInt16)ClipboardFormat.CF_UNICODETEXT, CF_HDROP = (UInt16)ClipboardFormat.CF_HDROP,
+			CF_RTF = (UInt16)ClipboardFormat.CF_RTF, CF_HTML = (UInt16)ClipboardFormat.CF_HTML, CF_CSV = (UInt16)ClipboardFormat.CF_CSV,
+			CF_FILEGROUPDESCRIPTORW = (UInt16)ClipboardFormat.CF_FILEDESCRIPTOR, CF_FILECONTENTS = (UInt16)ClipboardFormat.CF_FILECONTENTS,
+			CF_PREFERREDDROPEFFECT = (UInt16)ClipboardFormat.CF_PREFERREDDROPEFFECT, CF_PERFORMEDDROPEFFECT = (UInt16)ClipboardFormat.CF_PERFORMEDDROPEFFECT,
+			CF_ASYNCFLAG = (UInt16)ClipboardFormat.CF_ASYNCFLAG;
 		public static class FD
 		{
 			public const UInt32 ATTRIBUTES = FileDescriptor.FD_ATTRIBUTES, CREATETIME = FileDescriptor.FD_CREATETIME, ACCESSTIME = FileDescriptor.FD_ACCESSTIME, WRITESTIME = FileDescriptor.FD_WRITESTIME, FILESIZE = FileDescriptor.FD_FILESIZE;
