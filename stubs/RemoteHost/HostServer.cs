@@ -244,7 +244,7 @@ namespace RemoteHost
             wire.SendSysFyiErrorCode(HostServer.HostNotServed);
             // A moment later, once the requests the viewer sent on are read: a socket closed with
             // unread data is reset, and the reset can overtake the error code.
-            Task.Delay(500).ContinueWith(t => wire.Close());
+            Task.Delay(2000).ContinueWith(t => wire.Close());
         }
     }
 

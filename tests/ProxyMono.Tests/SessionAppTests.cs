@@ -117,6 +117,13 @@ namespace ProxyMono.Tests
                 AnswerCredentials("HOST-B", "viewer", "secret");
                 AppHost.WaitFor(() => SessionWindow("HOST-B")?.Window.AttachedSheet?.ContentView?.Subviews.OfType<NSTextField>()
                     .Any(text => text.StringValue.Contains("C004C021", StringComparison.OrdinalIgnoreCase)) == true);
+                // Its first button (OK, or Quit of the reconnect alert) ends the session.
+                AppHost.OnMain(() =>
+                {
+                    SessionWindow("HOST-B").Window.AttachedSheet.ContentView.Subviews.OfType<NSButton>().First().PerformClick(null);
+                    return 0;
+                });
+                AppHost.WaitFor(() => SessionWindow("HOST-B") == null);
             }
         }
     }
