@@ -44,6 +44,11 @@ namespace ProxyMono.Tests
                 AppHost.Outlet<NSSegmentedControl>(prefs, "WindowFitModeEntry").SelectedSegment = 0;
                 AppHost.Outlet<NSSegmentedControl>(prefs, "WindowFitModeEntry").PerformClick(null);
                 AppHost.Outlet<NSButton>(prefs, "RequestManageEffectsEntry").PerformClick(null);
+                // Blanking forces suppression on; unblanking leaves the user's own choice.
+                foreach (string box in new[] { "SuppressHostInputEntry", "BlankHostScreenEntry", "BlankHostScreenEntry" })
+                    AppHost.Outlet<NSButton>(prefs, box).PerformClick(null);
+                Assert.Equal(NSCellStateValue.On, AppHost.Outlet<NSButton>(prefs, "SuppressHostInputEntry").State);
+                Assert.True(GeneralSettings.Instance.SuppressHostConsoleInput);
                 prefs.Window.StandardWindowButton(NSWindowButton.CloseButton).PerformClick(null);
                 return 0;
             });
@@ -65,6 +70,7 @@ namespace ProxyMono.Tests
             {
                 GeneralSettings.Instance.FitMode = GeneralSettings.FitModeType.FitToWindow;
                 GeneralSettings.Instance.ManageVisualEffects = false;
+                GeneralSettings.Instance.SuppressHostConsoleInput = false;
             }
         }
 
@@ -99,7 +105,7 @@ namespace ProxyMono.Tests
         [Fact]
         public void ANewerVersionInALinkDownloadsTheUpdateBesideATakenNameAndOpensIt()
         {
-            string downloads = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Downloads"));
+            string downloads = Path.Combine(AppHost.Home, "Downloads");
             string name = "Update-" + Guid.NewGuid().ToString("N");
             Directory.CreateDirectory(downloads);
             File.WriteAllText(Path.Combine(downloads, name + ".dmg"), "taken");

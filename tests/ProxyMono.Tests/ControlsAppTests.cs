@@ -177,13 +177,15 @@ namespace ProxyMono.Tests
                 Send(window, Mouse(NSEventType.MouseMoved, 60, 40));
                 Send(window, Mouse(NSEventType.LeftMouseDown, 10, 10), Mouse(NSEventType.LeftMouseDragged, 20, 30), Mouse(NSEventType.LeftMouseUp, 20, 30));
                 Send(window, Mouse(NSEventType.RightMouseDown, 150, 90), Mouse(NSEventType.RightMouseUp, 150, 90));
+                Send(window, Mouse(NSEventType.OtherMouseDown, 150, 90), Mouse(NSEventType.OtherMouseUp, 150, 90));
                 Send(window, NSEvent.ScrollWheelEvent(new CGPoint(150, 90), 0, -2, false));
                 Assert.Equal(new[] {
                     "mouse control 0x0003 at (200, 100) wheel 0", "mouse control 0x0005 at (200, 100) wheel 0",
                     "mouse control 0x0001 at (120, 120) wheel 0",
                     "mouse control 0x0003 at (20, 180) wheel 0", "mouse control 0x0001 at (40, 140) wheel 0", "mouse control 0x0005 at (40, 140) wheel 0",
                     "mouse control 0x0009 at (300, 20) wheel 0", "mouse control 0x0011 at (300, 20) wheel 0",
-                    "mouse control 0x0800 at (300, 20) wheel -2400" }, received.Next(10, 9));
+                    "mouse control 0x0021 at (300, 20) wheel 0", "mouse control 0x0041 at (300, 20) wheel 0",
+                    "mouse control 0x0800 at (300, 20) wheel -2400" }, received.Next(10, 11));
                 // The host's pointer follows, and the viewer draws it with the host's shape.
                 AppHost.WaitFor(() => Field<CGPoint>(Field<PrxGraphicsDisplayMac>(window, "displayMac"), "currentCursorPosition") == new CGPoint(300, 20));
                 Assert.NotNull(AppHost.OnMain(() => Field<CGImage>(Field<PrxGraphicsDisplayMac>(window, "displayMac").RCSurface, "cursorImageNoMask")));
@@ -360,6 +362,7 @@ namespace ProxyMono.Tests
                 var fit = AppHost.Outlet<NSSegmentedControl>(window, "FitModeControl");
                 NSMenuItem oneToOne = MainMenuItem("Connection", "Fit 1-to-1");
                 Choose("Connection", "Fit 1-to-1");
+                Choose("Connection", "Fit 1-to-1");
                 Assert.Equal((1.0, 0L), AppHost.OnMain(() => ((double)ScrollView(window).Magnification, (long)fit.SelectedSegment)));
                 Assert.True(AppHost.OnMain(() => window.ValidateMenuItem(oneToOne) && oneToOne.State == NSCellStateValue.On));
                 AppHost.OnMain(() =>
@@ -368,6 +371,7 @@ namespace ProxyMono.Tests
                     fit.PerformClick(null);
                     return 0;
                 });
+                Choose("Connection", "Fit To Window");
                 Assert.Equal(0.5, AppHost.OnMain(() => (double)ScrollView(window).Magnification));
 
                 // Full screen fills the screen with the whole desktop, fitted.

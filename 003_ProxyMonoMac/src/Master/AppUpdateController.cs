@@ -157,7 +157,7 @@ namespace Proxy.Mono.Mac.Master
                 return;
             }
             
-            string downloadDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Downloads");
+            string downloadDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
             Directory.CreateDirectory(downloadDir);
 
             downloadFile = GetDownloadFilePath(downloadDir, fileName);

@@ -115,11 +115,8 @@ namespace Proxy.Mono.Mac.Master {
             // the window keeps every change.
             GeneralSettings.Instance.BlankHostScreen = BlankHostScreenEntry.State == NSCellStateValue.On;
             //If host screen is blank we want to also suppress input from host input devices!
-            GeneralSettings.Instance.SuppressHostConsoleInput = GeneralSettings.Instance.BlankHostScreen;
-            SuppressHostInputEntry.State = GeneralSettings.Instance.SuppressHostConsoleInput ?
+            SuppressHostInputEntry.State = (GeneralSettings.Instance.BlankHostScreen || GeneralSettings.Instance.SuppressHostConsoleInput) ?
                 NSCellStateValue.On : NSCellStateValue.Off;
-            // Leaving blanking off clears suppression as well, so any earlier suppression choice
-            // must be set again by hand.
             SuppressHostInputEntry.Enabled = !GeneralSettings.Instance.BlankHostScreen;
         }
         [Action ("EnableAutoShareClipboardChanged:")]

@@ -433,7 +433,7 @@ namespace Proxy.Mono.Mac.Master
 			Point rcp = CalculateRCPoint (theEvent.LocationInWindow, out inmonitor);
 
 			if (!viewOnlyMode && OutboundManager != null && Display != null) {
-				if (theEvent.ButtonNumber == 1) {
+				if (theEvent.ButtonNumber == 2) {
 					Point point = new Point ((int)Math.Round (rcp.X + viewOrigin.X), (int)Math.Round (rcp.Y + viewOrigin.Y));
 					OutboundManager.OnMouseMove (0, point);
 					Display.MoveCursor (point.X, point.Y, false);
@@ -446,7 +446,7 @@ namespace Proxy.Mono.Mac.Master
 			bool inmonitor;
 			Point rcp = CalculateRCPoint (theEvent.LocationInWindow, out inmonitor);
 			if (!viewOnlyMode && inmonitor && OutboundManager != null) {
-				if (theEvent.ButtonNumber == 1) {
+				if (theEvent.ButtonNumber == 2) {
 					Point point = new Point ((int)Math.Round (rcp.X + viewOrigin.X), (int)Math.Round (rcp.Y + viewOrigin.Y));
 					OutboundManager.OnMButtonDown (0, point);
 					otherDragging = true;
@@ -459,7 +459,7 @@ namespace Proxy.Mono.Mac.Master
 			bool inmonitor;
 			Point rcp = CalculateRCPoint (theEvent.LocationInWindow, out inmonitor);
 			if (!viewOnlyMode && (inmonitor || otherDragging) && OutboundManager != null) {
-				if (theEvent.ButtonNumber == 1) {
+				if (theEvent.ButtonNumber == 2) {
 					Point point = new Point ((int)Math.Round (rcp.X + viewOrigin.X), (int)Math.Round (rcp.Y + viewOrigin.Y));
 					OutboundManager.OnMButtonUp (0, point);
 					otherDragging = false;

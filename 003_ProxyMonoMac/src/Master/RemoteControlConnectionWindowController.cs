@@ -412,9 +412,7 @@ namespace Proxy.Mono.Mac.Master
 		{
 			try
 			{
-				// This shares its toggle behaviour with FitToWindowAction. Either menu item flips
-				// the current mode, whatever its name says.
-				SwitchFitMode(!fitToWindowMode);
+				SwitchFitMode(false);
 			}
 			catch (Exception e)
 			{
@@ -445,7 +443,7 @@ namespace Proxy.Mono.Mac.Master
 		{
 			try
 			{
-				SwitchFitMode(!fitToWindowMode);
+				SwitchFitMode(true);
 			}
 			catch (Exception e)
 			{

@@ -175,10 +175,12 @@ namespace AppKit
 		public static NSWorkspace SharedWorkspace { get; } = new NSWorkspace();
 		public NSNotificationCenter NotificationCenter { get; } = new NSNotificationCenter();
 
-		/// <summary>Headless: says what it would open; succeeds.</summary>
+		/// <summary>Headless: opens only a file that exists, and says what it opened.</summary>
 		public bool OpenUrl(NSUrl url)
 		{
-			Console.WriteLine("[NSWorkspace] open " + url);
+			if (!url.IsFileUrl || !System.IO.File.Exists(url.Path))
+				return false;
+			Console.WriteLine("[NSWorkspace] open " + url.Path);
 			return true;
 		}
 	}
