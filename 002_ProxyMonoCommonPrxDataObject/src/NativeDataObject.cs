@@ -311,15 +311,27 @@ namespace Proxy.Mono.Common.PrxDataObject
 			new SchemaField("message", 's', 0),
 			new SchemaField("hresult", 'i', 0)
 		};
-		public const UInt16 CF_TEXT = (UInt16)ClipboardFormat.CF_TEXT, CF_BITMAP = (UInt16)ClipboardFormat.CF_BITMAP, CF_OEMTEXT = (UInt16)ClipboardFormat.CF_OEMTEXT,
-			CF_DIB = (UInt16)ClipboardFormat.CF_DIB, CF_UNICODETEXT = (UInt16)ClipboardFormat.CF_UNICODETEXT, CF_HDROP = (UInt16)ClipboardFormat.CF_HDROP,
-			CF_RTF = (UInt16)ClipboardFormat.CF_RTF, CF_HTML = (UInt16)ClipboardFormat.CF_HTML, CF_CSV = (UInt16)ClipboardFormat.CF_CSV,
-			CF_FILEGROUPDESCRIPTORW = (UInt16)ClipboardFormat.CF_FILEDESCRIPTOR, CF_FILECONTENTS = (UInt16)ClipboardFormat.CF_FILECONTENTS,
-			CF_PREFERREDDROPEFFECT = (UInt16)ClipboardFormat.CF_PREFERREDDROPEFFECT, CF_PERFORMEDDROPEFFECT = (UInt16)ClipboardFormat.CF_PERFORMEDDROPEFFECT,
-			CF_ASYNCFLAG = (UInt16)ClipboardFormat.CF_ASYNCFLAG;
+		public const UInt16 CF_TEXT = (UInt16)ClipboardFormat.CF_TEXT;
+		public const UInt16 CF_BITMAP = (UInt16)ClipboardFormat.CF_BITMAP;
+		public const UInt16 CF_OEMTEXT = (UInt16)ClipboardFormat.CF_OEMTEXT;
+		public const UInt16 CF_DIB = (UInt16)ClipboardFormat.CF_DIB;
+		public const UInt16 CF_UNICODETEXT = (UInt16)ClipboardFormat.CF_UNICODETEXT;
+		public const UInt16 CF_HDROP = (UInt16)ClipboardFormat.CF_HDROP;
+		public const UInt16 CF_RTF = (UInt16)ClipboardFormat.CF_RTF;
+		public const UInt16 CF_HTML = (UInt16)ClipboardFormat.CF_HTML;
+		public const UInt16 CF_CSV = (UInt16)ClipboardFormat.CF_CSV;
+		public const UInt16 CF_FILEGROUPDESCRIPTORW = (UInt16)ClipboardFormat.CF_FILEDESCRIPTOR;
+		public const UInt16 CF_FILECONTENTS = (UInt16)ClipboardFormat.CF_FILECONTENTS;
+		public const UInt16 CF_PREFERREDDROPEFFECT = (UInt16)ClipboardFormat.CF_PREFERREDDROPEFFECT;
+		public const UInt16 CF_PERFORMEDDROPEFFECT = (UInt16)ClipboardFormat.CF_PERFORMEDDROPEFFECT;
+		public const UInt16 CF_ASYNCFLAG = (UInt16)ClipboardFormat.CF_ASYNCFLAG;
 		public static class FD
 		{
-			public const UInt32 ATTRIBUTES = FileDescriptor.FD_ATTRIBUTES, CREATETIME = FileDescriptor.FD_CREATETIME, ACCESSTIME = FileDescriptor.FD_ACCESSTIME, WRITESTIME = FileDescriptor.FD_WRITESTIME, FILESIZE = FileDescriptor.FD_FILESIZE;
+			public const UInt32 ATTRIBUTES = FileDescriptor.FD_ATTRIBUTES;
+			public const UInt32 CREATETIME = FileDescriptor.FD_CREATETIME;
+			public const UInt32 ACCESSTIME = FileDescriptor.FD_ACCESSTIME;
+			public const UInt32 WRITESTIME = FileDescriptor.FD_WRITESTIME;
+			public const UInt32 FILESIZE = FileDescriptor.FD_FILESIZE;
 		}
 		protected PrxCriticalSection crit_;
 		protected FormatCache formats_;

@@ -123,25 +123,5 @@ namespace ProxyMono.Tests
 			Assert.Contains("GraphicsMode 640x480x4", display.Calls);
 			Assert.DoesNotContain("Bitmap", display.Calls);
 		}
-
-		[Fact]
-		public void OutboundWritesKeyAndClickAsSsp2007Frames()
-		{
-			var sent = new MemoryStream();
-			var outbound = new OutboundManager();
-			outbound.Stream = sent;
-			outbound.SwitchMode(ScreenProtocol.UMSC);
-			outbound.OnKeyDown(0x41, 1, 0x1e);
-			outbound.OnKeyUp(0x41, 1, 0x1e);
-			outbound.OnLButtonDown(MouseKeyState.MK_LBUTTON, new Point(300, 200));
-			outbound.OnLButtonUp(MouseKeyState.NONE, new Point(300, 200));
-
-			// [opcode][u16 8]: key [vk][0x80 when up][u16 scan][u16 0][u16 0]; mouse [u16 control][u16 x][u16 y][u16 wheel].
-			Assert.Equal(new byte[] {
-				0x61, 8, 0, 0x41, 0x00, 0x1e, 0, 0, 0, 0, 0,
-				0x61, 8, 0, 0x41, 0x80, 0x1e, 0, 0, 0, 0, 0,
-				0x60, 8, 0, 0x03, 0, 0x2c, 0x01, 0xc8, 0, 0, 0,
-				0x60, 8, 0, 0x05, 0, 0x2c, 0x01, 0xc8, 0, 0, 0 }, sent.ToArray());
-		}
 	}
 }

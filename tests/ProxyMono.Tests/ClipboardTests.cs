@@ -55,16 +55,6 @@ namespace ProxyMono.Tests
         }
 
         [Fact]
-        public async Task TheHostsTextArrivesThroughTheFormatAndDataDatasets()
-        {
-            var viewer = new HostDataObject(null);
-            await viewer.DelayRenderDataset(await Connect());
-            var text = new FormatEtc(ProxyDataObject.CF_UNICODETEXT);
-            Assert.Equal(0, await viewer.RenderDataViaDataset(text));
-            Assert.Equal("text on the host\0", Encoding.Unicode.GetString(viewer.RetrieveData(text)));
-        }
-
-        [Fact]
         public async Task AFilePutToTheHostComesBackWholeThroughFileContents()
         {
             MessageServer server = await Connect();

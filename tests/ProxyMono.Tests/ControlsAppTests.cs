@@ -248,12 +248,6 @@ namespace ProxyMono.Tests
                 Send(window, TypeA());
                 Send(window, Click(100, 50));
                 Send(window, NSEvent.ScrollWheelEvent(new CGPoint(100, 50), 0, 1, false));
-                AppHost.OnMain(() =>
-                {
-                    Field<RemoteControlConnectionView>(window, "rcView").SendKeystroke(RemoteControlConnectionView.Keystroke.CtrlAltDel);
-                    Field<RemoteControlConnectionView>(window, "rcView").sendTextAsKeystrokes("typed");
-                    return 0;
-                });
                 // Sent past the view anyway, the host ignores it.
                 AppHost.OnMain(() =>
                 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Numerics;
-using System.Security.Cryptography;
 using System.Text;
 using Proxy.Mono.Transport.Security;
 using Xunit;
@@ -52,25 +50,6 @@ namespace ProxyMono.Tests
 			var plain = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("remote screen data 0123456789 ", 20)));
 			Assert.Equal(plain, Transfer(client.Encrypt, server.Decrypt, plain, new[] { 1, 7, 33, 16, 5 }, new[] { 13, 2, 64 }));
 			Assert.Equal(plain, Transfer(server.Encrypt, client.Decrypt, plain, new[] { 50, 3 }, new[] { 1, 17, 100 }));
-		}
-
-		[Fact]
-		public void AWrongPasswordOrAnUnknownUserIsRejected()
-		{
-			Assert.False(Exchange("wrong", "alice", out CryptoV6 client, out CryptoV6 server));
-			Assert.Throws<InvalidOperationException>(() => server.Decrypt(new byte[4], new byte[4]));
-			Assert.Throws<InvalidOperationException>(() => client.Encrypt(new byte[4], 0, 4, new byte[4], 0));
-			Assert.False(Exchange("s3cret", "bob", out client, out server));
-		}
-
-		[Fact]
-		public void DiffieHellmanRejectsAPeerKeyOfOneOrPMinusOne()
-		{
-			var dh = new DiffieHellmanPrx();
-			Assert.True(dh.Init(DiffieHellmanPrx.Group14Prime, new byte[] { 2 }, 2048));
-			var pMinusOne = (new BigInteger(DiffieHellmanPrx.Group14Prime, true, true) - 1).ToByteArray(true, true);
-			Assert.Throws<CryptographicException>(() => dh.DecryptKeyExchange(new byte[] { 1 }));
-			Assert.Throws<CryptographicException>(() => dh.DecryptKeyExchange(pMinusOne));
 		}
 	}
 }

@@ -433,10 +433,6 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			{
 				return programName;
 			}
-			set
-			{
-				programName = value;
-			}
 		}
 
 		public string DisplayName
@@ -445,10 +441,6 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			{
 				return displayName;
 			}
-			set
-			{
-				displayName = value;
-			}
 		}
 
 		public string EnduserClientAddr
@@ -456,10 +448,6 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			get
 			{
 				return endUserClientAddr;
-			}
-			set
-			{
-				endUserClientAddr = value;
 			}
 		}
 

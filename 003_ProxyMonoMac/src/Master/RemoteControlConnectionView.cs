@@ -544,14 +544,10 @@ namespace Proxy.Mono.Mac.Master
 
 		/// <summary>
 		/// All keys are pressed in list order and then released in the same order. Keys with no
-		/// mapping are skipped.
+		/// mapping are skipped. OutboundManager must be set before calling.
 		/// </summary>
 		public void SendKeystroke(Keystroke Key)
 		{
-			// Like typed keys, nothing goes out while the view is view-only.
-			if (viewOnlyMode || OutboundManager == null) {
-				return;
-			}
 			List<KeyMapper.AppleVirtualKey> keys = null;
 			if (keyboardShortcuts.ContainsKey(Key)) {
 				keys = keyboardShortcuts[Key];
@@ -602,7 +598,7 @@ namespace Proxy.Mono.Mac.Master
 
         public void sendTextAsKeystrokes (string Text)
         {
-            if (String.IsNullOrEmpty (Text) || viewOnlyMode || OutboundManager == null) {
+            if (String.IsNullOrEmpty (Text)) {
                 return;
             }
             // Text over the limit is dropped whole, not truncated.

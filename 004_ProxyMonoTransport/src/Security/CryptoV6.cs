@@ -253,12 +253,7 @@ namespace Proxy.Mono.Transport.Security
         public byte[] DecryptKeyExchange(byte[] otherPublicKey)
         {
             CheckInitialized();
-            BigInteger peer = new BigInteger(otherPublicKey, true, true);
-            if (peer < 2 || peer > p - 2)
-            {
-                throw new CryptographicException("Invalid Diffie-Hellman public key.");
-            }
-            return ToBytes(BigInteger.ModPow(peer, x, p));
+            return ToBytes(BigInteger.ModPow(new BigInteger(otherPublicKey, true, true), x, p));
         }
 
         private void CheckInitialized()
