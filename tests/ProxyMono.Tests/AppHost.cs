@@ -101,6 +101,11 @@ namespace ProxyMono.Tests
             return NSApplication.SharedApplication.Delegate != null && OnMain(condition);
         }
 
+        public static void WaitForQuit()
+        {
+            Assert.True(mainThread.Join(TimeSpan.FromSeconds(20)));
+        }
+
         /// <summary>
         /// Quits as the app's Quit would and reports how its main thread ended.
         /// </summary>
@@ -113,13 +118,13 @@ namespace ProxyMono.Tests
     }
 
     /// <summary>
-    /// Runs the app's tests in any order but quitting last.
+    /// Runs the app's tests in any order but the update, which quits the app, and quitting last.
     /// </summary>
     public class QuitLastOrderer : ITestCaseOrderer
     {
         public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
         {
-            return testCases.OrderBy(c => c.TestMethod.Method.Name == nameof(AppTests.QuittingShutsTheLoggingDownWithoutAnError));
+            return testCases.OrderBy(c => Array.IndexOf(new[] { nameof(AppTests.AnUpdateFromALinkIsCancelledOrDownloadedOpenedAndTheAppQuits), nameof(AppTests.QuittingShutsTheLoggingDownWithoutAnError) }, c.TestMethod.Method.Name));
         }
     }
 }

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading.Tasks;
 using AppKit;
 using Foundation;
@@ -99,46 +98,61 @@ namespace ProxyMono.Tests
         }
 
         /// <summary>
-        /// The prompt and the download as the link handler runs them; the handler then quits the
-        /// app, which is left out here as the app is shared by the tests.
+        /// Sends a link naming a newer version and the update's file as a GetURL event, answers Yes
+        /// and returns the update window and the download's request.
         /// </summary>
-        [Fact]
-        public void ANewerVersionInALinkDownloadsTheUpdateBesideATakenNameAndOpensIt()
+        static (AppUpdateController, HttpListenerContext) AcceptUpdate(HttpListener web, string file)
         {
-            string downloads = Path.Combine(AppHost.Home, "Downloads");
-            string name = "Update-" + Guid.NewGuid().ToString("N");
-            Directory.CreateDirectory(downloads);
-            File.WriteAllText(Path.Combine(downloads, name + ".dmg"), "taken");
-            byte[] image = Enumerable.Range(0, 300000).Select(i => (byte)i).ToArray();
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             string address = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
             probe.Stop();
-            using (var web = new HttpListener { Prefixes = { address } })
+            web.Prefixes.Add(address);
+            web.Start();
+            Task<HttpListenerContext> asked = web.GetContextAsync();
+            NSAppleEventManager.SharedAppleEventManager.DeliverGetUrl("proxyremotecontrol://?Hostname=HOST-A&ver=2.0.0&wcapps=" + Uri.EscapeDataString(address + file));
+            NSWindow prompt = null;
+            AppHost.WaitFor(() => (prompt = NSApplication.SharedApplication.ModalWindow) != null);
+            Assert.Contains(AppHost.OnMain(() => prompt.ContentView.Subviews.OfType<NSTextField>().ToArray()), t => t.StringValue.Contains("newer version of Master available: 2.0.0"));
+            AppHost.OnMain(() => { prompt.ContentView.Subviews.OfType<NSButton>().Single(b => b.Title == "Yes").PerformClick(null); return 0; });
+            AppUpdateController update = null;
+            AppHost.WaitFor(() => (update = NSApplication.SharedApplication.ModalWindow?.WindowController as AppUpdateController) != null);
+            Assert.True(asked.Wait(TimeSpan.FromSeconds(20)));
+            return (update, asked.Result);
+        }
+
+        /// <summary>
+        /// Cancel stops a download and leaves its window up; a second link's update downloads
+        /// beside a file of the same name, opens it and quits the app, so this runs last but one.
+        /// </summary>
+        [Fact]
+        public void AnUpdateFromALinkIsCancelledOrDownloadedOpenedAndTheAppQuits()
+        {
+            string downloads = Path.Combine(AppHost.Home, "Downloads");
+            using (var slow = new HttpListener())
             {
-                web.Start();
-                Task<HttpListenerContext> asked = web.GetContextAsync();
-                var link = new Uri("proxyremotecontrol://?Hostname=HOST-A&ver=2.0.0&wcapps=" + Uri.EscapeDataString(address + name + ".dmg"));
-                MethodInfo check = typeof(AppDelegate).GetMethod("CheckForUpdate", BindingFlags.NonPublic | BindingFlags.Instance);
-                object quits = null;
-                NSApplication.SharedApplication.BeginInvokeOnMainThread(() => quits = check.Invoke(NSApplication.SharedApplication.Delegate, new object[] { link, link.ToString() }));
-
-                NSWindow prompt = null;
-                AppHost.WaitFor(() => (prompt = NSApplication.SharedApplication.ModalWindow) != null);
-                Assert.Contains(AppHost.OnMain(() => prompt.ContentView.Subviews.OfType<NSTextField>().ToArray()), t => t.StringValue.Contains("newer version of Master available: 2.0.0"));
-                AppHost.OnMain(() => { prompt.ContentView.Subviews.OfType<NSButton>().Single(b => b.Title == "Yes").PerformClick(null); return 0; });
-                AppUpdateController update = null;
-                AppHost.WaitFor(() => (update = NSApplication.SharedApplication.ModalWindow?.WindowController as AppUpdateController) != null);
-                Assert.True(asked.Wait(TimeSpan.FromSeconds(20)));
-                asked.Result.Response.Close(image, false);
-                AppHost.WaitFor(() => quits != null);
-
-                Assert.True((bool)quits);
-                Assert.Equal("Running update. Application will now exit.", AppHost.OnMain(() => AppHost.Outlet<NSTextField>(update, "txtUpdate").StringValue));
+                (AppUpdateController cancelled, HttpListenerContext asked) = AcceptUpdate(slow, "Slow.dmg");
+                asked.Response.ContentLength64 = 10000000;
+                asked.Response.OutputStream.Write(new byte[100000]);
+                var cancel = AppHost.Outlet<NSButton>(cancelled, "btnCancel");
+                AppHost.OnMain(() => { cancel.PerformClick(null); return 0; });
+                AppHost.WaitFor(() => AppHost.Outlet<NSTextField>(cancelled, "txtUpdate").StringValue == "Cancelled." && cancel.Title == "Close");
+                // What the host sends after that is no longer written to the file.
+                asked.Response.OutputStream.WriteAsync(new byte[1000000], 0, 1000000).Wait(TimeSpan.FromSeconds(2));
+                Assert.InRange(new FileInfo(Path.Combine(downloads, "Slow.dmg")).Length, 0, 100000);
+            }
+            string name = "Update-" + Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(downloads);
+            File.WriteAllText(Path.Combine(downloads, name + ".dmg"), "taken");
+            byte[] image = Enumerable.Range(0, 300000).Select(i => (byte)i).ToArray();
+            using (var web = new HttpListener())
+            {
+                (AppUpdateController update, HttpListenerContext asked) = AcceptUpdate(web, name + ".dmg");
+                asked.Response.Close(image, false);
+                AppHost.WaitForQuit();
+                Assert.Equal("Running update. Application will now exit.", AppHost.Outlet<NSTextField>(update, "txtUpdate").StringValue);
                 Assert.Equal(image, File.ReadAllBytes(Path.Combine(downloads, name + "-2.dmg")));
             }
-            File.Delete(Path.Combine(downloads, name + ".dmg"));
-            File.Delete(Path.Combine(downloads, name + "-2.dmg"));
         }
 
         [Fact]
