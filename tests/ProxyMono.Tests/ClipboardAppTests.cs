@@ -49,8 +49,9 @@ namespace ProxyMono.Tests
                 Assert.Equal("text of the viewer\0", Encoding.Unicode.GetString(put.RetrieveData(new FormatEtc(ProxyDataObject.CF_UNICODETEXT))));
 
                 // With auto-share on, a file copied locally reaches the host without a button (after
-                // the cleared pasteboard, if the poll sees that first).
+                // the cleared pasteboard, if the poll sees that first); Get and Put are off meanwhile.
                 Press(window, "AutoShareClipboardButton");
+                Assert.False(AppHost.OnMain(() => AppHost.Outlet<NSButton>(window, "GetClipboardButton").Enabled || AppHost.Outlet<NSButton>(window, "PutClipboardButton").Enabled));
                 string file = Path.Combine(AppHost.Home, "copied.txt");
                 File.WriteAllText(file, "contents of the copied file");
                 pasteboard.ClearContents();

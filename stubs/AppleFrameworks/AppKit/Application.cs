@@ -3,6 +3,7 @@
 // NSApplication.Main loads the main nib that Info.plist names, tells the delegate the app has
 // launched and pumps the main loop until Terminate. Modal loops pump it until StopModal; alerts and
 // sheets stay up until one of their buttons is pressed (NSButton.PerformClick) or code ends them.
+// After each action, menu item and event the windows update: their toolbars validate their items.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -138,7 +139,14 @@ namespace AppKit
 			var target = theTarget ?? TargetForAction(theAction);
 			if (target == null || !target.RespondsToSelector(theAction)) return false;
 			Messaging.Send(target, theAction.Name, sender);
+			UpdateWindows();
 			return true;
+		}
+
+		/// <summary>As AppKit's window update after each event and action: visible windows validate their toolbar's items.</summary>
+		internal void UpdateWindows()
+		{
+			foreach (var w in Windows) if (w.IsVisible) w.Toolbar?.ValidateVisibleItems();
 		}
 
 		/// <summary>Key window's first responder up to the window and its controller, then the app and its delegate.</summary>

@@ -367,7 +367,7 @@ namespace AppKit
 		{
 			if (Binding.target != null)
 				Messaging.Send(Binding.target, "set" + char.ToUpperInvariant(Binding.key[0]) + Binding.key.Substring(1) + ":", StringValue);
-			if (Activated != null) Activated(this, EventArgs.Empty);
+			if (Activated != null) { Activated(this, EventArgs.Empty); NSApplication.SharedApplication.UpdateWindows(); }
 			else if (Action != null) NSApplication.SharedApplication.SendAction(Action, Target, this);
 		}
 

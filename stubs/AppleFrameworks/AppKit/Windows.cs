@@ -171,7 +171,8 @@ namespace AppKit
 
 		/// <summary>Routes an event: keys to the main menu's key equivalents, then the first responder;
 		/// a mouse press to the view under it (which may become first responder), drags and releases to
-		/// the pressed view; moves to tracking-area owners (entered/exited) when mouse-moved events are on.</summary>
+		/// the pressed view; moves to tracking-area owners (entered/exited) when mouse-moved events are on;
+		/// then the windows update.</summary>
 		public virtual void SendEvent(NSEvent theEvent)
 		{
 			NSEvent.CurrentModifierFlags = theEvent.ModifierFlags;
@@ -213,6 +214,7 @@ namespace AppKit
 				if (AcceptsMouseMovedEvents) (tracking ?? hit ?? (NSResponder)responder)?.MouseMoved(theEvent);
 				break;
 			}
+			NSApplication.SharedApplication.UpdateWindows();
 		}
 	}
 
@@ -333,7 +335,7 @@ namespace AppKit
 
 		internal void Perform()
 		{
-			if (Activated != null) Activated(this, EventArgs.Empty);
+			if (Activated != null) { Activated(this, EventArgs.Empty); NSApplication.SharedApplication.UpdateWindows(); }
 			else if (Action != null) NSApplication.SharedApplication.SendAction(Action, Target, this);
 		}
 	}
