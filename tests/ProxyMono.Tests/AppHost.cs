@@ -17,7 +17,7 @@ namespace ProxyMono.Tests
 {
     /// <summary>
     /// The app, started once per test process through MainClass.Main on the stand-in, with its
-    /// own HOME (settings, keychain, logs) holding two kept sessions.
+    /// own HOME (settings, keychain, logs) holding three kept sessions.
     /// </summary>
     static class AppHost
     {
@@ -48,6 +48,7 @@ namespace ProxyMono.Tests
                 {
                     new RemoteControlSessionInfo { Protocol = "TCP", GatewayAddress = "127.0.0.1", GatewayPort = 2303, Hostname = "KEPT-ONE", Username = "ann", LastConnectTime = DateTime.Now },
                     new RemoteControlSessionInfo { Protocol = "WS", GatewayAddress = "127.0.0.1", GatewayPort = 2304, Hostname = "KEPT-TWO", Username = "bob", LastConnectTime = DateTime.Now.AddDays(-1) },
+                    new RemoteControlSessionInfo { Protocol = "TCP", GatewayAddress = "127.0.0.1", GatewayPort = 2305, Hostname = "KEPT-THREE", Username = "cy", LastConnectTime = DateTime.Now.AddDays(-2) },
                 };
                 // The many sessions the tests open must not push the kept ones off the list.
                 File.WriteAllText(ConfigPath, JsonSerializer.Serialize(new Dictionary<string, string> { { "RecentSessions", JsonSerializer.Serialize(kept) }, { "GeneralSettings.MaximumListSize", "100" } }));

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using AppKit;
+using CoreGraphics;
 using ObjCRuntime;
 using Proxy.Mono.Mac.Master;
 using Proxy.Mono.Master.CommonMaster;
@@ -27,7 +28,7 @@ namespace ProxyMono.Tests
         }
 
         [Fact]
-        public void TheStartShowsTheMainWindowWithTheKeptSessionsAndADeleteRemovesOne()
+        public void TheStartShowsTheMainWindowWithTheKeptSessionsAndADeleteOrTheContextMenuRemovesOne()
         {
             Assert.IsType<AppDelegate>(NSApplication.SharedApplication.Delegate);
             MainWindowController controller = AppHost.MainWindowController;
@@ -45,8 +46,20 @@ namespace ProxyMono.Tests
             });
             AppHost.WaitFor(() => !HostRows(table).Contains("KEPT-TWO"));
             Assert.Contains("KEPT-ONE", AppHost.OnMain(() => HostRows(table)));
+
+            // With KEPT-ONE selected, the context menu's Delete on KEPT-THREE removes that row.
+            AppHost.OnMain(() =>
+            {
+                table.SelectRow(Array.IndexOf(HostRows(table), "KEPT-ONE"), false);
+                return 0;
+            });
+            NSApplication.SharedApplication.BeginInvokeOnMainThread(() => controller.Window.SendEvent(NSEvent.MouseEvent(NSEventType.RightMouseDown,
+                table.ConvertPointToView(new CGPoint(20, table.Bounds.Height - (Array.IndexOf(HostRows(table), "KEPT-THREE") + 0.5) * table.RowHeight), null), 0, 0, 0, null, 0, 1, 1)));
+            Choose(table.Menu, "Delete");
+            AppHost.WaitFor(() => !HostRows(table).Contains("KEPT-THREE") && HostRows(table)[table.SelectedRow] == "KEPT-ONE" && table.ClickedRow == -1);
             string settings = File.ReadAllText(AppHost.ConfigPath);
             Assert.DoesNotContain("KEPT-TWO", settings);
+            Assert.DoesNotContain("KEPT-THREE", settings);
             Assert.Contains("KEPT-ONE", settings);
         }
 

@@ -33,6 +33,7 @@ namespace AppKit
 		readonly List<ModalSession> modals = new List<ModalSession>();
 		readonly Dictionary<NSWindow, Action<nint>> sheets = new Dictionary<NSWindow, Action<nint>>();
 		bool terminated;
+		internal bool Terminated => terminated;
 
 		NSApplication() { }
 

@@ -528,15 +528,31 @@ namespace AppKit
 			return null;
 		}
 
-		/// <summary>A click selects the row under the point (rows run top-down); a double click raises DoubleClick.</summary>
-		public override void MouseDown(NSEvent theEvent)
+		/// <summary>The row under the event's point (rows run top-down), or -1.</summary>
+		nint RowAt(NSEvent theEvent)
 		{
 			var p = ConvertPointFromView(theEvent.LocationInWindow, null);
 			int row = (int)Math.Floor((Bounds.Height - p.Y) / RowHeight);
-			clickedRow = row >= 0 && row < rows.Count ? row : -1;
+			return row >= 0 && row < rows.Count ? row : -1;
+		}
+
+		/// <summary>A click selects the row under the point; a double click raises DoubleClick.</summary>
+		public override void MouseDown(NSEvent theEvent)
+		{
+			clickedRow = RowAt(theEvent);
 			selectedRow = clickedRow;
 			if (theEvent.ClickCount >= 2 && clickedRow >= 0) DoubleClick?.Invoke(this, EventArgs.Empty);
 			else if (Action != null) SendClickAction();
+		}
+
+		/// <summary>A right click sets the clicked row under the point, leaving the selection, and opens the
+		/// table's menu until it closes; then no row is clicked.</summary>
+		public override void RightMouseDown(NSEvent theEvent)
+		{
+			if (Menu == null) { base.RightMouseDown(theEvent); return; }
+			clickedRow = RowAt(theEvent);
+			Menu.PopUp();
+			clickedRow = -1;
 		}
 	}
 

@@ -1,7 +1,7 @@
 // Part of the stand-in for Apple's frameworks (stubs/AppleFrameworks): AppKit windows, window controllers,
 // menus and toolbars, headless. Windows keep frame, visibility and key state; SendEvent routes an event
 // as AppKit does (mouse to the view under it, keys to the first responder); menus validate and send
-// their items' actions.
+// their items' actions; a context menu stays open, the main loop running, until an item is chosen.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -274,11 +274,23 @@ namespace AppKit
 		public void RemoveItem(NSMenuItem anItem) { items.Remove(anItem); anItem.Menu = null; }
 		public void RemoveAllItems() { foreach (var i in items) i.Menu = null; items.Clear(); }
 
-		/// <summary>As choosing the item: validates it and, if enabled, sends its action.</summary>
+		bool open;
+
+		/// <summary>As choosing the item: validates it and, if enabled, sends its action; an open menu closes.</summary>
 		public void PerformActionForItem(nint index)
 		{
 			var item = ItemAt(index);
 			if (item != null && item.Validate()) item.Perform();
+			open = false;
+		}
+
+		/// <summary>As a context menu: validates the items and pumps the main loop while the menu is open,
+		/// until an item is chosen (PerformActionForItem) or the app terminates.</summary>
+		internal void PopUp()
+		{
+			foreach (var item in Items) item.Validate();
+			open = true;
+			MainLoop.RunUntil(() => !open || NSApplication.SharedApplication.Terminated);
 		}
 
 		/// <summary>Performs the item (here or in a submenu) whose key equivalent and modifiers match the key event.</summary>
