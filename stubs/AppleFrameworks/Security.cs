@@ -1,7 +1,13 @@
 // Part of the stand-in for Apple's frameworks (stubs/AppleFrameworks): Security's keychain, headless.
-// An in-memory keychain of generic-password items (lost when the process ends).
+// A keychain of generic-password items kept in a file under the home folder
+// ($HOME/Library/Keychains/standin-keychain.json), read at each call and written after each change,
+// so that an item outlasts the process.
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Security
 {
@@ -18,58 +24,63 @@ namespace Security
 		public string Account { get; set; }
 		public string Description { get; set; }
 		public string Label { get; set; }
-		internal byte[] Password;
+		[JsonInclude] internal byte[] Password;
 
 		internal bool Matches(SecRecord q) => (q.Service == null || q.Service == Service) && (q.Account == null || q.Account == Account);
-		internal SecRecord Copy() => (SecRecord)MemberwiseClone();
 	}
 
 	public static class SecKeyChain
 	{
-		static readonly List<SecRecord> items = new List<SecRecord>();
+		static readonly object gate = new object();
 
-		public static SecStatusCode AddGenericPassword(string serviceName, string accountName, byte[] password)
+		static string FilePath => Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "", "Library/Keychains/standin-keychain.json");
+
+		/// <summary>Runs use on the kept items under the lock; writes them back when it says they changed.</summary>
+		static T Items<T>(Func<List<SecRecord>, (T result, bool changed)> use)
 		{
-			lock (items) {
-				if (items.Any(i => i.Service == serviceName && i.Account == accountName)) return SecStatusCode.DuplicateItem;
-				items.Add(new SecRecord(SecKind.GenericPassword) { Service = serviceName, Account = accountName, Password = (byte[])password.Clone() });
-				return SecStatusCode.Success;
+			lock (gate) {
+				var items = File.Exists(FilePath) ? JsonSerializer.Deserialize<List<SecRecord>>(File.ReadAllText(FilePath)) : new List<SecRecord>();
+				var (result, changed) = use(items);
+				if (changed) {
+					Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+					File.WriteAllText(FilePath, JsonSerializer.Serialize(items));
+				}
+				return result;
 			}
 		}
 
+		public static SecStatusCode AddGenericPassword(string serviceName, string accountName, byte[] password) => Items(items => {
+			if (items.Any(i => i.Service == serviceName && i.Account == accountName)) return (SecStatusCode.DuplicateItem, false);
+			items.Add(new SecRecord(SecKind.GenericPassword) { Service = serviceName, Account = accountName, Password = (byte[])password.Clone() });
+			return (SecStatusCode.Success, true);
+		});
+
 		public static SecStatusCode FindGenericPassword(string serviceName, string accountName, out byte[] password)
 		{
-			lock (items) {
-				var item = items.FirstOrDefault(i => i.Service == serviceName && i.Account == accountName);
-				password = (byte[])item?.Password.Clone();
-				return item == null ? SecStatusCode.ItemNotFound : SecStatusCode.Success;
-			}
+			var item = Items(items => (items.FirstOrDefault(i => i.Service == serviceName && i.Account == accountName), false));
+			password = item?.Password;
+			return item == null ? SecStatusCode.ItemNotFound : SecStatusCode.Success;
 		}
 
 		public static SecRecord QueryAsRecord(SecRecord query, out SecStatusCode result)
 		{
-			lock (items) {
-				var item = items.FirstOrDefault(i => i.Matches(query));
-				result = item == null ? SecStatusCode.ItemNotFound : SecStatusCode.Success;
-				return item?.Copy();
-			}
+			var item = Items(items => (items.FirstOrDefault(i => i.Matches(query)), false));
+			result = item == null ? SecStatusCode.ItemNotFound : SecStatusCode.Success;
+			return item;
 		}
 
-		public static SecStatusCode Update(SecRecord query, SecRecord attributesToUpdate)
-		{
-			lock (items) {
-				var found = items.Where(i => i.Matches(query)).ToList();
-				foreach (var i in found) {
-					i.Description = attributesToUpdate.Description ?? i.Description;
-					i.Label = attributesToUpdate.Label ?? i.Label;
-				}
-				return found.Count == 0 ? SecStatusCode.ItemNotFound : SecStatusCode.Success;
+		public static SecStatusCode Update(SecRecord query, SecRecord attributesToUpdate) => Items(items => {
+			var found = items.Where(i => i.Matches(query)).ToList();
+			foreach (var i in found) {
+				i.Description = attributesToUpdate.Description ?? i.Description;
+				i.Label = attributesToUpdate.Label ?? i.Label;
 			}
-		}
+			return (found.Count == 0 ? SecStatusCode.ItemNotFound : SecStatusCode.Success, found.Count > 0);
+		});
 
-		public static SecStatusCode Remove(SecRecord record)
-		{
-			lock (items) return items.RemoveAll(i => i.Matches(record)) == 0 ? SecStatusCode.ItemNotFound : SecStatusCode.Success;
-		}
+		public static SecStatusCode Remove(SecRecord record) => Items(items => {
+			int removed = items.RemoveAll(i => i.Matches(record));
+			return (removed == 0 ? SecStatusCode.ItemNotFound : SecStatusCode.Success, removed > 0);
+		});
 	}
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -64,7 +66,7 @@ namespace ProxyMono.Tests
         }
 
         [Fact]
-        public void ManualEntryAsksForCredentialsUntilTheyAreRightThenShowsTheHostsScreen()
+        public void ManualEntryAsksForCredentialsUntilTheyAreRightThenShowsTheHostsScreenAndARestartedAppUsesTheSavedOnes()
         {
             using (var host = StartHost("HOST-A"))
             {
@@ -85,8 +87,6 @@ namespace ProxyMono.Tests
                     byte[] shown = context.ToImage().DataProvider.CopyData().ToArray();
                     return shown.Length == sent.Length * 4 && Enumerable.Range(0, sent.Length).All(i => (uint)(shown[4 * i] << 16 | shown[4 * i + 1] << 8 | shown[4 * i + 2]) == sent[i]);
                 });
-                Assert.Equal(Security.SecStatusCode.Success, Security.SecKeyChain.FindGenericPassword("127.0.0.1", "viewer", out byte[] saved));
-                Assert.Equal("secret", System.Text.Encoding.UTF8.GetString(saved));
                 Assert.Contains(RemoteControlSessionManager.Instance.GetRecentRemoteControlSessions(), key => RemoteControlSessionManager.Instance[key].Hostname == "HOST-A" && RemoteControlSessionManager.Instance[key].Username == "viewer");
 
                 AppHost.OnMain(() =>
@@ -105,6 +105,27 @@ namespace ProxyMono.Tests
                 });
                 Assert.True(ended.Wait(TimeSpan.FromSeconds(20)));
                 AppHost.WaitFor(() => SessionWindow("HOST-A") == null);
+
+                // The app started again on the same home folder signs on with the saved password
+                // when a link names the user: the host's screen goes out without a question.
+                var signedOn = new ManualResetEventSlim();
+                host.ScreenSent += f => signedOn.Set();
+                var start = new ProcessStartInfo("dotnet") { Environment = { ["HOME"] = AppHost.Home } };
+                foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "ProxyMonoMac.dll"), "from_instance", "url",
+                    "proxyremotecontrol://?Protocol=TCP&GatewayAddress=127.0.0.1&GatewayPort=" + host.Port + "&Hostname=HOST-A&Username=viewer" })
+                    start.ArgumentList.Add(argument);
+                using (Process restarted = Process.Start(start))
+                {
+                    try
+                    {
+                        Assert.True(signedOn.Wait(TimeSpan.FromSeconds(60)));
+                    }
+                    finally
+                    {
+                        restarted.Kill();
+                        restarted.WaitForExit();
+                    }
+                }
             }
         }
 
