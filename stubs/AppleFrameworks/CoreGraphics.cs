@@ -3,12 +3,14 @@
 // (blend modes Copy, Normal, Difference; clip rectangles; image masks), so what the app draws can be
 // read back: context.ToImage().DataProvider.CopyData().ToArray() gives the bytes, rows top-down.
 // As in CoreGraphics, user space has its origin at the bottom left and y growing upward, while an
-// image's (and a bitmap's memory) rows run from the top. JPEG is not decoded: CGImage.FromJPEG
-// returns null (no decoder is available to the stand-in).
+// image's (and a bitmap's memory) rows run from the top. CGImage.FromJPEG decodes with the
+// JpegLibrary package.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Foundation;
+using JpegLibrary;
 
 namespace CoreGraphics
 {
@@ -180,6 +182,39 @@ namespace CoreGraphics
 		}
 	}
 
+	/// <summary>A JPEG's decoded 8x8 blocks of samples (image coordinates, every component at full size), made RGB.</summary>
+	internal sealed class JpegPlanes : JpegBlockOutputWriter
+	{
+		readonly int width, height;
+		readonly short[][] planes;
+
+		public JpegPlanes(int width, int height, int components)
+		{
+			this.width = width; this.height = height;
+			planes = Enumerable.Range(0, components).Select(_ => new short[width * height]).ToArray();
+		}
+
+		public override void WriteBlock(ref short blockRef, int componentIndex, int x, int y)
+		{
+			for (int j = 0; j < 8 && y + j < height; j++)
+				for (int i = 0; i < 8 && x + i < width; i++)
+					planes[componentIndex][(y + j) * width + x + i] = Unsafe.Add(ref blockRef, j * 8 + i);
+		}
+
+		public Raster ToRaster()
+		{
+			var r = new Raster(null, width, height, 0, 32, Raster.Layout.Rgbx);
+			bool colour = planes.Length == 3;
+			for (int i = 0; i < width * height; i++) {
+				double y = planes[0][i], cb = colour ? planes[1][i] - 128 : 0, cr = colour ? planes[2][i] - 128 : 0;
+				r.Set(i % width, i / width, Clamp(y + 1.402 * cr), Clamp(y - 0.344136 * cb - 0.714136 * cr), Clamp(y + 1.772 * cb), 255);
+			}
+			return r;
+		}
+
+		static byte Clamp(double v) => (byte)Math.Clamp(Math.Round(v), 0, 255);
+	}
+
 	public class CGImage : IDisposable
 	{
 		internal readonly Raster Pixels;
@@ -199,8 +234,22 @@ namespace CoreGraphics
 			CGDataProvider provider, nfloat[] decode, bool shouldInterpolate) =>
 			new CGImage(new Raster((byte[])provider.Bytes.Clone(), width, height, bytesPerRow, bitsPerPixel, Raster.LayoutOf(bitsPerPixel, true, 0, true)));
 
-		/// <summary>Not decoded by the stand-in: always null.</summary>
-		public static CGImage FromJPEG(CGDataProvider provider, nfloat[] decode, bool shouldInterpolate, CGColorRenderingIntent intent) => null;
+		/// <summary>8-bit samples, one component (gray) or three (YCbCr, as JFIF); null for data it can't decode.</summary>
+		public static CGImage FromJPEG(CGDataProvider provider, nfloat[] decode, bool shouldInterpolate, CGColorRenderingIntent intent)
+		{
+			try {
+				var decoder = new JpegDecoder();
+				decoder.SetInput(provider.Bytes);
+				decoder.Identify();
+				if (decoder.Precision != 8 || (decoder.NumberOfComponents != 1 && decoder.NumberOfComponents != 3)) return null;
+				var planes = new JpegPlanes(decoder.Width, decoder.Height, decoder.NumberOfComponents);
+				decoder.SetOutputWriter(planes);
+				decoder.Decode();
+				return new CGImage(planes.ToRaster());
+			} catch (Exception) {
+				return null;
+			}
+		}
 
 		public nint Width => Pixels.Width;
 		public nint Height => Pixels.Height;

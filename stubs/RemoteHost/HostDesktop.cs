@@ -7,9 +7,14 @@ namespace RemoteHost
     /// The host's own desktop: two 320x200 monitors side by side in one frame buffer of 32-bit
     /// pixels, 0x00RRGGBB. It holds a window, a picture, a disc, the host's name and a clock.
     /// </summary>
-    class HostDesktop
+    public class HostDesktop
     {
         public const int MonitorWidth = 320, Width = 2 * MonitorWidth, Height = 200;
+
+        /// <summary>
+        /// The picture, a gradient on the second monitor.
+        /// </summary>
+        public const int PictureLeft = 344, PictureTop = 130, PictureWidth = 64, PictureHeight = 48;
 
         // A 3x5 font: five rows of three bits, the top row in the high bits.
         const string Chars = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ-:. ";
@@ -47,11 +52,11 @@ namespace RemoteHost
             {
                 Fill(28, 42 + 12 * line, 40 + 37 * line % 140, 5, 0x707070);
             }
-            for (int y = 0; y < 48; y++)
+            for (int y = 0; y < PictureHeight; y++)
             {
-                for (int x = 0; x < 64; x++)
+                for (int x = 0; x < PictureWidth; x++)
                 {
-                    Pixels[(130 + y) * Width + 344 + x] = (uint)((x * 4) << 16 | (y * 5) << 8 | (x + y) * 2);
+                    Pixels[(PictureTop + y) * Width + PictureLeft + x] = (uint)((x * 4) << 16 | (y * 5) << 8 | (x + y) * 2);
                 }
             }
             Disc(540, 140, 40, 0xFF8C00);

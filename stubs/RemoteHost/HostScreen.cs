@@ -165,7 +165,7 @@ namespace RemoteHost
                     Message(w, ClipRegion, null, 3, 0, 0, W, H, 0, 0, M, H, M, 0, M, H);
                     WritePointerShape(w, M / 2, H / 2);
                     WriteRect(w, 0, 0, M, H, false);
-                    WriteRect(w, M, 0, M, H, true);
+                    WriteSecondMonitor(w);
                 }
                 else
                 {
@@ -252,26 +252,33 @@ namespace RemoteHost
         }
 
         /// <summary>
-        /// A rectangle as hextile: START_PARTIAL with its first part, CONTINUE_PARTIAL with the rest;
-        /// the last one of an update is followed by SCREENCOMPLETE.
+        /// A rectangle as hextile; the last one of an update is followed by SCREENCOMPLETE.
         /// </summary>
         void WriteRect(BinaryWriter w, int x, int y, int width, int height, bool last)
         {
             var kinds = new int[4];
             byte[] data = HextileEncoder.Encode(desktop.Pixels, HostDesktop.Width, x, y, width, height, kinds);
-            int first = Math.Min(PartSize, data.Length);
-            Message(w, StartPartial, data[..first], data.Length, Hextile, x, y, x + width, y + height, 0, first);
-            for (int at = first; at < data.Length; at += PartSize)
-            {
-                int part = Math.Min(PartSize, data.Length - at);
-                Message(w, ContinuePartial, data[at..(at + part)], part);
-            }
+            WriteParts(w, data, Hextile, x, y, width, height);
             if (last)
             {
                 Message(w, ScreenComplete, null);
             }
             HostServer.Print("sending ({0},{1})-({2},{3}) as {4} hextile bytes in {5} part(s), tiles raw {6}, background only {7}, foreground subrects {8}, coloured subrects {9}{10}",
                 x, y, x + width, y + height, data.Length, (data.Length + PartSize - 1) / PartSize, kinds[0], kinds[1], kinds[2], kinds[3], last ? "; SCREENCOMPLETE" : "");
+        }
+
+        /// <summary>
+        /// A rectangle's picture data: START_PARTIAL with its first part, CONTINUE_PARTIAL with the rest.
+        /// </summary>
+        static void WriteParts(BinaryWriter w, byte[] data, int pictureType, int x, int y, int width, int height)
+        {
+            int first = Math.Min(PartSize, data.Length);
+            Message(w, StartPartial, data[..first], data.Length, pictureType, x, y, x + width, y + height, 0, first);
+            for (int at = first; at < data.Length; at += PartSize)
+            {
+                int part = Math.Min(PartSize, data.Length - at);
+                Message(w, ContinuePartial, data[at..(at + part)], part);
+            }
         }
     }
 

@@ -130,8 +130,7 @@ namespace ProxyMono.Tests
 					uint[] sent;
 					lock (frames)
 						sent = frames.Count < 3 ? null : frames[frames.Count - 3];
-					byte[] shown = Field<CGBitmapContext>(display, "context")?.ToImage().DataProvider.CopyData().ToArray();
-					return State(window) == PlaybackStateEnum.Paused && sent != null && shown?.Length == 4 * sent.Length && Enumerable.Range(0, sent.Length).All(i => (uint)(shown[4 * i] << 16 | shown[4 * i + 1] << 8 | shown[4 * i + 2]) == sent[i]);
+					return State(window) == PlaybackStateEnum.Paused && Shows(display, sent);
 				});
 				Assert.Equal(5, Position(window));
 				Assert.StartsWith("00:00:05", AppHost.OnMain(() => AppHost.Outlet<NSTextField>(window, "PlaybackPositionDisplay").StringValue));

@@ -91,19 +91,23 @@ namespace ProxyMono.Tests
                 try
                 {
                     // The whole desktop, then the clock's change a second later; a screen the
-                    // clock overtook on its way is followed by one that matches.
+                    // clock overtook on its way is followed by one that matches. The picture
+                    // comes as JPEG, which this display leaves alone.
                     uint[] shown = null;
                     for (int screens = 0; screens < 2; )
                     {
                         Assert.True(await display.Completed.WaitAsync(Timeout), "no screen");
                         uint[] frame = Volatile.Read(ref sent);
-                        if (frame != shown && display.Colours().SequenceEqual(frame))
+                        uint[] colours = display.Colours();
+                        if (frame != shown && frame.Length == colours.Length && Enumerable.Range(0, frame.Length).All(i => colours[i] == frame[i]
+                            || i % HostDesktop.Width - HostDesktop.PictureLeft is >= 0 and < HostDesktop.PictureWidth && i / HostDesktop.Width - HostDesktop.PictureTop is >= 0 and < HostDesktop.PictureHeight))
                         {
                             shown = frame;
                             screens++;
                         }
                     }
                     Assert.Contains("ClipRegion", display.Calls);
+                    Assert.Contains("JPEG", display.Calls);
                     Assert.Contains("DefineCursor", display.Calls);
                 }
                 finally

@@ -32,6 +32,21 @@ namespace ProxyMono.Tests
         }
 
         /// <summary>
+        /// Whether the display shows the host's frame: the same pixels, and near them in the
+        /// desktop's picture, which the host sends as JPEG.
+        /// </summary>
+        static bool Shows(PrxGraphicsDisplayMac display, uint[] sent)
+        {
+            byte[] shown = Field<CGBitmapContext>(display, "context")?.ToImage().DataProvider.CopyData().ToArray();
+            return sent != null && shown?.Length == 4 * sent.Length && Enumerable.Range(0, sent.Length).All(i =>
+            {
+                int x = i % HostDesktop.Width - HostDesktop.PictureLeft, y = i / HostDesktop.Width - HostDesktop.PictureTop;
+                int near = x >= 0 && x < HostDesktop.PictureWidth && y >= 0 && y < HostDesktop.PictureHeight ? 8 : 0;
+                return Enumerable.Range(0, 3).All(c => Math.Abs(shown[4 * i + c] - (int)(sent[i] >> (16 - 8 * c) & 0xFF)) <= near);
+            });
+        }
+
+        /// <summary>
         /// Fills the manual-entry tab and presses Connect.
         /// </summary>
         static void ManualEntry(int port, string hostName)
@@ -78,15 +93,7 @@ namespace ProxyMono.Tests
 
                 RemoteControlConnectionWindowController window = SessionWindow("HOST-A");
                 PrxGraphicsDisplayMac display = Field<PrxGraphicsDisplayMac>(window, "displayMac");
-                AppHost.WaitFor(() =>
-                {
-                    uint[] sent = frame;
-                    var context = Field<CGBitmapContext>(display, "context");
-                    if (sent == null || context == null)
-                        return false;
-                    byte[] shown = context.ToImage().DataProvider.CopyData().ToArray();
-                    return shown.Length == sent.Length * 4 && Enumerable.Range(0, sent.Length).All(i => (uint)(shown[4 * i] << 16 | shown[4 * i + 1] << 8 | shown[4 * i + 2]) == sent[i]);
-                });
+                AppHost.WaitFor(() => Shows(display, frame));
                 Assert.Contains(RemoteControlSessionManager.Instance.GetRecentRemoteControlSessions(), key => RemoteControlSessionManager.Instance[key].Hostname == "HOST-A" && RemoteControlSessionManager.Instance[key].Username == "viewer");
 
                 AppHost.OnMain(() =>
