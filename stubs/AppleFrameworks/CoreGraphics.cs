@@ -312,6 +312,7 @@ namespace CoreGraphics
 		internal void SetClip(CGRect rect) => clip = new[] { rect };
 
 		public void FillRect(CGRect rect) => Paint(rect, blend, (x, y, u, v) => (fill[0], fill[1], fill[2], fill[3]));
+		internal void Fill(CGRect rect, CGColor color) => Paint(rect, blend, (x, y, u, v) => (color.Byte(0), color.Byte(1), color.Byte(2), color.Byte(3)));
 		public void ClearRect(CGRect rect) => Paint(rect, CGBlendMode.Copy, (x, y, u, v) => ((byte)0, (byte)0, (byte)0, (byte)0));
 
 		/// <summary>Draws the image scaled into the rectangle (user space), its first row at the rectangle's top.</summary>

@@ -1,5 +1,7 @@
 // Part of the stand-in for Apple's frameworks (stubs/AppleFrameworks): CoreText, headless.
-// Fonts have plausible fixed-pitch metrics so text-mode screens get a size; lines draw nothing.
+// Fonts have plausible fixed-pitch metrics so text-mode screens get a size; a line draws no glyphs,
+// but each character's cell in its background colour and a non-blank character as a block of its
+// foreground colour, so that a text screen's layout can be read from the pixels.
 using System;
 using CoreGraphics;
 using Foundation;
@@ -29,6 +31,18 @@ namespace CoreText
 		public CTLine(NSAttributedString value) { text = value; }
 		/// <summary>Width of the line: 0.6 em per character.</summary>
 		public double GetTypographicBounds() => text.Value.Length * 0.6 * (double)(text.Font?.Size ?? 12);
-		public void Draw(CGContext context) { }
+
+		/// <summary>From the text position on the baseline: cells 0.6 em wide, from the descent below the
+		/// baseline to the ascent above it; a character's block fills its cell above the baseline.</summary>
+		public void Draw(CGContext context)
+		{
+			var font = text.Font ?? new CTFont("", 12);
+			double width = 0.6 * (double)font.Size, x = (double)context.TextPosition.X, y = (double)context.TextPosition.Y;
+			for (int i = 0; i < text.Value.Length; i++, x += width) {
+				var (foreground, background) = text.Colours[i];
+				if (background != null) context.Fill(new CGRect(x, y - (double)font.DescentMetric, width, (double)(font.DescentMetric + font.AscentMetric)), background);
+				if (foreground != null && text.Value[i] != ' ' && text.Value[i] != '\0') context.Fill(new CGRect(x, y, width, (double)font.AscentMetric), foreground);
+			}
+		}
 	}
 }

@@ -79,6 +79,7 @@ namespace RemoteHost
                 zlib = new ZlibStream(ring, CompressionMode.Compress, CompressionLevel.BestCompression, true) { FlushMode = FlushType.Sync };
                 desktop = new HostDesktop(HostName);
                 shown = null;
+                textShown = null;
                 running = new CancellationTokenSource();
             }
             CancellationToken cancel = running.Token;
@@ -88,7 +89,10 @@ namespace RemoteHost
                 {
                     while (!cancel.IsCancellationRequested)
                     {
-                        SendChanges(DateTime.Now);
+                        if (TextMode)
+                            SendText(DateTime.Now);
+                        else
+                            SendChanges(DateTime.Now);
                         await Task.Delay(1000, cancel);
                     }
                 }

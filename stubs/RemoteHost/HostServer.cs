@@ -229,6 +229,7 @@ namespace RemoteHost
             {
                 HostServer.Print("viewer asks for host {0}: served here", name);
                 screen.HostName = name;
+                screen.TextMode = settings.DosHosts.Contains(name, StringComparer.OrdinalIgnoreCase);
                 controls.Start(settings.MacHosts.Contains(name, StringComparer.OrdinalIgnoreCase));
                 return;
             }

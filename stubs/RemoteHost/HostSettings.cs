@@ -22,6 +22,11 @@ namespace RemoteHost
         public string[] MacHosts { get; set; } = new string[0];
 
         /// <summary>
+        /// Those of the hosts whose console stays in DOS text mode; optional.
+        /// </summary>
+        public string[] DosHosts { get; set; } = new string[0];
+
+        /// <summary>
         /// The text on the host's clipboard at start; optional.
         /// </summary>
         public string Clipboard { get; set; }

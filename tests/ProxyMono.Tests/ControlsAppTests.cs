@@ -43,9 +43,9 @@ namespace ProxyMono.Tests
     /// </summary>
     public partial class AppTests
     {
-        static HostServer StartHost(string hostName, bool mac = false, string clipboard = null)
+        static HostServer StartHost(string hostName, bool mac = false, string clipboard = null, bool dos = false)
         {
-            var host = new HostServer(new HostSettings { Protocol = "TCP", Port = 0, User = "viewer", Password = "secret", Hosts = new[] { hostName }, MacHosts = mac ? new[] { hostName } : new string[0], Clipboard = clipboard, Recordings = new[] { new RecordingSettings { Name = "REC-A", Length = 8 } } });
+            var host = new HostServer(new HostSettings { Protocol = "TCP", Port = 0, User = "viewer", Password = "secret", Hosts = new[] { hostName }, MacHosts = mac ? new[] { hostName } : new string[0], DosHosts = dos ? new[] { hostName } : new string[0], Clipboard = clipboard, Recordings = new[] { new RecordingSettings { Name = "REC-A", Length = 8 } } });
             host.Start();
             return host;
         }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using AppKit;
 using CoreGraphics;
@@ -133,6 +134,30 @@ namespace ProxyMono.Tests
                         restarted.WaitForExit();
                     }
                 }
+            }
+        }
+
+        [Fact]
+        public void ADosHostsTextScreenSizesTheWindowAndShowsTheHostsNameInItsForegroundColour()
+        {
+            using (var host = StartHost("DOS-HOST", dos: true))
+            {
+                ManualEntry(host.Port, "DOS-HOST");
+                AnswerCredentials("DOS-HOST", "viewer", "secret");
+                RemoteControlConnectionWindowController window = null;
+                PrxGraphicsDisplayMac display = null;
+                // The middle of a cell's upper part, read from the text screen's pixels as [x, R, G, B].
+                byte[] Cell(int column, int row)
+                {
+                    int width = Field<int>(display, "textWidth"), x = (int)((column + 0.5) * width / 80), y = (int)((row + 0.6) * (double)Field<NFloat>(display, "textLineHeight"));
+                    return Field<CGBitmapContext>(display, "context").ToImage().DataProvider.CopyData().ToArray()[(4 * (y * width + x))..(4 * (y * width + x + 1))];
+                }
+                // Row 1: blank light grey on blue in column 1, the name white on blue from column 2.
+                AppHost.WaitFor(() => (display = (window = SessionWindow("DOS-HOST")) == null ? null : Field<PrxGraphicsDisplayMac>(window, "displayMac")) != null
+                    && Field<int>(display, "textRows") == 25 && Cell(2, 1)[1..].SequenceEqual(new byte[] { 255, 255, 255 }) && Cell(1, 1)[1..].SequenceEqual(new byte[] { 0, 0, 170 }));
+                Assert.Equal(80, Field<int>(display, "textColumns"));
+                Assert.Equal(new CGSize(Field<int>(display, "textWidth"), Field<int>(display, "textHeight")), AppHost.OnMain(() => window.Window.Frame.Size));
+                CloseSession(window, host, "DOS-HOST");
             }
         }
 

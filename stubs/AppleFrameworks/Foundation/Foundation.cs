@@ -305,17 +305,24 @@ namespace Foundation
 		public NSRange(nint start, nint len) { Location = start; Length = len; }
 	}
 
+	/// <summary>One font for the whole string; colours per character.</summary>
 	public class NSAttributedString : NSObject
 	{
-		public NSAttributedString(string str) { Value = str ?? ""; }
+		public NSAttributedString(string str) { Value = str ?? ""; Colours = new (CoreGraphics.CGColor, CoreGraphics.CGColor)[Value.Length]; }
 		public string Value { get; }
 		internal CoreText.CTFont Font;
+		internal readonly (CoreGraphics.CGColor Foreground, CoreGraphics.CGColor Background)[] Colours;
 	}
 
 	public class NSMutableAttributedString : NSAttributedString
 	{
 		public NSMutableAttributedString(string str) : base(str) { }
-		public void AddAttributes(CoreText.CTStringAttributes attrs, NSRange range) { Font = attrs.Font ?? Font; }
+		public void AddAttributes(CoreText.CTStringAttributes attrs, NSRange range)
+		{
+			Font = attrs.Font ?? Font;
+			for (nint i = range.Location; i < range.Location + range.Length && i < Colours.Length; i++)
+				Colours[i] = (attrs.ForegroundColor ?? Colours[i].Foreground, attrs.BackgroundColor ?? Colours[i].Background);
+		}
 		public void BeginEditing() { }
 		public void EndEditing() { }
 	}
