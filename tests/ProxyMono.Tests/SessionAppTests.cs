@@ -1,6 +1,9 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using AppKit;
 using CoreGraphics;
@@ -27,6 +30,21 @@ namespace ProxyMono.Tests
         {
             return NSApplication.SharedApplication.Windows.OfType<RemoteControlConnectionWindow>().Select(w => w.WindowController as RemoteControlConnectionWindowController)
                 .FirstOrDefault(c => c != null && Field<RemoteControlSessionInfo>(c, "sessionInfo").Hostname == hostName && c.Window.IsVisible);
+        }
+
+        /// <summary>
+        /// Whether the display shows the host's frame: the same pixels, and near them in the
+        /// desktop's picture, which the host sends as JPEG.
+        /// </summary>
+        static bool Shows(PrxGraphicsDisplayMac display, uint[] sent)
+        {
+            byte[] shown = Field<CGBitmapContext>(display, "context")?.ToImage().DataProvider.CopyData().ToArray();
+            return sent != null && shown?.Length == 4 * sent.Length && Enumerable.Range(0, sent.Length).All(i =>
+            {
+                int x = i % HostDesktop.Width - HostDesktop.PictureLeft, y = i / HostDesktop.Width - HostDesktop.PictureTop;
+                int near = x >= 0 && x < HostDesktop.PictureWidth && y >= 0 && y < HostDesktop.PictureHeight ? 8 : 0;
+                return Enumerable.Range(0, 3).All(c => Math.Abs(shown[4 * i + c] - (int)(sent[i] >> (16 - 8 * c) & 0xFF)) <= near);
+            });
         }
 
         /// <summary>
@@ -64,7 +82,7 @@ namespace ProxyMono.Tests
         }
 
         [Fact]
-        public void ManualEntryAsksForCredentialsUntilTheyAreRightThenShowsTheHostsScreen()
+        public void ManualEntryAsksForCredentialsUntilTheyAreRightThenShowsTheHostsScreenAndARestartedAppUsesTheSavedOnes()
         {
             using (var host = StartHost("HOST-A"))
             {
@@ -76,17 +94,7 @@ namespace ProxyMono.Tests
 
                 RemoteControlConnectionWindowController window = SessionWindow("HOST-A");
                 PrxGraphicsDisplayMac display = Field<PrxGraphicsDisplayMac>(window, "displayMac");
-                AppHost.WaitFor(() =>
-                {
-                    uint[] sent = frame;
-                    var context = Field<CGBitmapContext>(display, "context");
-                    if (sent == null || context == null)
-                        return false;
-                    byte[] shown = context.ToImage().DataProvider.CopyData().ToArray();
-                    return shown.Length == sent.Length * 4 && Enumerable.Range(0, sent.Length).All(i => (uint)(shown[4 * i] << 16 | shown[4 * i + 1] << 8 | shown[4 * i + 2]) == sent[i]);
-                });
-                Assert.Equal(Security.SecStatusCode.Success, Security.SecKeyChain.FindGenericPassword("127.0.0.1", "viewer", out byte[] saved));
-                Assert.Equal("secret", System.Text.Encoding.UTF8.GetString(saved));
+                AppHost.WaitFor(() => Shows(display, frame));
                 Assert.Contains(RemoteControlSessionManager.Instance.GetRecentRemoteControlSessions(), key => RemoteControlSessionManager.Instance[key].Hostname == "HOST-A" && RemoteControlSessionManager.Instance[key].Username == "viewer");
 
                 AppHost.OnMain(() =>
@@ -105,6 +113,51 @@ namespace ProxyMono.Tests
                 });
                 Assert.True(ended.Wait(TimeSpan.FromSeconds(20)));
                 AppHost.WaitFor(() => SessionWindow("HOST-A") == null);
+
+                // The app started again on the same home folder signs on with the saved password
+                // when a link names the user: the host's screen goes out without a question.
+                var signedOn = new ManualResetEventSlim();
+                host.ScreenSent += f => signedOn.Set();
+                var start = new ProcessStartInfo("dotnet") { Environment = { ["HOME"] = AppHost.Home } };
+                foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "ProxyMonoMac.dll"), "from_instance", "url",
+                    "proxyremotecontrol://?Protocol=TCP&GatewayAddress=127.0.0.1&GatewayPort=" + host.Port + "&Hostname=HOST-A&Username=viewer" })
+                    start.ArgumentList.Add(argument);
+                using (Process restarted = Process.Start(start))
+                {
+                    try
+                    {
+                        Assert.True(signedOn.Wait(TimeSpan.FromSeconds(60)));
+                    }
+                    finally
+                    {
+                        restarted.Kill();
+                        restarted.WaitForExit();
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void ADosHostsTextScreenSizesTheWindowAndShowsTheHostsNameInItsForegroundColour()
+        {
+            using (var host = StartHost("DOS-HOST", dos: true))
+            {
+                ManualEntry(host.Port, "DOS-HOST");
+                AnswerCredentials("DOS-HOST", "viewer", "secret");
+                RemoteControlConnectionWindowController window = null;
+                PrxGraphicsDisplayMac display = null;
+                // The middle of a cell's upper part, read from the text screen's pixels as [x, R, G, B].
+                byte[] Cell(int column, int row)
+                {
+                    int width = Field<int>(display, "textWidth"), x = (int)((column + 0.5) * width / 80), y = (int)((row + 0.6) * (double)Field<NFloat>(display, "textLineHeight"));
+                    return Field<CGBitmapContext>(display, "context").ToImage().DataProvider.CopyData().ToArray()[(4 * (y * width + x))..(4 * (y * width + x + 1))];
+                }
+                // Row 1: blank light grey on blue in column 1, the name white on blue from column 2.
+                AppHost.WaitFor(() => (display = (window = SessionWindow("DOS-HOST")) == null ? null : Field<PrxGraphicsDisplayMac>(window, "displayMac")) != null
+                    && Field<int>(display, "textRows") == 25 && Cell(2, 1)[1..].SequenceEqual(new byte[] { 255, 255, 255 }) && Cell(1, 1)[1..].SequenceEqual(new byte[] { 0, 0, 170 }));
+                Assert.Equal(80, Field<int>(display, "textColumns"));
+                Assert.Equal(new CGSize(Field<int>(display, "textWidth"), Field<int>(display, "textHeight")), AppHost.OnMain(() => window.Window.Frame.Size));
+                CloseSession(window, host, "DOS-HOST");
             }
         }
 
