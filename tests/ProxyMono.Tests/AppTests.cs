@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using AppKit;
+using CoreGraphics;
 using CoreGraphics;
 using ObjCRuntime;
 using Proxy.Mono.Mac.Master;
@@ -61,6 +64,36 @@ namespace ProxyMono.Tests
             Assert.DoesNotContain("KEPT-TWO", settings);
             Assert.DoesNotContain("KEPT-THREE", settings);
             Assert.Contains("KEPT-ONE", settings);
+        }
+
+        static void DoubleClickFirstRow(NSTableView table)
+        {
+            CGPoint at = table.ConvertPointToView(new CGPoint(20, table.Bounds.Height - table.RowHeight / 2), null);
+            table.Window.SendEvent(NSEvent.MouseEvent(NSEventType.LeftMouseDown, at, 0, 0, 0, null, 0, 2, 1));
+        }
+
+        [Fact]
+        public void ADoubleClickedRecentHostConnectsAgain()
+        {
+            using (var host = StartHost("RECENT-HOST"))
+            {
+                ManualEntry(host.Port, "RECENT-HOST");
+                AnswerCredentials("RECENT-HOST", "viewer", "secret", true);
+                AppHost.WaitFor(() => SessionWindow("RECENT-HOST") != null && Field<List<CGRect>>(SessionWindow("RECENT-HOST"), "monitorRects") != null);
+                CloseSession(SessionWindow("RECENT-HOST"), host, "RECENT-HOST");
+
+                var shown = new ManualResetEventSlim();
+                host.ScreenSent += frame => shown.Set();
+                var table = AppHost.Outlet<NSTableView>(AppHost.MainWindowController, "RecentHostsTableView");
+                Assert.Equal("RECENT-HOST", AppHost.OnMain(() => HostRows(table)[0]));
+                AppHost.OnMain(() =>
+                {
+                    DoubleClickFirstRow(table);
+                    return 0;
+                });
+                Assert.True(shown.Wait(TimeSpan.FromSeconds(20)));
+                CloseSession(SessionWindow("RECENT-HOST"), host, "RECENT-HOST");
+            }
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using AppKit;
+using Foundation;
 using CoreGraphics;
 using ObjCRuntime;
 using Proxy.Mono.Mac.CommonControls;
@@ -177,6 +178,33 @@ namespace ProxyMono.Tests
                     return 0;
                 });
                 AppHost.WaitFor(() => SessionWindow("HOST-B") == null);
+            }
+        }
+
+        [Fact]
+        public void ALinkFromAGetUrlEventOpensItsSessionAndTheUntrustedCertificateWarningCancelsOrIgnores()
+        {
+            using (var host = new HostServer(new HostSettings { Protocol = "SSL", Port = 0, User = "viewer", Password = "secret", Hosts = new[] { "CERT-HOST" } }))
+            {
+                host.Start();
+                foreach (string answer in new[] { "Cancel", "Ignore" })
+                {
+                    NSAppleEventManager.SharedAppleEventManager.DeliverGetUrl("proxyremotecontrol://?Protocol=SSL&GatewayAddress=localhost&GatewayPort=" + host.Port + "&Hostname=CERT-HOST&Username=viewer");
+                    NSWindow warning = null;
+                    AppHost.WaitFor(() => (warning = SessionWindow("CERT-HOST")?.Window.AttachedSheet)?.ContentView.Subviews.OfType<NSTextField>().Any(text => text.StringValue.Contains("not trusted")) == true);
+                    AppHost.OnMain(() =>
+                    {
+                        warning.ContentView.Subviews.OfType<NSButton>().Single(button => button.Title == answer).PerformClick(null);
+                        return 0;
+                    });
+                    if (answer == "Cancel")
+                        AppHost.WaitFor(() => SessionWindow("CERT-HOST") == null);
+                }
+                var shown = new ManualResetEventSlim();
+                host.ScreenSent += frame => shown.Set();
+                AnswerCredentials("CERT-HOST", "viewer", "secret");
+                Assert.True(shown.Wait(TimeSpan.FromSeconds(20)));
+                CloseSession(SessionWindow("CERT-HOST"), host, "CERT-HOST");
             }
         }
     }

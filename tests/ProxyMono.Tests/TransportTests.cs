@@ -6,7 +6,6 @@ using Proxy.Mono.Transport.PrxNetClient;
 using Proxy.Mono.Transport.TransportSSL;
 using Proxy.Mono.Transport.TransportTCP;
 using Proxy.Mono.Transport.TransportWebSockets;
-using Proxy.Mono.Utility.PrxCom;
 using RemoteHost;
 using Xunit;
 
@@ -54,40 +53,6 @@ namespace ProxyMono.Tests
                     transport.Close();
                     Assert.Equal(0, await server.ReadAsync(new byte[16], 0, 16).WaitAsync(Timeout));
                 }
-            }
-        }
-
-        [Theory]
-        [InlineData(TransportProtocols.SSL)]
-        [InlineData(TransportProtocols.WSS)]
-        public async Task AnUntrustedCertificateIsRefusedUnlessTheUserAcceptedIt(TransportProtocols protocol)
-        {
-            using (var host = new HostListener(protocol.ToString(), "localhost", 0))
-            {
-                Task<Stream> refused = host.AcceptAsync();
-                var ex = await Assert.ThrowsAsync<UntrustedCertificateException>(() => TransportManager.Instance.GetTransportForProtocol(protocol).OpenAsync(protocol, "localhost", host.Port, null).WaitAsync(Timeout));
-                Assert.Equal(host.Certificate.Subject, ex.CertError.Cert.Name);
-                Assert.Equal(ProxyCertAction.Refused, ex.CertError.Action);
-                try
-                {
-                    // Under TLS 1.3 the server's handshake may end before the client refuses.
-                    (await refused.WaitAsync(Timeout)).Dispose();
-                }
-                catch (Exception e) when (!(e is TimeoutException))
-                {
-                }
-
-                ITransport transport = TransportManager.Instance.GetTransportForProtocol(protocol);
-                Task<Stream> accept = host.AcceptAsync();
-                TransportConnectionAttributes attributes = await transport.OpenAsync(protocol, "localhost", host.Port, ex.CertError).WaitAsync(Timeout);
-                Assert.Equal(ProxyCertAction.Accepted, attributes.CertError.Action);
-                using (Stream server = await accept.WaitAsync(Timeout))
-                {
-                    await Exchange(server, transport.GetStream());
-                    server.Dispose();
-                    Assert.Equal(0, await transport.GetStream().ReadAsync(new byte[16], 0, 16).WaitAsync(Timeout));
-                }
-                transport.Close();
             }
         }
 
