@@ -25,11 +25,6 @@ namespace ProxyMono.Tests
             return NSApplication.SharedApplication.MainMenu.ItemWithTitle(title).Submenu;
         }
 
-        static void Choose(NSMenu menu, string title)
-        {
-            NSApplication.SharedApplication.BeginInvokeOnMainThread(() => menu.PerformActionForItem(menu.IndexOf(title)));
-        }
-
         [Fact]
         public void AChangedPreferenceIsKeptAfterARestartAndUsedByTheNextSessionWindow()
         {

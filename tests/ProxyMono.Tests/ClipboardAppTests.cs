@@ -15,15 +15,6 @@ namespace ProxyMono.Tests
     /// </summary>
     public partial class AppTests
     {
-        static void Press(RemoteControlConnectionWindowController window, string button)
-        {
-            AppHost.OnMain(() =>
-            {
-                AppHost.Outlet<NSButton>(window, button).PerformClick(null);
-                return 0;
-            });
-        }
-
         [Fact]
         public void GetPutAndAutoShareCarryTextAndFilesBetweenThePasteboardAndTheHost()
         {
@@ -31,12 +22,8 @@ namespace ProxyMono.Tests
             {
                 HostDataObject put = null;
                 host.ClipboardPut += p => put = p;
-                ManualEntry(host.Port, "HOST-A");
-                AnswerCredentials("HOST-A", "viewer", "secret");
-                RemoteControlConnectionWindowController window = null;
-                AppHost.WaitFor(() => (window = SessionWindow("HOST-A")) != null && Field<bool>(window, "isClipboardConnected"));
-                window.HasInputControl = true; // as the host would grant it: the buttons want input control
-                AppHost.WaitFor(() => AppHost.Outlet<NSButton>(window, "GetClipboardButton").Enabled);
+                RemoteControlConnectionWindowController window = OpenSession(host, "HOST-A");
+                AppHost.WaitFor(() => Field<bool>(window, "isClipboardConnected") && AppHost.Outlet<NSButton>(window, "GetClipboardButton").Enabled);
                 NSPasteboard pasteboard = NSPasteboard.GeneralPasteboard;
 
                 Press(window, "GetClipboardButton");

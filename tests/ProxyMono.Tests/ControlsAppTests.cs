@@ -106,31 +106,31 @@ namespace ProxyMono.Tests
             return new[] { Key(NSEventType.KeyDown, 0, 0, "a"), Key(NSEventType.KeyUp, 0, 0, "a") };
         }
 
-        static void Press(object owner, string button)
+        /// <summary>
+        /// Clicks a control, a segmented control at the segment, a slider at the value.
+        /// </summary>
+        static void Press(object owner, string control, nint segment = -1, double value = 0)
         {
             AppHost.OnMain(() =>
             {
-                AppHost.Outlet<NSButton>(owner, button).PerformClick(null);
+                var pressed = AppHost.Outlet<NSControl>(owner, control);
+                if (pressed is NSSegmentedControl segmented)
+                    segmented.SelectedSegment = segment;
+                if (pressed is NSSlider slider)
+                    slider.DoubleValue = value;
+                pressed.PerformClick(null);
                 return 0;
             });
-        }
-
-        static NSMenuItem MainMenuItem(string menu, string title)
-        {
-            return NSApplication.SharedApplication.MainMenu.ItemWithTitle(menu).Submenu.ItemWithTitle(title);
         }
 
         /// <summary>
-        /// Chooses a main-menu item as a person would: validated, then sent along the responder chain.
+        /// Chooses a menu's item as a person would: validated, then sent along the responder chain.
+        /// Returns once it is done or has opened a modal window or menu.
         /// </summary>
-        static void Choose(string menu, string title)
+        static void Choose(NSMenu menu, string title)
         {
-            AppHost.OnMain(() =>
-            {
-                NSMenu submenu = NSApplication.SharedApplication.MainMenu.ItemWithTitle(menu).Submenu;
-                submenu.PerformActionForItem(submenu.IndexOf(title));
-                return 0;
-            });
+            NSApplication.SharedApplication.BeginInvokeOnMainThread(() => menu.PerformActionForItem(menu.IndexOf(title)));
+            AppHost.OnMain(() => 0);
         }
 
         static NSScrollView ScrollView(RemoteControlConnectionWindowController window)
@@ -217,7 +217,7 @@ namespace ProxyMono.Tests
                     return 0;
                 });
                 Assert.Equal(received.Next(0, 6), received.Next(6, 6));
-                Choose("Connection", "Send Clipboard As Keystrokes");
+                Choose(Submenu("Connection"), "Send Clipboard As Keystrokes");
                 Assert.Equal(new[] {
                     "key vk 0x10 scan 0x2a down", "key vk 0x48 scan 0x23 down", "key vk 0x48 scan 0x23 up",
                     "key vk 0x10 scan 0x2a up", "key vk 0x49 scan 0x17 down", "key vk 0x49 scan 0x17 up",
@@ -257,7 +257,7 @@ namespace ProxyMono.Tests
                 Assert.Equal(new[] { "key vk 0x5a scan 0x2c down ignored" }, received.Next(0, 1));
 
                 // Taken again from the main menu: the next input is the next key typed.
-                Choose("Connection", "Input Control");
+                Choose(Submenu("Connection"), "Input Control");
                 AppHost.WaitFor(() => Volatile.Read(ref state).InputControl && toggle.State == NSCellStateValue.On && !Field<RemoteControlConnectionView>(window, "rcView").ViewOnly);
                 Send(window, TypeA());
                 Assert.Equal(new[] { KeyADown, KeyAUp }, received.Next(1, 2));
@@ -277,7 +277,7 @@ namespace ProxyMono.Tests
                 var blank = AppHost.Outlet<NSButton>(window, "BlankHostScreenToggleButton");
                 var suppress = AppHost.Outlet<NSButton>(window, "SuppressHostConsoleInputToggleButton");
                 var effects = AppHost.Outlet<NSButton>(window, "ManageVisualEffectsToggleButton");
-                NSMenuItem blankItem = MainMenuItem("Connection", "Blank Host Screen");
+                NSMenuItem blankItem = Submenu("Connection").ItemWithTitle("Blank Host Screen");
                 // The host offers all three switches to the viewer with input control.
                 AppHost.WaitFor(() => blank.Enabled && suppress.Enabled && effects.Enabled && blank.State == NSCellStateValue.Off);
                 Assert.False(AppHost.OnMain(() => Volatile.Read(ref state).ScreenBlanked));
@@ -291,7 +291,7 @@ namespace ProxyMono.Tests
                 AppHost.WaitFor(() => suppress.State == NSCellStateValue.On && !suppress.Enabled);
 
                 // Shown again from the main menu.
-                Choose("Connection", "Blank Host Screen");
+                Choose(Submenu("Connection"), "Blank Host Screen");
                 AppHost.WaitFor(() => !Volatile.Read(ref state).ScreenBlanked && blank.State == NSCellStateValue.Off && suppress.State == NSCellStateValue.Off);
                 Assert.False(Volatile.Read(ref state).ConsoleInputSuppressed);
                 Assert.True(AppHost.OnMain(() => window.ValidateMenuItem(blankItem) && blankItem.State == NSCellStateValue.Off));
@@ -301,7 +301,7 @@ namespace ProxyMono.Tests
                 AppHost.WaitFor(() => Volatile.Read(ref state).ConsoleInputSuppressed && suppress.State == NSCellStateValue.On);
                 Press(window, "ManageVisualEffectsToggleButton");
                 AppHost.WaitFor(() => Volatile.Read(ref state).VisualEffects == uint.MaxValue && effects.State == NSCellStateValue.On);
-                Choose("Connection", "Manage Visual Effects");
+                Choose(Submenu("Connection"), "Manage Visual Effects");
                 AppHost.WaitFor(() => Volatile.Read(ref state).VisualEffects == 0 && effects.State == NSCellStateValue.Off);
 
                 // Without input control the switches are off limits, and the host would not listen.
@@ -354,9 +354,9 @@ namespace ProxyMono.Tests
 
                 // 1:1 from the menu (the fit-mode control follows), fit again from the control.
                 var fit = AppHost.Outlet<NSSegmentedControl>(window, "FitModeControl");
-                NSMenuItem oneToOne = MainMenuItem("Connection", "Fit 1-to-1");
-                Choose("Connection", "Fit 1-to-1");
-                Choose("Connection", "Fit 1-to-1");
+                NSMenuItem oneToOne = Submenu("Connection").ItemWithTitle("Fit 1-to-1");
+                Choose(Submenu("Connection"), "Fit 1-to-1");
+                Choose(Submenu("Connection"), "Fit 1-to-1");
                 Assert.Equal((1.0, 0L), AppHost.OnMain(() => ((double)ScrollView(window).Magnification, (long)fit.SelectedSegment)));
                 Assert.True(AppHost.OnMain(() => window.ValidateMenuItem(oneToOne) && oneToOne.State == NSCellStateValue.On));
                 AppHost.OnMain(() =>
@@ -365,7 +365,7 @@ namespace ProxyMono.Tests
                     fit.PerformClick(null);
                     return 0;
                 });
-                Choose("Connection", "Fit To Window");
+                Choose(Submenu("Connection"), "Fit To Window");
                 Assert.Equal(0.5, AppHost.OnMain(() => (double)ScrollView(window).Magnification));
 
                 // Full screen fills the screen with the whole desktop, fitted.
@@ -375,8 +375,8 @@ namespace ProxyMono.Tests
                     popUp.PerformClick(null);
                     return 0;
                 });
-                NSMenuItem fullScreen = MainMenuItem("Connection", "Enter Full Screen");
-                Choose("Connection", "Enter Full Screen");
+                NSMenuItem fullScreen = Submenu("Connection").ItemWithTitle("Enter Full Screen");
+                Choose(Submenu("Connection"), "Enter Full Screen");
                 Assert.Equal(NSScreen.MainScreen.Frame, AppHost.OnMain(() => window.Window.Frame));
                 Assert.Equal(3.0, AppHost.OnMain(() => (double)ScrollView(window).Magnification));
                 Assert.True(AppHost.OnMain(() => window.ValidateMenuItem(fullScreen)));
@@ -397,7 +397,7 @@ namespace ProxyMono.Tests
                 var mainMenu = (MainMenu)NSApplication.SharedApplication.MainMenu;
                 Assert.Same(AppHost.Outlet<NSMenu>(mainMenu, "ShortcutMenuMac"), AppHost.OnMain(() => AppHost.Outlet<NSMenuItem>(mainMenu, "SendKeystrokeMenuItem").Submenu));
                 Assert.False(AppHost.OnMain(() => AppHost.Outlet<NSButton>(window, "SendCtrlAltDelButton").Enabled || AppHost.Outlet<NSButton>(window, "BlankHostScreenToggleButton").Enabled));
-                Assert.False(AppHost.OnMain(() => window.ValidateMenuItem(MainMenuItem("Connection", "Blank Host Screen"))));
+                Assert.False(AppHost.OnMain(() => window.ValidateMenuItem(Submenu("Connection").ItemWithTitle("Blank Host Screen"))));
 
                 AppHost.OnMain(() =>
                 {

@@ -42,20 +42,6 @@ namespace ProxyMono.Tests
             return AppHost.OnMain(() => AppHost.Outlet<NSSlider>(window, "PlaybackPositionSlider").DoubleValue);
         }
 
-        static void Press(RemoteControlConnectionWindowController window, string control, nint segment = -1, double value = 0)
-        {
-            AppHost.OnMain(() =>
-            {
-                var pressed = AppHost.Outlet<NSControl>(window, control);
-                if (pressed is NSSegmentedControl speed)
-                    speed.SelectedSegment = segment;
-                if (pressed is NSSlider slider)
-                    slider.DoubleValue = value;
-                pressed.PerformClick(null);
-                return 0;
-            });
-        }
-
         static void CloseRecording(RemoteControlConnectionWindowController window)
         {
             Press(window, "ClosePlaybackButton");
