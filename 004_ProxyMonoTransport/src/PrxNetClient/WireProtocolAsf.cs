@@ -849,13 +849,21 @@ namespace Proxy.Mono.Transport.PrxNetClient
                 {
                     handler.InitIncoming(asfDataWriter);
                 }
-                SendAsfInitClientSequence();
+                // A Close while the transport opened found nothing to close: it is closed now, and
+                // the read ends at once with the Disconnected of a local close.
+                if (IsClosing)
+                    transport.Close();
+                else
+                    SendAsfInitClientSequence();
                 await ReadDataFromTransport();
             }
             catch (Exception ex)
             {
                 Log.WriteError(LogLevel.Debug, $"ConnectTransportAsync Error in opening transport connection, error: {ex.Message},  type: {ex.GetType()})");
                 NotifyError(ex);
+                // As the read loop's exits, a connect that failed ends in Disconnected, which
+                // closes the transport.
+                OnTransportDisconnected((int)ErrorCodes.Types.HRESULT.CONNECTION_CLOSED);
             }
         }
 
