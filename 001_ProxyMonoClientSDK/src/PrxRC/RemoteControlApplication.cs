@@ -1071,7 +1071,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
 		public void ShowHostMessage(uint e, ushort s, string t)
 		{
-			string message = "";
+			string message = t;
 			bool allowOk = false;
 			bool allowDisconnect = false;
 			bool waitForTimeout = false;
@@ -1094,10 +1094,10 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 
 			// Waiting for permission always allows disconnect, so the disconnect hint is appended
-			// after the waiting text.
+			// after the waiting text, which follows the host's.
 			if((messageId & HostDef.MessageId.MSGBOX_MESSAGEID_MASK) == HostDef.MessageId.MSGID_WAITINGFORPERMISSION)
 			{
-				message = "Waiting for permission to connect...";
+				message = (message + "\r\n\r\nWaiting for permission to connect...").TrimStart();
 				waitForPermission = true;
 				allowDisconnect = true;
 			}
