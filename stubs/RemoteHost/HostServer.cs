@@ -174,7 +174,7 @@ namespace RemoteHost
                     screen.MovePointer(input.X, input.Y);
                 server.OnInputReceived(input);
             });
-            screen = new HostScreen(server.OnScreenSent) { Started = application.RequestInput };
+            screen = new HostScreen(server.OnScreenSent) { Started = () => { application.RequestInput(); SendHostMessage(); } };
             controls = new HostControls(() => application.Writer, server.OnStateChanged);
         }
 
@@ -216,6 +216,20 @@ namespace RemoteHost
                 disconnected();
             };
             wire.Connect(new AcceptedTransport(stream, ProtocolUtilities.ParseProtocolString(settings.Protocol)), ProtocolUtilities.ParseProtocolString(settings.Protocol), "viewer", 1);
+        }
+
+        /// <summary>
+        /// The settings' host message, once the host's screen runs. Its info as 001's
+        /// HostDef.MessageId: allow OK, allow Disconnect, message 1 waiting for permission.
+        /// </summary>
+        void SendHostMessage()
+        {
+            HostMessageSettings message = settings.HostMessage;
+            if (message == null)
+                return;
+            uint info = (message.Ok ? 0x10000000u : 0) | (message.Disconnect ? 0x20000000u : 0) | (message.WaitingForPermission ? 1u : 0);
+            HostServer.Print("sending the host message \"{0}\" (info 0x{1:x8})", message.Text, info);
+            application.Writer.SendSysFyiShowMessage(MediumType.MEDIUM_INPUTCONTROL, info, 1, message.Text);
         }
 
         /// <summary>

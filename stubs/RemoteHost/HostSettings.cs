@@ -36,6 +36,11 @@ namespace RemoteHost
         /// </summary>
         public RecordingSettings[] Recordings { get; set; } = new RecordingSettings[0];
 
+        /// <summary>
+        /// The message a served host shows its viewer; optional.
+        /// </summary>
+        public HostMessageSettings HostMessage { get; set; }
+
         public static HostSettings Load(string path)
         {
             return JsonSerializer.Deserialize<HostSettings>(File.ReadAllText(path));
@@ -49,5 +54,16 @@ namespace RemoteHost
     {
         public string Name { get; set; } = "";
         public int Length { get; set; }
+    }
+
+    /// <summary>
+    /// A host message: its text, its buttons, and whether it waits for the host's permission.
+    /// </summary>
+    public class HostMessageSettings
+    {
+        public string Text { get; set; } = "";
+        public bool Ok { get; set; }
+        public bool Disconnect { get; set; }
+        public bool WaitingForPermission { get; set; }
     }
 }
