@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Threading;
 using AppKit;
 using CoreGraphics;
+using Foundation;
 using ObjCRuntime;
 using Proxy.Mono.Mac.CommonControls;
 using Proxy.Mono.Mac.Master;
@@ -108,22 +109,86 @@ namespace ProxyMono.Tests
             }
         }
 
+        /// <summary>
+        /// The texts of the sheet on the session window; "" without one.
+        /// </summary>
+        static string SheetText(string hostName)
+        {
+            NSView[] views = SessionWindow(hostName)?.Window.AttachedSheet?.ContentView?.Subviews ?? new NSView[0];
+            return string.Join("\n", views.OfType<NSTextField>().Select(text => text.StringValue));
+        }
+
+        /// <summary>
+        /// Presses the button of that title (else the first) on the session window's sheet.
+        /// </summary>
+        static void PressOnSheet(string hostName, string title = null)
+        {
+            AppHost.OnMain(() =>
+            {
+                NSButton[] buttons = SessionWindow(hostName).Window.AttachedSheet.ContentView.Subviews.OfType<NSButton>().ToArray();
+                (buttons.FirstOrDefault(b => b.Title == title) ?? buttons[0]).PerformClick(null);
+                return 0;
+            });
+        }
+
         [Fact]
-        public void AHostTheGatewayRefusesShowsTheError()
+        public void AHostTheGatewayRefusesShowsTheErrorAndItsOkEndsTheSessionOnTheHost()
         {
             using (var host = StartHost("HOST-A"))
             {
+                int ended = 0;
+                host.ViewerDisconnected += () => Interlocked.Increment(ref ended);
                 ManualEntry(host.Port, "HOST-B");
                 AnswerCredentials("HOST-B", "viewer", "secret");
-                AppHost.WaitFor(() => SessionWindow("HOST-B")?.Window.AttachedSheet?.ContentView?.Subviews.OfType<NSTextField>()
-                    .Any(text => text.StringValue.Contains("C004C021", StringComparison.OrdinalIgnoreCase)) == true);
-                // Its first button (OK, or Quit of the reconnect alert) ends the session.
+                AppHost.WaitFor(() => SheetText("HOST-B").Contains("C004C021", StringComparison.OrdinalIgnoreCase));
+                // Its first button (OK, or Quit of the reconnect alert) closes the window and the
+                // connection, before the host would close it 2 s after its error.
+                PressOnSheet("HOST-B");
+                AppHost.WaitFor(() => SessionWindow("HOST-B") == null && Volatile.Read(ref ended) == 2, 1);
+            }
+        }
+
+        [Fact]
+        public void SleepEndsTheSessionsQuietlyAndWakeBringsThemBack()
+        {
+            using (var host = StartHost("SLEEP-HOST"))
+            {
+                RemoteControlConnectionWindowController window = OpenSession(host, "SLEEP-HOST");
+                var ended = new ManualResetEventSlim();
+                host.ViewerDisconnected += ended.Set;
+                NSNotificationCenter notices = NSWorkspace.SharedWorkspace.NotificationCenter;
                 AppHost.OnMain(() =>
                 {
-                    SessionWindow("HOST-B").Window.AttachedSheet.ContentView.Subviews.OfType<NSButton>().First().PerformClick(null);
+                    notices.PostNotificationName("NSWorkspaceWillSleepNotification", null);
                     return 0;
                 });
-                AppHost.WaitFor(() => SessionWindow("HOST-B") == null);
+                Assert.True(ended.Wait(TimeSpan.FromSeconds(20)));
+                uint[] frame = null;
+                host.ScreenSent += f => frame = f;
+                AppHost.OnMain(() =>
+                {
+                    notices.PostNotificationName("NSWorkspaceDidWakeNotification", null);
+                    return 0;
+                });
+                AppHost.WaitFor(() => frame != null && Field<ConnectState>(window, "currentState") == ConnectState.Connected);
+                Assert.Null(AppHost.OnMain(() => Field<NSAlert>(window, "alertMessage")));
+                CloseSession(window, host, "SLEEP-HOST");
+            }
+        }
+
+        [Fact]
+        public void CancelWhileConnectingEndsTheSessionOnTheHost()
+        {
+            using (var host = StartHost("CANCEL-HOST"))
+            {
+                int ended = 0;
+                host.ViewerDisconnected += () => Interlocked.Increment(ref ended);
+                ManualEntry(host.Port, "CANCEL-HOST");
+                AnswerCredentials("CANCEL-HOST", "viewer", "secret");
+                BusyMessageWindowController busy = null;
+                AppHost.WaitFor(() => (busy = Field<BusyMessageWindowController>(SessionWindow("CANCEL-HOST"), "busyWindow")) != null);
+                Press(busy, "CancelButton");
+                AppHost.WaitFor(() => SessionWindow("CANCEL-HOST") == null && Volatile.Read(ref ended) == 2);
             }
         }
     }

@@ -38,7 +38,7 @@ namespace Proxy.Mono.Master.CommonMaster
 			log.WriteInfo("Start {0} via {1} ({2})", Info.Hostname, Info.GatewayDisplayString, Info.Protocol);
 			container = RemoteControlScreenContainerFactory.Instance.CreateRemoteControlScreenContainer(Info);
 			container.RequestContainerDeactivate += (s, e) => Close();
-			container.ContainerIsDeactivated += (s, e) => manager.SessionEnded(this);
+			container.ContainerIsDeactivated += (s, e) => { Stop(); manager.SessionEnded(this); };
 			container.CredentialsAcknowledged += OnCredentialsAcknowledged;
 			container.CertificateWarningAcknowledged += OnCertificateWarningAcknowledged;
 			container.RequestQuitReconnect += (s, e) => Close();
@@ -76,28 +76,42 @@ namespace Proxy.Mono.Master.CommonMaster
 
 		public void Suspend()
 		{
-			StopClipboard();
-			application?.Close();
+			Stop();
 			container.UpdateConnectState(ConnectState.None);
 		}
 
 		public void Reconnect()
 		{
-			StopClipboard();
-			application?.Close();
+			Stop();
 			Connect();
 		}
 
 		void Close()
 		{
-			closing = true;
-			StopClipboard();
-			application?.Close();
+			Stop();
 			container.Deactivate();
 		}
 
 		/// <summary>
-		/// Each connect gets a new application, so events of an earlier one can't reach the window.
+		/// Ends the connection, once, and the clipboard's quietly: the window hears nothing more of them.
+		/// </summary>
+		void Stop()
+		{
+			bool stopped = closing;
+			closing = true;
+			if (!stopped)
+				application?.Close();
+			StopClipboard();
+		}
+
+		bool Current(RemoteControlApplication rca)
+		{
+			return rca == application && !closing;
+		}
+
+		/// <summary>
+		/// Each connect gets a new application, so events of an earlier or a stopped one can't reach
+		/// the window.
 		/// </summary>
 		void Connect()
 		{
@@ -108,21 +122,21 @@ namespace Proxy.Mono.Master.CommonMaster
 			container.OutboundMgr = rca.Outbound;
 			rca.AllowUntrustedCertificate = allowUntrustedCertificate;
 			rca.InitialVisualEffects = GeneralSettings.Instance.ManageVisualEffects ? VisualEffectsFlags.All : VisualEffectsFlags.None;
-			rca.ConnectionProgress += (s, e) => { if (rca == application) container.ShowProgress(string.Format("Connecting to {0}", Info.Hostname), ProgressStateStrings.ToString(e.Progress), "", true); };
-			rca.ConnectSucceeded += (s, e) => { if (rca == application) OnConnected(); };
-			rca.ConnectFailed += (s, e) => { if (rca == application) OnConnectFailed(e); };
-			rca.GeneralFailureError += (s, e) => { if (rca == application) container.ShowError(e.Exception, true); };
-			rca.Disconnected += (s, e) => { if (rca == application) OnDisconnected(e.ErrorCode); };
-			rca.HostMessage += (s, e) => container.ShowHostMessage(Info.Hostname, e.AllowOk, e.AllowDisconnect, e.WaitForConnection, e.Message);
-			rca.InputControlChanged += (s, e) => container.HasInputControl = rca.HasInputControl;
-			rca.ManagedVisualEffectsChanged += (s, e) => container.VisualEffectsManaged = e.Flags != VisualEffectsFlags.None;
-			rca.BlankHostScreenChanged += (s, e) => container.BlankHostScreen = e.Blank;
-			rca.SuppressHostConsoleInputChanged += (s, e) => container.SuppressHostConsoleInput = e.Suppress;
-			rca.HostServiceFeaturesChanged += (s, e) => container.HostServiceFeatures = e.ServiceFeatures;
-			rca.HostVersionAvailable += (s, e) => container.HostVersion = e.Version;
-			rca.PlaybackStateChanged += (s, e) => container.PlaybackState = e.PlaybackState;
+			rca.ConnectionProgress += (s, e) => { if (Current(rca)) container.ShowProgress(string.Format("Connecting to {0}", Info.Hostname), ProgressStateStrings.ToString(e.Progress), "", true); };
+			rca.ConnectSucceeded += (s, e) => { if (Current(rca)) OnConnected(); };
+			rca.ConnectFailed += (s, e) => { if (Current(rca)) OnConnectFailed(e); };
+			rca.GeneralFailureError += (s, e) => { if (Current(rca)) container.ShowError(e.Exception, true); };
+			rca.Disconnected += (s, e) => { if (Current(rca)) OnDisconnected(e.ErrorCode); };
+			rca.HostMessage += (s, e) => { if (Current(rca)) container.ShowHostMessage(Info.Hostname, e.AllowOk, e.AllowDisconnect, e.WaitForConnection, e.Message); };
+			rca.InputControlChanged += (s, e) => { if (Current(rca)) container.HasInputControl = rca.HasInputControl; };
+			rca.ManagedVisualEffectsChanged += (s, e) => { if (Current(rca)) container.VisualEffectsManaged = e.Flags != VisualEffectsFlags.None; };
+			rca.BlankHostScreenChanged += (s, e) => { if (Current(rca)) container.BlankHostScreen = e.Blank; };
+			rca.SuppressHostConsoleInputChanged += (s, e) => { if (Current(rca)) container.SuppressHostConsoleInput = e.Suppress; };
+			rca.HostServiceFeaturesChanged += (s, e) => { if (Current(rca)) container.HostServiceFeatures = e.ServiceFeatures; };
+			rca.HostVersionAvailable += (s, e) => { if (Current(rca)) container.HostVersion = e.Version; };
+			rca.PlaybackStateChanged += (s, e) => { if (Current(rca)) container.PlaybackState = e.PlaybackState; };
 			// The length comes with the recording's stream, after the connect.
-			rca.PlaybackProgress += (s, e) => { container.PlaybackSessionLength = rca.RecordingSessionLength / 1000; container.PlaybackPosition = (uint)e.Position; };
+			rca.PlaybackProgress += (s, e) => { if (!Current(rca)) return; container.PlaybackSessionLength = rca.RecordingSessionLength / 1000; container.PlaybackPosition = (uint)e.Position; };
 			container.ShowProgress(string.Format("Connecting to {0}", Info.Hostname), Info.GatewayDisplayString, "", true);
 			container.UpdateConnectState(ConnectState.Connecting);
 			try
@@ -204,10 +218,7 @@ namespace Proxy.Mono.Master.CommonMaster
 			log.WriteInfo("Disconnected from {0}: 0x{1:x8}", Info.Hostname, errorCode);
 			StopClipboard();
 			container.UpdateConnectState(ConnectState.None);
-			if (!closing)
-			{
-				container.ShowErrorWithReconnect(new PrxNetClientExceptionHRESULT(errorCode, "The connection to the host was closed."));
-			}
+			container.ShowErrorWithReconnect(new PrxNetClientExceptionHRESULT(errorCode, "The connection to the host was closed."));
 		}
 
 		void OnCredentialsAcknowledged(bool Continue, string Username, string Password, bool SavePermanently)
