@@ -54,8 +54,8 @@ namespace Proxy.Mono.Master.CommonMaster
 			container.Request2xSpeed += (s, e) => application.ChangePlaybackSpeed(2);
 			container.Request4xSpeed += (s, e) => application.ChangePlaybackSpeed(4);
 			container.RequestSeek += (s, seconds) => application.Seek(seconds);
-			container.RequestGetClipboard += (s, e) => _ = ClipboardServer.Instance.Get(clipboard);
-			container.RequestPutClipboard += (s, e) => _ = ClipboardServer.Instance.Put(clipboard);
+			container.RequestGetClipboard += (s, e) => { if (clipboard != null) _ = ClipboardServer.Instance.Get(clipboard); };
+			container.RequestPutClipboard += (s, e) => { if (clipboard != null) _ = ClipboardServer.Instance.Put(clipboard); };
 			container.RequestAutoShareClipboard += (s, enable) => ClipboardServer.Instance.AutoShare(clipboard, autoShareClipboard = enable);
 			container.PlaybackMode = Info.IsRecording;
 			container.Activate();
