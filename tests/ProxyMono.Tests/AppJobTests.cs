@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using AppKit;
 using Foundation;
@@ -31,13 +32,19 @@ namespace ProxyMono.Tests
             NSApplication.SharedApplication.BeginInvokeOnMainThread(() => menu.PerformActionForItem(menu.IndexOf(title)));
         }
 
+        static PreferencesWindowController OpenPreferences()
+        {
+            Choose(Submenu("Master"), "Preferences…");
+            PreferencesWindowController prefs = null;
+            AppHost.WaitFor(() => (prefs = NSApplication.SharedApplication.ModalWindow?.WindowController as PreferencesWindowController) != null);
+            return prefs;
+        }
+
         [Fact]
         public void AChangedPreferenceIsKeptAfterARestartAndUsedByTheNextSessionWindow()
         {
             NSApplication app = NSApplication.SharedApplication;
-            Choose(Submenu("Master"), "Preferences…");
-            PreferencesWindowController prefs = null;
-            AppHost.WaitFor(() => (prefs = app.ModalWindow?.WindowController as PreferencesWindowController) != null);
+            PreferencesWindowController prefs = OpenPreferences();
             Assert.Equal(GeneralSettings.Instance.MaximumListSize.ToString(), AppHost.OnMain(() => AppHost.Outlet<NSTextField>(prefs, "MaxItemsEntry").StringValue));
             AppHost.OnMain(() =>
             {
@@ -65,6 +72,35 @@ namespace ProxyMono.Tests
             {
                 GeneralSettings.Instance.FitMode = GeneralSettings.FitModeType.FitToWindow;
                 GeneralSettings.Instance.ManageVisualEffects = false;
+            }
+        }
+
+        [Fact]
+        public void ThePreferencesBlankingReachesTheHostForANewSession()
+        {
+            PreferencesWindowController prefs = OpenPreferences();
+            AppHost.OnMain(() =>
+            {
+                AppHost.Outlet<NSButton>(prefs, "BlankHostScreenEntry").PerformClick(null);
+                prefs.Window.StandardWindowButton(NSWindowButton.CloseButton).PerformClick(null);
+                return 0;
+            });
+            try
+            {
+                using (var host = StartHost("PREFS-HOST"))
+                {
+                    HostState state = null;
+                    host.StateChanged += s => Volatile.Write(ref state, s);
+                    RemoteControlConnectionWindowController window = OpenSession(host, "PREFS-HOST");
+                    AppHost.WaitFor(() => Volatile.Read(ref state)?.ScreenBlanked == true && state.ConsoleInputSuppressed
+                        && AppHost.Outlet<NSButton>(window, "BlankHostScreenToggleButton").State == NSCellStateValue.On);
+                    CloseSession(window, host, "PREFS-HOST");
+                }
+            }
+            finally
+            {
+                GeneralSettings.Instance.BlankHostScreen = false;
+                GeneralSettings.Instance.SuppressHostConsoleInput = false;
             }
         }
 

@@ -128,7 +128,22 @@ namespace Proxy.Mono.Master.CommonMaster
 			rca.GeneralFailureError += (s, e) => { if (Current(rca)) container.ShowError(e.Exception, true); };
 			rca.Disconnected += (s, e) => { if (Current(rca)) OnDisconnected(e.ErrorCode); };
 			rca.HostMessage += (s, e) => { if (Current(rca)) container.ShowHostMessage(Info.Hostname, e.AllowOk, e.AllowDisconnect, e.WaitForConnection, e.Message); };
-			rca.InputControlChanged += (s, e) => { if (Current(rca)) container.HasInputControl = rca.HasInputControl; };
+			bool preferencesAsked = false;
+			rca.InputControlChanged += (s, e) =>
+			{
+				if (!Current(rca))
+					return;
+				container.HasInputControl = rca.HasInputControl;
+				// The preferences' suppression and blanking, as for visual effects, once it holds input control.
+				if (rca.HasInputControl && !preferencesAsked)
+				{
+					preferencesAsked = true;
+					if (GeneralSettings.Instance.SuppressHostConsoleInput)
+						rca.RequestSuppressHostConsoleInput(true);
+					if (GeneralSettings.Instance.BlankHostScreen)
+						rca.RequestBlankHostScreen(true);
+				}
+			};
 			rca.ManagedVisualEffectsChanged += (s, e) => { if (Current(rca)) container.VisualEffectsManaged = e.Flags != VisualEffectsFlags.None; };
 			rca.BlankHostScreenChanged += (s, e) => { if (Current(rca)) container.BlankHostScreen = e.Blank; };
 			rca.SuppressHostConsoleInputChanged += (s, e) => { if (Current(rca)) container.SuppressHostConsoleInput = e.Suppress; };
