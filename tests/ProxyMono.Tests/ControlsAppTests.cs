@@ -43,9 +43,9 @@ namespace ProxyMono.Tests
     /// </summary>
     public partial class AppTests
     {
-        static HostServer StartHost(string hostName, bool mac = false, string clipboard = null)
+        static HostServer StartHost(string hostName, bool mac = false, string clipboard = null, HostMessageSettings message = null)
         {
-            var host = new HostServer(new HostSettings { Protocol = "TCP", Port = 0, User = "viewer", Password = "secret", Hosts = new[] { hostName }, MacHosts = mac ? new[] { hostName } : new string[0], Clipboard = clipboard, Recordings = new[] { new RecordingSettings { Name = "REC-A", Length = 8 } } });
+            var host = new HostServer(new HostSettings { Protocol = "TCP", Port = 0, User = "viewer", Password = "secret", Hosts = new[] { hostName }, MacHosts = mac ? new[] { hostName } : new string[0], Clipboard = clipboard, Recordings = new[] { new RecordingSettings { Name = "REC-A", Length = 8 } }, HostMessage = message });
             host.Start();
             return host;
         }
@@ -314,6 +314,32 @@ namespace ProxyMono.Tests
                 Assert.False(AppHost.OnMain(() => window.ValidateMenuItem(blankItem)));
                 CloseSession(window, host, "BLANK-HOST");
             }
+        }
+
+        [Fact]
+        public void AHostMessageShowsTheHostsTextItsOkKeepsTheSessionAndItsDisconnectEndsIt()
+        {
+            foreach (string button in new[] { "OK", "Disconnect" })
+                using (var host = StartHost("MESSAGE-HOST", message: new HostMessageSettings { Text = "Backup at noon", Ok = true, Disconnect = true }))
+                {
+                    var received = new HostInputs(host);
+                    RemoteControlConnectionWindowController window = OpenSession(host, "MESSAGE-HOST");
+                    var ended = new ManualResetEventSlim();
+                    host.ViewerDisconnected += ended.Set;
+                    AppHost.WaitFor(() => SheetText("MESSAGE-HOST").Contains("Backup at noon\r\n\r\nClick the Disconnect button"));
+                    PressOnSheet("MESSAGE-HOST", button);
+                    if (button == "OK")
+                    {
+                        Send(window, TypeA());
+                        Assert.Equal(new[] { KeyADown, KeyAUp }, received.Next(0, 2));
+                        CloseSession(window, host, "MESSAGE-HOST");
+                    }
+                    else
+                    {
+                        Assert.True(ended.Wait(TimeSpan.FromSeconds(20)));
+                        AppHost.WaitFor(() => SessionWindow("MESSAGE-HOST") == null);
+                    }
+                }
         }
 
         [Fact]
