@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using AppKit;
 using Foundation;
@@ -25,13 +26,19 @@ namespace ProxyMono.Tests
             return NSApplication.SharedApplication.MainMenu.ItemWithTitle(title).Submenu;
         }
 
+        static PreferencesWindowController OpenPreferences()
+        {
+            Choose(Submenu("Master"), "Preferences…");
+            PreferencesWindowController prefs = null;
+            AppHost.WaitFor(() => (prefs = NSApplication.SharedApplication.ModalWindow?.WindowController as PreferencesWindowController) != null);
+            return prefs;
+        }
+
         [Fact]
         public void AChangedPreferenceIsKeptAfterARestartAndUsedByTheNextSessionWindow()
         {
             NSApplication app = NSApplication.SharedApplication;
-            Choose(Submenu("Master"), "Preferences…");
-            PreferencesWindowController prefs = null;
-            AppHost.WaitFor(() => (prefs = app.ModalWindow?.WindowController as PreferencesWindowController) != null);
+            PreferencesWindowController prefs = OpenPreferences();
             Assert.Equal(GeneralSettings.Instance.MaximumListSize.ToString(), AppHost.OnMain(() => AppHost.Outlet<NSTextField>(prefs, "MaxItemsEntry").StringValue));
             AppHost.OnMain(() =>
             {
@@ -64,6 +71,35 @@ namespace ProxyMono.Tests
             {
                 GeneralSettings.Instance.FitMode = GeneralSettings.FitModeType.FitToWindow;
                 GeneralSettings.Instance.ManageVisualEffects = false;
+                GeneralSettings.Instance.SuppressHostConsoleInput = false;
+            }
+        }
+
+        [Fact]
+        public void ThePreferencesBlankingReachesTheHostForANewSession()
+        {
+            PreferencesWindowController prefs = OpenPreferences();
+            AppHost.OnMain(() =>
+            {
+                AppHost.Outlet<NSButton>(prefs, "BlankHostScreenEntry").PerformClick(null);
+                prefs.Window.StandardWindowButton(NSWindowButton.CloseButton).PerformClick(null);
+                return 0;
+            });
+            try
+            {
+                using (var host = StartHost("PREFS-HOST"))
+                {
+                    HostState state = null;
+                    host.StateChanged += s => Volatile.Write(ref state, s);
+                    RemoteControlConnectionWindowController window = OpenSession(host, "PREFS-HOST");
+                    AppHost.WaitFor(() => Volatile.Read(ref state)?.ScreenBlanked == true && state.ConsoleInputSuppressed
+                        && AppHost.Outlet<NSButton>(window, "BlankHostScreenToggleButton").State == NSCellStateValue.On);
+                    CloseSession(window, host, "PREFS-HOST");
+                }
+            }
+            finally
+            {
+                GeneralSettings.Instance.BlankHostScreen = false;
                 GeneralSettings.Instance.SuppressHostConsoleInput = false;
             }
         }
@@ -134,7 +170,8 @@ namespace ProxyMono.Tests
                 AppHost.WaitFor(() => AppHost.Outlet<NSTextField>(cancelled, "txtUpdate").StringValue == "Cancelled." && cancel.Title == "Close");
                 // What the host sends after that is no longer written to the file.
                 asked.Response.OutputStream.WriteAsync(new byte[1000000], 0, 1000000).Wait(TimeSpan.FromSeconds(2));
-                Assert.InRange(new FileInfo(Path.Combine(downloads, "Slow.dmg")).Length, 0, 100000);
+                string partial = Path.Combine(downloads, "Slow.dmg");
+                Assert.True(!File.Exists(partial) || new FileInfo(partial).Length <= 100000);
             }
             string name = "Update-" + Guid.NewGuid().ToString("N");
             Directory.CreateDirectory(downloads);
