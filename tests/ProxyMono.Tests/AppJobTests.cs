@@ -169,7 +169,7 @@ namespace ProxyMono.Tests
                 AppHost.OnMain(() => { cancel.PerformClick(null); return 0; });
                 AppHost.WaitFor(() => AppHost.Outlet<NSTextField>(cancelled, "txtUpdate").StringValue == "Cancelled." && cancel.Title == "Close");
                 // What the host sends after that is no longer written to the file.
-                asked.Response.OutputStream.WriteAsync(new byte[1000000], 0, 1000000).Wait(TimeSpan.FromSeconds(2));
+                asked.Response.OutputStream.WriteAsync(new byte[1000000], 0, 1000000).ContinueWith(write => { }).Wait(TimeSpan.FromSeconds(2));
                 string partial = Path.Combine(downloads, "Slow.dmg");
                 Assert.True(!File.Exists(partial) || new FileInfo(partial).Length <= 100000);
             }

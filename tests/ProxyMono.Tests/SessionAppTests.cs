@@ -256,7 +256,9 @@ namespace ProxyMono.Tests
                 {
                     NSAppleEventManager.SharedAppleEventManager.DeliverGetUrl("proxyremotecontrol://?Protocol=SSL&GatewayAddress=localhost&GatewayPort=" + host.Port + "&Hostname=CERT-HOST&Username=viewer");
                     NSWindow warning = null;
-                    AppHost.WaitFor(() => (warning = SessionWindow("CERT-HOST")?.Window.AttachedSheet)?.ContentView.Subviews.OfType<NSTextField>().Any(text => text.StringValue.Contains("not trusted")) == true);
+                    Console.WriteLine("DBG link " + answer + " port " + host.Port);
+                    // A progress report that comes late may put the busy sheet over it.
+                    AppHost.WaitFor(() => (warning = NSApplication.SharedApplication.Windows.FirstOrDefault(w => w.IsVisible && w.ContentView.Subviews.OfType<NSTextField>().Any(text => text.StringValue.Contains("not trusted")))) != null);
                     AppHost.OnMain(() =>
                     {
                         warning.ContentView.Subviews.OfType<NSButton>().Single(button => button.Title == answer).PerformClick(null);
