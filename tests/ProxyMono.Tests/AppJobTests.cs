@@ -35,7 +35,7 @@ namespace ProxyMono.Tests
         }
 
         [Fact]
-        public void AChangedPreferenceIsKeptAfterARestartAndUsedByTheNextSessionWindow()
+        public void AChangedPreferenceIsKeptAfterARestartAndUsedByTheNextSessionAndItsHost()
         {
             NSApplication app = NSApplication.SharedApplication;
             PreferencesWindowController prefs = OpenPreferences();
@@ -50,6 +50,7 @@ namespace ProxyMono.Tests
                     AppHost.Outlet<NSButton>(prefs, box).PerformClick(null);
                 Assert.Equal(NSCellStateValue.On, AppHost.Outlet<NSButton>(prefs, "SuppressHostInputEntry").State);
                 Assert.True(GeneralSettings.Instance.SuppressHostConsoleInput);
+                AppHost.Outlet<NSButton>(prefs, "BlankHostScreenEntry").PerformClick(null);
                 prefs.Window.StandardWindowButton(NSWindowButton.CloseButton).PerformClick(null);
                 return 0;
             });
@@ -58,47 +59,22 @@ namespace ProxyMono.Tests
             {
                 // The settings as a restarted app reads them from its file.
                 Proxy.Mono.Utility.PrxConfig.Global.Handler = new PrxConfigMacOnDisk("proxymacmaster.config", "proxymacmaster.brisarix.com");
-                AppHost.OnMain(() =>
-                {
-                    var window = new RemoteControlConnectionWindowController(new RemoteControlSessionInfo { Hostname = "PREFS" });
-                    Assert.Equal(0, AppHost.Outlet<NSSegmentedControl>(window, "FitModeControl").SelectedSegment);
-                    Assert.Equal(NSCellStateValue.On, AppHost.Outlet<NSButton>(window, "ManageVisualEffectsToggleButton").State);
-                    window.Window.Close();
-                    return 0;
-                });
-            }
-            finally
-            {
-                GeneralSettings.Instance.FitMode = GeneralSettings.FitModeType.FitToWindow;
-                GeneralSettings.Instance.ManageVisualEffects = false;
-                GeneralSettings.Instance.SuppressHostConsoleInput = false;
-            }
-        }
-
-        [Fact]
-        public void ThePreferencesBlankingReachesTheHostForANewSession()
-        {
-            PreferencesWindowController prefs = OpenPreferences();
-            AppHost.OnMain(() =>
-            {
-                AppHost.Outlet<NSButton>(prefs, "BlankHostScreenEntry").PerformClick(null);
-                prefs.Window.StandardWindowButton(NSWindowButton.CloseButton).PerformClick(null);
-                return 0;
-            });
-            try
-            {
                 using (var host = StartHost("PREFS-HOST"))
                 {
                     HostState state = null;
                     host.StateChanged += s => Volatile.Write(ref state, s);
                     RemoteControlConnectionWindowController window = OpenSession(host, "PREFS-HOST");
-                    AppHost.WaitFor(() => Volatile.Read(ref state)?.ScreenBlanked == true && state.ConsoleInputSuppressed
-                        && AppHost.Outlet<NSButton>(window, "BlankHostScreenToggleButton").State == NSCellStateValue.On);
+                    Assert.Equal(0, AppHost.Outlet<NSSegmentedControl>(window, "FitModeControl").SelectedSegment);
+                    AppHost.WaitFor(() => Volatile.Read(ref state)?.ScreenBlanked == true && state.ConsoleInputSuppressed && state.VisualEffects != 0
+                        && AppHost.Outlet<NSButton>(window, "BlankHostScreenToggleButton").State == NSCellStateValue.On
+                        && AppHost.Outlet<NSButton>(window, "ManageVisualEffectsToggleButton").State == NSCellStateValue.On);
                     CloseSession(window, host, "PREFS-HOST");
                 }
             }
             finally
             {
+                GeneralSettings.Instance.FitMode = GeneralSettings.FitModeType.FitToWindow;
+                GeneralSettings.Instance.ManageVisualEffects = false;
                 GeneralSettings.Instance.BlankHostScreen = false;
                 GeneralSettings.Instance.SuppressHostConsoleInput = false;
             }
@@ -202,12 +178,7 @@ namespace ProxyMono.Tests
                 RemoteControlSessionInfo info = Field<RemoteControlSessionInfo>(window, "sessionInfo");
                 Assert.Equal("[<Token>]", info.Username);
                 Assert.Equal(NSHttpCookieStorage.SharedStorage.Cookies.Single(c => c.Name == "SignOnToken").Value, info.Password);
-                AppHost.OnMain(() =>
-                {
-                    AppHost.Outlet<NSButton>(window, "CloseButton").PerformClick(null);
-                    return 0;
-                });
-                AppHost.WaitFor(() => SessionWindow("HOST-W") == null);
+                CloseSession(window, host, "HOST-W");
             }
         }
     }

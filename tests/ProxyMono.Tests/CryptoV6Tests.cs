@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Proxy.Mono.Transport.Security;
@@ -9,19 +8,6 @@ namespace ProxyMono.Tests
 {
 	public class CryptoV6Tests
 	{
-		static bool Exchange(string password, string username, out CryptoV6 client, out CryptoV6 server)
-		{
-			var users = new Dictionary<string, string> { { "alice", "s3cret" } };
-			server = new CryptoV6(null, name => users.TryGetValue(name, out string p) ? p : null);
-			client = new CryptoV6(null, null);
-			server.InitializeServerSession(out dhInitiate_V6 init, out ushort[] signatures);
-			client.InitializeClientSessionWithCredentials(init, null, password, out dhRespond_V6 respond, out dhCredentials_V6 credentials, out ushort signature);
-			Assert.Contains(signature, signatures);
-			server.FinalizeServerSession(respond, credentials, signature, username, out bool valid);
-			client.FinalizeClientSession(valid);
-			return valid;
-		}
-
 		/// <summary>
 		/// Encrypts plain in chunks of writeSizes, then decrypts the result in place in chunks of readSizes.
 		/// </summary>
@@ -46,7 +32,14 @@ namespace ProxyMono.Tests
 		[Fact]
 		public void ClientAndServerAgreeAndDecryptEachOtherInAnyChunkSizes()
 		{
-			Assert.True(Exchange("s3cret", "alice", out CryptoV6 client, out CryptoV6 server));
+			var server = new CryptoV6(null, name => name == "alice" ? "s3cret" : null);
+			var client = new CryptoV6(null, null);
+			server.InitializeServerSession(out dhInitiate_V6 init, out ushort[] signatures);
+			client.InitializeClientSessionWithCredentials(init, null, "s3cret", out dhRespond_V6 respond, out dhCredentials_V6 credentials, out ushort signature);
+			Assert.Contains(signature, signatures);
+			server.FinalizeServerSession(respond, credentials, signature, "alice", out bool valid);
+			client.FinalizeClientSession(valid);
+			Assert.True(valid);
 			var plain = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("remote screen data 0123456789 ", 20)));
 			Assert.Equal(plain, Transfer(client.Encrypt, server.Decrypt, plain, new[] { 1, 7, 33, 16, 5 }, new[] { 13, 2, 64 }));
 			Assert.Equal(plain, Transfer(server.Encrypt, client.Decrypt, plain, new[] { 50, 3 }, new[] { 1, 17, 100 }));

@@ -106,15 +106,7 @@ namespace ProxyMono.Tests
                 });
                 Assert.Single(AppHost.OnMain(() => NSApplication.SharedApplication.Windows.OfType<RemoteControlConnectionWindow>().Where(w => w.IsVisible).ToArray()));
 
-                var ended = new ManualResetEventSlim();
-                host.ViewerDisconnected += ended.Set;
-                AppHost.OnMain(() =>
-                {
-                    AppHost.Outlet<NSButton>(window, "CloseButton").PerformClick(null);
-                    return 0;
-                });
-                Assert.True(ended.Wait(TimeSpan.FromSeconds(20)));
-                AppHost.WaitFor(() => SessionWindow("HOST-A") == null);
+                CloseSession(window, host, "HOST-A");
 
                 // The app started again on the same home folder signs on with the saved password
                 // when a link names the user: the host's screen goes out without a question.
