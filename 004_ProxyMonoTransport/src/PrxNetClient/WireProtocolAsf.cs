@@ -849,8 +849,8 @@ namespace Proxy.Mono.Transport.PrxNetClient
                 {
                     handler.InitIncoming(asfDataWriter);
                 }
-                // A Close while the transport opened found nothing to close: it is closed now, and
-                // the read ends at once with the Disconnected of a local close.
+                // A Close that came while the transport opened closes it here; the read then ends
+                // at once with the Disconnected of a local close.
                 if (IsClosing)
                     transport.Close();
                 else
