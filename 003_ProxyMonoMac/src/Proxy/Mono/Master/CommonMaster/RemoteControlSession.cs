@@ -210,6 +210,8 @@ namespace Proxy.Mono.Master.CommonMaster
 		void OnConnectFailed(RemoteControlApplication.ErrorEventArgs e)
 		{
 			log.WriteError("Connect failed: {0}", e.Exception?.Message);
+			// Ends the busy sheet, as the credentials sheets don't, so theirs is not queued behind it.
+			container.UpdateConnectState(ConnectState.None);
 			if (e.Exception is CredentialsDeniedException)
 			{
 				string signon;
