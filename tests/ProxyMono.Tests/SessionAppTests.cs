@@ -247,15 +247,8 @@ namespace ProxyMono.Tests
                 foreach (string answer in new[] { "Cancel", "Ignore" })
                 {
                     NSAppleEventManager.SharedAppleEventManager.DeliverGetUrl("proxyremotecontrol://?Protocol=SSL&GatewayAddress=localhost&GatewayPort=" + host.Port + "&Hostname=CERT-HOST&Username=viewer");
-                    NSWindow warning = null;
-                    Console.WriteLine("DBG link " + answer + " port " + host.Port);
-                    // A progress report that comes late may put the busy sheet over it.
-                    AppHost.WaitFor(() => (warning = NSApplication.SharedApplication.Windows.FirstOrDefault(w => w.IsVisible && w.ContentView.Subviews.OfType<NSTextField>().Any(text => text.StringValue.Contains("not trusted")))) != null);
-                    AppHost.OnMain(() =>
-                    {
-                        warning.ContentView.Subviews.OfType<NSButton>().Single(button => button.Title == answer).PerformClick(null);
-                        return 0;
-                    });
+                    AppHost.WaitFor(() => SheetText("CERT-HOST").Contains("not trusted"));
+                    PressOnSheet("CERT-HOST", answer);
                     if (answer == "Cancel")
                         AppHost.WaitFor(() => SessionWindow("CERT-HOST") == null);
                 }

@@ -3,6 +3,8 @@
 // NSApplication.Main loads the main nib that Info.plist names, tells the delegate the app has
 // launched and pumps the main loop until Terminate. Modal loops pump it until StopModal; alerts and
 // sheets stay up until one of their buttons is pressed (NSButton.PerformClick) or code ends them.
+// As in AppKit, a sheet begun on a window that has one attached waits; when the attached sheet ends,
+// the next waiting one is attached and shown, and a sheet ended while it waits just leaves the queue.
 // After each action, menu item and event the windows update: their toolbars validate their items.
 using System;
 using System.Collections.Generic;
@@ -32,6 +34,7 @@ namespace AppKit
 		readonly List<NSWindow> windows = new List<NSWindow>();
 		readonly List<ModalSession> modals = new List<ModalSession>();
 		readonly Dictionary<NSWindow, Action<nint>> sheets = new Dictionary<NSWindow, Action<nint>>();
+		readonly List<NSWindow> waitingSheets = new List<NSWindow>();
 		bool terminated;
 		internal bool Terminated => terminated;
 
@@ -120,7 +123,13 @@ namespace AppKit
 		{
 			sheets[sheet] = didEnd;
 			sheet.SheetParent = docWindow;
-			if (docWindow != null) docWindow.AttachedSheet = sheet;
+			if (docWindow?.AttachedSheet != null) waitingSheets.Add(sheet);
+			else ShowSheet(sheet);
+		}
+
+		void ShowSheet(NSWindow sheet)
+		{
+			if (sheet.SheetParent != null) sheet.SheetParent.AttachedSheet = sheet;
 			sheet.MakeKeyAndOrderFront(this);
 		}
 
@@ -130,7 +139,14 @@ namespace AppKit
 		public void EndSheet(NSWindow sheet, nint returnCode)
 		{
 			if (sheet == null || !sheets.Remove(sheet, out var didEnd)) return;
-			if (sheet.SheetParent?.AttachedSheet == sheet) sheet.SheetParent.AttachedSheet = null;
+			if (!waitingSheets.Remove(sheet) && sheet.SheetParent?.AttachedSheet == sheet) {
+				sheet.SheetParent.AttachedSheet = null;
+				var next = waitingSheets.FirstOrDefault(w => w.SheetParent == sheet.SheetParent);
+				if (next != null) {
+					waitingSheets.Remove(next);
+					ShowSheet(next);
+				}
+			}
 			didEnd(returnCode);
 		}
 
