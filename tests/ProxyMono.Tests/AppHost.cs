@@ -104,7 +104,12 @@ namespace ProxyMono.Tests
 
         public static void WaitForQuit()
         {
-            Assert.True(mainThread.Join(TimeSpan.FromSeconds(20)));
+            Assert.True(QuitsWithin(20));
+        }
+
+        public static bool QuitsWithin(int seconds)
+        {
+            return mainThread.Join(TimeSpan.FromSeconds(seconds));
         }
 
         /// <summary>

@@ -129,7 +129,7 @@ namespace ProxyMono.Tests
         }
 
         /// <summary>
-        /// Cancel stops a download and leaves its window up; a second link's update downloads
+        /// Cancel stops a download and leaves its window up, whose Close keeps the app; a second link's update downloads
         /// beside a file of the same name, opens it and quits the app, so this runs last but one.
         /// </summary>
         [Fact]
@@ -148,6 +148,12 @@ namespace ProxyMono.Tests
                 asked.Response.OutputStream.WriteAsync(new byte[1000000], 0, 1000000).ContinueWith(write => { }).Wait(TimeSpan.FromSeconds(2));
                 string partial = Path.Combine(downloads, "Slow.dmg");
                 Assert.True(!File.Exists(partial) || new FileInfo(partial).Length <= 100000);
+                // Nothing was updated: Close keeps the app, which opens the link's session.
+                AppHost.OnMain(() => { cancel.PerformClick(null); return 0; });
+                Assert.False(AppHost.QuitsWithin(2));
+                AppHost.WaitFor(() => SheetText("HOST-A") != "");
+                PressOnSheet("HOST-A");
+                AppHost.WaitFor(() => SessionWindow("HOST-A") == null);
             }
             string name = "Update-" + Guid.NewGuid().ToString("N");
             Directory.CreateDirectory(downloads);

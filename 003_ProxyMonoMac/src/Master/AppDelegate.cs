@@ -187,15 +187,14 @@ namespace Proxy.Mono.Mac.Master
 				if (result == 1000)
 				{					 
 					Log.WriteInfo(Log_Levels.ll_AppGeneral, "CheckForUpdate User choose to upgrade Master version.");
-					UpdateFromURL(updateURL, originalURLString);
-					return true;
+					return UpdateFromURL(updateURL, originalURLString);
 				}
 			}
 
 			return false;
 		}
 
-		private void UpdateFromURL(string updateURL, string originalURLString)
+		private bool UpdateFromURL(string updateURL, string originalURLString)
 		{
 			AppUpdateController updateController = new AppUpdateController(updateURL, originalURLString);
 			updateController.Window.MakeKeyAndOrderFront(this);
@@ -203,6 +202,7 @@ namespace Proxy.Mono.Mac.Master
 				NSApplication.SharedApplication.StopModal();
 			};
 			NSApplication.SharedApplication.RunModalForWindow(updateController.Window);
+			return updateController.CloseApp;
 		}
 
 		private void LaunchSessionFromCommandLine(string[] cmdArgs)
