@@ -138,9 +138,9 @@ namespace Proxy.Mono.Mac.CommonControls
 		{
 			base.WindowDidLoad();
 			
-			UsernameEntry.StringValue = username;
-			PasswordEntry.StringValue = password;
-			MessageDisplay.StringValue = Message;
+			UsernameEntry.StringValue = username ?? "";
+			PasswordEntry.StringValue = password ?? "";
+			MessageDisplay.StringValue = Message ?? "";
 			
 			// With a user name already filled in, focus starts on the password field; a null user
 			// name also takes this branch.

@@ -27,8 +27,9 @@ namespace Proxy.Mono.Mac.Master {
                     NSNumber resposneValue = (NSNumber)item.Target.PerformSelector(selector, item);
                     item.Enabled = resposneValue.BoolValue;
                     // The menu form is shown when the toolbar overflows, so it gets the same
-                    // enabled state as the button.
-                    item.MenuFormRepresentation.Enabled = resposneValue.BoolValue;
+                    // enabled state as the button; an item may have none.
+                    if (item.MenuFormRepresentation != null)
+                        item.MenuFormRepresentation.Enabled = resposneValue.BoolValue;
                 }
             }
         }

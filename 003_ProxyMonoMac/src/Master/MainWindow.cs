@@ -62,7 +62,7 @@ namespace Proxy.Mono.Mac.Master
 			// The menu may not implement ShowRecentItemsMenuState:, so the call is made only when
 			// it responds; the flag is boxed as an NSNumber because PerformSelector takes an
 			// object argument.
-			if (this.Menu.RespondsToSelector (new Selector ("ShowRecentItemsMenuState:"))) {
+			if (this.Menu != null && this.Menu.RespondsToSelector (new Selector ("ShowRecentItemsMenuState:"))) {
 				var boolOnOrOff = NSNumber.FromBoolean (OnOrOff);
 				this.Menu.PerformSelector (new Selector ("ShowRecentItemsMenuState:"), boolOnOrOff);
 			}

@@ -684,7 +684,7 @@ namespace Proxy.Mono.Mac.Master
 				cgp.Y += viewOrigin.Y;
 				// The monitor test uses the desktop point, with viewOrigin added, because the view
 				// may show only part of the remote desktop.
-				InMonitor = display_.PointInMonitor (cgp);
+				InMonitor = display_ != null && display_.PointInMonitor (cgp);
 			}
 			return new Point ((int)Math.Round (p.X), (int)Math.Round (p.Y));
 		}

@@ -122,7 +122,7 @@ namespace Proxy.Mono.Mac.Master
                 if (Window.Frame.Y < 0)
                 {
                     var menuBarThickness = Window.Screen.Frame.Height - Window.Screen.VisibleFrame.Height;
-                    origin.Y += (nfloat)Math.Min(-Window.Frame.Y + menuBarThickness, Math.Max(0, Window.Screen.Frame.Height - Window.Frame.Top));
+                    origin.Y += (nfloat)Math.Min(-Window.Frame.Y + menuBarThickness, Math.Max(0, Window.Screen.Frame.Height - Window.Frame.Bottom));
                 }
                 Window.SetFrameOrigin(origin);
                 // Must run after the window has its new size, because UpdateContentSize derives

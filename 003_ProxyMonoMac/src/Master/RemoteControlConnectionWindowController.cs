@@ -213,9 +213,9 @@ namespace Proxy.Mono.Mac.Master
 						alertMessage.AddButton("Disconnect");
 					// Disconnect answers 1001 when OK comes first, 1000 when it is alone.
 					hostMessageDisconnectResponse = !AllowDisconnect ? 0 : AllowOk ? 1001 : 1000;
-					// Host message alerts are transient. The next transition to Connected
-					// dismisses them, whichever button was offered.
-					dismissAlertWhenConnected = true;
+					// A message sent while waiting for the connection is transient: the next
+					// transition to Connected dismisses it, whichever button was offered.
+					dismissAlertWhenConnected = WaitForConnection;
 					alertMessageType = AlertMessageType.HostMessage;
 					alertMessage.BeginSheetForResponse(this.Window, OnAlertMessageEnded);
 				}

@@ -708,6 +708,7 @@ namespace Proxy.Mono.Common.PrxClipboard {
         fileStream_.Read(ret, 0, nBytes);
       } catch (Exception ex) {
         Log.WriteError(0x80000000, "EnumNextData: caught exception {0}", ex);
+        throw;
       }
       return ret;
     }
