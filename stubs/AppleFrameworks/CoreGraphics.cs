@@ -303,6 +303,10 @@ namespace CoreGraphics
 			return CGRect.Intersect(all, new CGRect(x, y, clip.Max(r => r.Right) - x, clip.Max(r => r.Bottom) - y));
 		}
 
+		readonly Stack<(CGRect[], byte[], CGBlendMode)> saved = new Stack<(CGRect[], byte[], CGBlendMode)>();
+		public void SaveState() => saved.Push((clip, fill, blend));
+		public void RestoreState() { if (saved.Count > 0) (clip, fill, blend) = saved.Pop(); }
+
 		public void ClipToRects(CGRect[] rects)
 		{
 			var box = GetClipBoundingBox();

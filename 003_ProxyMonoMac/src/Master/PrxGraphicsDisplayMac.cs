@@ -290,7 +290,8 @@ namespace Proxy.Mono.Mac.Master
           CGRect    bounds      = new CGRect(s.Left, s.Top, s.Width, s.Height);
           CGRect    deviceSpace = context.ConvertRectToDeviceSpace(bounds);
 
-          context.DrawImage(deviceSpace, imgctx.ToImage());
+          using(CGImage image = imgctx.ToImage())
+            context.DrawImage(deviceSpace, image);
           context.Flush();
           
           lock(changedScreenRegions)
@@ -346,7 +347,9 @@ namespace Proxy.Mono.Mac.Master
       LastScreenBoundsRectangle = sbr;
       LastClipRegionRectangles  = crr;
 
-      // Configuration has changed, recalculate this area
+      // Configuration has changed, recalculate this area, without the previous clip region
+      context.RestoreState();
+      context.SaveState();
       context.SetFillColor(backgroundColor);
       context.FillRect(context.ConvertRectToDeviceSpace(ConvertRect(sbr)));
 
@@ -411,7 +414,7 @@ namespace Proxy.Mono.Mac.Master
       if(s.csBitsPixel > 1)
       {
         short AndPixelDataSize = (short)(s.csHeight * s.csMaskWidthBytes);
-        AdjustColorCursorData(s.csBitsPixel, ref s.csBits, AndPixelDataSize, s.csBits.Length - AndPixelDataSize);
+        AdjustColorCursorData(s.csBitsPixel, ref s.csBits, AndPixelDataSize, s.csBits.Length);
       }
       cursorCache[index] = new CursorCacheEntry(s, isa, version);
     }
@@ -505,11 +508,12 @@ namespace Proxy.Mono.Mac.Master
       }
 
       context = new CGBitmapContext(null, e, s, 8, 4 * e, CGColorSpace.CreateDeviceRGB(), CGImageAlphaInfo.PremultipliedLast);
+      context.SaveState();
       if(rcSurface != null)
       {
         CGBitmapContext  octx = ((RCLayer)rcSurface).GetOffscreenContext();
 
-        if(octx == null || octx.Width != e || octx.Height != s || octx.BitsPerComponent != 8 || octx.BytesPerRow != 4 * e)
+        if(octx != context)
           rcSurface.SetOffscreenContext(context);
       }
 
@@ -568,7 +572,8 @@ namespace Proxy.Mono.Mac.Master
 
       imageRect.Offset(-rcSurface.ViewOrigin.X, -rcSurface.ViewOrigin.Y);
 
-      changedScreenRegions.Add(imageRect);
+      lock(changedScreenRegions)
+        changedScreenRegions.Add(imageRect);
       CGPoint  pos = new CGPoint(0, textHeight);
 
       for(x = 0; x < textRows; ++x)
