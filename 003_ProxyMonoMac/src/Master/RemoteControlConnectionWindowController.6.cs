@@ -4,7 +4,6 @@ using Proxy.Mono.Master.CommonMaster;
 
 namespace Proxy.Mono.Mac.Master
 {
-	[Register ("RemoteControlConnectionWindowController")]
 	public partial class RemoteControlConnectionWindowController : NSWindowController, IRemoteControlScreenContainer, IProxyGraphicsContainer
 	{
 		/// <summary>

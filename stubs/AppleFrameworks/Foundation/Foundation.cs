@@ -13,7 +13,7 @@ using ObjCRuntime;
 namespace Foundation
 {
 	/// <summary>The Objective-C class name; nibs name app classes by it.</summary>
-	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class RegisterAttribute : Attribute
 	{
 		public RegisterAttribute(string name) { Name = name; }
