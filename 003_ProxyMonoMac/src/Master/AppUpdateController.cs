@@ -193,7 +193,7 @@ namespace Proxy.Mono.Mac.Master
                 return;
             }
             
-            ReportProgress(100.0, String.Format("Error launching {0}", downloadFile));
+            ReportError(String.Format("Error launching {0}", downloadFile));
         }
 
         private void ReportProgress(double value, string message)
@@ -287,6 +287,7 @@ namespace Proxy.Mono.Mac.Master
         {
             client.DownloadProgressChanged -= Client_DownloadProgressChanged;
             client.DownloadFileCompleted -= Client_DownloadFileCompleted;
+            client.Dispose();
 
             NSWorkspace.SharedWorkspace.NotificationCenter.RemoveObserver(this, "NSWorkspaceDidMountNotification", (NSObject)null);
             

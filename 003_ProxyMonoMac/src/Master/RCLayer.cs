@@ -69,6 +69,7 @@ namespace Proxy.Mono.Mac.Master
 				return;
 			}
 			
+			lock (this)
 				using (var mainImage = offscreen.ToImage())
                 {
                     
@@ -102,7 +103,7 @@ namespace Proxy.Mono.Mac.Master
 					context.SetBlendMode(CGBlendMode.Copy);
 					context.DrawImage(clipRect, rectImage);
 
-					if (cursorImageNoMask != null && pointerFrame != CGRect.Empty) {
+					if (cursorImageNoMask != null && maskImage != null && pointerFrame != CGRect.Empty) {
 					    CGRect f = pointerFrame;
 						
 						// Adjust for origin
@@ -246,9 +247,9 @@ namespace Proxy.Mono.Mac.Master
 				lock (this)
                 {
 					p = pointerFrame.Location;
-					// The pointer frame's bottom-left location is flipped back by the layer height
-					// to give top-down coordinates.
-					p = new CGPoint (p.X, Frame.Height - p.Y); 
+					// The pointer frame's bottom-left location is flipped back by the desktop
+					// height, as SetPointer flipped it, to give top-down coordinates.
+					p = new CGPoint (p.X, desktopSize.Height - p.Y); 
 				}
 
 				return p;

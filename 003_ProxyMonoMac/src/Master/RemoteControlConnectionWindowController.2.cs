@@ -439,9 +439,10 @@ namespace Proxy.Mono.Mac.Master
 							enabled = lastPlaybackState == PlaybackStateEnum.Stopped || lastPlaybackState == PlaybackStateEnum.Paused ||
 									  lastPlaybackState == PlaybackStateEnum.Playing ||
 									  lastPlaybackState == PlaybackStateEnum.End;
-						} else {
-							// In playback any toolbar item not listed above stays enabled, unlike
-							// the live branch where unlisted items default to disabled.
+						} else if (Item.View != FitModePlaybackControl) {
+							// In playback any toolbar item not listed above, but the fit mode
+							// decided above, stays enabled, unlike the live branch where unlisted
+							// items default to disabled.
 							enabled = true;
 						}
 					} else {
