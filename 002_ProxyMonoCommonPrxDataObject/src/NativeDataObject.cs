@@ -309,7 +309,7 @@ namespace Proxy.Mono.Common.PrxDataObject
 		};
 		static public SchemaField[] ClipboardErrorSchema = new SchemaField[] {
 			new SchemaField("message", 's', 0),
-			new SchemaField("hresult", 'i', 0)
+			new SchemaField("hresult", 'i', 1)
 		};
 		public const UInt16 CF_TEXT = (UInt16)ClipboardFormat.CF_TEXT;
 		public const UInt16 CF_BITMAP = (UInt16)ClipboardFormat.CF_BITMAP;
@@ -502,7 +502,15 @@ namespace Proxy.Mono.Common.PrxDataObject
 			}
 
 			Log.WriteInfo(0x80000000UL, "RenderDataViaDataset: about to enumerate data");
-			await table.EnumerateWithCallbackAsync(callback).ConfigureAwait(false);
+			try
+			{
+				await table.EnumerateWithCallbackAsync(callback).ConfigureAwait(false);
+			}
+			catch
+			{
+				stream?.Dispose();
+				throw;
+			}
 
 			Log.WriteInfo(0x80000000UL, "RenderDataViaDataset: resuming from enumerate, result {0}, data size {1}", table.Result, data?.Count() ?? 0);
 			if (table.Result == 0 && data != null)
@@ -574,8 +582,9 @@ namespace Proxy.Mono.Common.PrxDataObject
 				if (eolIndex != -1)
 				{
 					var intString = str.Substring(index, eolIndex - index);
-					var startHTML = int.Parse(intString);
-					return Encoding.UTF8.GetBytes(str.Substring(startHTML));
+					int startHTML;
+					if (int.TryParse(intString, out startHTML) && startHTML >= 0 && startHTML <= str.Length)
+						return Encoding.UTF8.GetBytes(str.Substring(startHTML));
 				}
 			}
 
@@ -591,7 +600,7 @@ namespace Proxy.Mono.Common.PrxDataObject
 					var fmt = formats_.Lookup(format);
 					if (fmt != null)
 					{
-						if ((format.name_ == ClipboardFormatNames.Html) && data[0] == 'V' && data[1] == 'e' && data[2] == 'r' && data[3] == 's')
+						if ((format.name_ == ClipboardFormatNames.Html) && data.Length >= 4 && data[0] == 'V' && data[1] == 'e' && data[2] == 'r' && data[3] == 's')
 						{
 							fmt.data_ = StripWindowsHTMLFormatHeader(data);
 						}
