@@ -191,5 +191,17 @@ namespace ProxyMono.Tests
 			Assert.IsType<ASF_FYI_ACP>(handler.Messages[3]);
 			Assert.True(handler.Messages.Skip(4).All(m => m is int length && length <= 240));
 		}
+
+		[Theory]
+		[InlineData(1)]
+		[InlineData(4096)]
+		public async Task AControlMessageWithNoPayloadLeavesTheNextOneWhole(int piece)
+		{
+			var stream = new MemoryStream();
+			stream.Write(new byte[] { (byte)Opcode.ASFMSG_INDEX, 0 }, 0, 2);
+			new AsfDataWriter(stream, true, false).SendSysFyiAcp(1252);
+			var messages = (await ReadBack(stream, piece)).Messages;
+			Assert.Equal(1252u, Assert.IsType<ASF_FYI_ACP>(Assert.Single(messages)).acp);
+		}
 	}
 }

@@ -212,7 +212,8 @@ namespace Proxy.Mono.Transport.PrxNetClient
             // For all other opcodes the byte is a payload length, and the stored message also
             // keeps the opcode and size bytes. For example, a size byte of 6 gives an 8-byte
             // buffer: byte 0 is the opcode, byte 1 is the size (6), and 6 payload bytes are still
-            // to read, starting at offset 2.
+            // to read, starting at offset 2. A size of 0 leaves the size byte to the zero-byte
+            // branch of ProcessAsfMessageBytes, as the medium byte above is.
             messageSize = chunk[index] + 2;
             messageBytesLeft = messageSize - 2;
             currentMessage = new byte[messageSize];
@@ -220,7 +221,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             currentMessage[1] = chunk[index];
             parsingState = AsfState.NeedAsfMessageBytes;
 
-            return index + 1;
+            return messageBytesLeft > 0 ? index + 1 : index;
         }
 
         /// <summary>
