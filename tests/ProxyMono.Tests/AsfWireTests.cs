@@ -203,5 +203,23 @@ namespace ProxyMono.Tests
 			var messages = (await ReadBack(stream, piece)).Messages;
 			Assert.Equal(1252u, Assert.IsType<ASF_FYI_ACP>(Assert.Single(messages)).acp);
 		}
+
+		[Theory]
+		[InlineData("")]
+		[InlineData("ab")]
+		public void SessionParametersReadBackAsWritten(string name)
+		{
+			var stream = new MemoryStream();
+			var writer = new BinaryWriter(stream);
+			var written = new PrxSessionParameters(7, name, 64);
+			written.Serialize(writer);
+			Assert.Equal(written.BinarySize, stream.Length);
+			writer.Write(0x1234u);
+			stream.Position = 0;
+			var reader = new BinaryReader(stream);
+			var read = new PrxSessionParameters(reader);
+			Assert.Equal((7u, 64u, name), (read.Capabilities, read.SigBufferSize, read.PackageName));
+			Assert.Equal(0x1234u, reader.ReadUInt32());
+		}
 	}
 }

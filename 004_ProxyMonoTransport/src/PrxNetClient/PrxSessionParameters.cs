@@ -68,9 +68,8 @@ namespace Proxy.Mono.Transport.PrxNetClient {
 			// 26 minus 20, giving 6 bytes. A size below 20 gives a negative count, and ReadBytes
 			// throws.
 			byte [] packageNameBytes = reader.ReadBytes (dataSize - (sizeof (uint) * 5)) ;
-			// The decoded name keeps its trailing '\0' character, since the terminator is part of
-			// the bytes read.
-			this.packageName = Encoding.Unicode.GetString (packageNameBytes, 0, packageNameBytes.Length);
+			// The terminator is part of the bytes read and is dropped from the decoded name.
+			this.packageName = Encoding.Unicode.GetString (packageNameBytes, 0, packageNameBytes.Length).TrimEnd ('\0');
 		}
 
 		public void Serialize (BinaryWriter writer) {
@@ -93,7 +92,7 @@ namespace Proxy.Mono.Transport.PrxNetClient {
 				// For a non-empty name, size = 20 + 2 × (length + 1). For "ab", that is 26.
 				return PackageName.Length > 0
 					? (sizeof(uint) * 5) + Encoding.Unicode.GetBytes (PackageName + "\0").Length
-					: (sizeof(uint) * 5) + 1;
+					: (sizeof(uint) * 5) + 2;
 			}
 		}
 
