@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using Proxy.Mono.Transport.PrxNetClient;
 using Proxy.Mono.Utility.PrxLog;
@@ -55,6 +56,18 @@ namespace ProxyMono.Tests
 			ring.CancelCurrentOperations();
 			Assert.Equal(0, ring.Read(new byte[1], 0, 1));
 			Assert.Equal(0, await ring.ReadAsync(new byte[1], 0, 1));
+		}
+
+		[Fact]
+		public async Task AWriteWaitingOnAFullRingEndsWhenItsTokenIsCancelled()
+		{
+			var ring = new RingBufferStream(4);
+			ring.Write(new byte[4], 0, 4);
+			var cancel = new CancellationTokenSource();
+			Task write = ring.WriteAsync(new byte[2], 0, 2, cancel.Token);
+			cancel.CancelAfter(50);
+			await Assert.ThrowsAnyAsync<OperationCanceledException>(() => write.WaitAsync(TimeSpan.FromSeconds(5)));
+			Assert.Equal(4, ring.Length);
 		}
 	}
 

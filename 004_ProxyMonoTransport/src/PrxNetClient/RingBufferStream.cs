@@ -345,6 +345,8 @@ public class RingBufferStream : Stream
 							this.Log.WriteInfo(512UL, "Write cancelled ( bytesLeft={0} )", new object[] { num2 });
 							return;
 						}
+						// Rethrows the cancellation of the caller's token, as ReadAsync does.
+						await task;
 					}
 					finally
 					{
