@@ -108,6 +108,8 @@ public class RingBufferStream : Stream
 		Task task3 = await task2;
 		if (task == task3)
 		{
+			// Throws when it was the caller's token, not an empty buffer, that ended the wait.
+			await task;
 			this.Log.WriteDebug(512UL, "FlushAsync finished ( currentSize={0} )", new object[] { this.currentSize });
 		}
 		else
