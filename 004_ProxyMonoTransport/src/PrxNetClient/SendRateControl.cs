@@ -49,7 +49,7 @@ public class SendRateControl
 					task,
 					cancellationEventAsync.WaitAsync()
 				});
-				result = (task == task2);
+				result = (task == task2 && !task.IsCanceled);
 			}
 		}
 		return result;
