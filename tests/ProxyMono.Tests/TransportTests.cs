@@ -78,6 +78,42 @@ namespace ProxyMono.Tests
             }
         }
 
+        static HostServer StartHost()
+        {
+            var host = new HostServer(new HostSettings { Port = 0, User = "viewer", Password = "secret", Hosts = new[] { "HOST-A" } });
+            host.Start();
+            return host;
+        }
+
+        /// <summary>
+        /// Connects a bare client wire protocol over TCP: true once its handshake completes,
+        /// false when the connection ends first.
+        /// </summary>
+        static async Task<bool> Handshake(WireProtocolAsf wire, int port)
+        {
+            var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            EventHandler<WireProtocolHandshakeCompleteEventArgs> complete = (s, e) => done.TrySetResult(true);
+            EventHandler<WireProtocolDisconnectedEventArgs> ended = (s, e) => done.TrySetResult(false);
+            wire.HandshakeComplete += complete;
+            wire.Disconnected += ended;
+            wire.Connect(TransportManager.Instance.GetTransportForProtocol(TransportProtocols.TCP), TransportProtocols.TCP, "127.0.0.1", port);
+            bool result = await done.Task.WaitAsync(Timeout);
+            wire.HandshakeComplete -= complete;
+            wire.Disconnected -= ended;
+            return result;
+        }
+
+        [Fact]
+        public async Task AWireProtocolWithoutAnAppReferenceHandshakes()
+        {
+            using (HostServer host = StartHost())
+            {
+                var wire = new WireProtocolAsf(false) { WorkstationId = Guid.NewGuid(), Username = "tester", InteroperabilityIds = new ushort[] { 99 } };
+                Assert.True(await Handshake(wire, host.Port));
+                wire.Close();
+            }
+        }
+
         /// <summary>
         /// A write over 64 KiB then a small one, flushed; the reader must get exactly those bytes.
         /// </summary>

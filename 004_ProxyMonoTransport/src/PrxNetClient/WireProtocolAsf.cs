@@ -1296,7 +1296,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                 }
                 asfDataWriter.SendSysReqApplication(ApplicationName);
                 asfDataWriter.SendSysFyiUserIdEx(Username, WorkstationId, ProcessId, ProgramName);
-                if (AppReference.Length > 0)
+                if (!string.IsNullOrEmpty(AppReference))
                 {
                     asfDataWriter.SendSysFyiAppReferenceValue(AppReference);
                 }
