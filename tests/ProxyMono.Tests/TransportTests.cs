@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Threading.Tasks;
 using Proxy.Mono.Transport.PrxNetClient;
@@ -109,6 +111,22 @@ namespace ProxyMono.Tests
             using (HostServer host = StartHost())
             {
                 var wire = new WireProtocolAsf(false) { WorkstationId = Guid.NewGuid(), Username = "tester", InteroperabilityIds = new ushort[] { 99 } };
+                Assert.True(await Handshake(wire, host.Port));
+                wire.Close();
+            }
+        }
+
+        [Fact]
+        public async Task AWireProtocolHandshakesOnAConnectAfterAFailedOne()
+        {
+            var unused = new TcpListener(IPAddress.Loopback, 0);
+            unused.Start();
+            int closedPort = ((IPEndPoint)unused.LocalEndpoint).Port;
+            unused.Stop();
+            using (HostServer host = StartHost())
+            {
+                var wire = new WireProtocolAsf(false) { WorkstationId = Guid.NewGuid(), Username = "tester", AppReference = "", InteroperabilityIds = new ushort[] { 99 } };
+                Assert.False(await Handshake(wire, closedPort));
                 Assert.True(await Handshake(wire, host.Port));
                 wire.Close();
             }

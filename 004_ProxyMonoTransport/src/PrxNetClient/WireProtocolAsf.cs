@@ -89,12 +89,14 @@ namespace Proxy.Mono.Transport.PrxNetClient
         }
 
         /// <summary>
-        /// Resets the per-connection handshake flags. The process id is the app-specific one when
-        /// given, otherwise one id shared by every instance in this process.
+        /// Resets the per-connection handshake flags and the read loop's cancellation, which an
+        /// earlier error may have used. The process id is the app-specific one when given,
+        /// otherwise one id shared by every instance in this process.
         /// </summary>
         private void PrepareForNewConnection()
         {
             errorState = false;
+            transportCancellationToken = new CancellationTokenSource();
             processId = AppSpecificProcessId.HasValue ? AppSpecificProcessId.Value : ProcessWideProcessId;
             gotSysFyiAcp = gotSysFyiVersion = gotSysReqVersionCheck = gotSysReqApplication = gotSysFyiUserId =
             gotSysFyiUserIdEx = sentInitSequence = handshakeCompleted = handshakeCompleteEventFired =
