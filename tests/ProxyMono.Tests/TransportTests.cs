@@ -132,6 +132,12 @@ namespace ProxyMono.Tests
             }
         }
 
+        [Fact]
+        public void ClosingAClientThatNeverConnectedEndsQuietly()
+        {
+            new ClientApplication(false).Close();
+        }
+
         /// <summary>
         /// A write over 64 KiB then a small one, flushed; the reader must get exactly those bytes.
         /// </summary>

@@ -304,7 +304,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		void CancelIncomingStream() {
-			Log.WriteInfo(LogC.ClientApplication, "CancelIncomingStream medium: {0}", connectionInfo.ReadableStream);
+			Log.WriteInfo(LogC.ClientApplication, "CancelIncomingStream medium: {0}", IncomingMediumId);
 
 			// Let existing thread read to 0 before cancelling the stream
 			RingBufferStream streamForCancellation = null;
@@ -485,7 +485,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		void CancelOutgoingStream() {
-			Log.WriteInfo(LogC.ClientApplication, "CancelOutgoingStream medium: {0}", connectionInfo.WritableStream);
+			Log.WriteInfo(LogC.ClientApplication, "CancelOutgoingStream medium: {0}", OutgoingMediumId);
 			if (outgoingStreamExternal != null) {
 				outgoingStreamExternal.CancelCurrentOperations();
 			}
