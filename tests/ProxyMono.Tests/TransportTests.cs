@@ -5,6 +5,8 @@ using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Threading.Tasks;
 using Proxy.Mono.Transport.PrxNetClient;
+using Proxy.Mono.Transport.PrxNetClient.Asf;
+using Proxy.Mono.Utility.PrxCom;
 using Proxy.Mono.Transport.TransportSSL;
 using Proxy.Mono.Transport.TransportTCP;
 using Proxy.Mono.Transport.TransportWebSockets;
@@ -136,6 +138,23 @@ namespace ProxyMono.Tests
         public void ClosingAClientThatNeverConnectedEndsQuietly()
         {
             new ClientApplication(false).Close();
+        }
+
+        [Fact]
+        public async Task AnAcceptedCertificateErrorWithoutACertificateStillConnects()
+        {
+            using (HostServer host = StartHost())
+            {
+                var application = new ClientApplication(false);
+                var connected = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                application.ConnectSucceeded += (s, e) => connected.TrySetResult(true);
+                application.ConnectFailed += (s, e) => connected.TrySetException(e.Exception);
+                var certError = new ProxyCertError { Error = unchecked((int)0xC004C031), Action = ProxyCertAction.Accepted };
+                application.Connect("TCP", host.Port, "cCLP", "127.0.0.1", "", ItemNameType.Host, "HOST-A", "viewer", "secret",
+                    MediumType.MEDIUM_CLIPBOARDTRANSFER_SERVER, MediumType.MEDIUM_CLIPBOARDTRANSFER_CLIENT, 1, certError);
+                Assert.True(await connected.Task.WaitAsync(Timeout));
+                application.Close();
+            }
         }
 
         /// <summary>

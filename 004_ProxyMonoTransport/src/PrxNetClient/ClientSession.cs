@@ -625,7 +625,7 @@ namespace Proxy.Mono.Transport.PrxNetClient {
 		}
 
 		protected void OnPeerInfoAvailable(object sender, WireProtocolPeerInfoEventArgs e) {
-			Log.WriteInfo(LogContexts.PrxNetProtocol, "OnPeerInfoAvailable WorkstationId: {0}, ProcessId: {1}, DisplayName: {2}, ProgramName: {3}, AsfProtocolVersion: {4}, Certificate: {5}", e.WorkstationId, e.ProcessId, e.DisplayName, e.ProgramName, e.AsfProtocolVersion, (e.AcceptedCertError != null ) ? e.AcceptedCertError.Cert.Name : "null");
+			Log.WriteInfo(LogContexts.PrxNetProtocol, "OnPeerInfoAvailable WorkstationId: {0}, ProcessId: {1}, DisplayName: {2}, ProgramName: {3}, AsfProtocolVersion: {4}, Certificate: {5}", e.WorkstationId, e.ProcessId, e.DisplayName, e.ProgramName, e.AsfProtocolVersion, (e.AcceptedCertError != null && e.AcceptedCertError.Cert != null) ? e.AcceptedCertError.Cert.Name : "null");
 			this.NotifyPeerInfoAvailable(e.WorkstationId, e.ProcessId, e.DisplayName, e.ProgramName, e.AsfProtocolVersion, e.ConnectionInfo, e.AcceptedCertError, e.SecurityLevelString);
 		}
 
