@@ -45,8 +45,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 
                     if (indexPostfix > startPostfix + 1)
                     {
-                        postfix = Int64.Parse(a_ip.Substring(startPostfix + 1, indexPostfix - startPostfix - 1));
-                        if (postfix > 0 && postfix <= 128)
+                        if (Int64.TryParse(a_ip.Substring(startPostfix + 1, indexPostfix - startPostfix - 1), out postfix) && postfix > 0 && postfix <= 128)
                         {
                             postfixEnd = indexPostfix - 1;
                         }
@@ -145,8 +144,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 
                     if (indexPostfix > startPostfix + 1)
                     {
-                        Int64 postfix = Int64.Parse(a_ip.Substring(startPostfix + 1, indexPostfix - startPostfix - 1));
-                        if (postfix > 0 && postfix <= 128)
+                        if (Int64.TryParse(a_ip.Substring(startPostfix + 1, indexPostfix - startPostfix - 1), out Int64 postfix) && postfix > 0 && postfix <= 128)
                         {
                             postfixEnd = indexPostfix - 1;
                         }
