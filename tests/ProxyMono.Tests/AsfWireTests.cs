@@ -191,5 +191,35 @@ namespace ProxyMono.Tests
 			Assert.IsType<ASF_FYI_ACP>(handler.Messages[3]);
 			Assert.True(handler.Messages.Skip(4).All(m => m is int length && length <= 240));
 		}
+
+		[Theory]
+		[InlineData(1)]
+		[InlineData(4096)]
+		public async Task AControlMessageWithNoPayloadLeavesTheNextOneWhole(int piece)
+		{
+			var stream = new MemoryStream();
+			stream.Write(new byte[] { (byte)Opcode.ASFMSG_INDEX, 0 }, 0, 2);
+			new AsfDataWriter(stream, true, false).SendSysFyiAcp(1252);
+			var messages = (await ReadBack(stream, piece)).Messages;
+			Assert.Equal(1252u, Assert.IsType<ASF_FYI_ACP>(Assert.Single(messages)).acp);
+		}
+
+		[Theory]
+		[InlineData("")]
+		[InlineData("ab")]
+		public void SessionParametersReadBackAsWritten(string name)
+		{
+			var stream = new MemoryStream();
+			var writer = new BinaryWriter(stream);
+			var written = new PrxSessionParameters(7, name, 64);
+			written.Serialize(writer);
+			Assert.Equal(written.BinarySize, stream.Length);
+			writer.Write(0x1234u);
+			stream.Position = 0;
+			var reader = new BinaryReader(stream);
+			var read = new PrxSessionParameters(reader);
+			Assert.Equal((7u, 64u, name), (read.Capabilities, read.SigBufferSize, read.PackageName));
+			Assert.Equal(0x1234u, reader.ReadUInt32());
+		}
 	}
 }

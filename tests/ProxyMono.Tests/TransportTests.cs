@@ -1,8 +1,12 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Threading.Tasks;
 using Proxy.Mono.Transport.PrxNetClient;
+using Proxy.Mono.Transport.PrxNetClient.Asf;
+using Proxy.Mono.Utility.PrxCom;
 using Proxy.Mono.Transport.TransportSSL;
 using Proxy.Mono.Transport.TransportTCP;
 using Proxy.Mono.Transport.TransportWebSockets;
@@ -75,6 +79,81 @@ namespace ProxyMono.Tests
                     }
                 }
                 transport.Close();
+            }
+        }
+
+        static HostServer StartHost()
+        {
+            var host = new HostServer(new HostSettings { Port = 0, User = "viewer", Password = "secret", Hosts = new[] { "HOST-A" } });
+            host.Start();
+            return host;
+        }
+
+        /// <summary>
+        /// Connects a bare client wire protocol over TCP: true once its handshake completes,
+        /// false when the connection ends first.
+        /// </summary>
+        static async Task<bool> Handshake(WireProtocolAsf wire, int port)
+        {
+            var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            EventHandler<WireProtocolHandshakeCompleteEventArgs> complete = (s, e) => done.TrySetResult(true);
+            EventHandler<WireProtocolDisconnectedEventArgs> ended = (s, e) => done.TrySetResult(false);
+            wire.HandshakeComplete += complete;
+            wire.Disconnected += ended;
+            wire.Connect(TransportManager.Instance.GetTransportForProtocol(TransportProtocols.TCP), TransportProtocols.TCP, "127.0.0.1", port);
+            bool result = await done.Task.WaitAsync(Timeout);
+            wire.HandshakeComplete -= complete;
+            wire.Disconnected -= ended;
+            return result;
+        }
+
+        [Fact]
+        public async Task AWireProtocolWithoutAnAppReferenceHandshakes()
+        {
+            using (HostServer host = StartHost())
+            {
+                var wire = new WireProtocolAsf(false) { WorkstationId = Guid.NewGuid(), Username = "tester", InteroperabilityIds = new ushort[] { 99 } };
+                Assert.True(await Handshake(wire, host.Port));
+                wire.Close();
+            }
+        }
+
+        [Fact]
+        public async Task AWireProtocolHandshakesOnAConnectAfterAFailedOne()
+        {
+            var unused = new TcpListener(IPAddress.Loopback, 0);
+            unused.Start();
+            int closedPort = ((IPEndPoint)unused.LocalEndpoint).Port;
+            unused.Stop();
+            using (HostServer host = StartHost())
+            {
+                var wire = new WireProtocolAsf(false) { WorkstationId = Guid.NewGuid(), Username = "tester", AppReference = "", InteroperabilityIds = new ushort[] { 99 } };
+                Assert.False(await Handshake(wire, closedPort));
+                Assert.True(await Handshake(wire, host.Port));
+                wire.Close();
+            }
+        }
+
+        [Fact]
+        public void ClosingAClientThatNeverConnectedEndsQuietly()
+        {
+            new ClientApplication(false).Close();
+        }
+
+        [Fact]
+        public async Task AnAcceptedCertificateErrorWithoutACertificateStillConnects()
+        {
+            using (HostServer host = StartHost())
+            {
+                var application = new ClientApplication(false);
+                var connected = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                application.ConnectSucceeded += (s, e) => connected.TrySetResult(true);
+                application.ConnectFailed += (s, e) => connected.TrySetException(e.Exception);
+                var certError = new ProxyCertError { Error = unchecked((int)0xC004C031), Action = ProxyCertAction.Accepted };
+                application.Connect("TCP", host.Port, "cCLP", "127.0.0.1", "", ItemNameType.Host, "HOST-A", "viewer", "secret",
+                    MediumType.MEDIUM_CLIPBOARDTRANSFER_SERVER, MediumType.MEDIUM_CLIPBOARDTRANSFER_CLIENT, 1, certError);
+                Assert.True(await connected.Task.WaitAsync(Timeout));
+                application.Close();
             }
         }
 
