@@ -123,5 +123,19 @@ namespace ProxyMono.Tests
 			Assert.Contains("GraphicsMode 640x480x4", display.Calls);
 			Assert.DoesNotContain("Bitmap", display.Calls);
 		}
+
+		[Fact]
+		public void MetadataOtherThanTheCaretIsSkippedWithItsPayload()
+		{
+			var display = new RecordingDisplay();
+			var data = new MemoryStream();
+			var w = new BinaryWriter(data);
+			w.Write((byte)0x43); w.Write(10u); w.Write((ushort)2); w.Write(10u); w.Write(0xAAAAAAAAu); // METADATA, not the caret, 4 bytes of payload
+			w.Write((byte)0x22); w.Write(0u);                                                         // SCREENCOMPLETE
+			var handler = new InboundHandlerSSP2007(new MemoryStream(data.ToArray()), display);
+			handler.InterpretNextCommand();
+			handler.InterpretNextCommand();
+			Assert.Contains("ScreenComplete", display.Calls);
+		}
 	}
 }

@@ -321,6 +321,12 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                 Debug.Log.WriteInfo(Debug.Channel.CHANNEL_USER_2, "METADATA Caret Position: {0}x{1} - {2}x{3}", caretPosition.CaretRect.Left, caretPosition.CaretRect.Top, caretPosition.CaretRect.Right, caretPosition.CaretRect.Bottom);
                 display.SetCaretPosition(caretPosition.CaretRect);
             }
+            else
+            {
+                // Other metadata is skipped, so the next command starts after this one.
+                int payloadSize = (int)length - Marshal.SizeOf(typeof(SSP2007_METADATA));
+                ValidateReadCount(reader.ReadBytes(payloadSize), payloadSize);
+            }
         }
 
         private void DoMoverect(uint length)
