@@ -137,5 +137,20 @@ namespace ProxyMono.Tests
 			handler.InterpretNextCommand();
 			Assert.Contains("ScreenComplete", display.Calls);
 		}
+
+		[Fact]
+		public void InputAfterTheStreamIsDetachedWaitsForTheNextStreamThoughTheModeChanges()
+		{
+			var outbound = new OutboundManager();
+			var first = new MemoryStream();
+			outbound.Stream = first;
+			outbound.Stream = null;
+			outbound.SwitchMode(ScreenProtocol.UMSC);
+			outbound.OnKeyDown(0x41, 0, 0);
+			Assert.Equal(0, first.Length);
+			var second = new MemoryStream();
+			outbound.Stream = second;
+			Assert.Equal(0x61, second.ToArray()[0]);
+		}
 	}
 }

@@ -30,11 +30,12 @@ namespace Proxy.Mono.ClientSDK.PrxRC
             {
                 lock (outboundLock)
                 {
-                    // A null stream detaches the handler so later input is queued, but the old
-                    // writer is kept and SwitchMode will still build a handler on it.
+                    // A null stream detaches the handler and the writer, so later input is queued
+                    // and SwitchMode builds no handler until a stream is attached.
                     if (value == null)
                     {
                         outboundHandler = null;
+                        this.outgoingStreamWriter = null;
                         return;
                     }
 
