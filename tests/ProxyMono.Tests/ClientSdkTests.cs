@@ -152,5 +152,24 @@ namespace ProxyMono.Tests
 			outbound.Stream = second;
 			Assert.Equal(0x61, second.ToArray()[0]);
 		}
+
+		[Fact]
+		public void ZlibCompressionWorksOnEachCallAndDecompressionTakesAChunkEndingInsideTheCheckValue()
+		{
+			byte[] data = Enumerable.Range(0, 4096).Select(i => (byte)(i * 7 % 251)).ToArray();
+			var compression = new DataStreamCompression(9);
+			for (int i = 0; i < 2; i++)
+			{
+				var deflated = new MemoryStream();
+				compression.DeflateToStream(data, 0, data.Length, deflated);
+				// The first chunk ends inside the check value, its output filling the 4 KB buffer exactly.
+				byte[] whole = deflated.ToArray();
+				var decompression = new DataStreamDecompression(9);
+				var buffers = new List<byte[]>();
+				Assert.Equal(data.Length, decompression.InflateToBufferList(whole, 0, whole.Length - 2, buffers));
+				Assert.Equal(0, decompression.InflateToBufferList(whole, whole.Length - 2, 2, buffers));
+				Assert.Equal(data, buffers[0]);
+			}
+		}
 	}
 }

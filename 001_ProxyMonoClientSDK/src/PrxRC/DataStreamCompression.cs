@@ -6,8 +6,8 @@ using Ionic.Zlib;
 namespace Proxy.Mono.ClientSDK.PrxRC
 {
     /// <summary>
-    /// Holds one zlib compressor for its whole life, so every call finishes a complete zlib stream
-    /// and the codec is never re-initialised.
+    /// Holds one zlib compressor for its whole life; every call finishes a complete zlib stream
+    /// and resets the codec for the next one.
     /// </summary>
     class DataStreamCompression
     {
@@ -60,6 +60,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                     StreamDest.Write(output, 0, output.Length-zlib.AvailableBytesOut);
             }
             while (zlib.AvailableBytesIn > 0 || zlib.AvailableBytesOut == 0);
+            zlib.ResetDeflate();
         }
     }
 }

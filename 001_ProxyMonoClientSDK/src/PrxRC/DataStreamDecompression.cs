@@ -55,9 +55,10 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
                 int z_result = zlib.Inflate(FlushType.None);
 
-                // Any other result, including a data error, ends decoding with an exception rather
-                // than returning partial output.
-                if ((z_result != ZlibConstants.Z_OK) && (z_result != ZlibConstants.Z_STREAM_END))
+                // A buffer error with all input used means only that the full buffer held the last
+                // output. Any other result, including a data error, ends decoding with an exception
+                // rather than returning partial output.
+                if ((z_result != ZlibConstants.Z_OK) && (z_result != ZlibConstants.Z_STREAM_END) && (z_result != ZlibConstants.Z_BUF_ERROR || zlib.AvailableBytesIn > 0))
                 {
                     throw new Exception(String.Format("InflateToBufferList Inflate() returns an error {0} {1}", z_result, zlib.Message));
                 }
