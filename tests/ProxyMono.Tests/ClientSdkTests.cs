@@ -47,11 +47,16 @@ namespace ProxyMono.Tests
 		/// </summary>
 		static byte[] Decode(params byte[][] tile)
 		{
+			return Decode(false, tile);
+		}
+
+		static byte[] Decode(bool bigEndian, params byte[][] tile)
+		{
 			var fmt = BitmapFormatEnum.PIXBMP_BPP32_ALPHA | BitmapFormatEnum.PIXBMP_RLE4_E;
 			var decoder = new HextileDecoder(fmt, fmt, fmt);
 			byte[] dest = decoder.GenerateDestinationBuffer(16, 16, 4);
 			var reader = new BinaryReader(new MemoryStream(tile.SelectMany(b => b).ToArray()));
-			decoder.DecodeHextiles(4, reader, dest, dest.Length, 0, new RECT(0, 0, 16, 16));
+			decoder.DecodeHextiles(4, reader, dest, dest.Length, 0, new RECT(0, 0, 16, 16), bigEndian);
 			Assert.Equal(reader.BaseStream.Length, reader.BaseStream.Position);
 			return dest;
 		}
@@ -85,6 +90,14 @@ namespace ProxyMono.Tests
 			// Coloured subrects: pixel, then x/y, then w/h.
 			Assert.Equal(Expected(Bg, (C1, 0, 0, 2, 2), (C2, 8, 8, 8, 8)),
 				Decode(new byte[] { 0x02 | 0x08 | 0x10 }, Px(Bg), new byte[] { 2 }, Px(C1), new byte[] { 0x00, 0x11 }, Px(C2), new byte[] { 0x88, 0x77 }));
+		}
+
+		[Fact]
+		public void HextileBigEndianRawTileGivesTheColoursOfABigEndianSolidTile()
+		{
+			byte[] c1 = Px(C1).Reverse().ToArray();
+			Assert.Equal(Expected(C1), Decode(true, new byte[] { 0x02 }, c1));
+			Assert.Equal(Expected(C1), Decode(true, new byte[] { 0x01 }, Enumerable.Repeat(c1, 256).SelectMany(b => b).ToArray()));
 		}
 
 		[Fact]

@@ -126,7 +126,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                     // Raw flag: the tile is sent as plain pixels and all other flags are ignored.
                     if ((subencoding & 0x01) != 0)
                     {
-                        CopyPixelsToAlignedDestination(inReader, destBuf, dstStride, rect);
+                        CopyPixelsToAlignedDestination(inReader, destBuf, dstStride, rect, bigEndian);
                         continue;
                     }
                                         
@@ -242,9 +242,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
         /// <summary>
         /// Source rows are tightly packed at the reader's pixel size; destination rows advance by
-        /// dstStride.
+        /// dstStride. Big-endian pixels are swapped as solid colours are.
         /// </summary>
-        private void CopyPixelsToAlignedDestination(BinaryReader inReader, byte[] dstBuf, int dstStride, RECT rect)
+        private void CopyPixelsToAlignedDestination(BinaryReader inReader, byte[] dstBuf, int dstStride, RECT rect, bool bigEndian)
         {
             int copyWidth = rect.Right - rect.Left;
             int rectHeight = rect.Bottom - rect.Top;
@@ -253,7 +253,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
             byte[] srcDataBytes = inReader.ReadBytes(srcScanLineBytes * rectHeight);
 
             // If src and destination formats are the same use faster memcpy
-            if (reader.BytesPerPixel == writer.BytesPerPixel && !writer.BigEndian)
+            if (reader.BytesPerPixel == writer.BytesPerPixel && !writer.BigEndian && !bigEndian)
             {
                 for (int j = 0; j < rectHeight; j++)
                 {
@@ -268,7 +268,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                 {
                     for (int i = 0; i < copyWidth; i++)
                     {
-                        uint argb = reader.ConvertColorTo32(srcDataBytes, reader.BytesPerPixel * (j * copyWidth + i));
+                        uint argb = reader.ConvertPixelFormat(reader.ConvertColorTo32(srcDataBytes, reader.BytesPerPixel * (j * copyWidth + i)), bigEndian);
                         writer.ConvertColor32ToDestination(argb, dstBuf, dstOffset + i * writer.BytesPerPixel);
                     }
                     dstOffset += dstStride;
