@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Proxy.Mono.ClientSDK.PrxRC;
 using Proxy.Mono.ClientSDK.PrxRC.DOSProtocol;
 using Proxy.Mono.ClientSDK.PrxRC.SSP2007Protocol;
 using Proxy.Mono.Gui.ProxyGui;
+using RemoteHost;
 using Xunit;
 
 namespace ProxyMono.Tests
@@ -182,6 +184,32 @@ namespace ProxyMono.Tests
 				Assert.Equal(data.Length, decompression.InflateToBufferList(whole, 0, whole.Length - 2, buffers));
 				Assert.Equal(0, decompression.InflateToBufferList(whole, whole.Length - 2, 2, buffers));
 				Assert.Equal(data, buffers[0]);
+			}
+		}
+
+		[Fact]
+		public void AfterADisconnectTheSameApplicationPlaysARecordingToItsEndAgainThenConnectsToAHost()
+		{
+			using (var host = new HostServer(new HostSettings { Protocol = "TCP", Port = 0, User = "viewer", Password = "secret", Hosts = new[] { "HOST-A" }, Recordings = new[] { new RecordingSettings { Name = "REC-A", Length = 8 } } }))
+			{
+				host.Start();
+				Transports.Register();
+				var rca = new RemoteControlApplication(new Proxy.Mono.Transport.Security.CryptoV6(null, null)) { Display = new RecordingDisplay() };
+				var end = new AutoResetEvent(false);
+				var disconnected = new AutoResetEvent(false);
+				rca.PlaybackStateChanged += (s, e) => { if (e.PlaybackState == PlaybackStateEnum.End) end.Set(); };
+				rca.Disconnected += (s, e) => disconnected.Set();
+				rca.ChangePlaybackSpeed(4);
+				for (int i = 0; i < 2; i++)
+				{
+					rca.ConnectToRecordingSessionViaGateway("TCP", "127.0.0.1", host.Port, "REC-A", "viewer", "secret");
+					Assert.True(end.WaitOne(TimeSpan.FromSeconds(20)), "connect " + i + " stalls");
+					rca.Close();
+					Assert.True(disconnected.WaitOne(TimeSpan.FromSeconds(10)));
+				}
+				rca.ConnectToHostViaGateway("TCP", "127.0.0.1", host.Port, "HOST-A", "viewer", "secret");
+				Assert.True(SpinWait.SpinUntil(() => rca.HasInputControl, TimeSpan.FromSeconds(20)), "the host's connect fails");
+				rca.Close();
 			}
 		}
 	}

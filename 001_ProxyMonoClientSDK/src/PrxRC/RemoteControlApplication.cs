@@ -397,6 +397,8 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			targetItem = x;
 			targetItemType = ItemNameType.SERVICE_NAME;
 			timeKeeper.Enabled = false;
+			// A disconnect drops this application from the session.
+			session.SetApplication(this);
 			connectionState = ConnectionState.Connecting;
 			session.ProgramName = ProgramName;
 			session.NetworkName = string.IsNullOrEmpty(DisplayName) ? null : DisplayName;
@@ -410,6 +412,17 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			{
 				throw new System.ArgumentNullException();
 			}
+			// A disconnect detaches the time keeper's handlers and drops this application from the
+			// session; both are attached again here, once.
+			timeKeeper.PositionChanged -= OnTimeKeeperPositionChanged;
+			timeKeeper.PositionChanged += OnTimeKeeperPositionChanged;
+			timeKeeper.StateChanged -= OnTimeKeeperStateChanged;
+			timeKeeper.StateChanged += OnTimeKeeperStateChanged;
+			timeKeeper.SeekComplete -= OnTimeKeeperSeekComplete;
+			timeKeeper.SeekComplete += OnTimeKeeperSeekComplete;
+			timeKeeper.EndOfSession -= OnTimeKeeperEndOfSession;
+			timeKeeper.EndOfSession += OnTimeKeeperEndOfSession;
+			session.SetApplication(this);
 			targetItem = x;
 			targetItemType = ItemNameType.RECORDING_NAME;
 			connectionState = ConnectionState.Connecting;
@@ -633,8 +646,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			// NoConnection and then Disconnected. NotifyDisconnected returns the state to Idle.
 			InternalStopIncoming();
 			timeKeeper.Stop();
-			// Time keeper handlers are attached only in the constructor. After this point no
-			// further playback position, state or seek events reach the caller from this instance.
+			// Time keeper handlers are attached in the constructor and on connecting to a recording.
+			// After this point no further playback position, state or seek events reach the caller
+			// until this instance connects to a recording again.
 			timeKeeper.PositionChanged -= OnTimeKeeperPositionChanged;
 			timeKeeper.StateChanged -= OnTimeKeeperStateChanged;
 			timeKeeper.SeekComplete -= OnTimeKeeperSeekComplete;
@@ -1116,6 +1130,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			// This number must stay inside the range accepted by
 			// ProcessMediumControlFyiActualProtocol.
 			asfDataWriter.SendMediumControlReqStart(MediumType.MEDIUM_GRAPHICS, (ushort)162);
+			lastPlaybackLimitSendPosition = TimeSpan.Zero;
 			asfDataWriter.SendSysSetPlayLimit((uint)playbackReadAhead.TotalMilliseconds);
 			asfDataWriter.SendSysSetPlayPosition(0);
 			RequestDisableVisualEffects(initialVisualEffects, true);
