@@ -195,7 +195,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                 throw new EndOfStreamException();
             }
 
-            if (readSize + headerSize != length)
+            if (readSize + headerSize != length || readSize > expectedSize)
             {
                 throw new EndOfStreamException();
             }
