@@ -336,11 +336,12 @@ namespace Proxy.Mono.ClientSDK.PrxRC
             uint value = 0;
             try
             {
-                // An index that runs past the array gives 0 instead of an exception.
+                // An index that runs past the array means the data ended inside a pixel.
                 value = BitConverter.ToUInt32(src, index);
             }
             catch (Exception)
             {
+                throw new StreamCorruptException("Hextile data ends inside a pixel");
             }
             return value;
         }
