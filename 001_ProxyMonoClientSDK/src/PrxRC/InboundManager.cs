@@ -184,7 +184,14 @@ namespace Proxy.Mono.ClientSDK.PrxRC
             if (taskToWaitOn != null)
             {
                 Debug.Log.WriteInfo(Debug.Channel.CHANNEL_USER_2, "InboundManager.WaitForStop: Waiting for task to stop");
-                taskToWaitOn.Wait();
+                try
+                {
+                    taskToWaitOn.Wait();
+                }
+                catch (AggregateException) when (taskToWaitOn.IsCanceled)
+                {
+                    // A stop asked for before the task ran cancels it unstarted.
+                }
 
                 Debug.Log.WriteInfo(Debug.Channel.CHANNEL_USER_2, "InboundManager.WaitForStop: Task stopped");
             }
