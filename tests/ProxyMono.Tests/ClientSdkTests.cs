@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Proxy.Mono.ClientSDK.PrxRC;
 using Proxy.Mono.ClientSDK.PrxRC.DOSProtocol;
 using Proxy.Mono.ClientSDK.PrxRC.SSP2007Protocol;
 using Proxy.Mono.Gui.ProxyGui;
+using RemoteHost;
 using Xunit;
 
 namespace ProxyMono.Tests
@@ -47,11 +49,16 @@ namespace ProxyMono.Tests
 		/// </summary>
 		static byte[] Decode(params byte[][] tile)
 		{
+			return Decode(false, tile);
+		}
+
+		static byte[] Decode(bool bigEndian, params byte[][] tile)
+		{
 			var fmt = BitmapFormatEnum.PIXBMP_BPP32_ALPHA | BitmapFormatEnum.PIXBMP_RLE4_E;
 			var decoder = new HextileDecoder(fmt, fmt, fmt);
 			byte[] dest = decoder.GenerateDestinationBuffer(16, 16, 4);
 			var reader = new BinaryReader(new MemoryStream(tile.SelectMany(b => b).ToArray()));
-			decoder.DecodeHextiles(4, reader, dest, dest.Length, 0, new RECT(0, 0, 16, 16));
+			decoder.DecodeHextiles(4, reader, dest, dest.Length, 0, new RECT(0, 0, 16, 16), bigEndian);
 			Assert.Equal(reader.BaseStream.Length, reader.BaseStream.Position);
 			return dest;
 		}
@@ -85,6 +92,14 @@ namespace ProxyMono.Tests
 			// Coloured subrects: pixel, then x/y, then w/h.
 			Assert.Equal(Expected(Bg, (C1, 0, 0, 2, 2), (C2, 8, 8, 8, 8)),
 				Decode(new byte[] { 0x02 | 0x08 | 0x10 }, Px(Bg), new byte[] { 2 }, Px(C1), new byte[] { 0x00, 0x11 }, Px(C2), new byte[] { 0x88, 0x77 }));
+		}
+
+		[Fact]
+		public void HextileBigEndianRawTileGivesTheColoursOfABigEndianSolidTile()
+		{
+			byte[] c1 = Px(C1).Reverse().ToArray();
+			Assert.Equal(Expected(C1), Decode(true, new byte[] { 0x02 }, c1));
+			Assert.Equal(Expected(C1), Decode(true, new byte[] { 0x01 }, Enumerable.Repeat(c1, 256).SelectMany(b => b).ToArray()));
 		}
 
 		[Fact]
@@ -122,6 +137,80 @@ namespace ProxyMono.Tests
 			inbound.WaitForStop();
 			Assert.Contains("GraphicsMode 640x480x4", display.Calls);
 			Assert.DoesNotContain("Bitmap", display.Calls);
+		}
+
+		[Fact]
+		public void MetadataOtherThanTheCaretIsSkippedWithItsPayload()
+		{
+			var display = new RecordingDisplay();
+			var data = new MemoryStream();
+			var w = new BinaryWriter(data);
+			w.Write((byte)0x43); w.Write(10u); w.Write((ushort)2); w.Write(10u); w.Write(0xAAAAAAAAu); // METADATA, not the caret, 4 bytes of payload
+			w.Write((byte)0x22); w.Write(0u);                                                         // SCREENCOMPLETE
+			var handler = new InboundHandlerSSP2007(new MemoryStream(data.ToArray()), display);
+			handler.InterpretNextCommand();
+			handler.InterpretNextCommand();
+			Assert.Contains("ScreenComplete", display.Calls);
+		}
+
+		[Fact]
+		public void InputAfterTheStreamIsDetachedWaitsForTheNextStreamThoughTheModeChanges()
+		{
+			var outbound = new OutboundManager();
+			var first = new MemoryStream();
+			outbound.Stream = first;
+			outbound.Stream = null;
+			outbound.SwitchMode(ScreenProtocol.UMSC);
+			outbound.OnKeyDown(0x41, 0, 0);
+			Assert.Equal(0, first.Length);
+			var second = new MemoryStream();
+			outbound.Stream = second;
+			Assert.Equal(0x61, second.ToArray()[0]);
+		}
+
+		[Fact]
+		public void ZlibCompressionWorksOnEachCallAndDecompressionTakesAChunkEndingInsideTheCheckValue()
+		{
+			byte[] data = Enumerable.Range(0, 4096).Select(i => (byte)(i * 7 % 251)).ToArray();
+			var compression = new DataStreamCompression(9);
+			for (int i = 0; i < 2; i++)
+			{
+				var deflated = new MemoryStream();
+				compression.DeflateToStream(data, 0, data.Length, deflated);
+				// The first chunk ends inside the check value, its output filling the 4 KB buffer exactly.
+				byte[] whole = deflated.ToArray();
+				var decompression = new DataStreamDecompression(9);
+				var buffers = new List<byte[]>();
+				Assert.Equal(data.Length, decompression.InflateToBufferList(whole, 0, whole.Length - 2, buffers));
+				Assert.Equal(0, decompression.InflateToBufferList(whole, whole.Length - 2, 2, buffers));
+				Assert.Equal(data, buffers[0]);
+			}
+		}
+
+		[Fact]
+		public void AfterADisconnectTheSameApplicationPlaysARecordingToItsEndAgainThenConnectsToAHost()
+		{
+			using (var host = new HostServer(new HostSettings { Protocol = "TCP", Port = 0, User = "viewer", Password = "secret", Hosts = new[] { "HOST-A" }, Recordings = new[] { new RecordingSettings { Name = "REC-A", Length = 8 } } }))
+			{
+				host.Start();
+				Transports.Register();
+				var rca = new RemoteControlApplication(new Proxy.Mono.Transport.Security.CryptoV6(null, null)) { Display = new RecordingDisplay() };
+				var end = new AutoResetEvent(false);
+				var disconnected = new AutoResetEvent(false);
+				rca.PlaybackStateChanged += (s, e) => { if (e.PlaybackState == PlaybackStateEnum.End) end.Set(); };
+				rca.Disconnected += (s, e) => disconnected.Set();
+				rca.ChangePlaybackSpeed(4);
+				for (int i = 0; i < 2; i++)
+				{
+					rca.ConnectToRecordingSessionViaGateway("TCP", "127.0.0.1", host.Port, "REC-A", "viewer", "secret");
+					Assert.True(end.WaitOne(TimeSpan.FromSeconds(20)), "connect " + i + " stalls");
+					rca.Close();
+					Assert.True(disconnected.WaitOne(TimeSpan.FromSeconds(10)));
+				}
+				rca.ConnectToHostViaGateway("TCP", "127.0.0.1", host.Port, "HOST-A", "viewer", "secret");
+				Assert.True(SpinWait.SpinUntil(() => rca.HasInputControl, TimeSpan.FromSeconds(20)), "the host's connect fails");
+				rca.Close();
+			}
 		}
 	}
 }
