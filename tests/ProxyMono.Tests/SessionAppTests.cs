@@ -35,12 +35,12 @@ namespace ProxyMono.Tests
         }
 
         /// <summary>
-        /// Whether the display shows the host's frame: the same pixels, and near them in the
-        /// desktop's picture, which the host sends as JPEG.
+        /// Whether the display's surface shows the host's frame: the same pixels, and near them in
+        /// the desktop's picture, which the host sends as JPEG.
         /// </summary>
         static bool Shows(PrxGraphicsDisplayMac display, uint[] sent)
         {
-            byte[] shown = Field<CGBitmapContext>(display, "context")?.ToImage().DataProvider.CopyData().ToArray();
+            byte[] shown = ((RCLayer)display.RCSurface)?.GetOffscreenContext()?.ToImage().DataProvider.CopyData().ToArray();
             return sent != null && shown?.Length == 4 * sent.Length && Enumerable.Range(0, sent.Length).All(i =>
             {
                 int x = i % HostDesktop.Width - HostDesktop.PictureLeft, y = i / HostDesktop.Width - HostDesktop.PictureTop;
