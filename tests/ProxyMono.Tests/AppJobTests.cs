@@ -129,8 +129,9 @@ namespace ProxyMono.Tests
         }
 
         /// <summary>
-        /// Cancel stops a download and leaves its window up, whose Close keeps the app; a second link's update downloads
-        /// beside a file of the same name, opens it and quits the app, so this runs last but one.
+        /// Cancel stops a download and leaves its window up, whose Close keeps the app; a second
+        /// link's update downloads beside a file of the same name, opens it and quits the app, so
+        /// this runs last but one.
         /// </summary>
         [Fact]
         public void AnUpdateFromALinkIsCancelledOrDownloadedOpenedAndTheAppQuits()
