@@ -757,14 +757,14 @@ namespace Proxy.Mono.Common.PrxDataObject
 		protected bool IsRedundantFormat(UInt32 fmt, UInt32 formats, Dictionary<UInt32, string> Map = null)
 		{
 			// if we have the CF_DIB format, then ignore the CF_BITMAP format
-			if ((fmt == 2))
+			if ((fmt == CF_BITMAP))
 			{
 				if ((formats & (0x100)) != 0)
 					return true;
 				return false;
 			}
 
-			if ((fmt == (uint)ClipboardFormat.CF_REGISTERED + 4) || Map == null || Map.ContainsKey((uint)ClipboardFormat.CF_REGISTERED + 4) == false)
+			if ((fmt == CF_FILEGROUPDESCRIPTORW) || Map == null || Map.ContainsKey(CF_FILEGROUPDESCRIPTORW) == false)
 				return false;
 			return true;
 		}
