@@ -178,9 +178,7 @@ namespace Proxy.Mono.Common.PrxDataObject
 			desc.dwFlags = BitConverter.ToUInt32(Data, offset);
 			offset += sizeof(UInt32);
 
-			var gb = new ArraySegment<byte>(Data, offset, (Int32)16);
-			var g = new Guid(gb.ToArray());
-			desc.clsid = g;
+			desc.clsid = new Guid(new ArraySegment<byte>(Data, offset, 16).ToArray());
 			offset += 16;
 
 			desc.sizel_cx = BitConverter.ToInt32(Data, offset);
@@ -217,9 +215,9 @@ namespace Proxy.Mono.Common.PrxDataObject
 			offset += sizeof(UInt32);
 
 
-			var filenameBytes = Encoding.Unicode.GetString(Data, offset, Math.Min(260 * sizeof(char), Data.Length - offset));
-			var nul = filenameBytes.IndexOf('\0');
-			desc.cFileName = (nul >= 0) ? filenameBytes.Substring(0, nul) : filenameBytes;
+			var filename = Encoding.Unicode.GetString(Data, offset, Math.Min(260 * sizeof(char), Data.Length - offset));
+			var nul = filename.IndexOf('\0');
+			desc.cFileName = (nul >= 0) ? filename.Substring(0, nul) : filename;
 
 			return desc;
 		}
