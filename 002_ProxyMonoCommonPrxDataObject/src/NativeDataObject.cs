@@ -387,8 +387,7 @@ namespace Proxy.Mono.Common.PrxDataObject
 				var nIDSizeBytes = GetFieldIndex(ClipboardFormatSchema, "sizebytes");
 				var nIDIndex = GetFieldIndex(ClipboardFormatSchema, "lindex");
 
-				var recs = (await ft.EnumerateAsync().ConfigureAwait(false));
-				foreach (var record in recs)
+				foreach (var record in await ft.EnumerateAsync().ConfigureAwait(false))
 				{
 					UInt32 fmt;
 					record.GetField(nIDFormat, out fmt);
@@ -618,8 +617,7 @@ namespace Proxy.Mono.Common.PrxDataObject
 
 		public byte[] RetrieveData(FormatEtc fmtetc)
 		{
-			var cached = formats_.Lookup(fmtetc);
-			return cached?.data_;
+			return formats_.Lookup(fmtetc)?.data_;
 		}
 
 		public FormatEtc GetCacheEntry(FormatEtc fmtetc)
