@@ -21,7 +21,7 @@ namespace Proxy.Mono.Mac.Master
 {
 	class MainClass
 	{
-		static void Main (string[] e)
+		static void Main (string[] args)
 		{
 
 			NSApplication.Init ();
@@ -54,7 +54,7 @@ namespace Proxy.Mono.Mac.Master
 
 			// Blocks running the AppKit event loop; every global handler above must be assigned
 			// before this call.
-			NSApplication.Main(e);
+			NSApplication.Main(args);
 		}
 
 		private static void AppDomainUnhandledException (object sender, UnhandledExceptionEventArgs e)

@@ -51,11 +51,11 @@ namespace Proxy.Mono.Mac.Master
         get { return maskImage; }
       }
 
-      public CursorCacheEntry(CURSORSHAPE16 s, bool a, int v)
+      public CursorCacheEntry(CURSORSHAPE16 shape, bool isAlpha, int version)
       {
-        CursorShape    = FixShape(s);
-        IsAlphaCursor  = a;
-        CursorVersion  = v;
+        CursorShape    = FixShape(shape);
+        IsAlphaCursor  = isAlpha;
+        CursorVersion  = version;
         GenerateCursorImage();
       }
 
@@ -173,9 +173,9 @@ namespace Proxy.Mono.Mac.Master
     RECT                    LastScreenBoundsRectangle;
     List<RECT>              LastClipRegionRectangles;
 
-    public PrxGraphicsDisplayMac(IProxyGraphicsContainer e)
+    public PrxGraphicsDisplayMac(IProxyGraphicsContainer graphicsContainer)
     {
-      Init(e);
+      Init(graphicsContainer);
     }
 
     public IRemoteControlSurface RCSurface
@@ -184,7 +184,7 @@ namespace Proxy.Mono.Mac.Master
       set { rcSurface = value; }
     }
 
-    void Init(IProxyGraphicsContainer e)
+    void Init(IProxyGraphicsContainer graphicsContainer)
     {
       currentCursorPosition = new CGPoint(float.MaxValue, float.MaxValue);
       changedScreenRegions  = new List<CGRect>();
@@ -192,7 +192,7 @@ namespace Proxy.Mono.Mac.Master
       renderEnabled  = true;
 
       context        = null;
-      container      = e;
+      container      = graphicsContainer;
 
       bitmapFormatMap = new Dictionary<int, BitmapFormatEnum>();
 
@@ -208,12 +208,12 @@ namespace Proxy.Mono.Mac.Master
       LastClipRegionRectangles  = null;
     }
 
-    public BitmapFormatEnum GetBitmapFormat(int e)
+    public BitmapFormatEnum GetBitmapFormat(int bpp)
     {
-      return bitmapFormatMap[e];
+      return bitmapFormatMap[bpp];
     }
 
-    public void SetDisplayJPEG(byte[] e, RECT s)
+    public void SetDisplayJPEG(byte[] data, RECT rect)
     {
       if(context == null)
       {
@@ -222,13 +222,13 @@ namespace Proxy.Mono.Mac.Master
 
       try
       {
-        using(CGDataProvider provider = new CGDataProvider(e, 0, e.Length))
+        using(CGDataProvider provider = new CGDataProvider(data, 0, data.Length))
         {
           using(CGImage img = CGImage.FromJPEG(provider, null, false, CGColorRenderingIntent.Default))
           {
             if(img != null)
             {
-              CGRect    bounds      = new CGRect(s.Left, s.Top, img.Width, img.Height);
+              CGRect    bounds      = new CGRect(rect.Left, rect.Top, img.Width, img.Height);
               CGRect    deviceSpace = context.ConvertRectToDeviceSpace(bounds);
 
               context.DrawImage(deviceSpace, img);
@@ -249,7 +249,7 @@ namespace Proxy.Mono.Mac.Master
       }
     }
 
-    public void SetDisplayBitmap(byte[] e, RECT s, BitmapFormatEnum a)
+    public void SetDisplayBitmap(byte[] data, RECT rect, BitmapFormatEnum format)
     {
       if(context == null)
       {
@@ -261,15 +261,15 @@ namespace Proxy.Mono.Mac.Master
         int bitsPerComponent = 0, bytesPerRow = 0;
         CGImageAlphaInfo alphaInfo;
 
-        if(!a.HasFlag(BitmapFormatEnum.PIXBMP_RLE4_E))
+        if(!format.HasFlag(BitmapFormatEnum.PIXBMP_RLE4_E))
         {
           throw new Exception("Unsupported bitmap format");
         }
 
-        if((a & (BitmapFormatEnum)0xffff) == BitmapFormatEnum.PIXBMP_BPP32_ALPHA)
+        if((format & (BitmapFormatEnum)0xffff) == BitmapFormatEnum.PIXBMP_BPP32_ALPHA)
         {            
           bitsPerComponent = 8;
-          bytesPerRow      = 4 * s.Width;
+          bytesPerRow      = 4 * rect.Width;
           alphaInfo        = CGImageAlphaInfo.NoneSkipFirst;
         }
         else
@@ -277,17 +277,17 @@ namespace Proxy.Mono.Mac.Master
           throw new Exception("Unsupported bitmap format");
         }
 
-        if(e == null || s.Width <= 0 || s.Height <= 0 || (long)bytesPerRow * s.Height > e.Length)
+        if(data == null || rect.Width <= 0 || rect.Height <= 0 || (long)bytesPerRow * rect.Height > data.Length)
         {
           throw new Exception("Invalid bitmap size");
         }
         
         using(CGBitmapContext imgctx = new CGBitmapContext(
-          e, s.Width, s.Height, 
+          data, rect.Width, rect.Height, 
           bitsPerComponent, bytesPerRow, 
           CGColorSpace.CreateDeviceRGB(), alphaInfo))
         {
-          CGRect    bounds      = new CGRect(s.Left, s.Top, s.Width, s.Height);
+          CGRect    bounds      = new CGRect(rect.Left, rect.Top, rect.Width, rect.Height);
           CGRect    deviceSpace = context.ConvertRectToDeviceSpace(bounds);
 
           using(CGImage image = imgctx.ToImage())
@@ -409,14 +409,14 @@ namespace Proxy.Mono.Mac.Master
       return false;
     }
 
-    public void DefineCursor(int index, CURSORSHAPE16 s, bool isa, int version)
+    public void DefineCursor(int index, CURSORSHAPE16 shape, bool isa, int version)
     {
-      if(s.csBitsPixel > 1)
+      if(shape.csBitsPixel > 1)
       {
-        short AndPixelDataSize = (short)(s.csHeight * s.csMaskWidthBytes);
-        AdjustColorCursorData(s.csBitsPixel, ref s.csBits, AndPixelDataSize, s.csBits.Length);
+        short AndPixelDataSize = (short)(shape.csHeight * shape.csMaskWidthBytes);
+        AdjustColorCursorData(shape.csBitsPixel, ref shape.csBits, AndPixelDataSize, shape.csBits.Length);
       }
-      cursorCache[index] = new CursorCacheEntry(s, isa, version);
+      cursorCache[index] = new CursorCacheEntry(shape, isa, version);
     }
 
     public void SetCurrentCursor(int index)
@@ -448,15 +448,15 @@ namespace Proxy.Mono.Mac.Master
     {
     }
 
-    public void MoveRect(POINT n, RECT f)
+    public void MoveRect(POINT from, RECT to)
     {
       if(context == null)
       {
         return;
       }
 
-      CGRect    rcfrom      = new CGRect(n.X, n.Y, f.Width, f.Height);
-      CGRect    rcto        = ConvertRect(f);
+      CGRect    rcfrom      = new CGRect(from.X, from.Y, to.Width, to.Height);
+      CGRect    rcto        = ConvertRect(to);
       CGRect    deviceSpace = context.ConvertRectToDeviceSpace(rcto);
 
       using(CGImage image = context.ToImage())
@@ -499,7 +499,7 @@ namespace Proxy.Mono.Mac.Master
       }
     }
 
-    public void SetGraphicsMode(int e, int s, int a)
+    public void SetGraphicsMode(int width, int height, int bpp)
     {
       if(context != null)
       {
@@ -507,7 +507,7 @@ namespace Proxy.Mono.Mac.Master
         context = null;
       }
 
-      context = new CGBitmapContext(null, e, s, 8, 4 * e, CGColorSpace.CreateDeviceRGB(), CGImageAlphaInfo.PremultipliedLast);
+      context = new CGBitmapContext(null, width, height, 8, 4 * width, CGColorSpace.CreateDeviceRGB(), CGImageAlphaInfo.PremultipliedLast);
       context.SaveState();
       if(rcSurface != null)
       {
@@ -517,20 +517,20 @@ namespace Proxy.Mono.Mac.Master
           rcSurface.SetOffscreenContext(context);
       }
 
-      container.SetContentSize(e, s);
+      container.SetContentSize(width, height);
       Render();
     }
 
-    public void SetTextMode(int e, int s)
+    public void SetTextMode(int rows, int cols)
     {
-      textRows     = e;
-      textColumns  = s;
+      textRows     = rows;
+      textColumns  = cols;
 
       textFont     = new CTFont("Courier", 12);
       
       string       txt = "";
 
-      for(int i = 0; i < s; ++i)
+      for(int i = 0; i < cols; ++i)
       {
         txt += "x";
       }
@@ -544,7 +544,7 @@ namespace Proxy.Mono.Mac.Master
       textWidth        = (int)Math.Floor(line1.GetTypographicBounds() + 0.5);
 
       textLineHeight   = textFont.AscentMetric + textFont.DescentMetric + textFont.LeadingMetric;
-      textHeight       = (int)Math.Floor(((textLineHeight + 1) * (nfloat)e) + 0.5);
+      textHeight       = (int)Math.Floor(((textLineHeight + 1) * (nfloat)rows) + 0.5);
 
       if(context != null)
       {
@@ -562,7 +562,7 @@ namespace Proxy.Mono.Mac.Master
       Render();
     }
 
-    public void SetTextScreenData(DOSProtocol.CHARATTR[] e)
+    public void SetTextScreenData(DOSProtocol.CHARATTR[] screenData)
     {
       int x, l;
 
@@ -582,7 +582,7 @@ namespace Proxy.Mono.Mac.Master
   
         for(l = 0; l < textColumns; ++l)
         {
-          rowChars[l] = e[x * textColumns + l].ch;
+          rowChars[l] = screenData[x * textColumns + l].ch;
         }
 
         string   row = Encoding.ASCII.GetString(rowChars);
@@ -596,8 +596,8 @@ namespace Proxy.Mono.Mac.Master
         {
           CTStringAttributes  attrs = new CTStringAttributes();
 
-          attrs.ForegroundColor = TextModePalette[e[x * textColumns + i].attr &  0x0f];
-          attrs.BackgroundColor = TextModePalette[e[x * textColumns + i].attr >> 4 & 0x0f];
+          attrs.ForegroundColor = TextModePalette[screenData[x * textColumns + i].attr &  0x0f];
+          attrs.BackgroundColor = TextModePalette[screenData[x * textColumns + i].attr >> 4 & 0x0f];
 
           nsTxt.AddAttributes(attrs, new NSRange(i, 1));
         }

@@ -8,9 +8,9 @@ namespace Proxy.Mono.Mac.Master
 		/// Every new remote-control session gets its own session window controller, built from the
 		/// session info passed in.
 		/// </summary>
-		public override IRemoteControlScreenContainer CreateRemoteControlScreenContainer(RemoteControlSessionInfo e)
+		public override IRemoteControlScreenContainer CreateRemoteControlScreenContainer(RemoteControlSessionInfo sessionInfo)
 		{
-			return new RemoteControlConnectionWindowController(e);
+			return new RemoteControlConnectionWindowController(sessionInfo);
 		}
 	}
 }

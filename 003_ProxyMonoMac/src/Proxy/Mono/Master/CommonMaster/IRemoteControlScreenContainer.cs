@@ -103,6 +103,6 @@ namespace Proxy.Mono.Master.CommonMaster
 	{
 		public static RemoteControlScreenContainerFactory Instance { get; set; }
 
-		public abstract IRemoteControlScreenContainer CreateRemoteControlScreenContainer(RemoteControlSessionInfo e);
+		public abstract IRemoteControlScreenContainer CreateRemoteControlScreenContainer(RemoteControlSessionInfo sessionInfo);
 	}
 }
