@@ -17,9 +17,9 @@ namespace Proxy.Mono.Common.PrxClipboard
 	public interface ClipboardServices
 	{
 		event OnContentsChanged ContentsChanged;
-		void EnableContentsChangedEvents(bool e);
+		void EnableContentsChangedEvents(bool enable);
 		Task<ProxyDataObject> CaptureLocalClipboard();
-		Task<int> GetClientClipboard(ClipboardMessageServer e);
+		Task<int> GetClientClipboard(ClipboardMessageServer messageServer);
 		int StopClipboard();
 	}
 
@@ -63,9 +63,9 @@ namespace Proxy.Mono.Common.PrxClipboard
 			{
 				lock (autoShared_)
 				{
-					foreach (var e in autoShared_)
+					foreach (var messageServer in autoShared_)
 					{
-						_ = Put(e);
+						_ = Put(messageServer);
 					}
 				}
 			};
@@ -79,63 +79,63 @@ namespace Proxy.Mono.Common.PrxClipboard
 		public ClipboardMessageServer Start (string protocol, int port, string station, ItemNameType itemType, string host, string user, string password, bool allowUntrustedCertificate, Action<bool> connected)
 		{
 			var application = new ClientApplication(false) { AllowUntrustedCertificate = allowUntrustedCertificate };
-			var e = new ClipboardMessageServer(application);
+			var messageServer = new ClipboardMessageServer(application);
 			application.ConnectSucceeded += (s, a) => connected(true);
 			application.ConnectFailed += (s, a) => connected(false);
 			application.Disconnected += (s, a) =>
 			{
-				AutoShare(e, false);
+				AutoShare(messageServer, false);
 				connected(false);
 			};
-			e.Changed += () =>
+			messageServer.Changed += () =>
 			{
 				lock (autoShared_)
 				{
-					if (!autoShared_.Contains(e))
+					if (!autoShared_.Contains(messageServer))
 						return;
 				}
-				_ = Get(e);
+				_ = Get(messageServer);
 			};
 			application.Connect(protocol, port, "cCLP", station, "", itemType, host, user, password, MediumType.MEDIUM_CLIPBOARDTRANSFER_SERVER, MediumType.MEDIUM_CLIPBOARDTRANSFER_CLIENT, 1);
-			return e;
+			return messageServer;
 		}
 
-		public void Stop (ClipboardMessageServer e)
+		public void Stop (ClipboardMessageServer messageServer)
 		{
-			AutoShare(e, false);
-			e.Application.Close();
+			AutoShare(messageServer, false);
+			messageServer.Application.Close();
 		}
 
 		/// <summary>
 		/// Host to local pasteboard: the formats now, each payload when a paste asks for it.
 		/// </summary>
-		public Task<int> Get (ClipboardMessageServer e)
+		public Task<int> Get (ClipboardMessageServer messageServer)
 		{
-			return services_.GetClientClipboard(e);
+			return services_.GetClientClipboard(messageServer);
 		}
 
 		/// <summary>
 		/// Local pasteboard to host: serves a capture of it and tells the host to fetch it.
 		/// </summary>
-		public async Task<int> Put (ClipboardMessageServer e)
+		public async Task<int> Put (ClipboardMessageServer messageServer)
 		{
-			e.DataObject = await services_.CaptureLocalClipboard().ConfigureAwait(false);
-			e.DataObjectUsesMessageServer = false;
-			e.SendChanged();
+			messageServer.DataObject = await services_.CaptureLocalClipboard().ConfigureAwait(false);
+			messageServer.DataObjectUsesMessageServer = false;
+			messageServer.SendChanged();
 			return 0;
 		}
 
 		/// <summary>
 		/// While on, the local changes are put to the host and the host's changes are got.
 		/// </summary>
-		public void AutoShare (ClipboardMessageServer e, bool enable)
+		public void AutoShare (ClipboardMessageServer messageServer, bool enable)
 		{
 			lock (autoShared_)
 			{
 				if (enable)
-					autoShared_.Add(e);
+					autoShared_.Add(messageServer);
 				else
-					autoShared_.Remove(e);
+					autoShared_.Remove(messageServer);
 				services_.EnableContentsChangedEvents(autoShared_.Count > 0);
 			}
 		}

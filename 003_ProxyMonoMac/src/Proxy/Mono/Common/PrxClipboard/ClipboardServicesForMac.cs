@@ -31,13 +31,13 @@ namespace Proxy.Mono.Common.PrxClipboard
 			changeCount_ = ProxyDataObjectForMac.GetChangeCount();
 		}
 
-		public void EnableContentsChangedEvents(bool e)
+		public void EnableContentsChangedEvents(bool enable)
 		{
 			bool startTimer = false;
 
 			using (new SimpleLock(ref critsec_, true))
 			{
-				if (e)
+				if (enable)
 				{
 					if (!enableEvents_)
 					{
@@ -112,12 +112,12 @@ namespace Proxy.Mono.Common.PrxClipboard
 			return macobj;
 		}
 
-		public async Task<int> GetClientClipboard (ClipboardMessageServer e)
+		public async Task<int> GetClientClipboard (ClipboardMessageServer messageServer)
 		{
 			Log.WriteInfo(0x80000000UL, $"GetClientClipboard about to retrieve remote formats");
 
 			ProxyDataObjectForMac macobj = new ProxyDataObjectForMac();
-			await macobj.DelayRenderDataset(e).ConfigureAwait(false);
+			await macobj.DelayRenderDataset(messageServer).ConfigureAwait(false);
 
 			settingClipboardContents_ = true;
 
@@ -128,8 +128,8 @@ namespace Proxy.Mono.Common.PrxClipboard
 			settingClipboardContents_ = false;
 
 			// Data is rendered later through the message server, only when a paste asks for it.
-			e.DataObject = macobj;
-			e.DataObjectUsesMessageServer = true;
+			messageServer.DataObject = macobj;
+			messageServer.DataObjectUsesMessageServer = true;
 
 			return 0;
 		}

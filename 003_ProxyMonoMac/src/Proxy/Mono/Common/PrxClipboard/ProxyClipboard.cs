@@ -29,7 +29,7 @@ namespace Proxy.Mono.Common.PrxClipboard {
       // that we are explicitly disposing
       this.Dispose(true);
     }
-    protected virtual void Dispose(bool e) {
+    protected virtual void Dispose(bool disposing) {
       if (disposed)
         return;
       // Clean up PROXY temporary files
