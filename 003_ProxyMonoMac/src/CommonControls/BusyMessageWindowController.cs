@@ -96,7 +96,7 @@ namespace Proxy.Mono.Mac.CommonControls
         {
             // Ends the sheet from code with the Abort code, so DialogDismissed subscribers can
             // tell this apart from the user pressing Cancel.
-            NSApplication.SharedApplication.EndSheet(Window, (nint)(int)NSModalResponse.NSModalResponseAbort);
+            NSApplication.SharedApplication.EndSheet(Window, (int)NSModalResponse.NSModalResponseAbort);
         }
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace Proxy.Mono.Mac.CommonControls
 		{
             // The Cancel button ends the sheet with the Cancel code (0); the sheet is hidden later
             // in OnDialogDismissed, not here.
-            NSApplication.SharedApplication.EndSheet(Window, (nint)(int)NSModalResponse.NSModalResponseCancel);
+            NSApplication.SharedApplication.EndSheet(Window, (int)NSModalResponse.NSModalResponseCancel);
         }
         #endregion
 

@@ -289,7 +289,7 @@ namespace Proxy.Mono.Mac.Master
             client.DownloadFileCompleted -= Client_DownloadFileCompleted;
             client.Dispose();
 
-            NSWorkspace.SharedWorkspace.NotificationCenter.RemoveObserver(this, "NSWorkspaceDidMountNotification", (NSObject)null);
+            NSWorkspace.SharedWorkspace.NotificationCenter.RemoveObserver(this, "NSWorkspaceDidMountNotification", null);
             
             NSApplication.SharedApplication.StopModal();
 

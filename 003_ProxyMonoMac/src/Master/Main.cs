@@ -81,7 +81,7 @@ namespace Proxy.Mono.Mac.Master {
         public NSView ViewForTableColumn(NSTableView TableView, NSTableColumn TableColumn, int Row) {
             // Row is an index into the id list built by the last count request; the session record
             // itself is looked up by id in the manager.
-            RemoteControlSessionInfo item = RemoteControlSessionManager.Instance[recentSessionIdList[(int)Row]];
+            RemoteControlSessionInfo item = RemoteControlSessionManager.Instance[recentSessionIdList[Row]];
 
             // Column identifiers and cell view identifiers must match those set up for the table;
             // an unmatched column gets no view.
@@ -173,7 +173,7 @@ namespace Proxy.Mono.Mac.Master {
 
         [Export("tableView:viewForTableColumn:row:")]
         public NSView ViewForTableColumn(NSTableView TableView, NSTableColumn TableColumn, int Row) {
-            RemoteControlSessionInfo item = RemoteControlSessionManager.Instance[recentSessionIdList[(int)Row]];
+            RemoteControlSessionInfo item = RemoteControlSessionManager.Instance[recentSessionIdList[Row]];
 
             if (TableColumn.Identifier == "recordingSessionId") {
                 NSTableCellView cellView = (NSTableCellView)TableView.MakeView("recordingSessionIdCell", this);

@@ -71,7 +71,7 @@ namespace Proxy.Mono.Mac.Master
 		{
 			// A null On would throw here; callers must pass a number.
 			ShowRecentItemsMenu.State = (On.BoolValue ? NSCellStateValue.On : NSCellStateValue.Off);
-			return (NSObject)null;
+			return null;
 		}
 
 		[Export ("SetShortcutMenuWindows")]
@@ -80,14 +80,14 @@ namespace Proxy.Mono.Mac.Master
 			// This swaps the whole submenu, and both shortcut menus stay held by their outlets so
 			// either can be put back.
 			SendKeystrokeMenuItem.Submenu = ShortcutMenuWindows;
-			return (NSObject)null;
+			return null;
 		}
 
 		[Export ("SetShortcutMenuMac")]
 		public NSObject SetShortcutMenuMac ()
 		{
 			SendKeystrokeMenuItem.Submenu = ShortcutMenuMac;
-			return (NSObject)null;
+			return null;
 		}
 
 		[Outlet]

@@ -537,7 +537,7 @@ namespace Proxy.Mono.Mac.Master
 
       NSMutableAttributedString   nsTxt = new NSMutableAttributedString(txt);
 
-      nsTxt.AddAttributes(new CTStringAttributes{ Font = textFont }, new NSRange(0, (nint)txt.Length));
+      nsTxt.AddAttributes(new CTStringAttributes{ Font = textFont }, new NSRange(0, txt.Length));
 
       CTLine      line1 = new CTLine(nsTxt);
 
@@ -552,7 +552,7 @@ namespace Proxy.Mono.Mac.Master
         context = null;
       }
 
-      context = new CGBitmapContext(null, (nint)textWidth, (nint)textHeight, 8, (nint)textWidth * 4, CGColorSpace.CreateDeviceRGB(), CGImageAlphaInfo.NoneSkipFirst);
+      context = new CGBitmapContext(null, textWidth, textHeight, 8, (nint)textWidth * 4, CGColorSpace.CreateDeviceRGB(), CGImageAlphaInfo.NoneSkipFirst);
       if(rcSurface != null)
       {
         rcSurface.SetOffscreenContext(context);
@@ -589,7 +589,7 @@ namespace Proxy.Mono.Mac.Master
 
         NSMutableAttributedString   nsTxt = new NSMutableAttributedString(row);
 
-        nsTxt.AddAttributes(new CTStringAttributes{ Font = textFont }, new NSRange(0, (nint)row.Length));
+        nsTxt.AddAttributes(new CTStringAttributes{ Font = textFont }, new NSRange(0, row.Length));
         nsTxt.BeginEditing();
 
         for(int i = 0; i < textColumns; ++i)

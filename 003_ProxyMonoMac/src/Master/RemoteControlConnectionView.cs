@@ -472,7 +472,7 @@ namespace Proxy.Mono.Mac.Master
 			if (!viewOnlyMode && OutboundManager != null) {
 				log_.WriteInfo (DebugLogSettings.VERBOSE_KEYPRESS_DEBUG, "KEY DOWN: {0} {1:x}", theEvent.Characters, theEvent.KeyCode);
 
-				KeyInfo keyInfo = keyMapper.GetKeyInfoForAppleKeyCode ((int)theEvent.KeyCode);
+				KeyInfo keyInfo = keyMapper.GetKeyInfoForAppleKeyCode (theEvent.KeyCode);
 
 				// A key is dropped only when it has neither a scan code nor a Windows key code.
 				if (keyInfo.ScanCode != -1 || keyInfo.WinKeyCode != -1) {
@@ -486,7 +486,7 @@ namespace Proxy.Mono.Mac.Master
 			if (!viewOnlyMode && OutboundManager != null) {
 					log_.WriteInfo (DebugLogSettings.VERBOSE_KEYPRESS_DEBUG, "KEY UP: {0} {1:x}", theEvent.Characters, theEvent.KeyCode);
 
-				KeyInfo keyInfo = keyMapper.GetKeyInfoForAppleKeyCode ((int)theEvent.KeyCode);
+				KeyInfo keyInfo = keyMapper.GetKeyInfoForAppleKeyCode (theEvent.KeyCode);
 
 				if (keyInfo.ScanCode != -1 || keyInfo.WinKeyCode != -1) {
 					/*
@@ -516,7 +516,7 @@ namespace Proxy.Mono.Mac.Master
 				// therefore sent as a full press and release, which toggles the remote Caps Lock
 				// once.
 				if (theEvent.KeyCode == (ushort)KeyMapper.AppleVirtualKey.kVK_CapsLock) {
-					KeyInfo keyInfo = keyMapper.GetKeyInfoForAppleKeyCode ((int)theEvent.KeyCode);
+					KeyInfo keyInfo = keyMapper.GetKeyInfoForAppleKeyCode (theEvent.KeyCode);
 					if (keyInfo.ScanCode != -1 || keyInfo.WinKeyCode != -1) {
 						OutboundManager.OnKeyDown ((byte)keyInfo.WinKeyCode, 1, (ushort)keyInfo.ScanCode);
 						OutboundManager.OnKeyUp ((byte)keyInfo.WinKeyCode, 1, (ushort)keyInfo.ScanCode);
@@ -625,7 +625,7 @@ namespace Proxy.Mono.Mac.Master
 						}
 						string numkey = String.Format ("{0,4:0000}",(byte)ch);
 
-						sendKey (KeyMapper.AppleVirtualKey.kVK_Option, (KeyMapper.KeyEventFlags)0);
+						sendKey (KeyMapper.AppleVirtualKey.kVK_Option, 0);
 						for (int i = 0; i < 4; i++) {
 							sendKey (KeyMapper.NumPadKeys [numkey [i] - '0'], 0);
 							sendKey (KeyMapper.NumPadKeys [numkey [i] - '0'], KeyMapper.KeyEventFlags.KEYEVENTF_KEYUP);
@@ -633,7 +633,7 @@ namespace Proxy.Mono.Mac.Master
 						sendKey (KeyMapper.AppleVirtualKey.kVK_Option, KeyMapper.KeyEventFlags.KEYEVENTF_KEYUP);
 
 						if (shiftwasdown) {
-							sendKey (KeyMapper.AppleVirtualKey.kVK_Shift, (KeyMapper.KeyEventFlags)0);
+							sendKey (KeyMapper.AppleVirtualKey.kVK_Shift, 0);
 						}
 					}
 				} else if ((KeyMapper.HiByte (wkey) & 1) != 0) {

@@ -526,7 +526,7 @@ namespace Proxy.Mono.Mac.Master
 				// cannot overwrite the position being previewed. IntValue is in seconds, so 125
 				// shows as 00:02:05.
 				if (playbackPositionSliderTracking)
-					PlaybackPositionDisplay.StringValue = TimeSpan.FromSeconds((long)PlaybackPositionSlider.IntValue).ToString("c");
+					PlaybackPositionDisplay.StringValue = TimeSpan.FromSeconds(PlaybackPositionSlider.IntValue).ToString("c");
 			}
 			catch (Exception e)
 			{
@@ -633,7 +633,7 @@ namespace Proxy.Mono.Mac.Master
 					string text = NSPasteboard.GeneralPasteboard.GetStringForType(textType);
 					// Clipboard text longer than 1024 characters is dropped entirely rather than
 					// truncated, which limits how many keystrokes one paste can generate.
-					if (text != null && text.Length <= 1024)
+					if (text != null && text.Length <= RemoteControlConnectionView.MAX_CLIPBOARDTEXTASKEYSTROKES)
 						rcView.sendTextAsKeystrokes(text);
 				}
 			}

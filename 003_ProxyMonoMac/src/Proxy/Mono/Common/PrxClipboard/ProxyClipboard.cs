@@ -369,7 +369,7 @@ namespace Proxy.Mono.Common.PrxClipboard {
         } else {
           Log.WriteInfo(0x80000000, "CollectFilesImpl: {0} is a file, {1} bytes, index={2}", filename, info.Length, nPayloads);
           // The file is a regular file, and nPayloads is its index.
-          uint fileSize = (info.Length & 0xFFFFFFFFu) != 0 ? (uint)(info.Length & 0xFFFFFFFFu) : (uint)(0xFFFFFFFFu);
+          uint fileSize = (info.Length & 0xFFFFFFFFu) != 0 ? (uint)(info.Length & 0xFFFFFFFFu) : 0xFFFFFFFFu;
           // Generate a FILEGROUPDESCRIPTOR consisting of all payloads to date.
           String utfFileName = basefilename;
           if (utfFileName.Length > 0) {
