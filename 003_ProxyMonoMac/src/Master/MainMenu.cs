@@ -41,7 +41,7 @@ namespace Proxy.Mono.Mac.Master
 			if (oneOfRCWindowsHasFocusAndInput)
 			{
 				// Control plus the bracket keys is still left to the menu
-				if (theEvent.KeyCode==33 || theEvent.KeyCode==30)
+				if (theEvent.KeyCode==(ushort)KeyMapper.AppleVirtualKey.kVK_ANSI_LeftBracket || theEvent.KeyCode==(ushort)KeyMapper.AppleVirtualKey.kVK_ANSI_RightBracket)
 				{
 					// The mask drops device-dependent bits, so this matches Control held alone;
 					// Control with Shift or Command does not match.

@@ -94,7 +94,7 @@ namespace Proxy.Mono.Mac.Master
 		public override void KeyDown(NSEvent theEvent)
 		{
 			// Delete Key Pressed
-			if (theEvent.KeyCode == 51) {
+			if (theEvent.KeyCode == (ushort)KeyMapper.AppleVirtualKey.kVK_Delete) {
 				delete(this);
 				return;
 			}
