@@ -208,7 +208,7 @@ namespace Proxy.Mono.Mac.CommonControls
             returnCode = CredentialsDialogController.NSModalResponse.NSModalResponseContinue;
             // The sheet ends with a continue response even when no cookie was found, so callers
             // must check AuthResult, which is then null rather than an unsuccessful result.
-            NSApplication.SharedApplication.EndSheet(Window, 1);
+            NSApplication.SharedApplication.EndSheet(Window, (int)CredentialsDialogController.NSModalResponse.NSModalResponseOK);
         }
 
         private bool SameUrl(NSUrl url1, NSUrl url2)
@@ -247,7 +247,7 @@ namespace Proxy.Mono.Mac.CommonControls
             returnCode = CredentialsDialogController.NSModalResponse.NSModalResponseCancel;
             // EndSheet runs the dismissal callback, which hides the window and raises
             // DialogDismissed.
-            NSApplication.SharedApplication.EndSheet(Window, 0);
+            NSApplication.SharedApplication.EndSheet(Window, (int)CredentialsDialogController.NSModalResponse.NSModalResponseCancel);
         }
 
         public PIMAuthDialogResult AuthResult
