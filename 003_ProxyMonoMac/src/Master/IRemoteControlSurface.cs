@@ -10,7 +10,7 @@ namespace Proxy.Mono.Mac.Master
         /// </summary>
         void SetOffscreenContext(CGBitmapContext context);
 
-        void SetPointer(CGPoint position, bool visible, CGImage cursorImage, CGImage cursorMask, int hotSpotX, int hotSpotY);
+        void SetPointer(CGPoint position, bool sameAsMaster, CGImage cursorMask, CGImage cursorImage, int hotSpotX, int hotSpotY);
 
         /// <summary>
         /// Only the listed rectangles need to be redrawn.
