@@ -9,10 +9,10 @@ namespace Proxy.Mono.Mac.Master
     public class Carbon
     {
         [DllImport("/System/Library/Frameworks/Carbon.framework/Carbon", EntryPoint = "PushSymbolicHotKeyMode")]
-        private static extern IntPtr _PushSymbolicHotKeyMode(HIHotKeyMode p0);
+        private static extern IntPtr _PushSymbolicHotKeyMode(HIHotKeyMode mode);
 
         [DllImport("/System/Library/Frameworks/Carbon.framework/Carbon", EntryPoint = "PopSymbolicHotKeyMode")]
-        private static extern IntPtr _PopSymbolicHotKeyMode(IntPtr p0);
+        private static extern IntPtr _PopSymbolicHotKeyMode(IntPtr token);
 
         public enum HIHotKeyMode
         {
@@ -21,15 +21,15 @@ namespace Proxy.Mono.Mac.Master
             HIHotKeyModeAllDisabledExceptUniversalAccess,
         }
 
-		public static IntPtr PushSymbolicHotKeyMode (HIHotKeyMode p0)
+		public static IntPtr PushSymbolicHotKeyMode (HIHotKeyMode mode)
 		{
-			return _PushSymbolicHotKeyMode(p0);
+			return _PushSymbolicHotKeyMode(mode);
 		}
 
 
-		public static void PopSymbolicHotKeyMode (IntPtr p0)
+		public static void PopSymbolicHotKeyMode (IntPtr token)
 		{
-			_PopSymbolicHotKeyMode(p0);
+			_PopSymbolicHotKeyMode(token);
 		}
 	}
 }

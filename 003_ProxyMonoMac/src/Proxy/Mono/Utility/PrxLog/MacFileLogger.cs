@@ -20,7 +20,7 @@ namespace Proxy.Mono.Utility.PrxLog
 		static string log_base_name = "";
 
 		[DllImport("libprxlog", CharSet=CharSet.Ansi, EntryPoint="prxlog_setup")]
-		static extern int prxlog_setup(string p0, string p1, int p2);
+		static extern int prxlog_setup(string dir, string basename, int level);
 
 		/// <summary>
 		/// Setup logging to a file.
@@ -89,10 +89,10 @@ namespace Proxy.Mono.Utility.PrxLog
 
 
 		[DllImport("libprxlog", CharSet=CharSet.Ansi , EntryPoint="prxlog_open")]
-		static extern int prxlog_open(string p0, ref int p1);
+		static extern int prxlog_open(string modulename, ref int id);
 		
 		[DllImport("libprxlog", CharSet=CharSet.Ansi, EntryPoint="prxlog_logline")]
-		static extern int prxlog_logline(int p0, int p1, string p2);
+		static extern int prxlog_logline(int id, int level, string line);
 
 		int module_id = -1;
 
