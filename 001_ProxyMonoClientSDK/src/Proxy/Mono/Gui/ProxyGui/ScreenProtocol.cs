@@ -1,5 +1,3 @@
-using Proxy.Mono.Gui.ProxyGui;
-
 namespace Proxy.Mono.Gui.ProxyGui
 {
     /// <summary>
@@ -11,13 +9,5 @@ namespace Proxy.Mono.Gui.ProxyGui
         UMSC,
         Windows,
         VNC
-    }
-}
-
-namespace Proxy.Mono.ClientSDK.PrxRC
-{
-    public interface InboundHandler
-    {
-        ScreenProtocol InterpretNextCommand();
     }
 }
