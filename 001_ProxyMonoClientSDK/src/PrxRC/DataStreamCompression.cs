@@ -39,7 +39,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                 zlib.AvailableBytesOut = output.Length;
 
                 rc = zlib.Deflate(FlushType.None);
-                if (rc != (int) ZlibConstants.Z_OK && rc != (int) ZlibConstants.Z_STREAM_END)
+                if (rc != ZlibConstants.Z_OK && rc != ZlibConstants.Z_STREAM_END)
                     throw new Exception("deflating: " + zlib.Message);
                 StreamDest.Write(output, 0, output.Length-zlib.AvailableBytesOut);
             }
@@ -53,7 +53,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                 zlib.AvailableBytesOut = output.Length;
 
                 rc = zlib.Deflate(FlushType.Finish);
-                if (rc != (int) ZlibConstants.Z_OK && rc != (int) ZlibConstants.Z_STREAM_END)
+                if (rc != ZlibConstants.Z_OK && rc != ZlibConstants.Z_STREAM_END)
                     throw new Exception("deflating: " + zlib.Message);
 
                 if (output.Length - zlib.AvailableBytesOut > 0)

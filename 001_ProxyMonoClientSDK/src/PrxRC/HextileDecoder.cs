@@ -298,8 +298,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
         {
             // Reads the pixel in little-endian order on little-endian platforms; big-endian input
             // is swapped later by ConvertPixelFormat.
-            uint value = BitConverter.ToUInt16(src, index);           
-            return value;
+            return BitConverter.ToUInt16(src, index);
         }
 
         public uint ConvertPixelFormat(uint value, bool bigEndian)
@@ -318,8 +317,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
         public uint ConvertColorTo32(byte[] src, int index)
         {
             // Bytes are taken low first, so bytes 0x01 0x02 0x03 give 0x030201.
-            uint value = (uint)(src[2 + index] << 16 | src[1 + index] << 8 | src[index]);
-            return value;
+            return (uint)(src[2 + index] << 16 | src[1 + index] << 8 | src[index]);
         }
 
         public uint ConvertPixelFormat(uint value, bool bigEndian)

@@ -53,7 +53,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                     // the stream aligned, and then dropped.
                     if (textScreen != null)
                     {
-                        textScreen.PutRow(rowData.row, rowData.data, 0, (UInt32) textScreen.Columns);
+                        textScreen.PutRow(rowData.row, rowData.data, 0, textScreen.Columns);
                     }
                     break;
 
@@ -141,7 +141,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                     textMode.Deserialize(reader);
 
                     // Both dimensions must be from 1 to 160, or the stream is treated as corrupt.
-                    if ((textMode.ncols <= 0) || (textMode.ncols > 160) || (textMode.nrows <= 0) || (textMode.nrows > 160))
+                    if ((textMode.ncols <= 0) || (textMode.ncols > DOSProtocol.Const.MAX_TEXTSCREEN_WIDTH) || (textMode.nrows <= 0) || (textMode.nrows > DOSProtocol.Const.MAX_TEXTSCREEN_HEIGHT))
                     {
                         throw new StreamCorruptException(String.Format("Text mode invalid columns or rows: ncols={0} nrows={1}", textMode.ncols, textMode.nrows));
                     }
@@ -163,7 +163,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                     os_mode = (HostDef.OSMode)reader.ReadByte();
 
                     // An OS mode of zero keeps the DOS protocol.
-                    if (os_mode == 0)
+                    if (os_mode == HostDef.OSMode.OS_DOS)
                     {
                         Debug.Log.WriteInfo(LogMask, "InboundHandlerDOS.InterpretNextCommand: Got CMD_OSMODE = OS_DOS\n");
                     }

@@ -62,9 +62,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                     ////   Also, these fields are DWORD, but really should be the size of the above structure 
                     ////   but fortunately exceeding 0xFF in the vkCode and exceeding 0xFFFF in the scanCode
                     ////   are edge cases which probably don't need to survive for now.
-                    w.Write((Byte)v);
+                    w.Write(v);
                     w.Write(flags);
-                    w.Write((UInt16)s);
+                    w.Write(s);
                     w.Write((UInt16)0);
                     w.Write((UInt16)0);  
                     w.Flush();

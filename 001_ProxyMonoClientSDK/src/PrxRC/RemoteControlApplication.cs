@@ -899,7 +899,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			// The accepted protocol range is 32 to 171 with bit 1 of the low five bits set. For
 			// example, 162 (the number PeerSinkAttached requests) gives 162 & 31 = 2, so it is
 			// accepted. 160 gives 160 & 31 = 0, so it is rejected.
-			if (e.protocolNumber >= 32 && (((ushort)e.protocolNumber & 31) & 2) != 0 && 
+			if (e.protocolNumber >= 32 && ((e.protocolNumber & 31) & 2) != 0 && 
 				e.protocolNumber <= 171)
 			{
 				return;
@@ -1129,7 +1129,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 			// This number must stay inside the range accepted by
 			// ProcessMediumControlFyiActualProtocol.
-			asfDataWriter.SendMediumControlReqStart(MediumType.MEDIUM_GRAPHICS, (ushort)162);
+			asfDataWriter.SendMediumControlReqStart(MediumType.MEDIUM_GRAPHICS, 162);
 			lastPlaybackLimitSendPosition = TimeSpan.Zero;
 			asfDataWriter.SendSysSetPlayLimit((uint)playbackReadAhead.TotalMilliseconds);
 			asfDataWriter.SendSysSetPlayPosition(0);
