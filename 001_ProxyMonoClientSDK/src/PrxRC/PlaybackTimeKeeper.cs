@@ -316,7 +316,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
             }
         }
 
-        public void Seek(double e)
+        public void Seek(double position)
         {
             lock (opLock)
             {
@@ -342,7 +342,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                     }
                 }
 
-                pendingSeekPosition = TimeSpan.FromSeconds(e);
+                pendingSeekPosition = TimeSpan.FromSeconds(position);
 
                 // A new seek made during a seek keeps the original state it started from.
                 if (currentState != PlaybackTimeKeeperStateEnum.Seeking)
@@ -380,13 +380,13 @@ namespace Proxy.Mono.ClientSDK.PrxRC
             }
         }
 
-        public void QueuedBytes(int e)
+        public void QueuedBytes(int numberOfBytes)
         {
             if (!Enabled) return;
 
-            streamInputPosition += e;
+            streamInputPosition += numberOfBytes;
 
-            Debug.Log.WriteDebug(1073741824ul, "PlaybackTimeKeeper.QueuedBytes: NumberOfBytes={0}, streamInputPosition={1}, streamInputCurrentTime={2}sec", e, streamInputPosition, streamInputCurrentTime.TotalSeconds);
+            Debug.Log.WriteDebug(1073741824ul, "PlaybackTimeKeeper.QueuedBytes: NumberOfBytes={0}, streamInputPosition={1}, streamInputCurrentTime={2}sec", numberOfBytes, streamInputPosition, streamInputCurrentTime.TotalSeconds);
 
             lock (timeSlots)
             {
@@ -443,12 +443,12 @@ namespace Proxy.Mono.ClientSDK.PrxRC
             }
         }
 
-        public void ReceivedTime(uint e)
+        public void ReceivedTime(uint milliseconds)
         {
             if (!Enabled) return;
-            streamInputCurrentTime = TimeSpan.FromMilliseconds(e);
+            streamInputCurrentTime = TimeSpan.FromMilliseconds(milliseconds);
             
-            Debug.Log.WriteInfo(1073741824ul, "PlaybackTimeKeeper.ReceivedTime: Got: {0}ms, streamInputCurrentTime: {1}sec", e, streamInputCurrentTime.TotalSeconds);
+            Debug.Log.WriteInfo(1073741824ul, "PlaybackTimeKeeper.ReceivedTime: Got: {0}ms, streamInputCurrentTime: {1}sec", milliseconds, streamInputCurrentTime.TotalSeconds);
 
 
             // After the media restarts for a seek, the first received time must be at or before
@@ -496,14 +496,14 @@ namespace Proxy.Mono.ClientSDK.PrxRC
             }
         }
 
-        public void ReceivedTick(uint e)
+        public void ReceivedTick(uint hundredths)
         {
             if (!Enabled) return;
 
             // Ticks arrive in 10 ms units. Example: a tick of 5 advances stream time by 50 ms.
-            streamInputCurrentTime = streamInputCurrentTime.Add(TimeSpan.FromMilliseconds(e * 10));
+            streamInputCurrentTime = streamInputCurrentTime.Add(TimeSpan.FromMilliseconds(hundredths * 10));
 
-            Debug.Log.WriteInfo(1073741824ul, "PlaybackTimeKeeper.ReceivedTick: Got: {0}ms, streamInputCurrentTime: {1}sec", e * 10, streamInputCurrentTime.TotalSeconds);
+            Debug.Log.WriteInfo(1073741824ul, "PlaybackTimeKeeper.ReceivedTick: Got: {0}ms, streamInputCurrentTime: {1}sec", hundredths * 10, streamInputCurrentTime.TotalSeconds);
             if (currentState == PlaybackTimeKeeperStateEnum.Seeking && seekCheckPointWasReceived && timeAfterSeekCheckPointWasReceived && streamInputCurrentTime >= pendingSeekPosition)
             {
                 Debug.Log.WriteInfo(1073741824ul, "PlaybackTimeKeeper.ReceivedTick: Seek to {0}sec is completed.", pendingSeekPosition.TotalSeconds);
@@ -532,7 +532,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
             }
         }
 
-        public void ReceivedSessionLength(uint e)
+        public void ReceivedSessionLength(uint sessionLength)
         {
             if (!Enabled) return;
 
@@ -540,7 +540,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
             if (endingTimePosition == TimeSpan.Zero)
             {
-                endingTimePosition = TimeSpan.FromMilliseconds(e);
+                endingTimePosition = TimeSpan.FromMilliseconds(sessionLength);
             }
 
             Debug.Log.WriteDebug(1073741824ul, "PlaybackTimeKeeper.ReceivedSessionLength: endingTimePosition={0}", endingTimePosition.TotalMilliseconds);
@@ -561,13 +561,13 @@ namespace Proxy.Mono.ClientSDK.PrxRC
             if (!Enabled) return;
         }
 
-        public void UpdateRendererDataPosition(long e)
+        public void UpdateRendererDataPosition(long position)
         {
             if (!Enabled) return;
 
             // The renderer reports an absolute byte offset. Subtracting StartingBytePosition makes
             // it comparable with the slots, which count from 0.
-            rendererStreamBytesRead = e - StartingBytePosition;
+            rendererStreamBytesRead = position - StartingBytePosition;
             updatedRendererDataPosition.Set();
         }
 
@@ -611,16 +611,16 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
             TimeSlotEntry ts = new TimeSlotEntry(0, TimeSpan.MinValue);
 
-            TimeSpan realTimeSinceStart = TimeSpan.MinValue; ;
-            TimeSpan jealousyPosition = TimeSpan.MinValue; ;
-            TimeSpan timeToEndPosition = TimeSpan.MinValue; ;
-            TimeSpan waitTime = TimeSpan.MinValue; ;
+            TimeSpan realTimeSinceStart = TimeSpan.MinValue;
+            TimeSpan realTimePosition = TimeSpan.MinValue;
+            TimeSpan timeToEndPosition = TimeSpan.MinValue;
+            TimeSpan waitTime = TimeSpan.MinValue;
 
             lock (timeSlots)
             {
                 realTimeSinceStart = DateTime.Now - timerStartTime;
-                jealousyPosition = realTimeSinceStart + timerStartTimerPosition;
-                timeToEndPosition = endingTimePosition - jealousyPosition;
+                realTimePosition = realTimeSinceStart + timerStartTimerPosition;
+                timeToEndPosition = endingTimePosition - realTimePosition;
 
                 while (timeSlots.Count > 0)
                 {
@@ -657,7 +657,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                 // the seek target is reached. Gaps of 100 ms or less are also not waited on.
                 if (currentState != PlaybackTimeKeeperStateEnum.Seeking && tts.TotalMilliseconds > 100)
                 {
-                    Debug.Log.WriteInfo(1073741824ul, "PlaybackTimeKeeper.PerformRenderWait: waiting before rendering lastByte={0} timePosition={1} realTimePosition={2} timeToEnd={3} waitTime={4}", ts.lastByte, ts.timePosition, jealousyPosition, timeToEndPosition, tts);
+                    Debug.Log.WriteInfo(1073741824ul, "PlaybackTimeKeeper.PerformRenderWait: waiting before rendering lastByte={0} timePosition={1} realTimePosition={2} timeToEnd={3} waitTime={4}", ts.lastByte, ts.timePosition, realTimePosition, timeToEndPosition, tts);
 
                     // Only waitCancelEvent is waited on, so a return value of 0 means CancelWait
                     // (or Seek) interrupted the wait.
@@ -913,15 +913,15 @@ namespace Proxy.Mono.ClientSDK.PrxRC
             }
         }
 
-        private void UpdateState(PlaybackTimeKeeperStateEnum e, bool force = false)
+        private void UpdateState(PlaybackTimeKeeperStateEnum state, bool force = false)
         {
-            Debug.Log.WriteDebug(1073741824ul, "PlaybackTimeKeeper.UpdatePlaybackState: {0}", e.ToString());
+            Debug.Log.WriteDebug(1073741824ul, "PlaybackTimeKeeper.UpdatePlaybackState: {0}", state.ToString());
 
             // Listeners are notified only on an actual change, unless force is set.
-            if (force || currentState != e)
+            if (force || currentState != state)
             {
-                currentState = e;
-                NotifyStateChanged(e);
+                currentState = state;
+                NotifyStateChanged(state);
             }
         }
     }
