@@ -16,12 +16,12 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
         }
 
-        public void SendMouseMessage(MouseControl e, MouseKeyState s, int x, int y, int d)
+        public void SendMouseMessage(MouseControl control, MouseKeyState buttons, int x, int y, int wheelDelta)
         {
 
         }
 
-        public void SendKeyboardMessage(byte v, UInt32 r, bool k, UInt16 s)
+        public void SendKeyboardMessage(byte virtualKey, UInt32 repetitionCount, bool keyUp, UInt16 scanCode)
         {
 
         }

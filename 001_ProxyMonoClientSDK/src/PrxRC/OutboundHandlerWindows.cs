@@ -19,7 +19,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
             this.writer = w;
         }
 
-        public void SendMouseMessage(MouseControl e, MouseKeyState s, int x, int y, int d)
+        public void SendMouseMessage(MouseControl control, MouseKeyState buttons, int x, int y, int wheelDelta)
         {
             using (MemoryStream mem = new MemoryStream(16))
             {
@@ -27,10 +27,10 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                 {
                     w.Write((Byte)Opcode.OPC_SSP2007_MOUSE);
                     w.Write((UInt16)8);
-                    w.Write((UInt16)e);
+                    w.Write((UInt16)control);
                     w.Write((UInt16)x);
                     w.Write((UInt16)y);
-                    w.Write((UInt16)d);
+                    w.Write((UInt16)wheelDelta);
                     w.Flush();
                     writer.Write(mem.ToArray());
                     writer.Flush();
@@ -39,10 +39,10 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
         }
 
-        public void SendKeyboardMessage(byte v, UInt32 r, bool k, UInt16 s)
+        public void SendKeyboardMessage(byte virtualKey, UInt32 repetitionCount, bool keyUp, UInt16 scanCode)
         {
-            Debug.Log.WriteInfo(Debug.Channel.CHANNEL_USER_2, "KEYBOARD: {0} {1} {2} {3:x}", v, r, (k ? "UP" : "DOWN"), s);
-            byte flags = (byte)(k ? 0x80 : 0);
+            Debug.Log.WriteInfo(Debug.Channel.CHANNEL_USER_2, "KEYBOARD: {0} {1} {2} {3:x}", virtualKey, repetitionCount, (keyUp ? "UP" : "DOWN"), scanCode);
+            byte flags = (byte)(keyUp ? 0x80 : 0);
             using (MemoryStream mem = new MemoryStream(16))
             {
                 using (BinaryWriter w = new BinaryWriter(mem))
@@ -62,9 +62,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                     ////   Also, these fields are DWORD, but really should be the size of the above structure 
                     ////   but fortunately exceeding 0xFF in the vkCode and exceeding 0xFFFF in the scanCode
                     ////   are edge cases which probably don't need to survive for now.
-                    w.Write(v);
+                    w.Write(virtualKey);
                     w.Write(flags);
-                    w.Write(s);
+                    w.Write(scanCode);
                     w.Write((UInt16)0);
                     w.Write((UInt16)0);  
                     w.Flush();

@@ -55,20 +55,20 @@ namespace Proxy.Mono.ClientSDK.PrxRC
             }
         }
 
-        public void SwitchMode(ScreenProtocol e)
+        public void SwitchMode(ScreenProtocol mode)
         {
             lock (outboundLock)
             {
                 // The mode is recorded even without a stream so that attaching a stream later
                 // applies it.
-                this.lastMode = e;
+                this.lastMode = mode;
 
                 if (this.outgoingStreamWriter == null)
                 {
                     return;
                 }
 
-                switch (e)
+                switch (mode)
                 {
                     case ScreenProtocol.Windows:
                         outboundHandler = new OutboundHandlerWindows();
@@ -90,7 +90,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                     default:
                         // An unknown protocol throws after lastMode was already stored, so a later
                         // stream assignment throws again.
-                        throw new NotImplementedException(string.Format("Screen protocol {0} not implemented", e.ToString()));
+                        throw new NotImplementedException(string.Format("Screen protocol {0} not implemented", mode.ToString()));
                 }
             }
         }
@@ -98,82 +98,82 @@ namespace Proxy.Mono.ClientSDK.PrxRC
         /// Every button event also carries movement so the remote pointer is placed at the event
         /// position first.
         /// </summary>
-        public void OnLButtonDown(MouseKeyState e, Point s)
+        public void OnLButtonDown(MouseKeyState buttons, Point point)
         {
             SendMouseMessage(
                 MouseControl.SF_MOVEMENT | MouseControl.SF_B1_DOWN,
-                e, s.X, s.Y, 0);
+                buttons, point.X, point.Y, 0);
         }
 
-        public void OnLButtonUp(MouseKeyState e, Point s)
+        public void OnLButtonUp(MouseKeyState buttons, Point point)
         {
             SendMouseMessage(
                 MouseControl.SF_MOVEMENT | MouseControl.SF_B1_UP,
-                 e, s.X, s.Y, 0);
+                 buttons, point.X, point.Y, 0);
         }
 
-        public void OnMouseMove(MouseKeyState e, Point s)
+        public void OnMouseMove(MouseKeyState buttons, Point point)
         {
             SendMouseMessage(
                 MouseControl.SF_MOVEMENT,
-                e, s.X, s.Y, 0);
+                buttons, point.X, point.Y, 0);
         }
 
-        public void OnRButtonDown(MouseKeyState e, Point s)
+        public void OnRButtonDown(MouseKeyState buttons, Point point)
         {
             SendMouseMessage(
                 MouseControl.SF_MOVEMENT | MouseControl.SF_B2_DOWN,
-                 e, s.X, s.Y, 0);
+                 buttons, point.X, point.Y, 0);
         }
 
-        public void OnRButtonUp(MouseKeyState e, Point s)
+        public void OnRButtonUp(MouseKeyState buttons, Point point)
         {
             SendMouseMessage(
                 MouseControl.SF_MOVEMENT | MouseControl.SF_B2_UP,
-                 e, s.X, s.Y, 0);
+                 buttons, point.X, point.Y, 0);
         }
 
-        public void OnMButtonDown(MouseKeyState e, Point s)
+        public void OnMButtonDown(MouseKeyState buttons, Point point)
         {
             SendMouseMessage(
                 MouseControl.SF_MOVEMENT | MouseControl.SF_B3_DOWN,
-                 e, s.X, s.Y, 0);
+                 buttons, point.X, point.Y, 0);
         }
 
-        public void OnMButtonUp(MouseKeyState e, Point s)
+        public void OnMButtonUp(MouseKeyState buttons, Point point)
         {
             SendMouseMessage(
                 MouseControl.SF_MOVEMENT | MouseControl.SF_B3_UP,
-                 e, s.X, s.Y, 0);
+                 buttons, point.X, point.Y, 0);
         }
 
         /// <summary>
-        /// Wheel events carry no movement flag; t is passed through as the wheel amount.
+        /// Wheel events carry no movement flag; wheelDelta is passed through as the wheel amount.
         /// </summary>
-        public void OnMouseWheel(MouseKeyState e, Point s, int t)
+        public void OnMouseWheel(MouseKeyState buttons, Point point, int wheelDelta)
         {
             SendMouseMessage(
                 MouseControl.SF_WHEEL,
-                 e, s.X, s.Y, t);
+                 buttons, point.X, point.Y, wheelDelta);
         }
 
-        public void OnKeyDown(byte e, uint s, ushort t)
+        public void OnKeyDown(byte virtualKey, uint repetitionCount, ushort scanCode)
         {
-            SendKeyboardMessage(e, s, false, t);
+            SendKeyboardMessage(virtualKey, repetitionCount, false, scanCode);
         }
 
-        public void OnKeyUp(byte e, uint s, ushort t)
+        public void OnKeyUp(byte virtualKey, uint repetitionCount, ushort scanCode)
         {
-            SendKeyboardMessage(e, s, true, t);
+            SendKeyboardMessage(virtualKey, repetitionCount, true, scanCode);
         }
 
-        private void SendMouseMessage(MouseControl e, MouseKeyState s, int t, int x, int y)
+        private void SendMouseMessage(MouseControl control, MouseKeyState buttons, int x, int y, int wheelDelta)
         {
             lock (outboundLock)
             {
                 if (this.outboundHandler != null)
                 {
-                    this.outboundHandler.SendMouseMessage(e, s, t, x, y);
+                    this.outboundHandler.SendMouseMessage(control, buttons, x, y, wheelDelta);
                 }
                 else
                 {
@@ -184,18 +184,18 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                         storedMessages.Dequeue();
                     }
 
-                    storedMessages.Enqueue(new MouseMessage(e, s, t, x, y));
+                    storedMessages.Enqueue(new MouseMessage(control, buttons, x, y, wheelDelta));
                 }
             }
         }
 
-        private void SendKeyboardMessage(byte e, uint s, bool t, ushort x)
+        private void SendKeyboardMessage(byte virtualKey, uint repetitionCount, bool keyUp, ushort scanCode)
         {
             lock (outboundLock)
             {
                 if (this.outboundHandler != null)
                 {
-                    this.outboundHandler.SendKeyboardMessage(e, s, t, x);
+                    this.outboundHandler.SendKeyboardMessage(virtualKey, repetitionCount, keyUp, scanCode);
                 }
                 else
                 {
@@ -204,7 +204,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
                         storedMessages.Dequeue();
                     }
 
-                    storedMessages.Enqueue(new KeyboardMessage(e, s, t, x));
+                    storedMessages.Enqueue(new KeyboardMessage(virtualKey, repetitionCount, keyUp, scanCode));
                 }
             }
         }

@@ -9,7 +9,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
     {
         void Init(BinaryWriter wr);
         void SendMouseMessage(MouseControl control, MouseKeyState buttons, int x, int y, int wheelDelta);
-        void SendKeyboardMessage(byte virtualKey, uint scanCode, bool isDown, ushort charCode);
+        void SendKeyboardMessage(byte virtualKey, uint repetitionCount, bool keyUp, ushort scanCode);
     }
 
     /// <summary>
