@@ -104,19 +104,19 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 				Exception = null;
 			}
 
-			public ErrorEventArgs(System.Exception e)
+			public ErrorEventArgs(System.Exception exception)
 			{
-				Exception = e;
+				Exception = exception;
 			}
 			
-			public ErrorEventArgs(System.Exception e, string s, Dictionary<string,string> t)
+			public ErrorEventArgs(System.Exception exception, string supportedAuthMethods, Dictionary<string,string> pimSignonInfo)
 			{
-				Exception = e;
-				SupportedAuthMethods = s;
-				PimSignonInfo = t;	
+				Exception = exception;
+				SupportedAuthMethods = supportedAuthMethods;
+				PimSignonInfo = pimSignonInfo;	
 				// The caller's dictionary is modified in place. Dictionary.Add throws if it
 				// already contains this key.
-				PimSignonInfo?.Add("_supportedAuthMethods", s);	
+				PimSignonInfo?.Add("_supportedAuthMethods", supportedAuthMethods);	
 			}
 
 			public System.Exception Exception
@@ -187,13 +187,13 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 		/// </summary>
 		public class HostMessageEventArgs : ErrorEventArgs
 		{
-			public HostMessageEventArgs(string e, bool s, bool t, bool x, bool y)
+			public HostMessageEventArgs(string message, bool allowOk, bool allowDisconnect, bool waitForConnection, bool waitForPermission)
 			{
-				AllowOk = s;
-				AllowDisconnect = t;
-				WaitForConnection = x;
-				Message = e;
-				WaitForPermission = y;
+				AllowOk = allowOk;
+				AllowDisconnect = allowDisconnect;
+				WaitForConnection = waitForConnection;
+				Message = message;
+				WaitForPermission = waitForPermission;
 			}
 
 			public bool AllowOk
@@ -331,7 +331,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 
-		public RemoteControlApplication(ICryptoV6 e = null, Guid? s = null)
+		public RemoteControlApplication(ICryptoV6 cryptography = null, Guid? appSpecificProcessId = null)
 		{
 			session = null;
 			incomingStreamCompressionEnabled = false;
@@ -361,7 +361,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
 			PlaybackPosition = 0.0f;
 
-			session = new ClientSession(s);
+			session = new ClientSession(appSpecificProcessId);
 			session.ConnectFailed += OnClientSessionConnectFailed;
 			session.ConnectSucceeded += OnClientSessionConnectSucceeded;
 			session.Disconnected += OnClientSessionDisconnected;
@@ -371,7 +371,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			session.FyiVersionDetail += OnClientSessionFyiVersionDetail;
 			session.PeerInfoAvailable += OnClientSessionPeerInfoAvailable;
 			session.SetApplication(this);
-			session.SetCryptography(e);
+			session.SetCryptography(cryptography);
 			session.InteroperabilityIds = new ushort[] {0x0063};
 		}
 
@@ -383,7 +383,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 
-		public void ConnectToHostViaGateway(string e, string s, int t, string x, string y, string am)
+		public void ConnectToHostViaGateway(string protocol, string gatewayAddress, int gatewayPort, string hostname, string username, string password)
 		{
 			// Display must be set before connecting. It is checked here because the inbound
 			// manager and seek code both draw to it.
@@ -394,7 +394,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			// For a live host, input control starts out as not held and the time keeper stays off.
 			// Only recordings turn it on, in OnClientSessionConnectSucceeded.
 			hasInputControl = false;
-			targetItem = x;
+			targetItem = hostname;
 			targetItemType = ItemNameType.SERVICE_NAME;
 			timeKeeper.Enabled = false;
 			// A disconnect drops this application from the session.
@@ -403,10 +403,10 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			session.ProgramName = ProgramName;
 			session.NetworkName = string.IsNullOrEmpty(DisplayName) ? null : DisplayName;
 			session.EnduserClientAddr = EnduserClientAddr;
-			session.Connect(e, s, t, y, am, "cRC2", "");
+			session.Connect(protocol, gatewayAddress, gatewayPort, username, password, "cRC2", "");
 		}
 
-		public void ConnectToRecordingSessionViaGateway(string e, string s, int t, string x, string y, string am)
+		public void ConnectToRecordingSessionViaGateway(string protocol, string gatewayAddress, int gatewayPort, string recordingName, string username, string password)
 		{
 			if (display == null)
 			{
@@ -423,13 +423,13 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			timeKeeper.EndOfSession -= OnTimeKeeperEndOfSession;
 			timeKeeper.EndOfSession += OnTimeKeeperEndOfSession;
 			session.SetApplication(this);
-			targetItem = x;
+			targetItem = recordingName;
 			targetItemType = ItemNameType.RECORDING_NAME;
 			connectionState = ConnectionState.Connecting;
 			session.ProgramName = ProgramName;
 			session.NetworkName = string.IsNullOrEmpty(DisplayName) ? null : DisplayName;
 			session.EnduserClientAddr = EnduserClientAddr;
-			session.Connect(e, s, t, y, am, "cRC2", "");
+			session.Connect(protocol, gatewayAddress, gatewayPort, username, password, "cRC2", "");
 		}
 		
 		public PrxGraphicsDisplay Display
@@ -600,17 +600,16 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 				initialVisualEffects = value;
 			}
 		}
-		public void RequestDisableVisualEffects(VisualEffectsFlags e, bool s)
+		public void RequestDisableVisualEffects(VisualEffectsFlags flags, bool force)
 		{
 			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "RequestDisableVisualEffects");
 			// The request is sent only while connecting or connected, and only when forced or when
 			// this client holds input control.
-			if ((connectionState == ConnectionState.Connected || connectionState == ConnectionState.Connecting) && (s || hasInputControl))
+			if ((connectionState == ConnectionState.Connected || connectionState == ConnectionState.Connecting) && (force || hasInputControl))
 			{
 				APPOPTION i = new APPOPTION();
-				uint x = (uint)e;
 				i.AppOptionId = (uint)NetSessionMgrDef.ApplicationOption.MuteVisualEffect;						
-				i.AppOptionData = BitConverter.GetBytes(x);					
+				i.AppOptionData = BitConverter.GetBytes((uint)flags);					
 				asfDataWriter.SendSysReqAppOptions(new APPOPTION[] {i});
 			}
 		}
@@ -823,11 +822,11 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			InternalStopIncoming();
 		}
 
-		public async Task ProcessData(byte[] e, int s, int t)
+		public async Task ProcessData(byte[] data, int offset, int count)
 		{
 			try
 			{
-				Debug.Log.WriteDebug(Debug.Log.LogItems.BaseLogs, "ProcessData {0}", t);
+				Debug.Log.WriteDebug(Debug.Log.LogItems.BaseLogs, "ProcessData {0}", count);
 				if (dumpIncoming)
 				{
 					Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "PROCESS DATA DUMPING");
@@ -852,7 +851,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 							// are spread over the list in order, and each buffer is written up to
 							// its own length. For example, 10000 bytes over 4096-byte buffers are
 							// written as 4096, 4096 and 1808.
-							int inflateResults = incomingStreamDecompression.InflateToBufferList(e, s, t, DecompressionOutputBuffers);
+							int inflateResults = incomingStreamDecompression.InflateToBufferList(data, offset, count, DecompressionOutputBuffers);
 							if (inflateResults > 0)
 							{
 								// The time keeper is told the decompressed byte count, not the
@@ -868,8 +867,8 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 						}
 						else
 						{
-							timeKeeper.QueuedBytes(t);
-							await incomingStream.WriteAsync(e, s, t);
+							timeKeeper.QueuedBytes(count);
+							await incomingStream.WriteAsync(data, offset, count);
 						}
 					}
 				}
@@ -934,14 +933,14 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			return outgoingStreamExternal;
 		}
 
-		public void OnStartOutgoing(IAsfDataWriter e, int s)
+		public void OnStartOutgoing(IAsfDataWriter writer, int requestedProtocolVersion)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "OnStartOutgoing(ProtocolVersion={0})", s);
-			OutgoingMediumRequestedVersion = s;
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "OnStartOutgoing(ProtocolVersion={0})", requestedProtocolVersion);
+			OutgoingMediumRequestedVersion = requestedProtocolVersion;
 			// A writer already supplied through InitIncoming is kept.
 			if (asfDataWriter == null)
 			{
-				asfDataWriter = e;
+				asfDataWriter = writer;
 			}
 			// Order matters here. The outbound manager is detached before its stream is replaced.
 			// The peer is told about the medium start and ZLIB level 9 compression before any
@@ -1071,14 +1070,14 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 
-		public void ShowHostMessage(uint e, ushort s, string t)
+		public void ShowHostMessage(uint info, ushort count, string text)
 		{
-			string message = t;
+			string message = text;
 			bool allowOk = false;
 			bool allowDisconnect = false;
 			bool waitForTimeout = false;
 			bool waitForPermission = false;
-			HostDef.MessageId messageId = (HostDef.MessageId)e;
+			HostDef.MessageId messageId = (HostDef.MessageId)info;
 
 			if (messageId.HasFlag(HostDef.MessageId.MSGBOX_ALLOW_OK))
 			{
@@ -1189,14 +1188,14 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 
-		protected void NotifyConnectFailed(System.Exception e, string s, Dictionary<string,string> t)
+		protected void NotifyConnectFailed(System.Exception exception, string supportedAuthMethods, Dictionary<string,string> pimSignonInfo)
 		{
 			// A failed connect leaves the state at Disconnecting, not Idle. Only
 			// NotifyDisconnected resets it to Idle.
 			connectionState = ConnectionState.Disconnecting;
 			if (ConnectFailed != null)
 			{
-				ConnectFailed(this, new ErrorEventArgs(e, s, t));
+				ConnectFailed(this, new ErrorEventArgs(exception, supportedAuthMethods, pimSignonInfo));
 			}
 		}
 
@@ -1252,11 +1251,11 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "INPUT CONTROL CHANGED: {0}", hasInputControl.ToString());
 		}
 
-		protected void NotifyHostMessage(string e, bool s, bool t, bool x, bool y)
+		protected void NotifyHostMessage(string message, bool allowOk, bool allowDisconnect, bool waitForConnection, bool waitForPermission)
 		{
 			if (HostMessage != null)
 			{
-				HostMessage(this, new HostMessageEventArgs(e, s, t, x, y));
+				HostMessage(this, new HostMessageEventArgs(message, allowOk, allowDisconnect, waitForConnection, waitForPermission));
 			}
 		}
 
