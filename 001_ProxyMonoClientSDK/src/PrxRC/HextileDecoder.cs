@@ -47,16 +47,16 @@ namespace Proxy.Mono.ClientSDK.PrxRC
         }
     
         /// <summary>
-        /// The 2-byte source writer is built from srcFormat, while 3- and 4-byte sources use the
-        /// two destination formats.
+        /// The writers for 2-, 3- and 4-byte sources are built from the destination format given
+        /// for each.
         /// </summary>
-        public HextileDecoder(BitmapFormatEnum srcFormat, BitmapFormatEnum dstFormat16Bit, BitmapFormatEnum dstFormat32Bit)
+        public HextileDecoder(BitmapFormatEnum dstFormat16Bit, BitmapFormatEnum dstFormat24Bit, BitmapFormatEnum dstFormat32Bit)
         {
             reader16Bit = new HextileDecoderReader16Bit();
             reader24Bit = new HextileDecoderReader24Bit();
             reader32Bit = new HextileDecoderReader32Bit();
-            writer16Bit = HextileDecoderWriterFactory.Create(srcFormat);
-            writer24Bit = HextileDecoderWriterFactory.Create(dstFormat16Bit);
+            writer16Bit = HextileDecoderWriterFactory.Create(dstFormat16Bit);
+            writer24Bit = HextileDecoderWriterFactory.Create(dstFormat24Bit);
             writer32Bit = HextileDecoderWriterFactory.Create(dstFormat32Bit);
         }
 

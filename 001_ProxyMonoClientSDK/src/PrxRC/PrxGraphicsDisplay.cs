@@ -14,7 +14,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
         void SetDesktopClipRegion(SSP2007Protocol.RECT boundingBox, List<SSP2007Protocol.RECT> rects);
         void DefineCursor(int shapeId, SSP2007Protocol.CURSORSHAPE16 shape, bool isColor, int cursorDataSize);
         void SetCurrentCursor(int shapeId);
-        void MoveCursor(int poslX, int posY, bool isControlMouse);
+        void MoveCursor(int posX, int posY, bool isControlMouse);
         void SetCaretPosition(SSP2007Protocol.RECT r);
         void MoveRect(SSP2007Protocol.POINT from, SSP2007Protocol.RECT to);
         void SetGraphicsMode(int width, int height, int bpp);
