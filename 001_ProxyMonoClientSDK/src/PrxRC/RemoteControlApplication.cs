@@ -465,9 +465,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 		}
 
 
-		public void Close(bool e = false)
+		public void Close(bool terminate = false)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "Close(Terminate={0})", e);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "Close(Terminate={0})", terminate);
 			if (session != null)
 			{
 				// Moving to Disconnecting first makes the blank, suppress and visual effects
@@ -476,7 +476,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 				connectionState = ConnectionState.Disconnecting;
 				InternalStopIncoming(false);
 				InternalStopOutgoing();
-				session.Close(e);
+				session.Close(terminate);
 			}
 		}
 
@@ -515,12 +515,12 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 
-		public void TakeInputControl(bool e)
+		public void TakeInputControl(bool unconditional)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "TakeInputControl(Unconditional={0})", e);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "TakeInputControl(Unconditional={0})", unconditional);
 			if (asfDataWriter != null)
 			{
-				asfDataWriter.SendMediumControlReqGrantControl(MediumType.MEDIUM_USER_INPUT, e);
+				asfDataWriter.SendMediumControlReqGrantControl(MediumType.MEDIUM_USER_INPUT, unconditional);
 			}
 		}
 
@@ -563,20 +563,20 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			timeKeeper.Resume();
 		}
 
-		public void ChangePlaybackSpeed(double e)
+		public void ChangePlaybackSpeed(double newSpeed)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "ChangePlaybackSpeed(NewSpeed={0})", e);
-			timeKeeper.Multiplier = e;
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "ChangePlaybackSpeed(NewSpeed={0})", newSpeed);
+			timeKeeper.Multiplier = newSpeed;
 		}
 
-		public void Seek(double e)
+		public void Seek(double newPosition)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "Seek(NewPosition={0}) PlaybackPosition: {1}", e, PlaybackPosition);
-			pendingSeekPosition = e;
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "Seek(NewPosition={0}) PlaybackPosition: {1}", newPosition, PlaybackPosition);
+			pendingSeekPosition = newPosition;
 
 			// Rendering stays off until OnTimeKeeperSeekComplete turns it back on.
 			display.DisableRender();
-			timeKeeper.Seek(e);
+			timeKeeper.Seek(newPosition);
 
 			// The server is told about the new position only if it differs from the current one.
 			// Seeking to 30.5 s sends position 30500 ms and limit 32500 ms, and the limit tracker
@@ -614,21 +614,21 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 
-		public void RequestSuppressHostConsoleInput(bool e)
+		public void RequestSuppressHostConsoleInput(bool suppress)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "RequestSuppressHostConsoleInput(Suppress={0})", e);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "RequestSuppressHostConsoleInput(Suppress={0})", suppress);
 			if (connectionState == ConnectionState.Connected || connectionState == ConnectionState.Connecting)
 			{
-				asfDataWriter.SendMediumControlReqCommandSuppress(e);
+				asfDataWriter.SendMediumControlReqCommandSuppress(suppress);
 			}
 		}
 
-		public void RequestBlankHostScreen(bool e)
+		public void RequestBlankHostScreen(bool blank)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "RequestBlankHostScreen(Blank={0})", e);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "RequestBlankHostScreen(Blank={0})", blank);
 			if (connectionState == ConnectionState.Connected || connectionState == ConnectionState.Connecting)
 			{
-				asfDataWriter.SendMediumControlReqCommandBlank(e);
+				asfDataWriter.SendMediumControlReqCommandBlank(blank);
 			}
 		}
 
@@ -783,9 +783,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 		}
 
 
-		public void InitIncoming(IAsfDataWriter e)
+		public void InitIncoming(IAsfDataWriter writer)
 		{
-			asfDataWriter = e;
+			asfDataWriter = writer;
 		}
 		
 
@@ -879,27 +879,27 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 		
-		public void ProcessMediumControlSetCompression(ASF_PAYLOAD_SET_COMPRESSION e)
+		public void ProcessMediumControlSetCompression(ASF_PAYLOAD_SET_COMPRESSION setCompression)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "ProcessMediumControlSetCompression(Alg={0}, Options={1})", e.idAlgorithm, e.dwOptions);
-			if (e.idAlgorithm != CompressionType.ZLIB && e.idAlgorithm != CompressionType.NOCOMPRESSION)
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "ProcessMediumControlSetCompression(Alg={0}, Options={1})", setCompression.idAlgorithm, setCompression.dwOptions);
+			if (setCompression.idAlgorithm != CompressionType.ZLIB && setCompression.idAlgorithm != CompressionType.NOCOMPRESSION)
 			{
 				throw new AsfProtocolError();
 			}
 			// The stored options only take effect when CreateIncomingStream next runs. They become
 			// the argument passed to DataStreamDecompression.
-			incomingCompressionType = e.idAlgorithm;
-			incomingCompressionOptions = e.dwOptions;
+			incomingCompressionType = setCompression.idAlgorithm;
+			incomingCompressionOptions = setCompression.dwOptions;
 		}
 		
-		public void ProcessMediumControlFyiActualProtocol(ASF_MED_FYI_ACTUAL_PROTOCOL e)
+		public void ProcessMediumControlFyiActualProtocol(ASF_MED_FYI_ACTUAL_PROTOCOL actualProtocol)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "ProcessMediumControlFyiActualProtocol(ProtocolNumber={0})", e.protocolNumber);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "ProcessMediumControlFyiActualProtocol(ProtocolNumber={0})", actualProtocol.protocolNumber);
 			// The accepted protocol range is 32 to 171 with bit 1 of the low five bits set. For
 			// example, 162 (the number PeerSinkAttached requests) gives 162 & 31 = 2, so it is
 			// accepted. 160 gives 160 & 31 = 0, so it is rejected.
-			if (e.protocolNumber >= 32 && ((e.protocolNumber & 31) & 2) != 0 && 
-				e.protocolNumber <= 171)
+			if (actualProtocol.protocolNumber >= 32 && ((actualProtocol.protocolNumber & 31) & 2) != 0 && 
+				actualProtocol.protocolNumber <= 171)
 			{
 				return;
 			}
@@ -974,14 +974,14 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 		
-		public void ProcessApplicationOptionsRequest(ASF_SYS_REQ_APPOPTIONS e)
+		public void ProcessApplicationOptionsRequest(ASF_SYS_REQ_APPOPTIONS options)
 		{
 		}	
 		
-		public void ProcessApplicationOptions(ASF_FYI_APPOPTIONS e)
+		public void ProcessApplicationOptions(ASF_FYI_APPOPTIONS options)
 		{
 			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "ProcessApplicationOptions");
-			foreach (var item in e.GetAppOptions())
+			foreach (var item in options.GetAppOptions())
 			{
 				var option = (NetSessionMgrDef.ApplicationOption)item.AppOptionId;
 				Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "APPOPTION: {0}", option.ToString());
@@ -1110,13 +1110,13 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			NotifyHostMessage(message, allowOk, allowDisconnect, waitForTimeout, waitForPermission);
 		}
 		
-		public void PeerRequestedApplication(string e)
+		public void PeerRequestedApplication(string application)
 		{
 		}
 
-		public void PeerSinkAttached(string e)
+		public void PeerSinkAttached(string application)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "PeerSinkAttached(PeerApplication={0})", e);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "PeerSinkAttached(PeerApplication={0})", application);
 			// The startup sequence is: connect to the target, ask for input control unless
 			// view-only, start graphics at protocol 162, then set a 2000 ms play limit from
 			// position 0. The initial visual effects are sent with force set, so they go out even
@@ -1135,16 +1135,16 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			RequestDisableVisualEffects(initialVisualEffects, true);
 		}
 
-		public void ProcessTick(uint e)
+		public void ProcessTick(uint hundredths)
 		{
-			timeKeeper.ReceivedTick(e);
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "TICK: {0} (0x{1:x})", e, e);
+			timeKeeper.ReceivedTick(hundredths);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "TICK: {0} (0x{1:x})", hundredths, hundredths);
 		}
 
-		public void ProcessTime(uint e)
+		public void ProcessTime(uint milliseconds)
 		{
-			timeKeeper.ReceivedTime(e);
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "TIME: {0} ( 0x{1:x})", e, e);
+			timeKeeper.ReceivedTime(milliseconds);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "TIME: {0} ( 0x{1:x})", milliseconds, milliseconds);
 		}
 
 		public void ProcessEndOfSession()
@@ -1153,24 +1153,24 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "End of Sesssion");
 		}
 
-		public void ProcessSessionLength(uint e)
+		public void ProcessSessionLength(uint sessionLength)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "Session Length: {0}", e);
-			currentSessionLength = e;
-			timeKeeper.ReceivedSessionLength(e);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "Session Length: {0}", sessionLength);
+			currentSessionLength = sessionLength;
+			timeKeeper.ReceivedSessionLength(sessionLength);
 		}
 
-		public void ProcessControlId(long e)
+		public void ProcessControlId(long controlId)
 		{
 			// Input control is held only when the controlling id matches this session's own id.
 			// Every update raises InputControlChanged, even if nothing changed.
-			hasInputControl = (e == session.ActiveId);
+			hasInputControl = (controlId == session.ActiveId);
 			NotifyInputControlChanged();
 		}
 
-		public void ProcessControlId(Guid e)
+		public void ProcessControlId(Guid controlId)
 		{
-			hasInputControl = (e == session.ActiveIdGuid);
+			hasInputControl = (controlId == session.ActiveIdGuid);
 			NotifyInputControlChanged();
 		}
 
@@ -1396,9 +1396,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 
-		public void InternalStopIncoming(bool e = true)
+		public void InternalStopIncoming(bool waitForInboundManager = true)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "StopIncoming(WaitForInboundManager={0})", e);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "StopIncoming(WaitForInboundManager={0})", waitForInboundManager);
 			// Data is marked for discarding first, so that ProcessData stops writing while the
 			// stream is being cancelled.
 			dumpIncoming = true;
@@ -1410,7 +1410,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 				// is blocked.
 				incomingStream.CancelCurrentOperations();
 				timeKeeper.CancelWait();
-				if (e)
+				if (waitForInboundManager)
 				{
 					inboundManager.WaitForStop();
 				}
