@@ -104,19 +104,19 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 				Exception = null;
 			}
 
-			public ErrorEventArgs(System.Exception e)
+			public ErrorEventArgs(System.Exception exception)
 			{
-				Exception = e;
+				Exception = exception;
 			}
 			
-			public ErrorEventArgs(System.Exception e, string s, Dictionary<string,string> t)
+			public ErrorEventArgs(System.Exception exception, string supportedAuthMethods, Dictionary<string,string> pimSignonInfo)
 			{
-				Exception = e;
-				SupportedAuthMethods = s;
-				PimSignonInfo = t;	
+				Exception = exception;
+				SupportedAuthMethods = supportedAuthMethods;
+				PimSignonInfo = pimSignonInfo;	
 				// The caller's dictionary is modified in place. Dictionary.Add throws if it
 				// already contains this key.
-				PimSignonInfo?.Add("_supportedAuthMethods", s);	
+				PimSignonInfo?.Add("_supportedAuthMethods", supportedAuthMethods);	
 			}
 
 			public System.Exception Exception
@@ -187,13 +187,13 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 		/// </summary>
 		public class HostMessageEventArgs : ErrorEventArgs
 		{
-			public HostMessageEventArgs(string e, bool s, bool t, bool x, bool y)
+			public HostMessageEventArgs(string message, bool allowOk, bool allowDisconnect, bool waitForConnection, bool waitForPermission)
 			{
-				AllowOk = s;
-				AllowDisconnect = t;
-				WaitForConnection = x;
-				Message = e;
-				WaitForPermission = y;
+				AllowOk = allowOk;
+				AllowDisconnect = allowDisconnect;
+				WaitForConnection = waitForConnection;
+				Message = message;
+				WaitForPermission = waitForPermission;
 			}
 
 			public bool AllowOk
@@ -331,7 +331,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 
-		public RemoteControlApplication(ICryptoV6 e = null, Guid? s = null)
+		public RemoteControlApplication(ICryptoV6 cryptography = null, Guid? appSpecificProcessId = null)
 		{
 			session = null;
 			incomingStreamCompressionEnabled = false;
@@ -361,7 +361,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
 			PlaybackPosition = 0.0f;
 
-			session = new ClientSession(s);
+			session = new ClientSession(appSpecificProcessId);
 			session.ConnectFailed += OnClientSessionConnectFailed;
 			session.ConnectSucceeded += OnClientSessionConnectSucceeded;
 			session.Disconnected += OnClientSessionDisconnected;
@@ -371,7 +371,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			session.FyiVersionDetail += OnClientSessionFyiVersionDetail;
 			session.PeerInfoAvailable += OnClientSessionPeerInfoAvailable;
 			session.SetApplication(this);
-			session.SetCryptography(e);
+			session.SetCryptography(cryptography);
 			session.InteroperabilityIds = new ushort[] {0x0063};
 		}
 
@@ -383,7 +383,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 
-		public void ConnectToHostViaGateway(string e, string s, int t, string x, string y, string am)
+		public void ConnectToHostViaGateway(string protocol, string gatewayAddress, int gatewayPort, string hostname, string username, string password)
 		{
 			// Display must be set before connecting. It is checked here because the inbound
 			// manager and seek code both draw to it.
@@ -394,7 +394,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			// For a live host, input control starts out as not held and the time keeper stays off.
 			// Only recordings turn it on, in OnClientSessionConnectSucceeded.
 			hasInputControl = false;
-			targetItem = x;
+			targetItem = hostname;
 			targetItemType = ItemNameType.SERVICE_NAME;
 			timeKeeper.Enabled = false;
 			// A disconnect drops this application from the session.
@@ -403,10 +403,10 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			session.ProgramName = ProgramName;
 			session.NetworkName = string.IsNullOrEmpty(DisplayName) ? null : DisplayName;
 			session.EnduserClientAddr = EnduserClientAddr;
-			session.Connect(e, s, t, y, am, "cRC2", "");
+			session.Connect(protocol, gatewayAddress, gatewayPort, username, password, "cRC2", "");
 		}
 
-		public void ConnectToRecordingSessionViaGateway(string e, string s, int t, string x, string y, string am)
+		public void ConnectToRecordingSessionViaGateway(string protocol, string gatewayAddress, int gatewayPort, string recordingName, string username, string password)
 		{
 			if (display == null)
 			{
@@ -423,13 +423,13 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			timeKeeper.EndOfSession -= OnTimeKeeperEndOfSession;
 			timeKeeper.EndOfSession += OnTimeKeeperEndOfSession;
 			session.SetApplication(this);
-			targetItem = x;
+			targetItem = recordingName;
 			targetItemType = ItemNameType.RECORDING_NAME;
 			connectionState = ConnectionState.Connecting;
 			session.ProgramName = ProgramName;
 			session.NetworkName = string.IsNullOrEmpty(DisplayName) ? null : DisplayName;
 			session.EnduserClientAddr = EnduserClientAddr;
-			session.Connect(e, s, t, y, am, "cRC2", "");
+			session.Connect(protocol, gatewayAddress, gatewayPort, username, password, "cRC2", "");
 		}
 		
 		public PrxGraphicsDisplay Display
@@ -465,9 +465,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 		}
 
 
-		public void Close(bool e = false)
+		public void Close(bool terminate = false)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "Close(Terminate={0})", e);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "Close(Terminate={0})", terminate);
 			if (session != null)
 			{
 				// Moving to Disconnecting first makes the blank, suppress and visual effects
@@ -476,7 +476,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 				connectionState = ConnectionState.Disconnecting;
 				InternalStopIncoming(false);
 				InternalStopOutgoing();
-				session.Close(e);
+				session.Close(terminate);
 			}
 		}
 
@@ -515,12 +515,12 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 
-		public void TakeInputControl(bool e)
+		public void TakeInputControl(bool unconditional)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "TakeInputControl(Unconditional={0})", e);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "TakeInputControl(Unconditional={0})", unconditional);
 			if (asfDataWriter != null)
 			{
-				asfDataWriter.SendMediumControlReqGrantControl(MediumType.MEDIUM_USER_INPUT, e);
+				asfDataWriter.SendMediumControlReqGrantControl(MediumType.MEDIUM_USER_INPUT, unconditional);
 			}
 		}
 
@@ -563,20 +563,20 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			timeKeeper.Resume();
 		}
 
-		public void ChangePlaybackSpeed(double e)
+		public void ChangePlaybackSpeed(double newSpeed)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "ChangePlaybackSpeed(NewSpeed={0})", e);
-			timeKeeper.Multiplier = e;
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "ChangePlaybackSpeed(NewSpeed={0})", newSpeed);
+			timeKeeper.Multiplier = newSpeed;
 		}
 
-		public void Seek(double e)
+		public void Seek(double newPosition)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "Seek(NewPosition={0}) PlaybackPosition: {1}", e, PlaybackPosition);
-			pendingSeekPosition = e;
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "Seek(NewPosition={0}) PlaybackPosition: {1}", newPosition, PlaybackPosition);
+			pendingSeekPosition = newPosition;
 
 			// Rendering stays off until OnTimeKeeperSeekComplete turns it back on.
 			display.DisableRender();
-			timeKeeper.Seek(e);
+			timeKeeper.Seek(newPosition);
 
 			// The server is told about the new position only if it differs from the current one.
 			// Seeking to 30.5 s sends position 30500 ms and limit 32500 ms, and the limit tracker
@@ -600,36 +600,35 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 				initialVisualEffects = value;
 			}
 		}
-		public void RequestDisableVisualEffects(VisualEffectsFlags e, bool s)
+		public void RequestDisableVisualEffects(VisualEffectsFlags flags, bool force)
 		{
 			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "RequestDisableVisualEffects");
 			// The request is sent only while connecting or connected, and only when forced or when
 			// this client holds input control.
-			if ((connectionState == ConnectionState.Connected || connectionState == ConnectionState.Connecting) && (s || hasInputControl))
+			if ((connectionState == ConnectionState.Connected || connectionState == ConnectionState.Connecting) && (force || hasInputControl))
 			{
 				APPOPTION i = new APPOPTION();
-				uint x = (uint)e;
 				i.AppOptionId = (uint)NetSessionMgrDef.ApplicationOption.MuteVisualEffect;						
-				i.AppOptionData = BitConverter.GetBytes(x);					
+				i.AppOptionData = BitConverter.GetBytes((uint)flags);					
 				asfDataWriter.SendSysReqAppOptions(new APPOPTION[] {i});
 			}
 		}
 
-		public void RequestSuppressHostConsoleInput(bool e)
+		public void RequestSuppressHostConsoleInput(bool suppress)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "RequestSuppressHostConsoleInput(Suppress={0})", e);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "RequestSuppressHostConsoleInput(Suppress={0})", suppress);
 			if (connectionState == ConnectionState.Connected || connectionState == ConnectionState.Connecting)
 			{
-				asfDataWriter.SendMediumControlReqCommandSuppress(e);
+				asfDataWriter.SendMediumControlReqCommandSuppress(suppress);
 			}
 		}
 
-		public void RequestBlankHostScreen(bool e)
+		public void RequestBlankHostScreen(bool blank)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "RequestBlankHostScreen(Blank={0})", e);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "RequestBlankHostScreen(Blank={0})", blank);
 			if (connectionState == ConnectionState.Connected || connectionState == ConnectionState.Connecting)
 			{
-				asfDataWriter.SendMediumControlReqCommandBlank(e);
+				asfDataWriter.SendMediumControlReqCommandBlank(blank);
 			}
 		}
 
@@ -784,9 +783,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 		}
 
 
-		public void InitIncoming(IAsfDataWriter e)
+		public void InitIncoming(IAsfDataWriter writer)
 		{
-			asfDataWriter = e;
+			asfDataWriter = writer;
 		}
 		
 
@@ -823,11 +822,11 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			InternalStopIncoming();
 		}
 
-		public async Task ProcessData(byte[] e, int s, int t)
+		public async Task ProcessData(byte[] data, int offset, int count)
 		{
 			try
 			{
-				Debug.Log.WriteDebug(Debug.Log.LogItems.BaseLogs, "ProcessData {0}", t);
+				Debug.Log.WriteDebug(Debug.Log.LogItems.BaseLogs, "ProcessData {0}", count);
 				if (dumpIncoming)
 				{
 					Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "PROCESS DATA DUMPING");
@@ -852,7 +851,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 							// are spread over the list in order, and each buffer is written up to
 							// its own length. For example, 10000 bytes over 4096-byte buffers are
 							// written as 4096, 4096 and 1808.
-							int inflateResults = incomingStreamDecompression.InflateToBufferList(e, s, t, DecompressionOutputBuffers);
+							int inflateResults = incomingStreamDecompression.InflateToBufferList(data, offset, count, DecompressionOutputBuffers);
 							if (inflateResults > 0)
 							{
 								// The time keeper is told the decompressed byte count, not the
@@ -868,8 +867,8 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 						}
 						else
 						{
-							timeKeeper.QueuedBytes(t);
-							await incomingStream.WriteAsync(e, s, t);
+							timeKeeper.QueuedBytes(count);
+							await incomingStream.WriteAsync(data, offset, count);
 						}
 					}
 				}
@@ -880,27 +879,27 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 		
-		public void ProcessMediumControlSetCompression(ASF_PAYLOAD_SET_COMPRESSION e)
+		public void ProcessMediumControlSetCompression(ASF_PAYLOAD_SET_COMPRESSION setCompression)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "ProcessMediumControlSetCompression(Alg={0}, Options={1})", e.idAlgorithm, e.dwOptions);
-			if (e.idAlgorithm != CompressionType.ZLIB && e.idAlgorithm != CompressionType.NOCOMPRESSION)
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "ProcessMediumControlSetCompression(Alg={0}, Options={1})", setCompression.idAlgorithm, setCompression.dwOptions);
+			if (setCompression.idAlgorithm != CompressionType.ZLIB && setCompression.idAlgorithm != CompressionType.NOCOMPRESSION)
 			{
 				throw new AsfProtocolError();
 			}
 			// The stored options only take effect when CreateIncomingStream next runs. They become
 			// the argument passed to DataStreamDecompression.
-			incomingCompressionType = e.idAlgorithm;
-			incomingCompressionOptions = e.dwOptions;
+			incomingCompressionType = setCompression.idAlgorithm;
+			incomingCompressionOptions = setCompression.dwOptions;
 		}
 		
-		public void ProcessMediumControlFyiActualProtocol(ASF_MED_FYI_ACTUAL_PROTOCOL e)
+		public void ProcessMediumControlFyiActualProtocol(ASF_MED_FYI_ACTUAL_PROTOCOL actualProtocol)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "ProcessMediumControlFyiActualProtocol(ProtocolNumber={0})", e.protocolNumber);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "ProcessMediumControlFyiActualProtocol(ProtocolNumber={0})", actualProtocol.protocolNumber);
 			// The accepted protocol range is 32 to 171 with bit 1 of the low five bits set. For
 			// example, 162 (the number PeerSinkAttached requests) gives 162 & 31 = 2, so it is
 			// accepted. 160 gives 160 & 31 = 0, so it is rejected.
-			if (e.protocolNumber >= 32 && (((ushort)e.protocolNumber & 31) & 2) != 0 && 
-				e.protocolNumber <= 171)
+			if (actualProtocol.protocolNumber >= 32 && ((actualProtocol.protocolNumber & 31) & 2) != 0 && 
+				actualProtocol.protocolNumber <= 171)
 			{
 				return;
 			}
@@ -934,14 +933,14 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			return outgoingStreamExternal;
 		}
 
-		public void OnStartOutgoing(IAsfDataWriter e, int s)
+		public void OnStartOutgoing(IAsfDataWriter writer, int requestedProtocolVersion)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "OnStartOutgoing(ProtocolVersion={0})", s);
-			OutgoingMediumRequestedVersion = s;
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "OnStartOutgoing(ProtocolVersion={0})", requestedProtocolVersion);
+			OutgoingMediumRequestedVersion = requestedProtocolVersion;
 			// A writer already supplied through InitIncoming is kept.
 			if (asfDataWriter == null)
 			{
-				asfDataWriter = e;
+				asfDataWriter = writer;
 			}
 			// Order matters here. The outbound manager is detached before its stream is replaced.
 			// The peer is told about the medium start and ZLIB level 9 compression before any
@@ -975,14 +974,14 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 		
-		public void ProcessApplicationOptionsRequest(ASF_SYS_REQ_APPOPTIONS e)
+		public void ProcessApplicationOptionsRequest(ASF_SYS_REQ_APPOPTIONS options)
 		{
 		}	
 		
-		public void ProcessApplicationOptions(ASF_FYI_APPOPTIONS e)
+		public void ProcessApplicationOptions(ASF_FYI_APPOPTIONS options)
 		{
 			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "ProcessApplicationOptions");
-			foreach (var item in e.GetAppOptions())
+			foreach (var item in options.GetAppOptions())
 			{
 				var option = (NetSessionMgrDef.ApplicationOption)item.AppOptionId;
 				Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "APPOPTION: {0}", option.ToString());
@@ -1071,14 +1070,14 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 
-		public void ShowHostMessage(uint e, ushort s, string t)
+		public void ShowHostMessage(uint info, ushort count, string text)
 		{
-			string message = t;
+			string message = text;
 			bool allowOk = false;
 			bool allowDisconnect = false;
 			bool waitForTimeout = false;
 			bool waitForPermission = false;
-			HostDef.MessageId messageId = (HostDef.MessageId)e;
+			HostDef.MessageId messageId = (HostDef.MessageId)info;
 
 			if (messageId.HasFlag(HostDef.MessageId.MSGBOX_ALLOW_OK))
 			{
@@ -1111,13 +1110,13 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			NotifyHostMessage(message, allowOk, allowDisconnect, waitForTimeout, waitForPermission);
 		}
 		
-		public void PeerRequestedApplication(string e)
+		public void PeerRequestedApplication(string application)
 		{
 		}
 
-		public void PeerSinkAttached(string e)
+		public void PeerSinkAttached(string application)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "PeerSinkAttached(PeerApplication={0})", e);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "PeerSinkAttached(PeerApplication={0})", application);
 			// The startup sequence is: connect to the target, ask for input control unless
 			// view-only, start graphics at protocol 162, then set a 2000 ms play limit from
 			// position 0. The initial visual effects are sent with force set, so they go out even
@@ -1129,23 +1128,23 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 			// This number must stay inside the range accepted by
 			// ProcessMediumControlFyiActualProtocol.
-			asfDataWriter.SendMediumControlReqStart(MediumType.MEDIUM_GRAPHICS, (ushort)162);
+			asfDataWriter.SendMediumControlReqStart(MediumType.MEDIUM_GRAPHICS, 162);
 			lastPlaybackLimitSendPosition = TimeSpan.Zero;
 			asfDataWriter.SendSysSetPlayLimit((uint)playbackReadAhead.TotalMilliseconds);
 			asfDataWriter.SendSysSetPlayPosition(0);
 			RequestDisableVisualEffects(initialVisualEffects, true);
 		}
 
-		public void ProcessTick(uint e)
+		public void ProcessTick(uint hundredths)
 		{
-			timeKeeper.ReceivedTick(e);
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "TICK: {0} (0x{1:x})", e, e);
+			timeKeeper.ReceivedTick(hundredths);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "TICK: {0} (0x{1:x})", hundredths, hundredths);
 		}
 
-		public void ProcessTime(uint e)
+		public void ProcessTime(uint milliseconds)
 		{
-			timeKeeper.ReceivedTime(e);
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "TIME: {0} ( 0x{1:x})", e, e);
+			timeKeeper.ReceivedTime(milliseconds);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "TIME: {0} ( 0x{1:x})", milliseconds, milliseconds);
 		}
 
 		public void ProcessEndOfSession()
@@ -1154,24 +1153,24 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "End of Sesssion");
 		}
 
-		public void ProcessSessionLength(uint e)
+		public void ProcessSessionLength(uint sessionLength)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "Session Length: {0}", e);
-			currentSessionLength = e;
-			timeKeeper.ReceivedSessionLength(e);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "Session Length: {0}", sessionLength);
+			currentSessionLength = sessionLength;
+			timeKeeper.ReceivedSessionLength(sessionLength);
 		}
 
-		public void ProcessControlId(long e)
+		public void ProcessControlId(long controlId)
 		{
 			// Input control is held only when the controlling id matches this session's own id.
 			// Every update raises InputControlChanged, even if nothing changed.
-			hasInputControl = (e == session.ActiveId);
+			hasInputControl = (controlId == session.ActiveId);
 			NotifyInputControlChanged();
 		}
 
-		public void ProcessControlId(Guid e)
+		public void ProcessControlId(Guid controlId)
 		{
-			hasInputControl = (e == session.ActiveIdGuid);
+			hasInputControl = (controlId == session.ActiveIdGuid);
 			NotifyInputControlChanged();
 		}
 
@@ -1189,14 +1188,14 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 
-		protected void NotifyConnectFailed(System.Exception e, string s, Dictionary<string,string> t)
+		protected void NotifyConnectFailed(System.Exception exception, string supportedAuthMethods, Dictionary<string,string> pimSignonInfo)
 		{
 			// A failed connect leaves the state at Disconnecting, not Idle. Only
 			// NotifyDisconnected resets it to Idle.
 			connectionState = ConnectionState.Disconnecting;
 			if (ConnectFailed != null)
 			{
-				ConnectFailed(this, new ErrorEventArgs(e, s, t));
+				ConnectFailed(this, new ErrorEventArgs(exception, supportedAuthMethods, pimSignonInfo));
 			}
 		}
 
@@ -1252,11 +1251,11 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "INPUT CONTROL CHANGED: {0}", hasInputControl.ToString());
 		}
 
-		protected void NotifyHostMessage(string e, bool s, bool t, bool x, bool y)
+		protected void NotifyHostMessage(string message, bool allowOk, bool allowDisconnect, bool waitForConnection, bool waitForPermission)
 		{
 			if (HostMessage != null)
 			{
-				HostMessage(this, new HostMessageEventArgs(e, s, t, x, y));
+				HostMessage(this, new HostMessageEventArgs(message, allowOk, allowDisconnect, waitForConnection, waitForPermission));
 			}
 		}
 
@@ -1397,9 +1396,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 
-		public void InternalStopIncoming(bool e = true)
+		public void InternalStopIncoming(bool waitForInboundManager = true)
 		{
-			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "StopIncoming(WaitForInboundManager={0})", e);
+			Debug.Log.WriteInfo(Debug.Log.LogItems.BaseLogs, "StopIncoming(WaitForInboundManager={0})", waitForInboundManager);
 			// Data is marked for discarding first, so that ProcessData stops writing while the
 			// stream is being cancelled.
 			dumpIncoming = true;
@@ -1411,7 +1410,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 				// is blocked.
 				incomingStream.CancelCurrentOperations();
 				timeKeeper.CancelWait();
-				if (e)
+				if (waitForInboundManager)
 				{
 					inboundManager.WaitForStop();
 				}
