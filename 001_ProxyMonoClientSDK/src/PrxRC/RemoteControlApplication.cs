@@ -697,7 +697,7 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			NotifyNonFatalError(e.Exception);
 		}
 		
-		private void OnClientSessionFyiVersionDetail(object sender, WireProtocolysFyiVersionDetailEventArgs e)
+		private void OnClientSessionFyiVersionDetail(object sender, WireProtocolFyiVersionDetailEventArgs e)
 		{
 			Debug.Log.WriteError(Debug.Log.LogItems.BaseLogs, "PlatformId: {0}, ProductId: {1}, SoftwareVersion: {2}", 
 				e.PlatformId, e.ProductId, e.SoftwareVersion);

@@ -23,7 +23,7 @@ namespace Proxy.Mono.Transport.PrxNetClient {
 		public event EventHandler<ErrorEventArgs> GeneralFailureError;
 		public event EventHandler<DisconnectedEventArgs> Disconnected;
 		public event EventHandler<PeerInfoEventArgs> PeerInfoAvailable;
-		public event EventHandler<WireProtocolysFyiVersionDetailEventArgs> FyiVersionDetail;
+		public event EventHandler<WireProtocolFyiVersionDetailEventArgs> FyiVersionDetail;
 		public event EventHandler<WireProtocolViewerEnteredJointArgs> ViewerEnteredJoint;
 		public event EventHandler<WireProtocolViewerLeftJointArgs> ViewerLeftJoint;
 		public event EventHandler<WireProtocolFyiControlIdEventArgs> FyiMedControlId;
@@ -592,7 +592,7 @@ namespace Proxy.Mono.Transport.PrxNetClient {
 			}
 		}
 
-		private void OnWireProtocolFyiVersionDetail(object sender, WireProtocolysFyiVersionDetailEventArgs e) {
+		private void OnWireProtocolFyiVersionDetail(object sender, WireProtocolFyiVersionDetailEventArgs e) {
 			this.NotifySysFyiVersionDetail(e.PlatformId, e.ProductId, e.SoftwareVersion);
 		}
 
@@ -698,7 +698,7 @@ namespace Proxy.Mono.Transport.PrxNetClient {
 		}
 
 		private void NotifySysFyiVersionDetail(UInt16 platformId, UInt16 productId, UInt16[] softwareVersion) {
-			FyiVersionDetail?.Invoke(this, new WireProtocolysFyiVersionDetailEventArgs(platformId, productId, softwareVersion));
+			FyiVersionDetail?.Invoke(this, new WireProtocolFyiVersionDetailEventArgs(platformId, productId, softwareVersion));
 		}
 
 		private void NotifyRestrictRights(uint rightsMask) {

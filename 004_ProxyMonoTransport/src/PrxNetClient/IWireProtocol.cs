@@ -42,7 +42,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         event AsfEventHandler<ASF_SYS_REQ_APPOPTIONS> SysReqAppOptions;
         event AsfEventHandler<ASF_FYI_APPOPTIONS> SysFyiAppOptions;
         event EventHandler<WireProtocolFyiSessionLengthEventArgs> FyiSessionLength;
-        event EventHandler<WireProtocolysFyiVersionDetailEventArgs> FyiVersionDetail;
+        event EventHandler<WireProtocolFyiVersionDetailEventArgs> FyiVersionDetail;
         event EventHandler<EventArgs> FyiEndOfSession;
         event EventHandler<WireProtocolFyiTrialInformationEventArgs> FyiTrialInformation;
         event EventHandler<WireProtocolTimeEventArgs> AsfTime;

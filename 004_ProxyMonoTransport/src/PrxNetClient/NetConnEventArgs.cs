@@ -119,8 +119,8 @@ namespace Proxy.Mono.Transport.PrxNetClient {
     /// Platform, product and software version reported by the peer. The version array is stored by
     /// reference, not copied.
     /// </summary>
-    public class WireProtocolysFyiVersionDetailEventArgs : EventArgs {
-        public WireProtocolysFyiVersionDetailEventArgs (ushort platformId,
+    public class WireProtocolFyiVersionDetailEventArgs : EventArgs {
+        public WireProtocolFyiVersionDetailEventArgs (ushort platformId,
                                                         ushort productId,
                                                         ushort[] swVersion) {
             PlatformId = platformId;

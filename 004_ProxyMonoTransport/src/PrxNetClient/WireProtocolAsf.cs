@@ -733,7 +733,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         public event AsfEventHandler<ASF_SET_PLAYTIME> SetPlayTime;
         public event AsfEventHandler<ASF_FYI_APPOPTIONS> SysFyiAppOptions;
         public event EventHandler<WireProtocolFyiSessionLengthEventArgs> FyiSessionLength;
-        public event EventHandler<WireProtocolysFyiVersionDetailEventArgs> FyiVersionDetail;
+        public event EventHandler<WireProtocolFyiVersionDetailEventArgs> FyiVersionDetail;
         public event EventHandler<EventArgs> FyiEndOfSession;
         public event EventHandler<WireProtocolFyiTrialInformationEventArgs> FyiTrialInformation;
         public event EventHandler<WireProtocolTimeEventArgs> AsfTime;
@@ -1211,9 +1211,9 @@ namespace Proxy.Mono.Transport.PrxNetClient
             FyiShowMessage?.Invoke(this, new WireProtocolFyiShowMessageEventArgs(info, count, message));
         }
 
-        private void NotifySysFyiVersionDetail(ushort platfromId, ushort productId, ushort[] softwareVersion)
+        private void NotifySysFyiVersionDetail(ushort platformId, ushort productId, ushort[] softwareVersion)
         {
-            FyiVersionDetail?.Invoke(this, new WireProtocolysFyiVersionDetailEventArgs(platfromId, productId, softwareVersion));
+            FyiVersionDetail?.Invoke(this, new WireProtocolFyiVersionDetailEventArgs(platformId, productId, softwareVersion));
         }
 
         private void NotifyPeerInfoAvailable(Guid workstationId, Guid processId, String displayName, String programName, ushort protocolVersion, PeerConnection address, ProxyCertError certError, string securityLevel)
