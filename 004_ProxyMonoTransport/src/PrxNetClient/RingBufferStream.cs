@@ -17,10 +17,10 @@ public class RingBufferStream : Stream
 	/// Capacity is fixed at construction; the ring never grows, so a writer blocks when currentSize
 	/// reaches it.
 	/// </summary>
-	public RingBufferStream(int b = 4096)
+	public RingBufferStream(int capacity = 4096)
 	{
-		Log.WriteInfo(512UL, "RingBufferStream Created with capacity: {0}", new object[] { b });
-		this.ringCapacity = b;
+		Log.WriteInfo(512UL, "RingBufferStream Created with capacity: {0}", new object[] { capacity });
+		this.ringCapacity = capacity;
 		this.ring = new byte[this.ringCapacity];
 		this.currentSize = 0;
 		this.rpos = 0;
@@ -79,14 +79,13 @@ public class RingBufferStream : Stream
 
 	public void Flush(int timeout)
 	{
-		int num = WaitHandle.WaitAny(new WaitHandle[] { this.bufferIsEmptyEvent, this.cancellationEvent }, timeout);
-		if (num == 1)
+		int signalled = WaitHandle.WaitAny(new WaitHandle[] { this.bufferIsEmptyEvent, this.cancellationEvent }, timeout);
+		if (signalled == 1)
 		{
 			Log.WriteInfo(512UL, "Flush cancelled ( currentSize={0} )", new object[] { this.currentSize });
 			return;
 		}
-		// 258 is WaitHandle.WaitTimeout.
-		if (num == 258)
+		if (signalled == WaitHandle.WaitTimeout)
 		{
 			Log.WriteInfo(512UL, "Flush timed out ( currentSize={0} )", new object[] { this.currentSize });
 			return;
@@ -99,17 +98,16 @@ public class RingBufferStream : Stream
 
 	public override async Task FlushAsync(CancellationToken cancellationToken = default)
 	{
-		Task task = TaskExtensions.Attach(this.bufferIsEmptyEventAsync.WaitAsync(), cancellationToken);
-		Task<Task> task2 = Task.WhenAny(new Task[]
+		Task bufferEmpty = TaskExtensions.Attach(this.bufferIsEmptyEventAsync.WaitAsync(), cancellationToken);
+		Task first = await Task.WhenAny(new Task[]
 		{
-			task,
+			bufferEmpty,
 			this.cancellationEventAsync.WaitAsync()
 		});
-		Task task3 = await task2;
-		if (task == task3)
+		if (bufferEmpty == first)
 		{
 			// Throws when it was the caller's token, not an empty buffer, that ended the wait.
-			await task;
+			await bufferEmpty;
 			this.Log.WriteDebug(512UL, "FlushAsync finished ( currentSize={0} )", new object[] { this.currentSize });
 		}
 		else
@@ -125,7 +123,7 @@ public class RingBufferStream : Stream
 			long result;
 			lock (this.thisLock)
 			{
-				result = (long)this.currentSize;
+				result = this.currentSize;
 			}
 			return result;
 		}
@@ -184,17 +182,17 @@ public class RingBufferStream : Stream
 			// The lock must be released while waiting, or the writer could never add data and
 			// signal the event.
 			Monitor.Exit(this.thisLock);
-			int num = WaitHandle.WaitAny(new WaitHandle[]
+			int signalled = WaitHandle.WaitAny(new WaitHandle[]
 			{
 				this.dataWrittenEvent,
 				this.cancellationEvent
 			}, readTimeout);
-			if (num == 258)
+			if (signalled == WaitHandle.WaitTimeout)
 			{
 				Log.WriteDebug(512UL, "RingBuffer stream reading timeout.", new object[0]);
 				throw new TimeoutException("RingBuffer stream reading timeout.");
 			}
-			if (num == 1)
+			if (signalled == 1)
 			{
 				Log.WriteInfo(512UL, "Read cancelled ( currentSize={0} )", new object[] { this.currentSize });
 				// A cancelled read returns 0, which callers see as end of stream.
@@ -209,10 +207,10 @@ public class RingBufferStream : Stream
 
 	public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken = default)
 	{
-		int num;
+		int bytesRead;
 		if (count == 0)
 		{
-			num = 0;
+			bytesRead = 0;
 		}
 		else
 		{
@@ -223,15 +221,14 @@ public class RingBufferStream : Stream
 				Monitor.Exit(this.thisLock);
 				try
 				{
-					Task task = TaskExtensions.Attach(this.dataWrittenEventAsync.WaitAsync().TimeoutAfter(TimeSpan.FromMilliseconds((double)timeout)), cancellationToken);
-					Task task2 = this.cancellationEventAsync.WaitAsync();
-					Task<Task> task3 = Task.WhenAny(new Task[]
+					Task dataWritten = TaskExtensions.Attach(this.dataWrittenEventAsync.WaitAsync().TimeoutAfter(TimeSpan.FromMilliseconds(timeout)), cancellationToken);
+					Task cancelled = this.cancellationEventAsync.WaitAsync();
+					Task first = await Task.WhenAny(new Task[]
 					{
-						task,
-						task2
+						dataWritten,
+						cancelled
 					});
-					Task task4 = await task3;
-					if (task2 == task4)
+					if (cancelled == first)
 					{
 						this.Log.WriteInfo(512UL, "Read cancelled ( currentSize={0} )", new object[] { this.currentSize });
 						// Re-signals the written event so other async readers waiting on it also
@@ -241,7 +238,7 @@ public class RingBufferStream : Stream
 					}
 					// Rethrows a TimeoutException from TimeoutAfter, turned into the stream's own
 					// timeout below.
-					await task;
+					await dataWritten;
 				}
 				catch (TimeoutException)
 				{
@@ -257,10 +254,10 @@ public class RingBufferStream : Stream
 				}
 				Monitor.Enter(this.thisLock);
 			}
-			num = this.ReadInternal(buffer, offset, count);
+			bytesRead = this.ReadInternal(buffer, offset, count);
 			Monitor.Exit(this.thisLock);
 		}
-		return num;
+		return bytesRead;
 	}
 
 	public override void Write(byte[] buffer, int offset, int count)
@@ -271,8 +268,8 @@ public class RingBufferStream : Stream
 			Log.WriteInfo(512UL, "Write cancelled ( bytesLeft={0} )", new object[] { count });
 			return;
 		}
-		int num = 0;
-		int num2 = count;
+		int written = 0;
+		int bytesLeft = count;
 		bool lockTaken = false;
 		try
 		{
@@ -280,24 +277,24 @@ public class RingBufferStream : Stream
 			{
 				// lockTaken lets the finally release the lock only if an exception leaves it held.
 				Monitor.Enter(this.thisLock, ref lockTaken);
-				int num4 = this.WriteInternal(buffer, offset + num, count - num);
-				num += num4;
-				num2 -= num4;
+				int copied = this.WriteInternal(buffer, offset + written, count - written);
+				written += copied;
+				bytesLeft -= copied;
 				Monitor.Exit(this.thisLock);
 				lockTaken = false;
 				// Waits only when nothing fit; dataReadEvent is set only when a read frees space
 				// in a full ring.
-				if (num4 == 0 && num2 > 0 && WaitHandle.WaitAny(new WaitHandle[]
+				if (copied == 0 && bytesLeft > 0 && WaitHandle.WaitAny(new WaitHandle[]
 				{
 					this.dataReadEvent,
 					this.cancellationEvent
 				}) == 1)
 				{
-					Log.WriteInfo(512UL, "Write cancelled ( bytesLeft={0} )", new object[] { num2 });
+					Log.WriteInfo(512UL, "Write cancelled ( bytesLeft={0} )", new object[] { bytesLeft });
 					return;
 				}
 			}
-			while (num2 > 0);
+			while (bytesLeft > 0);
 		}
 		finally
 		{
@@ -315,8 +312,8 @@ public class RingBufferStream : Stream
 			this.Log.WriteInfo(512UL, "Write cancelled ( bytesLeft={0} )", new object[] { count });
 			return;
 		}
-		int num = 0;
-		int num2 = count;
+		int written = 0;
+		int bytesLeft = count;
 		bool lockTaken = false;
 		try
 		{
@@ -325,30 +322,29 @@ public class RingBufferStream : Stream
 				Monitor.Enter(this.thisLock, ref lockTaken);
 				// Same copy loop as Write; WriteInternal stops at the ring end, so a wrapped write
 				// takes two passes.
-				int num4 = this.WriteInternal(buffer, offset + num, count - num);
-				num += num4;
-				num2 -= num4;
+				int copied = this.WriteInternal(buffer, offset + written, count - written);
+				written += copied;
+				bytesLeft -= copied;
 				Monitor.Exit(this.thisLock);
 				lockTaken = false;
-				if (num4 == 0 && num2 > 0)
+				if (copied == 0 && bytesLeft > 0)
 				{
 					try
 					{
-						Task task = TaskExtensions.Attach(this.dataReadEventAsync.WaitAsync(), cancellationToken);
-						Task task2 = this.cancellationEventAsync.WaitAsync();
-						Task<Task> task3 = Task.WhenAny(new Task[]
+						Task dataRead = TaskExtensions.Attach(this.dataReadEventAsync.WaitAsync(), cancellationToken);
+						Task cancelled = this.cancellationEventAsync.WaitAsync();
+						Task first = await Task.WhenAny(new Task[]
 						{
-							task,
-							task2
+							dataRead,
+							cancelled
 						});
-						Task task4 = await task3;
-						if (task2 == task4)
+						if (cancelled == first)
 						{
-							this.Log.WriteInfo(512UL, "Write cancelled ( bytesLeft={0} )", new object[] { num2 });
+							this.Log.WriteInfo(512UL, "Write cancelled ( bytesLeft={0} )", new object[] { bytesLeft });
 							return;
 						}
 						// Rethrows the cancellation of the caller's token, as ReadAsync does.
-						await task;
+						await dataRead;
 					}
 					finally
 					{
@@ -357,7 +353,7 @@ public class RingBufferStream : Stream
 					}
 				}
 			}
-			while (num2 > 0);
+			while (bytesLeft > 0);
 		}
 		finally
 		{
@@ -380,26 +376,26 @@ public class RingBufferStream : Stream
 
 	private int ReadInternal(byte[] buffer, int offset, int count)
 	{
-		int num = 0;
+		int read = 0;
 		// Never copies more than is stored or more than fits after offset in the caller's buffer.
 		count = Math.Min(count, this.currentSize);
 		count = Math.Min(count, buffer.Length - offset);
 		int tailSpace = this.ringCapacity - this.rpos;
-		int num2 = Math.Min(tailSpace, count);
-		Buffer.BlockCopy(this.ring, this.rpos, buffer, offset, num2);
-		this.rpos += num2;
-		num = num2;
+		int tailCount = Math.Min(tailSpace, count);
+		Buffer.BlockCopy(this.ring, this.rpos, buffer, offset, tailCount);
+		this.rpos += tailCount;
+		read = tailCount;
 		// Wraps rpos to 0 when the first copy ends exactly at the ring end.
 		this.rpos %= this.ringCapacity;
-		int num3 = count - num2;
+		int wrappedCount = count - tailCount;
 		// Second copy handles wrap-around, e.g. capacity 8, rpos 6, count 4: 2 bytes from the
 		// tail, then 2 from index 0.
-		if (num3 > 0)
+		if (wrappedCount > 0)
 		{
 			this.rpos = 0;
-			Buffer.BlockCopy(this.ring, this.rpos, buffer, offset + num2, num3);
-			this.rpos += num3;
-			num += num3;
+			Buffer.BlockCopy(this.ring, this.rpos, buffer, offset + tailCount, wrappedCount);
+			this.rpos += wrappedCount;
+			read += wrappedCount;
 		}
 		// Checked before currentSize shrinks: only a read from a full ring can unblock a waiting
 		// writer.
@@ -408,42 +404,41 @@ public class RingBufferStream : Stream
 			this.dataReadEvent.Set();
 			this.dataReadEventAsync.Set();
 		}
-		this.currentSize -= num;
+		this.currentSize -= read;
 		if (this.currentSize == 0)
 		{
 			this.bufferIsEmptyEvent.Set();
 			this.bufferIsEmptyEventAsync.Set();
 		}
-		this.streamReadPosition += (long)num;
-		return num;
+		this.streamReadPosition += read;
+		return read;
 	}
 
 	private int WriteInternal(byte[] buffer, int offset, int count)
 	{
-		int num = count;
+		int copied = count;
 		// Copies only up to the ring end; the caller loops to write the wrapped remainder from
 		// index 0.
-		num = Math.Min(this.ringCapacity - this.wpos, num);
-		num = Math.Min(this.ringCapacity - this.currentSize, num);
-		if (num > 0)
+		copied = Math.Min(this.ringCapacity - this.wpos, copied);
+		copied = Math.Min(this.ringCapacity - this.currentSize, copied);
+		if (copied > 0)
 		{
-			Buffer.BlockCopy(buffer, offset, this.ring, this.wpos, num);
-			this.currentSize += num;
-			this.wpos = (this.wpos + num) % this.ringCapacity;
-			offset += num;
+			Buffer.BlockCopy(buffer, offset, this.ring, this.wpos, copied);
+			this.currentSize += copied;
+			this.wpos = (this.wpos + copied) % this.ringCapacity;
+			offset += copied;
 			this.dataWrittenEvent.Set();
 			this.dataWrittenEventAsync.Set();
 			// Any stored data means Flush must wait again.
 			this.bufferIsEmptyEvent.Reset();
 			this.bufferIsEmptyEventAsync.Reset();
 		}
-		return num;
+		return copied;
 	}
 
 	public void CancelCurrentOperations()
 	{
-		object thisLock = this.thisLock;
-		lock (thisLock)
+		lock (this.thisLock)
 		{
 			Log.WriteInfo(512UL, "CancelCurrentOperations called", new object[0]);
 			// Both events are manual reset, so cancellation stays in force for every later call
@@ -455,8 +450,7 @@ public class RingBufferStream : Stream
 
 	public void ResetCancel()
 	{
-		object thisLock = this.thisLock;
-		lock (thisLock)
+		lock (this.thisLock)
 		{
 			Log.WriteInfo(512UL, "ResetCancel called", new object[0]);
 			this.cancellationEvent.Reset();

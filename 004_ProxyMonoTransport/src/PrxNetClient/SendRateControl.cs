@@ -43,13 +43,13 @@ public class SendRateControl
 			}
 			else
 			{
-				Task task = TaskExtensions.Attach(Task.Delay(time), cancellationToken);
-				Task task2 = await Task.WhenAny(new Task[]
+				Task delay = TaskExtensions.Attach(Task.Delay(time), cancellationToken);
+				Task first = await Task.WhenAny(new Task[]
 				{
-					task,
+					delay,
 					cancellationEventAsync.WaitAsync()
 				});
-				result = (task == task2 && !task.IsCanceled);
+				result = (delay == first && !delay.IsCanceled);
 			}
 		}
 		return result;
@@ -69,39 +69,39 @@ public class SendRateControl
 			{
 				this.AccumulateNewTokens();
 				// Tokens needed round up, e.g. 5000 bytes with 4096-byte chunks need 2.
-				int num = (int)Math.Ceiling((double)dataSize / (double)this.ChunkSize);
-				if (this.TokensInTheBucket >= num)
+				int tokensNeeded = (int)Math.Ceiling((double)dataSize / this.ChunkSize);
+				if (this.TokensInTheBucket >= tokensNeeded)
 				{
-					this.TokensInTheBucket -= num;
+					this.TokensInTheBucket -= tokensNeeded;
 					this.LastTimeWait = 0;
 					result = 0;
 				}
 				else
 				{
-					int num2 = num - this.TokensInTheBucket;
-					int num3 = (int)Math.Ceiling(this.OneTokenTimeslotMs * (double)num2);
+					int missingTokens = tokensNeeded - this.TokensInTheBucket;
+					int waitMs = (int)Math.Ceiling(this.OneTokenTimeslotMs * missingTokens);
 					// A single wait is capped at 1000 ms and the debt is dropped rather than
 					// carried over.
-					if (num3 > 1000)
+					if (waitMs > 1000)
 					{
-						num3 = 1000;
+						waitMs = 1000;
 						this.TokensInTheBucket = 0;
 						this.BorrowedTokens = 0;
-						this.LastTimeWait = num3;
-						result = num3;
+						this.LastTimeWait = waitMs;
+						result = waitMs;
 					}
-					else if (num3 < 15 && this.BorrowedTokens + num2 < this.TokensCapacity / 3)
+					else if (waitMs < 15 && this.BorrowedTokens + missingTokens < this.TokensCapacity / 3)
 					{
 						this.TokensInTheBucket = 0;
-						this.BorrowedTokens += num2;
+						this.BorrowedTokens += missingTokens;
 						this.LastTimeWait = 0;
 						result = 0;
 					}
 					else
 					{
 						this.TokensInTheBucket = 0;
-						this.LastTimeWait = num3;
-						result = num3;
+						this.LastTimeWait = waitMs;
+						result = waitMs;
 					}
 				}
 			}
@@ -116,7 +116,7 @@ public class SendRateControl
 			TimeSpan timeSpan = DateTime.Now - this.Timestamp;
 			// The previous wait is subtracted so the sleep ordered last time does not also count
 			// as earned tokens.
-			int newTokens = (int)Math.Floor((timeSpan.TotalMilliseconds - (double)this.LastTimeWait) / this.OneTokenTimeslotMs);
+			int newTokens = (int)Math.Floor((timeSpan.TotalMilliseconds - this.LastTimeWait) / this.OneTokenTimeslotMs);
 			this.TokensInTheBucket = Math.Min(this.TokensCapacity, this.TokensInTheBucket + newTokens);
 			if (this.BorrowedTokens != 0)
 			{
