@@ -282,7 +282,7 @@ namespace RemoteHost
             return Task.FromResult(new TransportConnectionAttributes(peer, null));
         }
 
-        public void Close(bool disposing = false)
+        public void Close(bool terminate = false)
         {
             stream.Dispose();
         }

@@ -14,7 +14,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
     {
         Task<TransportConnectionAttributes> OpenAsync(TransportProtocols protocol, string host, int port, ProxyCertError proxyCertError, IProgress<NetSessionMgrDef.ProgressState> progress = null, CancellationToken cancel = default);
 
-        void Close(bool disposing = false);
+        void Close(bool terminate = false);
 
         Stream GetStream();
         TransportProtocols TransportProtocol { get; }

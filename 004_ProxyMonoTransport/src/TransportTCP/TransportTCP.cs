@@ -55,7 +55,7 @@ namespace Proxy.Mono.Transport.TransportTCP
             return new TransportConnectionAttributes(new PeerConnection { Protocol = protocol, Address = new PeerAddress { Name = host, Port = port } }, proxyCertError);
         }
 
-        public void Close(bool disposing = false)
+        public void Close(bool terminate = false)
         {
             if (client != null)
             {

@@ -87,7 +87,7 @@ namespace Proxy.Mono.Transport.TransportWebSockets
             return new TransportConnectionAttributes(new PeerConnection { Protocol = protocol, Address = new PeerAddress { Name = host, Port = port } }, check.CertError);
         }
 
-        public void Close(bool disposing = false)
+        public void Close(bool terminate = false)
         {
             if (stream != null)
             {
