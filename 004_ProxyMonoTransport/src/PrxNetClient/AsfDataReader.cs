@@ -100,7 +100,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 
                 // Chunk down into ASF datum.
                 if (parsingState == AsfState.NeedAsfOpcode &&
-                    data[datumStart] >= 1 && data[datumStart] <= 240)
+                    data[datumStart] >= (int)Opcode.ASFMSG_DATA_MIN && data[datumStart] <= (int)Opcode.ASFMSG_DATA_MAX)
                 {
                     byte[] actualBlob = null;
                     int blobLength = AsfProtocolUtils.ParseDataBlockFromAsfStream(data, datumStart, out actualBlob, false);

@@ -17,10 +17,7 @@ namespace Proxy.Mono.Transport.PrxNetClient.Asf
         ASFMSG_INTERNAL = 241, //0xf1
         // Reserved 242 - 248 = 0xf2 to 0xf8 
         ASFMSG_RESERVED_242 = 242,
-        /// <summary>
-        /// Spelling differs from its neighbours, but the value stays 243 because it follows 242.
-        /// </summary>
-        ASFMSG_R2ESERVED_243,
+        ASFMSG_RESERVED_243,
         ASFMSG_RESERVED_244,
         ASFMSG_RESERVED_245,
         ASFMSG_RESERVED_246,
