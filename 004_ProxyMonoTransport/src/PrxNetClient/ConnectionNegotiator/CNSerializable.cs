@@ -28,6 +28,6 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
         CN_FIELD_SIGNONAS_START_URL = 0x0009,
         CN_FIELD_SIGNOFF_START_URL = 0x000A,
         CN_FIELD_SIGNOFF_COMPLETE_URL = 0x000B,
-        CN_FIELD_CN_FIELD_REQUESTEDITEM = 0x000C,
+        CN_FIELD_REQUESTEDITEM = 0x000C,
     }
 }
