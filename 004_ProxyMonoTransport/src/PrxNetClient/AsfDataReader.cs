@@ -41,7 +41,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         /// </summary>
         public AsfDataReader(IAsfMessagesAndDataHandler handler)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "AsfDataReader Called");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "AsfDataReader Called");
 
             asfHandler = handler;
             this.parsingState = AsfState.NeedAsfOpcode;
@@ -56,7 +56,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         /// </summary>
         public void SetCryptography(ICryptoV6 cryptography)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "SetCryptography Cryptography: 0x{0:x8}", cryptography.GetHashCode());
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "SetCryptography Cryptography: 0x{0:x8}", cryptography.GetHashCode());
             this.Cryptography = cryptography;
         }
 
@@ -338,7 +338,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 
                 case Opcode.ASFMSG_INDEX:
                 default:
-                    Log.WriteWarning(Push.PRX_TRC_ASF, "OnAsfMessage Ignoring ASF OPCODE: {0}", opcode);
+                    Log.WriteWarning(LogContexts.PRX_TRC_ASF, "OnAsfMessage Ignoring ASF OPCODE: {0}", opcode);
                     break;
             }
         }
@@ -351,7 +351,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         private async Task OnSystemControl(byte[] message)
         {
             var subCode = (SYSTEM_CONTROL_SUBCODE)message[2];
-            Log.WriteDebug(Push.PRX_TRC_ASF, "OnSystemControl SUBCODE: {0}", subCode);
+            Log.WriteDebug(LogContexts.PRX_TRC_ASF, "OnSystemControl SUBCODE: {0}", subCode);
 
             switch (subCode)
             {
@@ -493,7 +493,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                 case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_NAK_APPLICATION_REQ:
                 case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_PASSTHROUGHAUTH:
                 default:
-                    Log.WriteWarning(Push.PRX_TRC_ASF, "OnSystemControl Ignoring SUBCODE: {0}", subCode);
+                    Log.WriteWarning(LogContexts.PRX_TRC_ASF, "OnSystemControl Ignoring SUBCODE: {0}", subCode);
                     break;
             }
         }
@@ -517,7 +517,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             var mediumType = (MediumType)message[1];
 
             ASF_MEDIUM_STOP data = new ASF_MEDIUM_STOP(mediumType);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: MEDIUM_STOP(med: {0})", data.med.medium);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: MEDIUM_STOP(med: {0})", data.med.medium);
             asfHandler.OnMediumStop(data);
         }
 
@@ -526,7 +526,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             var mediumType = (MediumType)message[1];
 
             ASF_MEDIUM_START data = new ASF_MEDIUM_START(mediumType);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: MEDIUM_START(med: {0})", data.med.medium);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: MEDIUM_START(med: {0})", data.med.medium);
             asfHandler.OnMediumStart(data);
         }
 
@@ -535,7 +535,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             var mediumType = (MediumType)message[1];
 
             ASF_MEDIUM_CHANGE data = new ASF_MEDIUM_CHANGE(mediumType);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: MEDIUM_CHANGE(med: {0})", data.med.medium);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: MEDIUM_CHANGE(med: {0})", data.med.medium);
             asfHandler.OnMediumChange(data);
         }
 
@@ -546,7 +546,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         private void OnMediumControl(byte[] message)
         {
             var subcode = (MEDIUM_CONTROL_SUBCODE)message[2];
-            Log.WriteDebug(Push.PRX_TRC_ASF, "OnMediumControl subcode: {0}, medium: {1}", subcode, message[3]);
+            Log.WriteDebug(LogContexts.PRX_TRC_ASF, "OnMediumControl subcode: {0}, medium: {1}", subcode, message[3]);
 
             switch (subcode)
             {
@@ -619,7 +619,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                     break;
 
                 default:
-                    Log.WriteWarning(Push.PRX_TRC_ASF, "OnMediumControl Ignoring subcode: {0}, medium: {1}", subcode, message[3]);
+                    Log.WriteWarning(LogContexts.PRX_TRC_ASF, "OnMediumControl Ignoring subcode: {0}, medium: {1}", subcode, message[3]);
                     break;
             }
         }
@@ -629,14 +629,14 @@ namespace Proxy.Mono.Transport.PrxNetClient
             // NewMedControl builds the typed struct from the whole message, including the opcode
             // and size bytes.
             ASF_MEDIUM_REQ_START data = Util.NewMedControl<ASF_MEDIUM_REQ_START>(message);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_REQ_START(med: {0})", data.medctl.medium);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_REQ_START(med: {0})", data.medctl.medium);
             asfHandler.OnMediumControlReqStart(data);
         }
 
         private void OnMediumReqStop(byte[] message)
         {
             ASF_MEDIUM_REQ_STOP data = Util.NewMedControl<ASF_MEDIUM_REQ_STOP>(message);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_REQ_STOP(med: {0})", data.medctl.medium);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_REQ_STOP(med: {0})", data.medctl.medium);
             asfHandler.OnMediumControlReqStop(data);
         }
 
@@ -644,7 +644,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             ASF_PAYLOAD_SET_COMPRESSION data = Util.NewMedControl<ASF_PAYLOAD_SET_COMPRESSION>(message);
             Log.WriteInfo(
-                Push.PRX_TRC_ASF,
+                LogContexts.PRX_TRC_ASF,
                 "RECEIVED: SUBCODE_MED_SET_COMPRESSION(med: {0}, alg: {1}, options: {2})",
                 data.medctl.medium,
                 data.idAlgorithm,
@@ -656,7 +656,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             ASF_MED_FYI_ACTUAL_PROTOCOL data = Util.NewMedControl<ASF_MED_FYI_ACTUAL_PROTOCOL>(message);
             Log.WriteInfo(
-                Push.PRX_TRC_ASF,
+                LogContexts.PRX_TRC_ASF,
                 "RECEIVED: SUBCODE_MED_FYI_ACTUAL_PROTOCOL(med: {0}, protocol: {1})",
                 data.medctl.medium,
                 data.protocolNumber);
@@ -675,7 +675,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             {
                 ASF_MED_RESTRICT_RIGHTS data = Util.NewMedControl<ASF_MED_RESTRICT_RIGHTS>(message);
                 Log.WriteInfo(
-                    Push.PRX_TRC_ASF,
+                    LogContexts.PRX_TRC_ASF,
                     "RECEIVED: SUBCODE_MED_RESTRICT_RIGHTS(med: {0}, rightsMask: 0x{1:X4})",
                     data.medctl.medium,
                     data.rightsMask);
@@ -685,7 +685,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             {
                 ASF_MED_RESTRICT_RIGHTS_EXTENDED data = Util.NewMedControl<ASF_MED_RESTRICT_RIGHTS_EXTENDED>(message);
                 Log.WriteInfo(
-                    Push.PRX_TRC_ASF,
+                    LogContexts.PRX_TRC_ASF,
                     "RECEIVED: SUBCODE_MED_RESTRICT_RIGHTS_EXTENDED(med: {0}, serviceRightsMask: 0x{1:X4}, adminRightsMask: 0x{2:X4})",
                     data.medctl.medium,
                     data.serviceRightsMask,
@@ -694,7 +694,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             }
             else
             {
-                Log.WriteError(Push.PRX_TRC_ASF, "OnMediumRestrictRights Message of unexpected size: {0}", message.Length);
+                Log.WriteError(LogContexts.PRX_TRC_ASF, "OnMediumRestrictRights Message of unexpected size: {0}", message.Length);
                 throw new Exception(strings.Error_AsfProtocolError);
             }
             
@@ -703,7 +703,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         private void OnMediumFyiMetadata(byte[] message)
         {
             ASF_MED_FYI_METADATA data = Util.NewMedControl<ASF_MED_FYI_METADATA>(message);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_FYI_METADATA(med: {0}, message: {1})", data.medctl.medium, data.message);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_FYI_METADATA(med: {0}, message: {1})", data.medctl.medium, data.message);
             asfHandler.OnMediumControlFyiMetadata(data);
         }
 
@@ -711,7 +711,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             ASF_MED_FYI_ACTUALSCREENPARAMETERS data = Util.NewMedControl<ASF_MED_FYI_ACTUALSCREENPARAMETERS>(message);
             Log.WriteInfo(
-                Push.PRX_TRC_ASF,
+                LogContexts.PRX_TRC_ASF,
                 "RECEIVED: SUBCODE_MED_FYI_ACTUALSCREENPARAMETERS(med: {0}, imageType: {1}, imageQuality: {2}, captureFreq: {3}, fgFreq: {4}, bgFreq: {5}, bandwidthLimit: {6}, preferUserMode: {7})",
                 data.medctl.medium,
                 data.imageType,
@@ -728,7 +728,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             ASF_MED_FYI_SCREENRESOLUTION data = Util.NewMedControl<ASF_MED_FYI_SCREENRESOLUTION>(message);
             Log.WriteInfo(
-                Push.PRX_TRC_ASF,
+                LogContexts.PRX_TRC_ASF,
                 "RECEIVED: SUBCODE_MED_FYI_SCREENRESOLUTION(med: {0}, mode: {1}, width: {2}, height: {3})",
                 data.medctl.medium,
                 data.displayMode,
@@ -740,28 +740,28 @@ namespace Proxy.Mono.Transport.PrxNetClient
         private void OnMediumFyiScreenComplete(byte[] message)
         {
             ASF_MED_FYI_SCREENCOMPLETE data = Util.NewMedControl<ASF_MED_FYI_SCREENCOMPLETE>(message);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_FYI_SCREENCOMPLETE(med: {0})", data.medctl.medium);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_FYI_SCREENCOMPLETE(med: {0})", data.medctl.medium);
             asfHandler.OnMediumControlFyiScreenComplete(data);
         }
 
         private void OnMediumFyiControlIdGuid(byte[] message)
         {
             ASF_MED_FYI_CONTROLID_GUID data = Util.NewMedControl<ASF_MED_FYI_CONTROLID_GUID>(message);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_FYI_CONTROLID_GUID(med: {0}, GUID: {1})", data.medctl.medium, data.ControlIdGuid);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_FYI_CONTROLID_GUID(med: {0}, GUID: {1})", data.medctl.medium, data.ControlIdGuid);
             asfHandler.OnMediumControlFyiControlIdGuid(data);
         }
 
         private void OnMediumFyiControlIdI64(byte[] message)
         {
             ASF_MED_FYI_CONTROLID_I64 data = Util.NewMedControl<ASF_MED_FYI_CONTROLID_I64>(message);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_FYI_CONTROLID_I64(med: {0}, Id: {1})", data.medctl.medium, data.controlId);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_FYI_CONTROLID_I64(med: {0}, Id: {1})", data.medctl.medium, data.controlId);
             asfHandler.OnMediumControlFyiControlIdI64(data);
         }
 
         private void OnMediumFyiShowMessage(byte[] message)
         {
             ASF_MED_FYI_SHOWMESSAGE data = Util.NewMedControl<ASF_MED_FYI_SHOWMESSAGE>(message);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_FYI_SHOWMESSAGE(med: {0}, message: {1})", data.medctl.medium, data.Message);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_FYI_SHOWMESSAGE(med: {0}, message: {1})", data.medctl.medium, data.Message);
             asfHandler.OnMediumControlFyiShowMessage(data);
         }
 
@@ -769,7 +769,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             ASF_MED_REQ_AUTOCHECKPOINT data = Util.NewMedControl<ASF_MED_REQ_AUTOCHECKPOINT>(message);
             Log.WriteInfo(
-                Push.PRX_TRC_ASF,
+                LogContexts.PRX_TRC_ASF,
                 "RECEIVED: SUBCODE_MED_REQ_AUTOCHECKPOINT(alg: {0}, min bytes: {1}, max bytes: {2}, checkpoint seconds: {3})",
                 data.idAlgorithm,
                 data.minCheckpointBytes,
@@ -786,7 +786,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             if (data.overrideHostSettings != 0)
             {
                 Log.WriteInfo(
-                    Push.PRX_TRC_ASF,
+                    LogContexts.PRX_TRC_ASF,
                     "RECEIVED: SUBCODE_MED_REQ_SCREENPARAMETERS(override: true, prefer user mode: {0}, image type: {1}, image quality: {2}, capture frequency: {3}, bandwidth limit: {4})",
                     data.preferUserMode != 0,
                     data.imageType,
@@ -796,7 +796,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             }
             else
             {
-                Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_REQ_SCREENPARAMETERS(override: false)");
+                Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_REQ_SCREENPARAMETERS(override: false)");
             }
             asfHandler.OnMediumRequestScreenparameters(data);
         }
@@ -805,21 +805,21 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             ASF_MED_REQ_COMMAND data = Util.NewMedControl<ASF_MED_REQ_COMMAND>(message);
             // Only the first byte of the command data is logged.
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: ASF_MED_REQ_COMMAND(med: {0}, command: {1})", data.medctl.medium, data.data[0]);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: ASF_MED_REQ_COMMAND(med: {0}, command: {1})", data.medctl.medium, data.data[0]);
             asfHandler.OnMediumRequestCommand(data);
         }
 
         private void OnMediumRequestGrantControl(byte[] message)
         {
             ASF_MED_REQ_GRANTCONTROL data = Util.NewMedControl<ASF_MED_REQ_GRANTCONTROL>(message);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_REQ_GRANTCONTROL(med: {0}, flags: {1})", data.medctl.medium, data.flags);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_REQ_GRANTCONTROL(med: {0}, flags: {1})", data.medctl.medium, data.flags);
             asfHandler.OnMediumRequestGrantControl(data);
         }
 
         private void OnMediumRequestReleaseControl(byte[] message)
         {
             ASF_MEDIUM_CONTROL data = Util.NewMedControl<ASF_MEDIUM_CONTROL>(message);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_REQ_RELEASECONTROL(med: {0})", data.medium);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_MED_REQ_RELEASECONTROL(med: {0})", data.medium);
             asfHandler.OnMediumRequestReleaseControl(data);
         }
         private void OnAsfTick(byte[] message)
@@ -836,28 +836,28 @@ namespace Proxy.Mono.Transport.PrxNetClient
         private void OnSysFyiAcp(byte[] message)
         {
             ASF_FYI_ACP acp = Util.NewSysControl<ASF_FYI_ACP>(message);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_ACP(acp: {0})", acp.acp);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_ACP(acp: {0})", acp.acp);
             asfHandler.OnSysFyiAcp(acp);
         }
 
         private void OnSysFyiErrorCode(byte[] message)
         {
             ASF_FYI_ERRORCODE data = Util.NewSysControl<ASF_FYI_ERRORCODE>(message);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_ERRORCODE(error: 0x{0:x8})", data.ecode);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_ERRORCODE(error: 0x{0:x8})", data.ecode);
             asfHandler.OnSysFyiErrorCode(data);
         }
 
         private void OnSysFyiUserId(byte[] message)
         {
             ASF_FYI_USER_ID data = Util.NewSysControl<ASF_FYI_USER_ID>(message);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_USERID(disp name: {0}, workstation id: {1})", data.DisplayName, data.workstationId);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_USERID(disp name: {0}, workstation id: {1})", data.DisplayName, data.workstationId);
             asfHandler.OnSysFyiUserId(data);
         }
 
         private void OnSysFyiUserIdEx(byte[] message)
         {
             ASF_FYI_USER_ID_EX data = Util.NewSysControl<ASF_FYI_USER_ID_EX>(message);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_USERID(disp name: {0}, workstation id: {1}, process id: {2}, program name: {3})", data.DisplayName, data.workstationId, data.processId, data.ProgramName);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_USERID(disp name: {0}, workstation id: {1}, process id: {2}, program name: {3})", data.DisplayName, data.workstationId, data.processId, data.ProgramName);
             asfHandler.OnSysFyiUserIdEx(data);
         }
 
@@ -865,7 +865,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             ASF_REQ_VERSION_CHECK_WITH_STORAGE data = Util.NewSysControl<ASF_REQ_VERSION_CHECK_WITH_STORAGE>(message);
             Log.WriteInfo(
-                Push.PRX_TRC_ASF,
+                LogContexts.PRX_TRC_ASF,
                 "RECEIVED: SUBCODE_SYS_REQ_VERSIONCHECK(client ver: {0}, min version: {1}, interop key: {2}, interop ids: {3},{4})",
                 data.clientVersion,
                 data.minVersion,
@@ -878,7 +878,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         private void OnSysFyiVersion(byte[] message)
         {
             ASF_FYI_VERSION data = Util.NewSysControl<ASF_FYI_VERSION>(message);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_VERSION(ver: {0})", data.version);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_VERSION(ver: {0})", data.version);
             asfHandler.OnSysFyiVersion(data);
         }
 
@@ -893,7 +893,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 
         private void OnSysReqEncryption(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_REQ_ENCRYPTION");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_REQ_ENCRYPTION");
             asfHandler.OnSysReqEncryption(Util.NewSysControl<ASF_SET_OR_REQ_ENCRYPTION>(message));
         }
 
@@ -907,56 +907,56 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             ASF_SET_OR_REQ_ENCRYPTION data = Util.NewSysControl<ASF_SET_OR_REQ_ENCRYPTION>(message);
             this.decryptStream = (data.flags != 0);
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_SET_ENCRYPTION(flag: {0})", decryptStream);
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_SET_ENCRYPTION(flag: {0})", decryptStream);
             asfHandler.OnSysSetEncryption(data);
         }
 
         private void OnSysReqApplication(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_REQ_APPLICATION");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_REQ_APPLICATION");
             asfHandler.OnSysReqApplication(Util.NewSysControl<ASF_REQ_APPLICATION>(message));
         }
 
         private void OnSysFyiApplications(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_APPLICATIONS");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_APPLICATIONS");
             asfHandler.OnSysFyiApplications(Util.NewSysControl<ASF_FYI_APPLICATIONS>(message));
         }
 
         private void OnSysFyiConnectProgress(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_CONNECTPROGRESS");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_CONNECTPROGRESS");
             asfHandler.OnSysFyiConnectProgress(Util.NewSysControl<ASF_FYI_CONNECTPROGRESS>(message));
         }
 
         private void OnSysFyiAppSinkAttached(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_APPSINKATTACHED");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_APPSINKATTACHED");
             asfHandler.OnSysFyiAppSinkAttached(Util.NewSysControl<ASF_FYI_APPSINKATTACHED>(message));
         }
 
         private void OnSysFyiViewerEnteredJointI64(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_VIEWER_ENTERED_JOINT_I64");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_VIEWER_ENTERED_JOINT_I64");
             asfHandler.OnSysFyiViewerEnteredJointI64(Util.NewSysControl<ASF_FYI_VIEWER_ENTERED_JOINT_I64>(message));
         }
 
         private void OnSysFyiViewerLeftJointI64(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_VIEWER_LEFT_JOINT_I64");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_VIEWER_LEFT_JOINT_I64");
             // This uses the same struct type as the "entered" message, so both share one layout.
             asfHandler.OnSysFyiViewerLeftJointI64(Util.NewSysControl<ASF_FYI_VIEWER_ENTERED_JOINT_I64>(message));
         }
 
         private void OnSysFyiViewerEnteredJointGuid(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_VIEWER_ENTERED_JOINT_GUID");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_VIEWER_ENTERED_JOINT_GUID");
             asfHandler.OnSysFyiViewerEnteredJointGuid(Util.NewSysControl<ASF_FYI_VIEWER_ENTERED_JOINT_GUID>(message));
         }
 
         private void OnSysFyiViewerLeftJointGuid(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_VIEWER_LEFT_JOINT_GUID");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_VIEWER_LEFT_JOINT_GUID");
             // As with the I64 variant, the "left" message is decoded with the "entered" struct
             // layout.
             asfHandler.OnSysFyiViewerLeftJointGuid(Util.NewSysControl<ASF_FYI_VIEWER_ENTERED_JOINT_GUID>(message));
@@ -964,62 +964,62 @@ namespace Proxy.Mono.Transport.PrxNetClient
 
         private void OnSysFyiActiveIdGuid(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_ACTIVEID_GUID");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_ACTIVEID_GUID");
             asfHandler.OnSysFyiActiveIdGuid(Util.NewSysControl<ASF_FYI_ACTIVEID_GUID>(message));
         }
 
         private void OnSysFyiActiveIdI64(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_ACTIVEID_I64D");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_ACTIVEID_I64D");
             asfHandler.OnSysFyiActiveIdI64(Util.NewSysControl<ASF_FYI_ACTIVEID_I64>(message));
         }
 
         private void OnSysFyiVersionDetail(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_VERSIONDETAIL");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_VERSIONDETAIL");
             asfHandler.OnSysFyiVersionDetail(Util.NewSysControl<ASF_FYI_VERSIONDETAIL>(message));
         }
 
         private void OnSysFyiAppOptions(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_APPOPTIONS");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_APPOPTIONS");
             asfHandler.OnSysFyiAppOptions(Util.NewSysControl<ASF_FYI_APPOPTIONS>(message));
         }
 
         private void OnSysFyiEndOfSession(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_ENDOFSESSION");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_ENDOFSESSION");
             // The message body is not decoded, and the handler takes no arguments.
             asfHandler.OnSysFyiEndOfSession();
         }
 
         private void OnSysFyiSessionLength(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_SESSIONLENGTH");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_SESSIONLENGTH");
             asfHandler.OnSysFyiSessionLength(Util.NewSysControl<ASF_FYI_SESSIONLENGTH>(message));
         }
 
         private void OnSysFyiTrialInformation(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_TRIALINFORMATION");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_TRIALINFORMATION");
             asfHandler.OnSysFyiTrialInformation(Util.NewSysControl<ASF_FYI_TRIALINFORMATION>(message));
         }
 
         private void OnSysFyiNonFatalError(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_NONFATALERROR");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_NONFATALERROR");
             asfHandler.OnSysFyiNonFatalError(Util.NewSysControl<ASF_FYI_NONFATALERROR>(message));
         }
 
         private void OnSysReqPauseTime(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_REQ_PAUSETIME");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_REQ_PAUSETIME");
             asfHandler.OnSysReqPauseTime(Util.NewSysControl<ASF_REQ_PAUSETIME>(message));
         }
 
         private void OnSysReqResumeTime(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_REQ_RESUMETIME");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_REQ_RESUMETIME");
             asfHandler.OnSysReqResumeTime(Util.NewSysControl<ASF_REQ_RESUMETIME>(message));
         }
 
@@ -1029,32 +1029,32 @@ namespace Proxy.Mono.Transport.PrxNetClient
         /// </summary>
         private async Task OnSysReqTls(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_REQ_TLS");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_REQ_TLS");
             await asfHandler.OnSysReqTls();
         }
 
         private async Task OnSysFyiTls(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_TLS");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_FYI_TLS");
 
             await asfHandler.OnSysFyiTls();
         }
 
         private void OnSysReqAppOptions(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_REQ_APPOPTIONS");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_REQ_APPOPTIONS");
             asfHandler.OnSysReqAppOptions(Util.NewSysControl<ASF_SYS_REQ_APPOPTIONS>(message));
         }
 
         private void OnSysReqConnect(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_REQ_CONNECT");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_REQ_CONNECT");
             asfHandler.OnSysReqConnect(Util.NewSysControl<ASF_REQ_CONNECT>(message));
         }
 
         private void OnSysSetPlayTime(byte[] message)
         {
-            Log.WriteInfo(Push.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_SET_PLAYPOSITION or SUBCODE_SYS_SET_PLAYLIMIT");
+            Log.WriteInfo(LogContexts.PRX_TRC_ASF, "RECEIVED: SUBCODE_SYS_SET_PLAYPOSITION or SUBCODE_SYS_SET_PLAYLIMIT");
             asfHandler.OnSysSetPlayTime(Util.NewSysControl<ASF_SET_PLAYTIME>(message));
         }
 

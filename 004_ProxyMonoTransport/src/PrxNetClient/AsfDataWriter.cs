@@ -39,7 +39,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             if (!needEncryption || cryptography == null)
             {
-                Log.WriteInfo(Push.PRX_TRC_ASF, "EnableEncryption not needed on this transport");
+                Log.WriteInfo(LogContexts.PRX_TRC_ASF, "EnableEncryption not needed on this transport");
                 return;
             }
             var message = new ASF_SET_OR_REQ_ENCRYPTION { sysctl = Sys(SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_SET_ENCRYPTION), flags = 1 };
@@ -112,7 +112,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         /// </summary>
         public void SendMessage<T>(T message) where T : struct
         {
-            Log.WriteDebug(Push.PRX_TRC_ASF, "SENDING: {0}", typeof(T).Name);
+            Log.WriteDebug(LogContexts.PRX_TRC_ASF, "SENDING: {0}", typeof(T).Name);
             byte[] frame = Frame(message);
             writeLock.Wait();
             try

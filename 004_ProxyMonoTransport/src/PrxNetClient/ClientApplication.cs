@@ -129,7 +129,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 
 		//******************************************
 		public ClientApplication(bool isServer, ICryptoV6 cryptography = null, bool isAutoStart = true, bool isAutoStop = true, Guid? sessionGuid = null) {
-			Log.WriteInfo(LogC.ClientApplication, "ClientApplication constructed: isServer: {0}, cryptography: {1}, auto start: {2}, auto stop: {3}", isServer, cryptography != null ? "Yes" : "No", isAutoStart, isAutoStop);
+			Log.WriteInfo(LogContexts.ClientApplication, "ClientApplication constructed: isServer: {0}, cryptography: {1}, auto start: {2}, auto stop: {3}", isServer, cryptography != null ? "Yes" : "No", isAutoStart, isAutoStop);
 
 			IsServer = isServer;
 			IsReverseConnection = false;
@@ -145,11 +145,11 @@ namespace Proxy.Mono.Transport.PrxNetClient
 				Cryptography = CryptoV6Factory.Create();
 			}
 			else {
-				Log.WriteError(LogC.ClientApplication, "ClientApplication Cryptography methods are not defined.");
+				Log.WriteError(LogContexts.ClientApplication, "ClientApplication Cryptography methods are not defined.");
 				throw new PrxNetClientException("ClientApplication Cryptography methods are not defined.", true);
 			}
 			if (InteroperabilityIds == null) {
-				Log.WriteError(LogC.ClientApplication, "ClientApplication Interoperability Ids are not set.");
+				Log.WriteError(LogContexts.ClientApplication, "ClientApplication Interoperability Ids are not set.");
 				throw new PrxNetClientException("ClientApplication Interoperability Ids are not set.", true);
 			}
 
@@ -205,9 +205,9 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		public void Connect(string protocol, int port, string appName, string stationName, string reference, Asf.ItemNameType targetItemType, string targetItemName, string username, string password, Asf.MediumType readableStream, Asf.MediumType writableStream, int protocolVersion, ProxyCertError certError = null) {
-			Log.WriteInfo(LogC.ClientApplication, "Connect Protocol: {0}, Port: {1}, Application: {2}, Station: {3}, AppReference: {4}, ItemType: {5}, Item: {6}, Username: {7}, ReadableStream: {8}, WritableStream: {9}, ReadableStreamProtocolVersion: {10}", protocol, port, appName, stationName, reference, targetItemType, targetItemName, username, readableStream, writableStream, protocolVersion);
+			Log.WriteInfo(LogContexts.ClientApplication, "Connect Protocol: {0}, Port: {1}, Application: {2}, Station: {3}, AppReference: {4}, ItemType: {5}, Item: {6}, Username: {7}, ReadableStream: {8}, WritableStream: {9}, ReadableStreamProtocolVersion: {10}", protocol, port, appName, stationName, reference, targetItemType, targetItemName, username, readableStream, writableStream, protocolVersion);
 			if (certError != null) {
-				Log.WriteInfo(LogC.ClientApplicationCert, "Connect Certificate Name: {0}, Error: 0x{1:x8}, Action: {2}", certError.Cert != null ? certError.Cert.Name : "<none>", certError.Error, certError.Action);
+				Log.WriteInfo(LogContexts.ClientApplicationCert, "Connect Certificate Name: {0}, Error: 0x{1:x8}, Action: {2}", certError.Cert != null ? certError.Cert.Name : "<none>", certError.Error, certError.Action);
 			}
 			// Create connectionInfo
 			connectionInfo = new ConnectionInfo();
@@ -241,7 +241,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		public void Close(bool terminate = false) {
-			Log.WriteInfo(LogC.ClientApplication, "Close(Terminate: {0}) Called", terminate);
+			Log.WriteInfo(LogContexts.ClientApplication, "Close(Terminate: {0}) Called", terminate);
 
 			if (session == null) {
 				// Nothing to do.
@@ -281,21 +281,21 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		public void InitIncoming(IAsfDataWriter asfDataWriter) {
-			Log.WriteInfo(LogC.ClientApplication, "InitIncoming medium: {0}", connectionInfo.ReadableStream);
+			Log.WriteInfo(LogContexts.ClientApplication, "InitIncoming medium: {0}", connectionInfo.ReadableStream);
 			this.asfDataWriter = asfDataWriter;
 		}
 
 		public void OnStartIncoming() {
-			Log.WriteInfo(LogC.ClientApplication, "OnStartIncoming medium: {0}", connectionInfo.ReadableStream);
+			Log.WriteInfo(LogContexts.ClientApplication, "OnStartIncoming medium: {0}", connectionInfo.ReadableStream);
 			NotifyStart();
 		}
 
 		public void OnStopIncoming() {
-			Log.WriteInfo(LogC.ClientApplication, "OnStopIncoming medium: {0}", connectionInfo.ReadableStream);
+			Log.WriteInfo(LogContexts.ClientApplication, "OnStopIncoming medium: {0}", connectionInfo.ReadableStream);
 			// Without AutoStop the incoming stream is left in place, and the owner must cancel it
 			// or keep reading.
 			if (AutoStop) {
-				Log.WriteInfo(LogC.ClientApplication, "OnStopIncoming AutoStop detected.");
+				Log.WriteInfo(LogContexts.ClientApplication, "OnStopIncoming AutoStop detected.");
 				CancelIncomingStream();
 			}
 			if (MediumHandlerIncomingStopped != null) {
@@ -304,7 +304,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		void CancelIncomingStream() {
-			Log.WriteInfo(LogC.ClientApplication, "CancelIncomingStream medium: {0}", IncomingMediumId);
+			Log.WriteInfo(LogContexts.ClientApplication, "CancelIncomingStream medium: {0}", IncomingMediumId);
 
 			// Let existing thread read to 0 before cancelling the stream
 			RingBufferStream streamForCancellation = null;
@@ -318,7 +318,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 			}
 
 			if (streamForCancellation != null) {
-				Log.WriteInfo(LogC.ClientApplication, "CancelIncomingStream {0}[0x{1:x8}] medium: {2}", streamForCancellation.GetType().Name, streamForCancellation.GetHashCode(), connectionInfo.ReadableStream);
+				Log.WriteInfo(LogContexts.ClientApplication, "CancelIncomingStream {0}[0x{1:x8}] medium: {2}", streamForCancellation.GetType().Name, streamForCancellation.GetHashCode(), connectionInfo.ReadableStream);
 				streamForCancellation.CancelCurrentOperations();
 			}
 		}
@@ -332,7 +332,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 			// Connected, is dropped silently.
 			lock (incomingStreamLock) {         // Avoid problem with CancelIncomingStream occurring between creation and assignment to streamForReading
 				if (incomingStream == null && applicationState == ClientApplicationState.Connected) {
-					Log.WriteInfo(LogC.ClientApplication, "ProcessData Got data for unexisting stream. Creating new stream for medium: {0}", connectionInfo.ReadableStream);
+					Log.WriteInfo(LogContexts.ClientApplication, "ProcessData Got data for unexisting stream. Creating new stream for medium: {0}", connectionInfo.ReadableStream);
 					CreateIncomingStream();
 					beginReading = true;
 				}
@@ -354,7 +354,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		public void ProcessMediumControlSetCompression(Asf.ASF_PAYLOAD_SET_COMPRESSION setCompressionPacket) {
-			Log.WriteInfo(LogC.ClientApplication, "ProcessMediumControlSetCompression medium: {0}, algorithm: {1}, options: {2}", setCompressionPacket.medctl.medium, setCompressionPacket.idAlgorithm, setCompressionPacket.dwOptions);
+			Log.WriteInfo(LogContexts.ClientApplication, "ProcessMediumControlSetCompression medium: {0}, algorithm: {1}, options: {2}", setCompressionPacket.medctl.medium, setCompressionPacket.idAlgorithm, setCompressionPacket.dwOptions);
 			// Only ZLIB and None are accepted; any other algorithm ends processing with a protocol
 			// error before incomingCompressionType changes.
 			if (setCompressionPacket.idAlgorithm != Asf.CompressionType.ZLIB && setCompressionPacket.idAlgorithm != Asf.CompressionType.None) {
@@ -365,14 +365,14 @@ namespace Proxy.Mono.Transport.PrxNetClient
 
 			// Reset incoming stream on next SetCompression packet, because the packet might have been delayed by some outgoing buffers (e.g. kernel)
 			if (resetIncomingOnNextSetCompression) {
-				Log.WriteInfo(LogC.ClientApplication, "ProcessMediumControlSetCompression Resetting incoming stream");
+				Log.WriteInfo(LogContexts.ClientApplication, "ProcessMediumControlSetCompression Resetting incoming stream");
 				CancelIncomingStream();
 			}
 			resetIncomingOnNextSetCompression = true;
 		}
 
 		public void ProcessMediumControlFyiActualProtocol(Asf.ASF_MED_FYI_ACTUAL_PROTOCOL newProtocol) {
-			Log.WriteInfo(LogC.ClientApplication, "ProcessMediumControlFyiActualProtocol medium: {0}, protocol number: {1}", newProtocol.medctl.medium, newProtocol.protocolNumber);
+			Log.WriteInfo(LogContexts.ClientApplication, "ProcessMediumControlFyiActualProtocol medium: {0}, protocol number: {1}", newProtocol.medctl.medium, newProtocol.protocolNumber);
 
 			// Only the protocol version requested in Connect is accepted; any other number ends
 			// processing with a protocol error and ActualProtocolVersion keeps its value.
@@ -406,7 +406,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		public void OnStartOutgoing(IAsfDataWriter asfDataWriter, int requestedProtocolVersion) {
-			Log.WriteInfo(LogC.ClientApplication, "OnStartOutgoing medium: {0}", connectionInfo.WritableStream);
+			Log.WriteInfo(LogContexts.ClientApplication, "OnStartOutgoing medium: {0}", connectionInfo.WritableStream);
 			connectionInfo.OutgoingMediumRequestedVersion = requestedProtocolVersion;
 			// Keeps a writer already given through InitIncoming; the one passed here is used only
 			// when none was set.
@@ -417,9 +417,9 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		public bool SendMediumStartSequence() {
-			Log.WriteInfo(LogC.ClientApplication, "SendMediumStartSequence medium: {0}", connectionInfo.WritableStream);
+			Log.WriteInfo(LogContexts.ClientApplication, "SendMediumStartSequence medium: {0}", connectionInfo.WritableStream);
 			if (asfDataWriter == null) {
-				Log.WriteError(LogC.ClientApplication, "SendMediumStartSequence No ASF Writer");
+				Log.WriteError(LogContexts.ClientApplication, "SendMediumStartSequence No ASF Writer");
 				return false;
 			}
 			asfDataWriter.SendMediumStart(connectionInfo.WritableStream);
@@ -431,15 +431,15 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		public bool RequestStartIncoming() {
-			Log.WriteInfo(LogC.ClientApplication, "RequestStartIncoming medium: {0}", connectionInfo.ReadableStream);
+			Log.WriteInfo(LogContexts.ClientApplication, "RequestStartIncoming medium: {0}", connectionInfo.ReadableStream);
 			if (asfDataWriter == null) {
-				Log.WriteError(LogC.ClientApplication, "RequestStartIncoming No ASF Writer");
+				Log.WriteError(LogContexts.ClientApplication, "RequestStartIncoming No ASF Writer");
 				return false;
 			}
 			// Start and stop requests for the incoming medium are refused until the local sink is
 			// attached, even when a writer exists.
 			if (!localSinkAttached) {
-				Log.WriteError(LogC.ClientApplication, "RequestStartIncoming Local sink is not attached");
+				Log.WriteError(LogContexts.ClientApplication, "RequestStartIncoming Local sink is not attached");
 				return false;
 			}
 			asfDataWriter.SendMediumControlReqStart(connectionInfo.ReadableStream, (ushort)connectionInfo.ProtocolVersion);
@@ -447,22 +447,22 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		public bool RequestStopIncoming() {
-			Log.WriteInfo(LogC.ClientApplication, "RequestStopIncoming medium: {0}", connectionInfo.ReadableStream);
+			Log.WriteInfo(LogContexts.ClientApplication, "RequestStopIncoming medium: {0}", connectionInfo.ReadableStream);
 			if (asfDataWriter == null) {
-				Log.WriteError(LogC.ClientApplication, "RequestStopIncoming No ASF Writer");
+				Log.WriteError(LogContexts.ClientApplication, "RequestStopIncoming No ASF Writer");
 				return false;
 			}
 			if (!localSinkAttached) {
-				Log.WriteError(LogC.ClientApplication, "RequestStopIncoming Local sink is not attached");
+				Log.WriteError(LogContexts.ClientApplication, "RequestStopIncoming Local sink is not attached");
 				return false;
 			}
 			asfDataWriter.SendMediumControlReqStop(connectionInfo.ReadableStream);
 			return true;
 		}
 		public bool SendMediumStopSequence() {
-			Log.WriteInfo(LogC.ClientApplication, "SendMediumStopSequence medium: {0}", connectionInfo.WritableStream);
+			Log.WriteInfo(LogContexts.ClientApplication, "SendMediumStopSequence medium: {0}", connectionInfo.WritableStream);
 			if (asfDataWriter == null) {
-				Log.WriteError(LogC.ClientApplication, "SendMediumStopSequence No ASF Writer");
+				Log.WriteError(LogContexts.ClientApplication, "SendMediumStopSequence No ASF Writer");
 				return false;
 			}
 			asfDataWriter.SendMediumStop(connectionInfo.WritableStream);
@@ -470,12 +470,12 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		public void OnRequestStopOutgoing() {
-			Log.WriteInfo(LogC.ClientApplication, "OnRequestStopOutgoing medium: {0}", connectionInfo.WritableStream);
+			Log.WriteInfo(LogContexts.ClientApplication, "OnRequestStopOutgoing medium: {0}", connectionInfo.WritableStream);
 			NotifyRequestStop();
 			// Without AutoStop only RequestStop is raised, and the owner must stop the outgoing
 			// medium.
 			if (AutoStop) {
-				Log.WriteInfo(LogC.ClientApplication, "OnRequestStopOutgoing AutoStop detected.");
+				Log.WriteInfo(LogContexts.ClientApplication, "OnRequestStopOutgoing AutoStop detected.");
 				CancelOutgoingStream();
 				SendMediumStopSequence();
 				if (MediumHandlerOutgoingStopped != null) {
@@ -485,7 +485,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		void CancelOutgoingStream() {
-			Log.WriteInfo(LogC.ClientApplication, "CancelOutgoingStream medium: {0}", OutgoingMediumId);
+			Log.WriteInfo(LogContexts.ClientApplication, "CancelOutgoingStream medium: {0}", OutgoingMediumId);
 			if (outgoingStreamExternal != null) {
 				outgoingStreamExternal.CancelCurrentOperations();
 			}
@@ -494,16 +494,16 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		//######################################
 		// IAsfApplication
 		public void SendSysFyiShowMessage(uint uInfo, ushort uCount, string utf16Message) {
-			Log.WriteInfo(LogC.ClientApplication, "SendSysFyiShowMessage SUBCODE_MED_FYI_SHOWMESSAGE(MediumId: {0}, Info: 0x{1:x8}, Count: {2}, Message: {3})", connectionInfo.ReadableStream, uInfo, uCount, utf16Message);
+			Log.WriteInfo(LogContexts.ClientApplication, "SendSysFyiShowMessage SUBCODE_MED_FYI_SHOWMESSAGE(MediumId: {0}, Info: 0x{1:x8}, Count: {2}, Message: {3})", connectionInfo.ReadableStream, uInfo, uCount, utf16Message);
 			if (asfDataWriter == null) {
-				Log.WriteError(LogC.ClientApplication, "SendSysFyiShowMessage No ASF Writer");
+				Log.WriteError(LogContexts.ClientApplication, "SendSysFyiShowMessage No ASF Writer");
 				return;
 			}
 			asfDataWriter.SendSysFyiShowMessage(connectionInfo.WritableStream, uInfo, uCount, utf16Message);
 		}
 
 		public void PeerRequestedApplication(string remoteApplication) {
-			Log.WriteInfo(LogC.ClientApplication, "PeerRequestedApplication Application: {0}", remoteApplication);
+			Log.WriteInfo(LogContexts.ClientApplication, "PeerRequestedApplication Application: {0}", remoteApplication);
 			string localApplication = Asf.Const.PeerAppFromLocalApp(remoteApplication);
 			// On the server, a peer application with no local counterpart raises a general failure
 			// and leaves connectionInfo unchanged.
@@ -516,24 +516,24 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		public void PeerSinkAttached(string remoteApplication) {
-			Log.WriteInfo(LogC.ClientApplication, "PeerSinkAttached Application: {0}", remoteApplication);
+			Log.WriteInfo(LogContexts.ClientApplication, "PeerSinkAttached Application: {0}", remoteApplication);
 			sinkAttachReceived = true;
 			DoAfterSinksAttached();
 		}
 
 		public void ProcessApplicationOptionsRequest(Asf.ASF_SYS_REQ_APPOPTIONS appOptReq) {
-			Log.WriteInfo(LogC.ClientApplication, "ProcessApplicationOptionsRequest Options: {0}", appOptReq.rawData);
+			Log.WriteInfo(LogContexts.ClientApplication, "ProcessApplicationOptionsRequest Options: {0}", appOptReq.rawData);
 			NotifyReqAppOptions(appOptReq);
 		}
 
 		public void ProcessApplicationOptions(Asf.ASF_FYI_APPOPTIONS appOpt) {
-			Log.WriteInfo(LogC.ClientApplication, "ProcessApplicationOptions Options: {0}", appOpt.GetAppOptions());
+			Log.WriteInfo(LogContexts.ClientApplication, "ProcessApplicationOptions Options: {0}", appOpt.GetAppOptions());
 			appOpt.GetAppOptions();
 			NotifyFyiAppOptions(appOpt);
 		}
 
 		public void ProcessTrialInformation(DateTime trialExpirationDate, ProductTypeEnum type) {
-			Log.WriteInfo(LogC.ClientApplication, "ProcessTrialInformation TrialExpirationDate: {0}, ProductType: {1}", trialExpirationDate, type);
+			Log.WriteInfo(LogContexts.ClientApplication, "ProcessTrialInformation TrialExpirationDate: {0}, ProductType: {1}", trialExpirationDate, type);
 		}
 
 		//######################################
@@ -566,7 +566,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		//######################################
 		// From SessionL15CryptoAESEventListener
 		public void ShowHostMessage(uint uInfo, ushort uCount, string utf16Message) {
-			Log.WriteInfo(LogC.ClientApplication, "ShowHostMessage Info: 0x{0:x8}, Count: {1}, Message: {2}", uInfo, uCount, utf16Message);
+			Log.WriteInfo(LogContexts.ClientApplication, "ShowHostMessage Info: 0x{0:x8}, Count: {1}, Message: {2}", uInfo, uCount, utf16Message);
 
 			if (HostMessage != null) {
 				HostMessage(this, new HostMessageEventArgs(uInfo, uCount, utf16Message));
@@ -577,12 +577,12 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		// Public methods
 
 		public void LocalSinkAttached() {
-			Log.WriteInfo(LogC.ClientApplication, "LocalSinkAttached Called");
+			Log.WriteInfo(LogContexts.ClientApplication, "LocalSinkAttached Called");
 			// Guards against a second attach, since OnClientSessionConnectSucceeded also calls
 			// this for a direct non-server connection.
 			if (!localSinkAttached) {
 				localSinkAttached = true;
-				Log.WriteInfo(LogC.ClientApplication, "LocalSinkAttached Called");
+				Log.WriteInfo(LogContexts.ClientApplication, "LocalSinkAttached Called");
 				SendSinkAttach();
 			}
 		}
@@ -593,7 +593,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 			// is then never sent from here.
 			if (sinkAttachSent == false) {
 				sinkAttachSent = true;
-				Log.WriteInfo(LogC.ClientApplication, "SendSinkAttach Sending SUBCODE_SYS_FYI_APPSINKATTACHED({0})", connectionInfo.Application);
+				Log.WriteInfo(LogContexts.ClientApplication, "SendSinkAttach Sending SUBCODE_SYS_FYI_APPSINKATTACHED({0})", connectionInfo.Application);
 				if (IsServer) {
 					if (connectionInfo.PeerApplication == null) {
 						return;
@@ -626,17 +626,17 @@ namespace Proxy.Mono.Transport.PrxNetClient
 			}
 			applicationState = ClientApplicationState.Connected;
 
-			Log.WriteInfo(LogC.ClientApplication, "DoAfterSinksAttached Both sinks are attached");
+			Log.WriteInfo(LogContexts.ClientApplication, "DoAfterSinksAttached Both sinks are attached");
 
 			// Only a non-server side asks for the target item, and only on a direct connection;
 			// auto-start then requests the readable medium with the version given to Connect.
 			if (!IsServer) {
 				if (!IsReverseConnection) {
-					Log.WriteInfo(LogC.ClientApplication, "DoAfterSinksAttached Sending ReqConnect({0}:{1})", connectionInfo.TargetItemType, connectionInfo.TargetItem);
+					Log.WriteInfo(LogContexts.ClientApplication, "DoAfterSinksAttached Sending ReqConnect({0}:{1})", connectionInfo.TargetItemType, connectionInfo.TargetItem);
 					asfDataWriter.SendSysReqConnect(connectionInfo.TargetItemType, connectionInfo.TargetItem);
 				}
 				if (AutoStart) {
-					Log.WriteInfo(LogC.ClientApplication, "DoAfterSinksAttached AutoStart detected. Sending ReqStart for medium: {0}", connectionInfo.ReadableStream);
+					Log.WriteInfo(LogContexts.ClientApplication, "DoAfterSinksAttached AutoStart detected. Sending ReqStart for medium: {0}", connectionInfo.ReadableStream);
 					asfDataWriter.SendMediumControlReqStart(connectionInfo.ReadableStream, (ushort)connectionInfo.ProtocolVersion);
 					DidAutoStart = true;
 				}
@@ -645,14 +645,14 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		void CreateOutgoingStream() {
-			Log.WriteInfo(LogC.ClientApplication, "CreateOutgoingStream media: {0}", connectionInfo.WritableStream);
+			Log.WriteInfo(LogContexts.ClientApplication, "CreateOutgoingStream media: {0}", connectionInfo.WritableStream);
 
 			// Only the first call builds the ring buffer; later calls, such as the server path in
 			// SendSinkAttach after Connect, keep the existing buffer and its current zlib wrapper
 			// even if WritableStream has since changed.
 			if (outgoingStreamExternal != null)
 			{
-				Log.WriteWarning(LogC.ClientApplication, "CreateOutgoingStream media: {0}. Already exists.", connectionInfo.WritableStream);
+				Log.WriteWarning(LogContexts.ClientApplication, "CreateOutgoingStream media: {0}. Already exists.", connectionInfo.WritableStream);
 				return;
 			}
 
@@ -662,7 +662,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		public void ResetOutgoingStream() {
-			Log.WriteInfo(LogC.ClientApplication, "ResetOutgoingStream media: {0}", connectionInfo.WritableStream);
+			Log.WriteInfo(LogContexts.ClientApplication, "ResetOutgoingStream media: {0}", connectionInfo.WritableStream);
 			if (outgoingStreamInternal != null) {
 				// flush stream, in case some state was waiting on flush to send data into the main buffer
 				outgoingStreamInternal.Flush();
@@ -672,7 +672,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		void CreateNewOutgoingStreamInternal() {
-			Log.WriteInfo(LogC.ClientApplication, "CreateNewOutgoingStreamInternal media: {0}", connectionInfo.WritableStream);
+			Log.WriteInfo(LogContexts.ClientApplication, "CreateNewOutgoingStreamInternal media: {0}", connectionInfo.WritableStream);
 			// Both branches compress. Screen display and mobile host media use Sync flushes, the
 			// rest use Full flushes, which also reset the compression dictionary at each flush.
 			if (connectionInfo.WritableStream == Asf.MediumType.MEDIUM_SCREENDISPLAY || connectionInfo.WritableStream == Asf.MediumType.MEDIUM_MOBILEHOSTMEDIA_SERVER) {
@@ -690,7 +690,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		void CreateIncomingStream() {
-			Log.WriteInfo(LogC.ClientApplication, "CreateIncomingStream media: {0}", connectionInfo.ReadableStream);
+			Log.WriteInfo(LogContexts.ClientApplication, "CreateIncomingStream media: {0}", connectionInfo.ReadableStream);
 			// Create stream with big enough size to accomodate incoming stream of ~32k (which can be expanded up to 70k with Zlib)
 			incomingStream = new RingBufferStream(4096);
 			// The compression type is fixed when the stream is created; changing
@@ -709,7 +709,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		//######################################
 		// From ClientSession
 		void OnClientSessionConnectSucceeded(object sender, ConnectedEventArgs e) {
-			Log.WriteInfo(LogC.ClientApplication, "OnClientSessionConnectSucceeded Called");
+			Log.WriteInfo(LogContexts.ClientApplication, "OnClientSessionConnectSucceeded Called");
 			// CNCompleted stays set across reconnects, so the local sink attach and
 			// AcceptApplication happen only on the first successful session connect.
 			if (applicationState != ClientApplicationState.CNCompleted) { // do not notify on reconnect
@@ -722,19 +722,19 @@ namespace Proxy.Mono.Transport.PrxNetClient
 			}
 		}
 		void OnClientSessionConnectFailed(object sender, ErrorEventArgs e) {
-            Log.WriteError(LogC.ClientApplication, "OnClientSessionConnectFailed Error: {0}", e.Exception.Message);
+            Log.WriteError(LogContexts.ClientApplication, "OnClientSessionConnectFailed Error: {0}", e.Exception.Message);
             NotifyConnectFailed(e);
         }
 		void OnClientSessionConnectionProgress(object sender, ConnectionProgressEventArgs e) {
-			Log.WriteInfo(LogC.ClientApplication, "OnClientSessionConnectionProgress Progress: {0}", e.Progress);
+			Log.WriteInfo(LogContexts.ClientApplication, "OnClientSessionConnectionProgress Progress: {0}", e.Progress);
 			NotifyConnectionProgress(e.Progress);
 		}
 		void OnClientSessionGeneralFailureError(object sender, ErrorEventArgs e) {
-            Log.WriteError(LogC.ClientApplication, "OnClientSessionGeneralFailureError Error: {0}", e.Exception.Message);
+            Log.WriteError(LogContexts.ClientApplication, "OnClientSessionGeneralFailureError Error: {0}", e.Exception.Message);
 			NotifyGeneralFailureError(e.Exception);
 		}
 		void OnClientSessionDisconnected(object sender, DisconnectedEventArgs e) {
-			Log.WriteInfo(LogC.ClientApplication, "OnClientSessionDisconnected Called");
+			Log.WriteInfo(LogContexts.ClientApplication, "OnClientSessionDisconnected Called");
 			// Both streams are cancelled before Disconnected is raised, so handlers see no blocked
 			// reads or writes left over from the old session.
 			CancelIncomingStream();
@@ -755,7 +755,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 			connectionInfo.Peer.Address = e.ConnectionInfo != null && e.ConnectionInfo.Address != null ? e.ConnectionInfo.Address.Name : "";
 			connectionInfo.Peer.AcceptedCertError = e.AcceptedCertError;
 			connectionInfo.Peer.SecurityLevelString = e.SecurityLevelString;
-			Log.WriteInfo(LogC.ClientApplication, "OnPeerInfoAvailable ProcessID: {0}, WorkstationID: {1}, DisplayName: {2}, ProgramName: {3}, ProtocolVersion: {4}, Address: {5} Security Level: {6}", connectionInfo.Peer.ProcessID, connectionInfo.Peer.WorkstationID, connectionInfo.Peer.DisplayName, connectionInfo.Peer.ProgramName, connectionInfo.Peer.ProtocolVersion, connectionInfo.Peer.Address, connectionInfo.Peer.SecurityLevelString); ;
+			Log.WriteInfo(LogContexts.ClientApplication, "OnPeerInfoAvailable ProcessID: {0}, WorkstationID: {1}, DisplayName: {2}, ProgramName: {3}, ProtocolVersion: {4}, Address: {5} Security Level: {6}", connectionInfo.Peer.ProcessID, connectionInfo.Peer.WorkstationID, connectionInfo.Peer.DisplayName, connectionInfo.Peer.ProgramName, connectionInfo.Peer.ProtocolVersion, connectionInfo.Peer.Address, connectionInfo.Peer.SecurityLevelString); ;
 
 		}
 		void OnViewerEnteredJoint(object sender, WireProtocolViewerEnteredJointArgs e)
@@ -846,70 +846,70 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		//######################################
 		// Protected methods
 		protected void NotifyAcceptApplication() {
-			Log.WriteInfo(LogC.ClientApplication, "NotifyAcceptApplication called");
+			Log.WriteInfo(LogContexts.ClientApplication, "NotifyAcceptApplication called");
 			if (AcceptApplication != null) {
 				AcceptApplication(this, new EventArgs());
 			}
 		}
 		protected void NotifyConnectSucceeded() {
-			Log.WriteInfo(LogC.ClientApplication, "NotifyConnectSucceeded called");
+			Log.WriteInfo(LogContexts.ClientApplication, "NotifyConnectSucceeded called");
 			if (ConnectSucceeded != null) {
 				ConnectSucceeded(this, new ConnectedEventArgs());
 			}
 		}
 		protected void NotifyConnectFailed(ErrorEventArgs e) {
-			Log.WriteError(LogC.ClientApplication, "NotifyConnectFailed Error: {0}", e.Exception.Message);
+			Log.WriteError(LogContexts.ClientApplication, "NotifyConnectFailed Error: {0}", e.Exception.Message);
 			applicationState = ClientApplicationState.Disconnecting;
 			if (ConnectFailed != null) {
 				ConnectFailed(this, e);
 			}
 		}
 		protected void NotifyGeneralFailureError(Exception exception) {
-			Log.WriteError(LogC.ClientApplication, "NotifyGeneralFailureError Error: {0}", exception.Message);
+			Log.WriteError(LogContexts.ClientApplication, "NotifyGeneralFailureError Error: {0}", exception.Message);
 			if (GeneralFailureError != null) {
 				GeneralFailureError(this, new ErrorEventArgs(exception));
 			}
 		}
 		protected void NotifyDisconnected(int HResult) {
-			Log.WriteInfo(LogC.ClientApplication, "NotifyDisconnected called");			
+			Log.WriteInfo(LogContexts.ClientApplication, "NotifyDisconnected called");			
 			applicationState = ClientApplicationState.Idle;
 			if (Disconnected != null) {
 				Disconnected(this, new DisconnectedEventArgs(HResult));
 			}
 		}
 		protected void NotifyConnectionProgress(NetSessionMgrDef.ProgressState progress) {
-			Log.WriteInfo(LogC.ClientApplication, "NotifyConnectionProgress Progress: {0}", progress);
+			Log.WriteInfo(LogContexts.ClientApplication, "NotifyConnectionProgress Progress: {0}", progress);
 			if (ConnectionProgress != null) {
 				ConnectionProgress(this, new ConnectionProgressEventArgs(progress));
 			}
 		}
 		protected void NotifyRequestStart() {
-			Log.WriteInfo(LogC.ClientApplication, "NotifyRequestStart called");
+			Log.WriteInfo(LogContexts.ClientApplication, "NotifyRequestStart called");
 			if (RequestStart != null) {
 				RequestStart(this, EventArgs.Empty);
 			}
 		}
 		protected void NotifyStart() {
-			Log.WriteInfo(LogC.ClientApplication, "NotifyStart called");
+			Log.WriteInfo(LogContexts.ClientApplication, "NotifyStart called");
 			if (MediumStart != null) {
 				MediumStart(this, EventArgs.Empty);
 			}
 		}
 		protected void NotifyRequestStop() {
-			Log.WriteInfo(LogC.ClientApplication, "NotifyRequestStop called");
+			Log.WriteInfo(LogContexts.ClientApplication, "NotifyRequestStop called");
 			if (RequestStop != null) {
 				RequestStop(this, EventArgs.Empty);
 			}
 		}
 		protected void NotifyBeginReading() {
-			Log.WriteInfo(LogC.ClientApplication, "NotifyBeginReading called");
+			Log.WriteInfo(LogContexts.ClientApplication, "NotifyBeginReading called");
 			if (BeginReading != null) {
 				BeginReading(this, new EventArgs());
 			}
 		}
 		protected void NotifyReqAppOptions(Asf.ASF_SYS_REQ_APPOPTIONS appOpt)
 		{
-			Log.WriteInfo(LogC.ClientApplication, "NotifyReqAppOptions Options: {0}", appOpt);
+			Log.WriteInfo(LogContexts.ClientApplication, "NotifyReqAppOptions Options: {0}", appOpt);
 			if (ReqAppOptions != null)
 			{
 				ReqAppOptions(this, appOpt);
@@ -917,7 +917,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 		protected void NotifyFyiAppOptions(Asf.ASF_FYI_APPOPTIONS appOpt)
 		{
-			Log.WriteInfo(LogC.ClientApplication, "NotifyFyiAppOptions Options: {0}", appOpt);
+			Log.WriteInfo(LogContexts.ClientApplication, "NotifyFyiAppOptions Options: {0}", appOpt);
 			if (FyiAppOptions != null)
 			{
 				FyiAppOptions(this, appOpt);

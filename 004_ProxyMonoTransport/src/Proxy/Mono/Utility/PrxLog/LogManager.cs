@@ -52,16 +52,8 @@ namespace Proxy.Mono.Utility.PrxLog
 		public const ulong PrxNetProtocol = 0x1;
 		public const ulong SessionCert = 0x2;
 		public const ulong PrxOptionsProc = 0x4;
-	}
-
-	public static class LogC
-	{
 		public const ulong ClientApplication = 0x8;
 		public const ulong ClientApplicationCert = 0x10;
-	}
-
-	public static class Push
-	{
 		public const ulong PRX_TRC_ASF = 0x20;
 	}
 }
