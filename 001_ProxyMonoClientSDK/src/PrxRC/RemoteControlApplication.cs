@@ -60,9 +60,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
 		public class ConnectionProgressEventArgs: System.EventArgs
 		{
-			public ConnectionProgressEventArgs(NetSessionMgrDef.ProgressState e)
+			public ConnectionProgressEventArgs(NetSessionMgrDef.ProgressState progressState)
 			{
-				progress = e;
+				progress = progressState;
 			}
 
 			public NetSessionMgrDef.ProgressState Progress
@@ -78,9 +78,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
 		public class PlaybackStateChangeEventArgs : System.EventArgs
 		{
-			public PlaybackStateChangeEventArgs(PlaybackStateEnum e)
+			public PlaybackStateChangeEventArgs(PlaybackStateEnum playbackState)
 			{
-				PlaybackState = e;
+				PlaybackState = playbackState;
 			}
 
 			public PlaybackStateEnum PlaybackState
@@ -151,9 +151,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
 		public class DisconnectedEventArgs : System.EventArgs
 		{
-			public DisconnectedEventArgs(int e)
+			public DisconnectedEventArgs(int errorCode)
 			{
-				ErrorCode = e;
+				ErrorCode = errorCode;
 			}
 			public int ErrorCode
 			{
@@ -165,9 +165,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
 		public class PlaybackProgressEventArgs : System.EventArgs
 		{
-			public PlaybackProgressEventArgs(double e)
+			public PlaybackProgressEventArgs(double playbackPosition)
 			{
-				position = e;
+				position = playbackPosition;
 			}
 
 			public double Position
@@ -263,9 +263,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
 		public class ManagedVisualEffectsChangedEventArgs : System.EventArgs
 		{
-			public ManagedVisualEffectsChangedEventArgs(VisualEffectsFlags e)
+			public ManagedVisualEffectsChangedEventArgs(VisualEffectsFlags flags)
 			{
-				Flags = e;
+				Flags = flags;
 			}
 
 			public VisualEffectsFlags Flags
@@ -277,9 +277,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
 		public class BlankHostScreenChangedEventArgs : System.EventArgs
 		{
-			public BlankHostScreenChangedEventArgs(bool e)
+			public BlankHostScreenChangedEventArgs(bool blank)
 			{
-				Blank = e;
+				Blank = blank;
 			}
 
 			public bool Blank
@@ -291,9 +291,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
 		public class HostServiceFeaturesChangedEventArgs : System.EventArgs
 		{
-			public HostServiceFeaturesChangedEventArgs(uint e)
+			public HostServiceFeaturesChangedEventArgs(uint serviceFeatures)
 			{
-				ServiceFeatures = e;
+				ServiceFeatures = serviceFeatures;
 			}
 
 			public uint ServiceFeatures
@@ -305,9 +305,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
 		public class SuppressHostConsoleInputChangedEventArgs : System.EventArgs
 		{
-			public SuppressHostConsoleInputChangedEventArgs(bool e)
+			public SuppressHostConsoleInputChangedEventArgs(bool suppress)
 			{
-				Suppress = e;
+				Suppress = suppress;
 			}
 
 			public bool Suppress
@@ -319,9 +319,9 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 
 		public class HostVersionAvailableEventArgs : System.EventArgs
 		{
-			public HostVersionAvailableEventArgs(HostVersionInfo e)
+			public HostVersionAvailableEventArgs(HostVersionInfo version)
 			{
-				Version = e;
+				Version = version;
 			}
 
 			public HostVersionInfo Version
@@ -1215,28 +1215,28 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 
-		protected void NotifyDisconnected(int e)
+		protected void NotifyDisconnected(int errorCode)
 		{
 			connectionState = ConnectionState.Idle;
 			if (Disconnected != null)
 			{
-				Disconnected(this, new DisconnectedEventArgs(e));
+				Disconnected(this, new DisconnectedEventArgs(errorCode));
 			}
 		}
 
-		protected void NotifyConnectionProgress(NetSessionMgrDef.ProgressState e)
+		protected void NotifyConnectionProgress(NetSessionMgrDef.ProgressState progress)
 		{
 			if (ConnectionProgress != null)
 			{
-				ConnectionProgress(this, new ConnectionProgressEventArgs(e));
+				ConnectionProgress(this, new ConnectionProgressEventArgs(progress));
 			}
 		}
 
-		protected void NotifyPlaybackProgress(double e)
+		protected void NotifyPlaybackProgress(double position)
 		{
 			if (PlaybackProgress != null)
 			{
-				PlaybackProgress(this, new PlaybackProgressEventArgs(e));
+				PlaybackProgress(this, new PlaybackProgressEventArgs(position));
 			}
 		}
 
@@ -1259,11 +1259,11 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 
-		private void NotifyPlaybackStateChanged(PlaybackStateEnum e)
+		private void NotifyPlaybackStateChanged(PlaybackStateEnum playbackState)
 		{
 			if (PlaybackStateChanged != null)
 			{
-				PlaybackStateChanged(this, new PlaybackStateChangeEventArgs(e));
+				PlaybackStateChanged(this, new PlaybackStateChangeEventArgs(playbackState));
 			}
 		}
 
@@ -1284,43 +1284,43 @@ namespace Proxy.Mono.ClientSDK.PrxRC
 			}
 		}
 
-		private void NotifyManagedVisualEffectsChanged(VisualEffectsFlags e)
+		private void NotifyManagedVisualEffectsChanged(VisualEffectsFlags flags)
 		{
 			if (ManagedVisualEffectsChanged != null)
 			{
-				ManagedVisualEffectsChanged(this, new ManagedVisualEffectsChangedEventArgs(e));
+				ManagedVisualEffectsChanged(this, new ManagedVisualEffectsChangedEventArgs(flags));
 			}
 		}
 
-		private void NotifyBlankHostScreenChanged(bool e)
+		private void NotifyBlankHostScreenChanged(bool blank)
 		{
 			if (BlankHostScreenChanged != null)
 			{
-				BlankHostScreenChanged(this, new BlankHostScreenChangedEventArgs(e));
+				BlankHostScreenChanged(this, new BlankHostScreenChangedEventArgs(blank));
 			}
 		}
 
-		private void NotifyHostServiceFeaturesChanged(uint e)
+		private void NotifyHostServiceFeaturesChanged(uint serviceFeatures)
 		{
 			if (HostServiceFeaturesChanged != null)
 			{
-				HostServiceFeaturesChanged(this, new HostServiceFeaturesChangedEventArgs(e));
+				HostServiceFeaturesChanged(this, new HostServiceFeaturesChangedEventArgs(serviceFeatures));
 			}
 		}
 
-		private void NotifySuppressHostConsoleInputChanged(bool e)
+		private void NotifySuppressHostConsoleInputChanged(bool suppress)
 		{
 			if (SuppressHostConsoleInputChanged != null)
 			{
-				SuppressHostConsoleInputChanged(this, new SuppressHostConsoleInputChangedEventArgs(e));
+				SuppressHostConsoleInputChanged(this, new SuppressHostConsoleInputChangedEventArgs(suppress));
 			}
 		}
 
-		private void NotifyHostVersionAvailable(HostVersionInfo e)
+		private void NotifyHostVersionAvailable(HostVersionInfo version)
 		{
 			if (HostVersionAvailable != null)
 			{
-				HostVersionAvailable(this, new HostVersionAvailableEventArgs(e));
+				HostVersionAvailable(this, new HostVersionAvailableEventArgs(version));
 			}
 		}
 		
